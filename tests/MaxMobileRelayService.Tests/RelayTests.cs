@@ -1,0 +1,134 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using MaxMobileRelayService;
+using Xunit;
+
+namespace MaxMobileRelayService.Tests
+{
+    //Starts the relay as its README command does, with the addresses of its App.config
+    public class RelayProcess : IDisposable
+    {
+        public const string RelayUrl = "http://localhost:19500/Req/";
+        public const string RegistrationUrl = "net.tcp://localhost:19501/RegistrationService";
+        readonly Process process;
+
+        public RelayProcess()
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            string config = new DirectoryInfo(bin.TrimEnd('/')).Parent.Name;
+            string exe = Path.GetFullPath(Path.Combine(bin, "../../../../../001_MaxMobileRelayService/bin", config, "net48/MaxMobileRelayService.exe"));
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) });
+            for (int i = 0; i < 100; i++)
+            {
+                try { Post("ping"); return; }
+                catch (Exception) { Thread.Sleep(200); }
+            }
+        }
+
+        public static string Post(string body, byte[] append = null)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(body);
+            if (append != null)
+                data = data.Concat(append).Concat(BitConverter.GetBytes(append.Length)).Concat(new byte[] { 0 }).ToArray();
+            var content = new ByteArrayContent(data);
+            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+            using (var http = new HttpClient())
+                return http.PostAsync(RelayUrl, content).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
+        }
+    }
+
+    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    public class EchoDataServer : IRelayCallback
+    {
+        public Stream OnRequest(string request, byte[] appendData)
+        {
+            string append = appendData == null ? "none" : Encoding.UTF8.GetString(appendData);
+            return new MemoryStream(Encoding.UTF8.GetBytes("echo " + request + " / " + append));
+        }
+
+        public static IRegistrationService Connect()
+        {
+            var factory = new DuplexChannelFactory<IRegistrationService>(new InstanceContext(new EchoDataServer()),
+                new NetTcpBinding(SecurityMode.None), new EndpointAddress(RelayProcess.RegistrationUrl));
+            return factory.CreateChannel();
+        }
+    }
+
+    public class RelayTests : IClassFixture<RelayProcess>
+    {
+        [Fact]
+        public void MalformedOrUnknownRequestsAreAnswered()
+        {
+            Assert.Equal("cid NOT PRESENT IN REQUEST", RelayProcess.Post("r=GetInfo"));
+            Assert.Equal("cid VALUE IS EMPTY IN REQUEST", RelayProcess.Post("CID=x"));
+            Assert.Equal("NOT FOUND", RelayProcess.Post("CID=&r=GetInfo"));
+            Assert.Equal("NOT FOUND", RelayProcess.Post("CID=nobody&r=GetInfo"));
+        }
+
+        [Fact]
+        public void RegisteredDataServerAnswersRelayedRequests()
+        {
+            IRegistrationService server = EchoDataServer.Connect();
+            Assert.Equal("SUCCESS", server.Register("acme"));
+            Assert.Equal("IN USE", EchoDataServer.Connect().Register("acme"));
+            Assert.Equal(1, server.KA("acme"));
+            Assert.Equal(0, server.KA("other"));
+
+            Assert.Equal("echo GetInfo / none", RelayProcess.Post("CID=acme&r=GetInfo"));
+            Assert.Equal("echo Upload / file body", RelayProcess.Post("CID=acme&r=Upload", Encoding.UTF8.GetBytes("file body")));
+
+            Assert.Equal("SUCCESS", server.Unregister("acme"));
+            Assert.Equal("NOT REGISTERD", server.Unregister("acme"));
+            Assert.Equal("NOT FOUND", RelayProcess.Post("CID=acme&r=GetInfo"));
+        }
+
+        [Fact]
+        public void GoneDataServerIsNotResponding()
+        {
+            IRegistrationService server = EchoDataServer.Connect();
+            Assert.Equal("SUCCESS", server.Register("gone"));
+            ((ICommunicationObject)server).Abort();
+            Assert.Equal("NOT RESPONDING", RelayProcess.Post("CID=gone&r=GetInfo"));
+        }
+    }
+
+    public class GetRequestTests
+    {
+        [Fact]
+        public void TextOnlyHasNoAppendData()
+        {
+            byte[] append = null;
+            Assert.Equal("CID=a&r=x", Util.GetRequest(Encoding.UTF8.GetBytes("CID=a&r=x"), ref append));
+            Assert.Null(append);
+        }
+
+        [Fact]
+        public void AppendDataIsSplitOffByItsTrailer()
+        {
+            byte[] append = null;
+            byte[] full = Encoding.UTF8.GetBytes("CID=a&r=x").Concat(new byte[] { 7, 8, 9 }).Concat(new byte[] { 3, 0, 0, 0, 0 }).ToArray();
+            Assert.Equal("CID=a&r=x", Util.GetRequest(full, ref append));
+            Assert.Equal(new byte[] { 7, 8, 9 }, append);
+        }
+
+        [Fact]
+        public void TrailerLengthThatDoesNotFitKeepsAllAsText()
+        {
+            byte[] append = null;
+            byte[] full = Encoding.UTF8.GetBytes("abc").Concat(new byte[] { 200, 0, 0, 0, 0 }).ToArray();
+            Assert.Equal(8, Util.GetRequest(full, ref append).Length);
+            Assert.Null(append);
+        }
+    }
+}
