@@ -463,4 +463,101 @@ namespace SetupHelper
             get { return Account; }
         }
     }
+    public class SQLPara_TcpEnabled : SQLPara
+    {
+        public bool Value { get; set; }
+        public SQLPara_TcpEnabled() : this("1") { }
+        public SQLPara_TcpEnabled(string val) : base(SQLParaDef.TCPENABLED, val, SQLParaCategory.NetworkCfg)
+        {
+            // "0" disables TCP. Anything else, including "", enables it. The output is "1" or "0".
+            Value = val != "0";
+        }
+
+        protected override string ValueText
+        {
+            get { return Value ? "1" : "0"; }
+        }
+    }
+
+    public class SQLPara_FileStreamLevel : SQLPara
+    {
+        public int Value { get; set; }
+        public SQLPara_FileStreamLevel() : this("0") { }
+        public SQLPara_FileStreamLevel(string val) : base(SQLParaDef.FILESTREAMLEVEL, val, SQLParaCategory.FileStream)
+        {
+            try
+            {
+                // Levels run from 0 to 3. Anything else falls back to 0 (disabled).
+                Value = Convert.ToInt32(val);
+                if (Value < 0 || Value > 3)
+                    Value = 0;
+            }
+            catch
+            {
+                Value = 0;
+            }
+        }
+
+        protected override string ValueText
+        {
+            get { return Value.ToString(); }
+        }
+    }
+
+    public class SQLPara_RsSvcAccount : SQLPara
+    {
+        public string Account { get; set; }
+        public SQLPara_RsSvcAccount() : this(SetupHelper.Helper.GetNetworkServiceAccountName()) { }
+        public SQLPara_RsSvcAccount(string account) : base(SQLParaDef.RSSVCACCOUNT, account, SQLParaCategory.ReportingServices)
+        {
+            // An empty account falls back to the name from Helper.GetNetworkServiceAccountName.
+            if (string.IsNullOrEmpty(account))
+                Account = SetupHelper.Helper.GetNetworkServiceAccountName();
+            else
+                Account = account;
+        }
+
+        protected override string ValueText
+        {
+            get { return Account; }
+        }
+    }
+
+    public class SQLPara_RsSvcStartupType : SQLPara
+    {
+        public StartupTypeDef Value { get; set; }
+        public SQLPara_RsSvcStartupType(string val) : base(SQLParaDef.RSSVCStartupType, val, SQLParaCategory.ReportingServices)
+        {
+            try
+            {
+                Value = (StartupTypeDef)Enum.Parse(typeof(StartupTypeDef), val, true);
+            }
+            catch
+            {
+                Value = StartupTypeDef.Automatic;
+            }
+        }
+
+        public SQLPara_RsSvcStartupType() : this(StartupTypeDef.Automatic.ToString()) { }
+
+        protected override string ValueText
+        {
+            get { return Enum.GetName(typeof(StartupTypeDef), Value); }
+        }
+    }
+
+    public class SQLPara_SkipRules : SQLPara
+    {
+        public string Value { get; set; }
+
+        public SQLPara_SkipRules(string value) : base(SQLParaDef.SKIPRULES, value, SQLParaCategory.Control)
+        {
+            Value = value;
+        }
+
+        protected override string ValueText
+        {
+            get { return Value; }
+        }
+    }
 }
