@@ -10,7 +10,7 @@ public partial class MaxMobileDownload_Download : System.Web.UI.Page
     /// </summary>
     protected void Page_Load(object sender, EventArgs e)
     {
-        System.Web.Mobile.MobileCapabilities browserCaps = (System.Web.Mobile.MobileCapabilities)this.Request.Browser;
+        System.Web.HttpBrowserCapabilities browserCaps = this.Request.Browser;
         String sBrowser = browserCaps.Browser;
         String sUserAgent = System.Web.HttpContext.Current.Request.UserAgent.ToUpper();
         // WebKit BlackBerry browsers may not be reported as "blackberry" by browserCaps, so the

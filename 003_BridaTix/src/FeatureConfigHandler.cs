@@ -1,4 +1,5 @@
 using System.Web;
+using CallingClasses;
 
 /// <summary>
 /// Builds the feature flag XML for a device, a Features/Server root with an EmailService child when

@@ -1,4 +1,5 @@
 using System.Web;
+using CallingClasses;
 
 /// <summary>
 /// Serves customized screen labels to a device in chunks of up to 101 String elements, keeping the

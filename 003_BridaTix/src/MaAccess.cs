@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CallingClasses;
 
 /// <summary>
 /// Wraps a COM MaHost session. Every table object it creates is recorded and released in Dispose,
@@ -44,11 +45,13 @@ public class MaAccess : IDisposable
 	{
         foreach (object obj in m_UsedInterfaces)
         {
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(obj))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
         }
 
         m_MaHost.FinalDone();
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(m_MaHost);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(m_MaHost))
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(m_MaHost);
         m_MaHost = null;
 	}
 

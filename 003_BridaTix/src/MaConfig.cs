@@ -1,4 +1,5 @@
 using System;
+using CallingClasses;
 
 /// <summary>
 /// Thin disposable wrapper over the COM MaConfig. The constants are the section, key and value
@@ -27,7 +28,8 @@ public class MaConfig : IDisposable
 
 	void IDisposable.Dispose()
 	{
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(m_MaConfig);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(m_MaConfig))
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(m_MaConfig);
         m_MaConfig = null;
 	}
 

@@ -15,6 +15,8 @@ using BridaTix;
 
 
 using System.IO.Compression;
+using CallingClasses;
+using MobileSync;
 
 /// <summary>
 /// Maximiezr Mobile Synchronization WebService

@@ -1,4 +1,5 @@
 using System;
+using CallingClasses;
 
 /// <summary>
 /// Disposable wrapper over the COM synchronizer for one device, using the XML connector on one side
@@ -21,7 +22,8 @@ public class MeciSync : IDisposable
 
 	void IDisposable.Dispose()
 	{
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(m_MeciSync);    
+        if (System.Runtime.InteropServices.Marshal.IsComObject(m_MeciSync))
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(m_MeciSync);
         m_MeciSync = null;
 	}
 

@@ -43,6 +43,15 @@ public enum enTableSyncStatus
    eCommitFailed              = 6
 }
 
+/// <summary>
+/// Which contact records one pass of the Contacts sync selects: parent records or optional ones.
+/// </summary>
+public enum enSyncParentRecord
+{
+   eParent                    = 1,
+   eOptional                  = 2
+}
+
 
 /// <summary>
 /// Builds a sync reply rooted at MaxMobile with one child element per table holding its records.

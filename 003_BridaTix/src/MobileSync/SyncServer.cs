@@ -5,6 +5,7 @@ using System.IO;
 using System.Xml;
 using System.Collections.Specialized;
 using BridaTix;
+using CallingClasses;
 
 
 namespace MobileSync

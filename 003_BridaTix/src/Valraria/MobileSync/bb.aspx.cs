@@ -13,7 +13,7 @@ namespace Valraria.MobileSync
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            System.Web.Mobile.MobileCapabilities browser = (System.Web.Mobile.MobileCapabilities)Request.Browser;
+            System.Web.HttpBrowserCapabilities browser = Request.Browser;
 
             String browserName = browser.Browser;
             String userAgent = System.Web.HttpContext.Current.Request.UserAgent.ToUpper();

@@ -1,0 +1,73 @@
+// Stand-in for the maker's sync engine (the MeciSyncLib COM component), which can't be had here: a plain engine that copies the table's rows from the source file to the target file and keeps a lock per device.
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace Interop.MeciSyncLib
+{
+    public class MeciSynchronizer
+    {
+        // Lock key held by each device (external db name)
+        private static readonly Dictionary<string, string> locks = new Dictionary<string, string>();
+
+        public void Synchronize(bool bPreview, string sProfile, string sMaxDatabase, string sMaxExtraInfo, string sMaxUserId, string sMaxPassword,
+            string sSourceConnector, string sTargetConnector, string sExtDbName, string sFiles, string sExtUserId, string sExtPassword,
+            string sTable, string sCriteria, string sCriteriaExt, string sReserved1, string sReserved2, string sLockKey,
+            out int nMaxInserted, out int nMaxUpdated, out int nMaxDeleted, out int nMaxFailed, out int nMaxFailedBySecurity,
+            out int nWebInserted, out int nWebUpdated, out int nWebDeleted, out int nWebFailed, out int nWebFailedBySecurity, out string sReason)
+        {
+            lock (locks)
+            {
+                string holder;
+                if (locks.TryGetValue(sExtDbName, out holder) && holder != sLockKey)
+                    throw new UnauthorizedAccessException("The session of " + sExtDbName + " is locked by another key.");
+                locks[sExtDbName] = sLockKey;
+            }
+
+            // sFiles is "<source file>;<target file>"
+            string[] files = sFiles.Split(';');
+            XmlDocument source = new XmlDocument();
+            source.Load(files[0]);
+            XmlDocument target = new XmlDocument();
+            XmlElement root = (XmlElement)target.AppendChild(target.CreateElement("MaxMobile"));
+            int rows = 0;
+            foreach (XmlNode table in source.DocumentElement.ChildNodes)
+            {
+                if (String.Compare(table.Name, sTable, true) != 0)
+                    continue;
+                root.AppendChild(target.ImportNode(table, true));
+                rows += table.ChildNodes.Count;
+            }
+            target.Save(files[1]);
+
+            nMaxInserted = rows;
+            nMaxUpdated = nMaxDeleted = nMaxFailed = nMaxFailedBySecurity = 0;
+            nWebInserted = nWebUpdated = nWebDeleted = nWebFailed = nWebFailedBySecurity = 0;
+            sReason = "";
+        }
+
+        public void ResetExternalDb(string sMaxDatabase, string sMaxUserId, string sMaxPassword, string sSourceConnector, string sTargetConnector,
+            string sExtDbName, string sExtUserId, string sExtPassword, string sTable, string sReserved1, string sReserved2)
+        {
+        }
+
+        public void ChangeIdsAndUnlock(string sMaxDatabase, string sMaxUserId, string sMaxPassword, string sConnector, string sExtDbName,
+            string sExtUserId, string sExtPassword, string sLockKey, string[] IdChanges)
+        {
+            lock (locks)
+            {
+                string holder;
+                if (locks.TryGetValue(sExtDbName, out holder) && holder != sLockKey)
+                    throw new UnauthorizedAccessException("The session of " + sExtDbName + " is locked by another key.");
+                locks.Remove(sExtDbName);
+            }
+        }
+
+        public void UnlockSession(string sMaxDatabase, string sMaxUserId, string sMaxPassword, string sConnector, string sExtDbName,
+            string sExtUserId, string sExtPassword, string sReserved)
+        {
+            lock (locks)
+                locks.Remove(sExtDbName);
+        }
+    }
+}
