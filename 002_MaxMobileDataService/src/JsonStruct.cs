@@ -184,6 +184,14 @@ namespace MaxMobileDataService
         /// <returns>
         /// A JSON string representation
         /// </returns>
+        /// <summary>
+        /// The node as JSON text.
+        /// </summary>
+        public string JsonStringify()
+        {
+            return ToString();
+        }
+
         public override string ToString()
         {
             switch (type)

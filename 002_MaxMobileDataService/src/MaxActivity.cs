@@ -439,9 +439,9 @@ namespace MaxMobileDataService
                     for (int i = 0; i < fieldCount; i++)
                     {
                         int optionListId = abe.FieldList[i].OptionListId;
-                        if (optionListId != SYSTEM_TYPEID_AB.EMAIL1 &&
-                            optionListId != SYSTEM_TYPEID_AB.EMAIL2 &&
-                            optionListId != SYSTEM_TYPEID_AB.EMAIL3)
+                        if (optionListId != (int)SYSTEM_TYPEID_AB.EMAIL1 &&
+                            optionListId != (int)SYSTEM_TYPEID_AB.EMAIL2 &&
+                            optionListId != (int)SYSTEM_TYPEID_AB.EMAIL3)
                         {
                             continue;
                         }

@@ -474,10 +474,10 @@ namespace MaxMobileDataService
 
                             if (emailValue != null && emailValue.Length > 0)
                             {
-                                Dictionary<String, JsonNode> d = new Dictionary<string, JsonNode>();
-                                d.Add("Desc", new JsonNode(descValue));
-                                d.Add("Address", new JsonNode(emailValue));
-                                email.Add(new JsonNode(d));
+                                Dictionary<String, JsonNode> emailEntry = new Dictionary<string, JsonNode>();
+                                emailEntry.Add("Desc", new JsonNode(descValue));
+                                emailEntry.Add("Address", new JsonNode(emailValue));
+                                email.Add(new JsonNode(emailEntry));
                             }
                         }
                     }

@@ -93,6 +93,7 @@ namespace MaxMobileDataService
                     UdfAccess      udfAccess      = null;
                     ResourceAccess resourceAccess = null;
                     UserAccess     userAccess     = null;
+                    UdfAccess      sysUdfAccess   = null;
 
                     int numRequests = requests.Count;
                     List<JsonNode> responses = new List<JsonNode>();
@@ -334,7 +335,7 @@ namespace MaxMobileDataService
                                             responses.Add(MaxSearchFavorites.SearchFavoritesList(userSession, requests[i], ref userAccess));
                                             break;
                                         case "ActivitySearch":
-                                            responses.Add(MaxActivity.ActivitySearch(userSession, requests[i], ref userAccess, ref optionAccess, ref udfAccess, ref resourceAccess));
+                                            responses.Add(MaxActivity.ActivitySearch(userSession, requests[i], ref userAccess, ref udfAccess, ref sysUdfAccess, ref resourceAccess));
                                             break;
                                         case "AlarmSearch":
                                             responses.Add(MaxAlarm.AlarmSearch(userSession, requests[i], ref userAccess));
@@ -358,10 +359,10 @@ namespace MaxMobileDataService
                                             responses.Add(MaxActivity.TaskPriorityList(userSession, ref optionAccess));
                                             break;
                                         case "NewAppointment":
-                                            responses.Add(MaxActivity.NewAppointment(userSession, requests[i], ref userAccess, ref resourceAccess));
+                                            responses.Add(MaxActivity.NewAppointment(userSession, requests[i], ref userAccess, ref sysUdfAccess));
                                             break;
                                         case "EditAppointment":
-                                            responses.Add(MaxActivity.EditAppointment(userSession, requests[i], ref userAccess, ref resourceAccess, ref udfAccess));
+                                            responses.Add(MaxActivity.EditAppointment(userSession, requests[i], ref userAccess, ref sysUdfAccess, ref resourceAccess));
                                             break;
                                         case "MonthlyAppointments":
                                             responses.Add(MaxActivity.MonthlyAppointments(userSession, requests[i]));
@@ -370,10 +371,10 @@ namespace MaxMobileDataService
                                             responses.Add(MaxActivity.FreeTimeSearch(userSession, requests[i], ref userAccess));
                                             break;
                                         case "InsertAppointment":
-                                            responses.Add(MaxActivity.InsertAppointment(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref response));
+                                            responses.Add(MaxActivity.InsertAppointment(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref userAccess, ref response));
                                             break;
                                         case "ModifyAppointment":
-                                            responses.Add(MaxActivity.ModifyAppointment(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxActivity.ModifyAppointment(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref userAccess));
                                             break;
                                         case "DeleteAppointment":
                                             responses.Add(MaxActivity.DeleteAppointment(userSession, requests[i], ref userAccess));
@@ -385,44 +386,44 @@ namespace MaxMobileDataService
                                             responses.Add(MaxActivity.AppointmentLocations(userSession));
                                             break;
                                         case "ClientSearch":
-                                            responses.Add(MaxClient.ClientSearch(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.ClientSearch(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "ClientAccountManagers":
                                             responses.Add(MaxUser.ClientAccountManagers(userSession, ref optionAccess, ref userAccess));
                                             break;
                                         case "ClientDefaultEntry":
-                                            responses.Add(MaxClient.ClientDefaultEntry(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.ClientDefaultEntry(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "NewCompany":
-                                            responses.Add(MaxClient.NewCompany(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.NewCompany(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "NewContact":
-                                            responses.Add(MaxClient.NewContact(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.NewContact(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "NewIndividual":
-                                            responses.Add(MaxClient.NewIndividual(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.NewIndividual(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "ClientCategories":
                                             responses.Add(MaxClient.ClientCategories(userSession, ref udfAccess));
                                             break;
                                         case "InsertClient":
-                                            responses.Add(MaxClient.InsertClient(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess, ref response));
+                                            responses.Add(MaxClient.InsertClient(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess, ref response));
                                             break;
                                         case "ModifyClient":
-                                            responses.Add(MaxClient.ModifyClient(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.ModifyClient(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "DeleteClient":
                                             responses.Add(MaxClient.DeleteClient(userSession, requests[i], ref udfAccess, ref userAccess));
                                             break;
                                         case "SearchMatchingClients":
-                                            responses.Add(MaxClient.SearchMatchingClients(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.SearchMatchingClients(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "InsertNoteToMatchingClients":
-                                            responses.Add(MaxClient.InsertNoteToMatchingClients(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref optionAccess));
+                                            responses.Add(MaxClient.InsertNoteToMatchingClients(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
 
                                         case "NoteSearch":
-                                            responses.Add(MaxNote.NoteSearch(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxNote.NoteSearch(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref userAccess));
                                             break;
                                         case "InsertNote":
                                             responses.Add(MaxNote.InsertNote(userSession, requests[i], ref resourceAccess, ref userAccess));
@@ -452,16 +453,16 @@ namespace MaxMobileDataService
                                             responses.Add(MaxNote.OpportunityNoteCategories(userSession, ref optionAccess));
                                             break;
                                         case "ClientDefaultNote":
-                                            responses.Add(MaxNote.ClientDefaultNote(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxNote.ClientDefaultNote(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref userAccess));
                                             break;
                                         case "CSDefaultNote":
-                                            responses.Add(MaxNote.CSDefaultNote(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxNote.CSDefaultNote(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref userAccess));
                                             break;
                                         case "OpportunityDefaultNote":
-                                            responses.Add(MaxNote.OpportunityDefaultNote(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxNote.OpportunityDefaultNote(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref userAccess));
                                             break;
                                         case "DocumentSearch":
-                                            responses.Add(MaxDocument.DocumentSearch(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess, ref appendData, ref sessionExpired));
+                                            responses.Add(MaxDocument.DocumentSearch(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref userAccess, ref appendData, ref sessionExpired));
                                             break;
                                         case "InsertDocument":
                                             responses.Add(MaxDocument.InsertDocument(userSession, requests[i], ref resourceAccess, ref userAccess, ref uploadedData));
@@ -510,25 +511,25 @@ namespace MaxMobileDataService
                                             break;
 
                                         case "UdfItems":
-                                            responses.Add(MaxUdf.UdfItems(userSession, requests[i], ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxUdf.UdfItems(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref userAccess));
                                             break;
                                         case "UdfUpdate":
-                                            responses.Add(MaxUdf.UdfUpdate(userSession, requests[i], ref udfAccess, ref resourceAccess, response));
+                                            responses.Add(MaxUdf.UdfUpdate(userSession, requests[i], ref udfAccess, ref sysUdfAccess, response));
                                             break;
                                         case "CaseSearch":
-                                            responses.Add(MaxCSCase.CaseSearch(userSession, requests[i], ref resourceAccess, ref optionAccess, ref udfAccess, ref resourceAccess, ref userAccess));
+                                            responses.Add(MaxCSCase.CaseSearch(userSession, requests[i], ref resourceAccess, ref optionAccess, ref udfAccess, ref sysUdfAccess, ref userAccess));
                                             break;
                                         case "CaseDefaultEntry":
-                                            responses.Add(MaxCSCase.CaseDefaultEntry(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess));
+                                            responses.Add(MaxCSCase.CaseDefaultEntry(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "NewCase":
-                                            responses.Add(MaxCSCase.NewCase(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess));
+                                            responses.Add(MaxCSCase.NewCase(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "InsertCase":
-                                            responses.Add(MaxCSCase.InsertCase(userSession, requests[i], ref userAccess, ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref response));
+                                            responses.Add(MaxCSCase.InsertCase(userSession, requests[i], ref userAccess, ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref response));
                                             break;
                                         case "ModifyCase":
-                                            responses.Add(MaxCSCase.ModifyCase(userSession, requests[i], ref userAccess, ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess));
+                                            responses.Add(MaxCSCase.ModifyCase(userSession, requests[i], ref userAccess, ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess));
                                             break;
                                         case "DeleteCase":
                                             responses.Add(MaxCSCase.DeleteCase(userSession, requests[i], ref userAccess));
@@ -558,10 +559,10 @@ namespace MaxMobileDataService
                                             responses.Add(MaxCSCase.CaseNotifcationOptions(userSession, ref optionAccess, requests[i]));
                                             break;
                                         case "OpportunitySearch":
-                                            responses.Add(MaxOpportunity.OpportunitySearch(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess));
+                                            responses.Add(MaxOpportunity.OpportunitySearch(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "OpportunityDefaultEntry":
-                                            responses.Add(MaxOpportunity.OpportunityDefaultEntry(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess));
+                                            responses.Add(MaxOpportunity.OpportunityDefaultEntry(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "OpportunityStatusList":
                                             responses.Add(MaxOpportunity.OpportunityOptionList(userSession, ref optionAccess, OptionListID.StatusList, "OpportunityStatusList", 0, false));
@@ -576,13 +577,13 @@ namespace MaxMobileDataService
                                             responses.Add(MaxOpportunity.OpportunityOptionList(userSession, ref optionAccess, OptionListID.StageList, "OpportunityStageList", 0, false));
                                             break;
                                         case "InsertOpportunity":
-                                            responses.Add(MaxOpportunity.InsertOpportunity(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess, ref response));
+                                            responses.Add(MaxOpportunity.InsertOpportunity(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess, ref response));
                                             break;
                                         case "ModifyOpportunity":
-                                            responses.Add(MaxOpportunity.ModifyOpportunity(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess));
+                                            responses.Add(MaxOpportunity.ModifyOpportunity(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "NewOpportunity":
-                                            responses.Add(MaxOpportunity.NewOpportunity(userSession, requests[i], ref udfAccess, ref resourceAccess, ref resourceAccess, ref optionAccess, ref userAccess));
+                                            responses.Add(MaxOpportunity.NewOpportunity(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;
                                         case "DeleteOpportunity":
                                             responses.Add(MaxOpportunity.DeleteOpportunity(userSession, requests[i], ref udfAccess, ref userAccess));

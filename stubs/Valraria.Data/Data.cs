@@ -1,0 +1,837 @@
+using System;
+using System.Collections.Generic;
+
+namespace Valraria.Data
+{
+    public class AbEntry : MxAbObject
+    {
+        public dynamic ClientId { get; set; }
+        public dynamic ContactNumber { get; set; }
+        public Address CurrentAddress { get; set; }
+        public dynamic Department { get; set; }
+        public dynamic Division { get; set; }
+        public dynamic EmailAddress1Description { get; set; }
+        public dynamic EmailAddress2Description { get; set; }
+        public dynamic EmailAddress3Description { get; set; }
+        public List<MxField> FieldList { get; set; }
+        public dynamic FullName { get; set; }
+        public bool IsPartnerFieldMandatory { get; set; }
+        public string Key { get; set; }
+        public dynamic LeadStatus { get; set; }
+        public dynamic Owner { get; set; }
+        public dynamic Phone1 { get; set; }
+        public dynamic Phone1Description { get; set; }
+        public dynamic Phone1Extension { get; set; }
+        public dynamic Phone2 { get; set; }
+        public dynamic Phone2Description { get; set; }
+        public dynamic Phone2Extension { get; set; }
+        public dynamic Phone3 { get; set; }
+        public dynamic Phone3Description { get; set; }
+        public dynamic Phone3Extension { get; set; }
+        public dynamic Phone4 { get; set; }
+        public dynamic Phone4Description { get; set; }
+        public dynamic Phone4Extension { get; set; }
+        public dynamic ReadAccess { get; set; }
+        public void CheckMandatoryFields() { throw new NotImplementedException(); }
+        public static string GeneralizeKeyIfDefaultEntry(string defaultEntryKey) { throw new NotImplementedException(); }
+        public static string GetAccountManagerValue(System.Collections.Generic.List<string> accountManagerList) { throw new NotImplementedException(); }
+        public void SetFieldLabels(string abGroup) { throw new NotImplementedException(); }
+        public static string ToAbEntryKey(object key) { throw new NotImplementedException(); }
+    }
+    public class AbEntryAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public void AddPartnerLink(object key, string partnerKey, bool arg2, string arg3) { throw new NotImplementedException(); }
+        public void Delete(AbEntry arg0) { throw new NotImplementedException(); }
+        public void DeletePartnerLink(object key, string oldPartnerKey) { throw new NotImplementedException(); }
+        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public void Insert(AbEntry abEntry, EntityRights entityRights2) { throw new NotImplementedException(); }
+        public void Insert(AbEntry abEntry) { throw new NotImplementedException(); }
+        public System.Collections.Generic.List<string> ReadAccountManagers(object abEntry) { throw new NotImplementedException(); }
+        public AbEntryList ReadContactList(string masterKey) { throw new NotImplementedException(); }
+        public DefaultEntry ReadDefaultEntry(object arg0) { throw new NotImplementedException(); }
+        public AbEntryList ReadList(object target, object fullMxObject) { throw new NotImplementedException(); }
+        public AbEntryList ReadList(object arg0) { throw new NotImplementedException(); }
+        public AbEntryList ReadListFull(object csWhere, System.Collections.ArrayList requestedFields, int arg2) { throw new NotImplementedException(); }
+        public AbEntryList ReadPartnerList(AbEntry a, ref System.Collections.Hashtable ht) { throw new NotImplementedException(); }
+        public void SetDefaultEntry(DefaultEntry arg0, object arg1) { throw new NotImplementedException(); }
+        public static bool UdfDefinitionAppliesToCompany(UdfDefinition definition) { throw new NotImplementedException(); }
+        public static bool UdfDefinitionAppliesToContact(UdfDefinition definition) { throw new NotImplementedException(); }
+        public static bool UdfDefinitionAppliesToIndividual(UdfDefinition definition) { throw new NotImplementedException(); }
+        public void Update(AbEntry abEntry) { throw new NotImplementedException(); }
+        public void UpdateAccountManagers(AbEntry abEntry, System.Collections.Generic.List<string> accountManagerList) { throw new NotImplementedException(); }
+    }
+    public class AbEntryList : List<AbEntry>
+    {
+    }
+    public enum AbEntryOLID { EMAIL1, EMAIL2, EMAIL3 }
+    public class ActionPlan
+    {
+        public dynamic Name { get; set; }
+        public dynamic ParentKey { get; set; }
+    }
+    public class ActionPlanAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public ActionPlanList ReadList(string actionkey) { throw new NotImplementedException(); }
+    }
+    public class ActionPlanList : List<ActionPlan>
+    {
+    }
+    public class Address
+    {
+        public dynamic AddressLine1 { get; set; }
+        public dynamic AddressLine2 { get; set; }
+        public dynamic City { get; set; }
+        public dynamic Country { get; set; }
+        public dynamic StateProvince { get; set; }
+        public dynamic ZipCode { get; set; }
+    }
+    public class AddressBook
+    {
+        public string DisplayName { get; set; }
+        public string Key { get; set; }
+        public dynamic Name { get; set; }
+        public bool RequiresWindowsAuthentication { get; set; }
+    }
+    public class AddressBookList : List<AddressBook>
+    {
+    }
+    public class AddressBookMaster
+    {
+        public AddressBookMaster() { }
+        public AddressBookMaster(object key) { }
+        public AbEntryAccess CreateAbEntryAccess(string sLoginString) { throw new NotImplementedException(); }
+        public ActionPlanAccess CreateActionPlanAccess(string sLoginString) { throw new NotImplementedException(); }
+        public AppointmentAccess CreateAppointmentAccess(string sLoginString) { throw new NotImplementedException(); }
+        public CampaignAccess CreateCampaignAccess(string sLoginString) { throw new NotImplementedException(); }
+        public ConfigSettingAccess CreateConfigSettingAccess(string loginString) { throw new NotImplementedException(); }
+        public CSCaseAccess CreateCSCaseAccess(string sLoginString) { throw new NotImplementedException(); }
+        public CurrencyAccess CreateCurrencyAccess(string loginString) { throw new NotImplementedException(); }
+        public CustomizationAccess CreateCustomizationAccess(string loginString) { throw new NotImplementedException(); }
+        public UdfAccess CreateDetailFieldAccess(string loginString) { throw new NotImplementedException(); }
+        public DocumentAccess CreateDocumentAccess(string loginString) { throw new NotImplementedException(); }
+        public EntityRightsAccess CreateEntityRightsAccess(string loginString) { throw new NotImplementedException(); }
+        public FavoriteListAccess CreateFavoriteListAccess(string b) { throw new NotImplementedException(); }
+        public GroupAccess CreateGroupAccess(string loginString) { throw new NotImplementedException(); }
+        public MandatoryFieldsAccess CreateMandatoryFieldsAccess(string loginString) { throw new NotImplementedException(); }
+        public NoteAccess CreateNoteAccess(string loginStr) { throw new NotImplementedException(); }
+        public OpportunityAccess CreateOpportunityAccess(string sLoginString) { throw new NotImplementedException(); }
+        public OptionAccess CreateOptionAccess(string loginString) { throw new NotImplementedException(); }
+        public ResourceAccess CreateResourceAccess(string userKey) { throw new NotImplementedException(); }
+        public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { throw new NotImplementedException(); }
+        public TaskAccess CreateTaskAccess(string sLoginString) { throw new NotImplementedException(); }
+        public UdfAccess CreateUdfAccess(string loginString) { throw new NotImplementedException(); }
+        public UserAccess CreateUserAccess(string userKey) { throw new NotImplementedException(); }
+        public dynamic GetConnectionSqlDatabaseName(string sessionId) { throw new NotImplementedException(); }
+        public bool GetCurrentRequiresAuthentication() { throw new NotImplementedException(); }
+        public bool IsSecurityDisabled() { throw new NotImplementedException(); }
+        public string LoginMaxMobile(string userId, string password) { throw new NotImplementedException(); }
+        public string LoginMaxMobileAuth() { throw new NotImplementedException(); }
+    }
+    public class AppMember
+    {
+        public AppMember() { }
+        public AppMember(string owner) { }
+        public string DisplayName { get; set; }
+        public string DisplayRsvp { get; set; }
+        public string Id { get; set; }
+        public string Key { get; set; }
+    }
+    public class AppMemberList : List<AppMember>
+    {
+    }
+    public class Appointment
+    {
+        public Appointment() { }
+        public Appointment(string sParentKey) { }
+        public List<string> AbEntryKeys { get; set; }
+        public dynamic Alarm { get; set; }
+        public dynamic Completed { get; set; }
+        public dynamic DateTime { get; set; }
+        public dynamic DurationMinutes { get; set; }
+        public dynamic Email { get; set; }
+        public dynamic EndDateTime { get; set; }
+        public dynamic IsRecurring { get; set; }
+        public bool IsScheduledActionPlanAppointment { get; set; }
+        public string Key { get; set; }
+        public dynamic LeadDateTime { get; set; }
+        public dynamic LeadEmailDateTime { get; set; }
+        public dynamic LeadEmailMinutes { get; set; }
+        public dynamic LeadMinutes { get; set; }
+        public dynamic Locations { get; set; }
+        public dynamic OwnerId { get; set; }
+        public dynamic ParentKey { get; set; }
+        public dynamic Priority { get; set; }
+        public dynamic Private { get; set; }
+        public dynamic Resources { get; set; }
+        public dynamic Rsvp { get; set; }
+        public dynamic Text { get; set; }
+        public List<AppMember> Users { get; set; }
+        public string GetActionPlanKey() { throw new NotImplementedException(); }
+    }
+    public class AppointmentAccess
+    {
+        public string LoggingTimeZoneDisplay { get; set; }
+        public double LoggingTimeZoneOffset { get; set; }
+        public string MostRecentLoggedNote { get; set; }
+        public bool PopulateFieldLabels { get; set; }
+        public void Delete(string sKey, bool bUseNotification, bool arg2) { throw new NotImplementedException(); }
+        public AppMemberList GetAllLocations() { throw new NotImplementedException(); }
+        public AppMemberList GetAllResources() { throw new NotImplementedException(); }
+        public string GetDescription(object key) { throw new NotImplementedException(); }
+        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public void Insert(Appointment appointment, string prodKeys, string catKeys, bool bNotify) { throw new NotImplementedException(); }
+        public System.Data.DataTable ReadFreeTimeIntervals(System.Collections.ArrayList locationList, string arg1, string arg2) { throw new NotImplementedException(); }
+        public AppointmentList ReadListSpecial(object sKey, object arg1, string arg2, string arg3, string arg4, bool arg5, int arg6) { throw new NotImplementedException(); }
+        public AppointmentList ReadListSpecial(string searchString, string startDateString, string desiredOwner, System.Collections.ArrayList types, string endDateString, string rangeEndString, bool arg6, bool bShowContactApp, int maxRecords) { throw new NotImplementedException(); }
+        public void SetDescription(object key, string sDescription, bool arg2) { throw new NotImplementedException(); }
+        public void SetSortedUserList(object arg0) { throw new NotImplementedException(); }
+        public void TurnOffAlarm(System.Collections.ArrayList alarmList) { throw new NotImplementedException(); }
+        public void Update(Appointment appointment, bool arg1, bool arg2) { throw new NotImplementedException(); }
+    }
+    public class AppointmentList : List<Appointment>
+    {
+    }
+    public class Campaign
+    {
+        public dynamic Name { get; set; }
+        public dynamic StartDate { get; set; }
+    }
+    public class CampaignAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public CampaignList ReadList(object arg0) { throw new NotImplementedException(); }
+    }
+    public class CampaignList : List<Campaign>
+    {
+    }
+    public class Company : AbEntry
+    {
+        public dynamic AccountManager { get; set; }
+        public dynamic CompanyName { get; set; }
+        public dynamic FullName { get; set; }
+        public string Key { get; set; }
+        public dynamic Territory { get; set; }
+        public dynamic TerritoryStatus { get; set; }
+    }
+    public class ConfigSetting
+    {
+        public dynamic ApplicationCode { get; set; }
+        public dynamic IntegerValue { get; set; }
+        public dynamic KeyCode { get; set; }
+        public dynamic StringValue { get; set; }
+        public dynamic SubKeyCode { get; set; }
+        public dynamic TaskCode { get; set; }
+    }
+    public class ConfigSettingAccess
+    {
+        public ConfigSetting GetConfigSetting(string arg0, object id, string arg2, string modulename) { throw new NotImplementedException(); }
+        public void Insert(ConfigSetting setting) { throw new NotImplementedException(); }
+        public ConfigSettingList ReadList(string searchStr1) { throw new NotImplementedException(); }
+        public void Update(ConfigSetting setting) { throw new NotImplementedException(); }
+    }
+    public class ConfigSettingList : List<ConfigSetting>
+    {
+    }
+    public class Contact : AbEntry
+    {
+        public Contact() { }
+        public Contact(string parentKey) { }
+        public dynamic CompanyName { get; set; }
+        public dynamic CurrentAddress { get; set; }
+        public dynamic FirstName { get; set; }
+        public dynamic FullName { get; set; }
+        public dynamic Key { get; set; }
+        public dynamic LastName { get; set; }
+        public dynamic MiddleName { get; set; }
+        public dynamic MrMs { get; set; }
+        public dynamic Parent { get; set; }
+        public dynamic ParentKey { get; set; }
+        public dynamic Position { get; set; }
+        public dynamic ReportsTo { get; set; }
+        public dynamic Salutation { get; set; }
+    }
+    public class CSCase : MxAbObject
+    {
+        public CSCase() { }
+        public CSCase(string sParentKey) { }
+        public MxString AssignedTo { get; set; }
+        public MxDouble BillableTime { get; set; }
+        public MxDouble BillingRate { get; set; }
+        public dynamic CaseNumber { get; set; }
+        public MxString CaseOwner { get; set; }
+        public dynamic ContactKey { get; set; }
+        public dynamic ContactName { get; set; }
+        public MxDateTime CreationDate { get; set; }
+        public MxDateTime DeadlineDate { get; set; }
+        public MxString Description { get; set; }
+        public MxDouble Fee { get; set; }
+        public MxInteger FeeType { get; set; }
+        public dynamic FeeTypeName { get; set; }
+        public List<MxField> FieldList { get; set; }
+        public string Key { get; set; }
+        public MxDateTime LastModifyDate { get; set; }
+        public MxInteger Origin { get; set; }
+        public dynamic OriginName { get; set; }
+        public string ParentKey { get; set; }
+        public dynamic ParentName { get; set; }
+        public MxInteger Priority { get; set; }
+        public MxInteger Queue { get; set; }
+        public dynamic QueueName { get; set; }
+        public MxInteger Reason { get; set; }
+        public dynamic ReasonName { get; set; }
+        public MxString ResolvedBy { get; set; }
+        public MxDateTime ResolvedDate { get; set; }
+        public MxInteger Severity { get; set; }
+        public MxInteger Status { get; set; }
+        public dynamic StatusName { get; set; }
+        public MxString Subject { get; set; }
+        public MxInteger Type { get; set; }
+        public dynamic TypeName { get; set; }
+        public void CheckMandatoryFields() { throw new NotImplementedException(); }
+        public void SetFieldLabels(string languageKey) { throw new NotImplementedException(); }
+    }
+    public class CSCaseAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public void Assign(CSCase c, bool bEscalateAction, int nStatus, string arg3, string sSolutionNote, bool bEmailAssignedUser, bool bEmailCaseOwnerH, bool bEmailAbEntry, bool bCreateHotlistTask) { throw new NotImplementedException(); }
+        public void Delete(CSCase arg0) { throw new NotImplementedException(); }
+        public string GenerateDeadlineDateByResponseTimePreference() { throw new NotImplementedException(); }
+        public int GetCSCaseDefaultStatus() { throw new NotImplementedException(); }
+        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public string GetSolutionNote(CSCase c) { throw new NotImplementedException(); }
+        public void Insert(CSCase c) { throw new NotImplementedException(); }
+        public bool IsCustomerNotificationTemplateDefinedForCSCaseAssign() { throw new NotImplementedException(); }
+        public bool IsCustomerNotificationTemplateDefinedForCSCaseEscalate() { throw new NotImplementedException(); }
+        public bool IsCustomerNotificationTemplateDefinedForCSCaseResolve() { throw new NotImplementedException(); }
+        public DefaultCSCaseEntry ReadDefaultCSCaseEntry(object arg0) { throw new NotImplementedException(); }
+        public CSCaseList ReadList(object csWhere) { throw new NotImplementedException(); }
+        public CSCaseList ReadListFull(object search, System.Collections.ArrayList ids, int maximumEntries) { throw new NotImplementedException(); }
+        public OptionList ReadStatusOptionListForAssign() { throw new NotImplementedException(); }
+        public OptionList ReadStatusOptionListForEscalate() { throw new NotImplementedException(); }
+        public OptionList ReadStatusOptionListForResolve() { throw new NotImplementedException(); }
+        public void Resolve(CSCase c, int nStatus, string arg2, int nFeeType, double nFee, double nRate, double nTime, string arg7, string sSolutionNote, bool arg9, bool bEmailAssignedUser, bool bEmailCaseOwnerH, bool bEmailAbEntry) { throw new NotImplementedException(); }
+        public void SetDefaultCSCaseEntry(DefaultCSCaseEntry arg0, object arg1) { throw new NotImplementedException(); }
+        public void SetSolutionNote(CSCase c, string sSolutionNote) { throw new NotImplementedException(); }
+        public void Update(CSCase c) { throw new NotImplementedException(); }
+    }
+    public class CSCaseList : List<CSCase>
+    {
+    }
+    public class Currency
+    {
+        public bool IsCorporateCurrency { get; set; }
+        public dynamic Key { get; set; }
+        public dynamic Name { get; set; }
+        public dynamic Prefix { get; set; }
+        public dynamic ShortName { get; set; }
+    }
+    public class CurrencyAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public CurrencyList ReadList(object arg0, int arg1) { throw new NotImplementedException(); }
+        public CurrencyList ReadList() { throw new NotImplementedException(); }
+    }
+    public class CurrencyList : List<Currency>
+    {
+    }
+    public class Customization
+    {
+        public int CustomizationId { get; set; }
+        public string LastModifyDate { get; set; }
+    }
+    public class CustomizationAccess
+    {
+        public CustomizationList ReadCustomizationList() { throw new NotImplementedException(); }
+        public CustomizationStringList ReadCustomizationStrList(object customizationId, string arg1) { throw new NotImplementedException(); }
+    }
+    public class CustomizationList : List<Customization>
+    {
+    }
+    public enum CustomizationResType { maxStringType, deleteMessageType }
+    public class CustomizationString
+    {
+        public string DefaultValue { get; set; }
+        public string ResourceId { get; set; }
+        public dynamic ResourceType { get; set; }
+        public string Value { get; set; }
+    }
+    public class CustomizationStringList : List<CustomizationString>
+    {
+    }
+    public class DefaultCSCaseEntry : CSCase
+    {
+        public dynamic FieldList { get; set; }
+        public string Key { get; set; }
+    }
+    public class DefaultEntry : AbEntry
+    {
+        public List<MxField> FieldList { get; set; }
+        public string Key { get; set; }
+        public dynamic Territory { get; set; }
+        public dynamic TerritoryStatus { get; set; }
+    }
+    public class DefaultNote : Note
+    {
+    }
+    public class DefaultOpportunityEntry : Opportunity
+    {
+        public dynamic FieldList { get; set; }
+        public string Key { get; set; }
+    }
+    public class Document
+    {
+        public Document() { }
+        public Document(string sParentKey) { }
+        public dynamic Category { get; set; }
+        public dynamic Creator { get; set; }
+        public dynamic DateTime { get; set; }
+        public dynamic Description { get; set; }
+        public dynamic DocumentBytes { get; set; }
+        public string Key { get; set; }
+        public dynamic Owner { get; set; }
+        public dynamic Type { get; set; }
+        public dynamic TypeName { get; set; }
+    }
+    public class DocumentAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public void Delete(Document arg0) { throw new NotImplementedException(); }
+        public int DownloadBytes(Document d, ref byte[] m_fileData) { throw new NotImplementedException(); }
+        public void Insert(Document record, string arg1, byte[] uploadData) { throw new NotImplementedException(); }
+        public DocumentList ReadList(string searchString, int maxRecs) { throw new NotImplementedException(); }
+        public DocumentList ReadList(object arg0) { throw new NotImplementedException(); }
+        public void SetData(string sKey, string arg1, byte[] uploadData) { throw new NotImplementedException(); }
+        public void Update(Document d) { throw new NotImplementedException(); }
+    }
+    public class DocumentControlOption
+    {
+        public enum DocumentTypeIDs { DTClient, DTCase, DTOpportunity }
+    }
+    public class DocumentList : List<Document>
+    {
+    }
+    public class EntityRights
+    {
+        public EntityRights() { }
+        public EntityRights(string fullAccessUserKeys, string readAccessUserKeys) { }
+        public dynamic FullAccessMembers { get; set; }
+        public dynamic ReadAccessMembers { get; set; }
+        public dynamic GetFullAccessFieldKey() { throw new NotImplementedException(); }
+        public string GetFullAccessMemberListStr() { throw new NotImplementedException(); }
+        public dynamic GetReadAccessFieldKey() { throw new NotImplementedException(); }
+        public string GetReadAccessMemberListStr() { throw new NotImplementedException(); }
+    }
+    public class EntityRightsAccess
+    {
+        public void CheckUserAccessRights(object key, object arg1, ref bool readAccess, ref bool writeAccess) { throw new NotImplementedException(); }
+        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public EntityRights Read(object parentKey) { throw new NotImplementedException(); }
+    }
+    public class FavoriteList
+    {
+        public dynamic Creator { get; set; }
+        public string DisplayName { get; set; }
+        public string Key { get; set; }
+        public dynamic Owner { get; set; }
+        public dynamic ReadAccess { get; set; }
+    }
+    public class FavoriteListAccess
+    {
+        public FavoriteListList ReadList(string table) { throw new NotImplementedException(); }
+    }
+    public class FavoriteListList : List<FavoriteList>
+    {
+    }
+    public class GlobalAccess
+    {
+        public static dynamic GlobalLicenseType { get; set; }
+        public string GetMaConfigString(string arg0, string workspace, string arg2) { throw new NotImplementedException(); }
+        public int GetReducedLicenseCount(object arg0, object gLT_MOBILE, int modLicenseCount) { throw new NotImplementedException(); }
+        public AddressBookList ReadAddressBookList() { throw new NotImplementedException(); }
+    }
+    public class Group
+    {
+        public string Key { get; set; }
+    }
+    public class GroupAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public GroupList GetGroupListForLoggedInUser(string loginString) { throw new NotImplementedException(); }
+    }
+    public class GroupList : List<Group>
+    {
+    }
+    public class Individual : AbEntry
+    {
+        public dynamic AccountManager { get; set; }
+        public dynamic CompanyName { get; set; }
+        public dynamic FirstName { get; set; }
+        public dynamic FullName { get; set; }
+        public dynamic LastName { get; set; }
+        public dynamic MiddleName { get; set; }
+        public dynamic MrMs { get; set; }
+        public dynamic Position { get; set; }
+        public dynamic Salutation { get; set; }
+        public dynamic Territory { get; set; }
+        public dynamic TerritoryStatus { get; set; }
+    }
+    public enum MandatoryDefinition { Required, Optional }
+    public class MandatoryFieldDef
+    {
+        public int Index { get; set; }
+        public dynamic Value { get; set; }
+    }
+    public class MandatoryFields
+    {
+        public List<MandatoryFieldDef> Fields { get; set; }
+        public string OwnerName { get; set; }
+    }
+    public class MandatoryFieldsAccess
+    {
+        public System.Collections.Generic.List<MandatoryFields> ReadList() { throw new NotImplementedException(); }
+    }
+    public class MxAbObject
+    {
+        public List<MxField> FieldList { get; set; }
+    }
+    public class MxDateTime : MxField
+    {
+        public string DateValue { get; set; }
+        public bool Modifiable { get; set; }
+        public string Value { get; set; }
+    }
+    public class MxDouble : MxField
+    {
+        public int DecimalPlaces { get; set; }
+        public bool Modifiable { get; set; }
+        public double Value { get; set; }
+    }
+    public class MxField
+    {
+        public string FieldLabel { get; set; }
+        public string FieldName { get; set; }
+        public bool Mandatory { get; set; }
+        public int OptionListId { get; set; }
+        public string ToFriendlyString() { throw new NotImplementedException(); }
+    }
+    public class MxFieldList : List<MxField>
+    {
+    }
+    public class MxInteger : MxField
+    {
+        public bool Modifiable { get; set; }
+        public int Value { get; set; }
+    }
+    public class MxKey
+    {
+        public MxKey() { }
+        public MxKey(object sKey) { }
+        public bool IsForObject(string arg0) { throw new NotImplementedException(); }
+    }
+    public class MxKeyTypeException : Exception
+    {
+    }
+    public class MxLinkedDocumentException : Exception
+    {
+    }
+    public enum MxListReadType { FullMxObject }
+    public class MxLoginDisabledException : Exception
+    {
+    }
+    public class MxMandatoryFieldException : Exception
+    {
+        public string ErrorMessage { get; set; }
+    }
+    public class MxSearchString
+    {
+        public static string MakeAND(object searchString, object sSearchTypeFilter) { throw new NotImplementedException(); }
+        public static string MakeAND(string[] arg0) { throw new NotImplementedException(); }
+        public static string MakeEQ(string arg0, object s) { throw new NotImplementedException(); }
+        public static string MakeKEY(object key) { throw new NotImplementedException(); }
+        public static dynamic MakeLIKE(string arg0, string begin) { throw new NotImplementedException(); }
+        public static dynamic MakeNEQ(string arg0, object arg1) { throw new NotImplementedException(); }
+        public static string MakeOR(string[] orKeys) { throw new NotImplementedException(); }
+        public static string MakeOR(string target, object arg1) { throw new NotImplementedException(); }
+        public static string MakeRANGE(string m_ssName, string begin, string end) { throw new NotImplementedException(); }
+    }
+    public class MxString : MxField
+    {
+        public bool Modifiable { get; set; }
+        public string Value { get; set; }
+    }
+    public class MxSupportedDocumentTypeException : Exception
+    {
+    }
+    public class MxTable : MxField
+    {
+        public List<Option> Items { get; set; }
+        public string ToFriendlyString() { throw new NotImplementedException(); }
+    }
+    public enum MxTableId { Sale }
+    public class Note
+    {
+        public Note() { }
+        public Note(string jsonParentKey) { }
+        public dynamic Category { get; set; }
+        public dynamic Creator { get; set; }
+        public dynamic DateTime { get; set; }
+        public dynamic Important { get; set; }
+        public string Key { get; set; }
+        public dynamic Owner { get; set; }
+        public dynamic ReadAccess { get; set; }
+        public dynamic RichText { get; set; }
+        public dynamic Text { get; set; }
+        public dynamic Type { get; set; }
+    }
+    public class NoteAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public void Delete(Note arg0) { throw new NotImplementedException(); }
+        public string GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public void Insert(Note newNote) { throw new NotImplementedException(); }
+        public Note ReadDefaultAbEntryNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
+        public Note ReadDefaultCampaignNoteText(object key) { throw new NotImplementedException(); }
+        public Note ReadDefaultCSCaseNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
+        public Note ReadDefaultOpportunityNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
+        public NoteList ReadList(string whereClause, int maximumEntries) { throw new NotImplementedException(); }
+        public NoteList ReadList(object arg0) { throw new NotImplementedException(); }
+        public void SetDefaultAbEntryNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
+        public void SetDefaultCSCaseNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
+        public void SetDefaultOpportunityNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
+        public void Update(Note preModifiedNote) { throw new NotImplementedException(); }
+    }
+    public class NoteList : List<Note>
+    {
+    }
+    public class Opportunity : MxAbObject
+    {
+        public Opportunity() { }
+        public Opportunity(string parentKey) { }
+        public dynamic ActualRevenue { get; set; }
+        public dynamic CloseDate { get; set; }
+        public dynamic Comment { get; set; }
+        public dynamic CompletionComment { get; set; }
+        public dynamic ContactKey { get; set; }
+        public dynamic ContactName { get; set; }
+        public dynamic Cost { get; set; }
+        public MxDateTime CreationDate { get; set; }
+        public MxDateTime DisplayCloseDate { get; set; }
+        public dynamic EstimatedNextAction { get; set; }
+        public List<MxField> FieldList { get; set; }
+        public dynamic ForecastRevenue { get; set; }
+        public string Key { get; set; }
+        public dynamic LostTo { get; set; }
+        public dynamic NextAction { get; set; }
+        public dynamic Objective { get; set; }
+        public string ParentKey { get; set; }
+        public dynamic ParentName { get; set; }
+        public dynamic ProbabilityClosing { get; set; }
+        public dynamic Rating { get; set; }
+        public dynamic Reason { get; set; }
+        public dynamic RevenueCurrencyKey { get; set; }
+        public MxDateTime StartDate { get; set; }
+        public dynamic Status { get; set; }
+        public dynamic StatusName { get; set; }
+        public dynamic Strategy { get; set; }
+        public dynamic StrategyName { get; set; }
+        public dynamic Team { get; set; }
+        public dynamic TeamLeader { get; set; }
+        public dynamic TeamName { get; set; }
+        public void CheckMandatoryFields() { throw new NotImplementedException(); }
+        public void SetFieldLabels(string sAbKey) { throw new NotImplementedException(); }
+    }
+    public class OpportunityAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public void AddCompetitorLink(Opportunity o, AbEntry ab, bool arg2, string competition) { throw new NotImplementedException(); }
+        public void AddPartnerLink(Opportunity o, AbEntry ab, bool arg2, string competition) { throw new NotImplementedException(); }
+        public void Delete(Opportunity arg0) { throw new NotImplementedException(); }
+        public void EvaluateCurrentUserInSalesTeam(object value, object value1, ref string sRight) { throw new NotImplementedException(); }
+        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public void Insert(Opportunity o) { throw new NotImplementedException(); }
+        public DefaultOpportunityEntry ReadDefaultOpportunityEntry(object arg0, bool arg1) { throw new NotImplementedException(); }
+        public AbEntryList ReadFullCompetitorList(object key, ref System.Collections.Hashtable foundList) { throw new NotImplementedException(); }
+        public AbEntryList ReadFullPartnerList(object key, ref System.Collections.Hashtable foundList) { throw new NotImplementedException(); }
+        public bool ReadIsOpportunityScheduled(object key) { throw new NotImplementedException(); }
+        public OpportunityList ReadList(object csWhere) { throw new NotImplementedException(); }
+        public OpportunityList ReadListFull(object sSearchString, System.Collections.ArrayList systemFieldsTypeIds, int maximumEntries) { throw new NotImplementedException(); }
+        public OpportunityStrategy ReadOpportunityStrategy(object key) { throw new NotImplementedException(); }
+        public void RefreshMandatoryFieldProperty(Opportunity o) { throw new NotImplementedException(); }
+        public void SetDefaultOpportunityEntry(DefaultOpportunityEntry arg0, object arg1) { throw new NotImplementedException(); }
+        public void Update(Opportunity o) { throw new NotImplementedException(); }
+    }
+    public class OpportunityList : List<Opportunity>
+    {
+    }
+    public class OpportunityStrategy
+    {
+        public dynamic Description { get; set; }
+    }
+    public class Option
+    {
+        public bool Default { get; set; }
+        public string DisplayValue { get; set; }
+        public string FieldValue { get; set; }
+    }
+    public class OptionAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public System.Collections.ArrayList GetSortedUserList() { throw new NotImplementedException(); }
+        public System.Collections.ArrayList GetSortedUsersFiltered() { throw new NotImplementedException(); }
+        public OptionList GetUsersLoggedInUserCanSeeOrModifyHotlistOf(bool isFullData) { throw new NotImplementedException(); }
+        public OptionList ReadList(int arg0, string arg1, string arg2, int arg3, bool arg4) { throw new NotImplementedException(); }
+        public OptionList ReadList(int arg0, object arg1, object arg2, int noteType) { throw new NotImplementedException(); }
+        public OptionList ReadList(MxField oField) { throw new NotImplementedException(); }
+        public void SetSortedUserList(object arg0) { throw new NotImplementedException(); }
+    }
+    public class OptionList : List<Option>
+    {
+    }
+    public enum OptionListID { StatusList, NextActionList, StageList, OPPORTUNITY_CLOSED_COMMENTS }
+    public class OptionListUser
+    {
+        public bool bAllowValrariaOrPortalLogin { get; set; }
+        public bool isCustomerServiceManager { get; set; }
+        public bool isCustomerServiceRepresentative { get; set; }
+        public string sDisplayName { get; set; }
+        public dynamic sEmailAddress { get; set; }
+        public string sUserId { get; set; }
+        public string sUserKey { get; set; }
+    }
+    public class ResourceAccess
+    {
+        public string GetUserDisplayNameById(string userId) { throw new NotImplementedException(); }
+    }
+    public class SearchCatalog
+    {
+        public dynamic Creator { get; set; }
+        public dynamic DisplayName { get; set; }
+        public string Key { get; set; }
+        public dynamic MaximumNumberOfRecords { get; set; }
+        public dynamic Name { get; set; }
+        public dynamic PropertyAbEntryPromptValues { get; set; }
+        public dynamic PropertyCSCasePromptValues { get; set; }
+        public dynamic PropertyOpportunityPromptValues { get; set; }
+    }
+    public class SearchCatalogAccess
+    {
+        public string ReadFullSearchString(string searchCatalogKey) { throw new NotImplementedException(); }
+        public SearchCatalogList ReadList(object arg0) { throw new NotImplementedException(); }
+    }
+    public class SearchCatalogList : List<SearchCatalog>
+    {
+    }
+    public class Task
+    {
+        public Task() { }
+        public Task(string sParentKey) { }
+        public Task(string sParentKey, string contactKey) { }
+        public dynamic Alarm { get; set; }
+        public dynamic Completed { get; set; }
+        public dynamic DateTime { get; set; }
+        public bool IsCaseFollowUp { get; set; }
+        public string Key { get; set; }
+        public dynamic LeadDateTime { get; set; }
+        public dynamic LeadMinutes { get; set; }
+        public dynamic Owner { get; set; }
+        public dynamic ParentContactKey { get; set; }
+        public dynamic ParentKey { get; set; }
+        public dynamic PersonalActivity { get; set; }
+        public dynamic Priority { get; set; }
+        public dynamic Text { get; set; }
+        public dynamic Timeless { get; set; }
+        public void TimelessOverride(bool bTimeless) { throw new NotImplementedException(); }
+    }
+    public class TaskAccess
+    {
+        public string LoggingTimeZoneDisplay { get; set; }
+        public double LoggingTimeZoneOffset { get; set; }
+        public bool PopulateFieldLabels { get; set; }
+        public void Delete(string sKey) { throw new NotImplementedException(); }
+        public void Insert(Task aTask) { throw new NotImplementedException(); }
+        public TaskList ReadList(object arg0) { throw new NotImplementedException(); }
+        public TaskList ReadList(object sTaskSearchString, int maxRecords) { throw new NotImplementedException(); }
+        public void Update(Task aTask) { throw new NotImplementedException(); }
+    }
+    public class TaskList : List<Task>
+    {
+    }
+    public class UdfAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public void Delete(MxField field, string key) { throw new NotImplementedException(); }
+        public string GetBestEmailAddress(object value, bool arg1, bool arg2) { throw new NotImplementedException(); }
+        public System.Collections.Hashtable GetDependencies(string productsKey, object key) { throw new NotImplementedException(); }
+        public void Insert(MxField field, string key, bool arg2) { throw new NotImplementedException(); }
+        public void PropagateInactiveFolders(UdfDefinitionList udfDefinitionList) { throw new NotImplementedException(); }
+        public dynamic ReadAbEntryCategoryUdfSetup() { throw new NotImplementedException(); }
+        public void ReadAbEntryMaxExchangeDistributionUdfSetup() { throw new NotImplementedException(); }
+        public UdfDefinitionList ReadUdfDefinitionAndUdfList(object sKey, bool arg1) { throw new NotImplementedException(); }
+        public UdfDefinitionList ReadUdfDefinitionList(object sampleKey) { throw new NotImplementedException(); }
+        public MxFieldList ReadUdfList(string key) { throw new NotImplementedException(); }
+        public void Update(MxField field, string key) { throw new NotImplementedException(); }
+    }
+    public enum UdfDataType { TextCheck, Number, Date, String }
+    public class UdfDefinition
+    {
+        public bool AnnuallyRecurringNoYear { get; set; }
+        public bool AnnuallyRecurringWithYear { get; set; }
+        public int DataType { get; set; }
+        public bool Encrypted { get; set; }
+        public MxField Field { get; set; }
+        public string FieldName { get; set; }
+        public bool FormulaStyle { get; set; }
+        public bool Inactive { get; set; }
+        public bool InInactiveFolder { get; set; }
+        public List<Option> Items { get; set; }
+        public string Key { get; set; }
+        public bool Mandatory { get; set; }
+        public int MaximumCharacters { get; set; }
+        public bool Modifiable { get; set; }
+        public bool SingleSelect { get; set; }
+        public int TypeId { get; set; }
+        public bool YesNoStyle { get; set; }
+        public MxField NewEmptyField(bool arg0) { throw new NotImplementedException(); }
+    }
+    public class UdfDefinitionList : List<UdfDefinition>
+    {
+    }
+    public class UdfSetupTable
+    {
+        public List<UdfSetupTableItem> Items { get; set; }
+    }
+    public class UdfSetupTableItem
+    {
+        public dynamic Name { get; set; }
+    }
+    public class User
+    {
+        public dynamic Details { get; set; }
+        public string DisplayName { get; set; }
+        public dynamic Id { get; set; }
+        public string Key { get; set; }
+        public dynamic Rights { get; set; }
+        public dynamic UserId { get; set; }
+        public static string GetUserKeyFromId(string arg0) { throw new NotImplementedException(); }
+    }
+    public class UserAccess
+    {
+        public bool PopulateFieldLabels { get; set; }
+        public User GetLoggedInUser(string loginString) { throw new NotImplementedException(); }
+        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
+        public User GetLoggedInUserLight(string sessionId) { throw new NotImplementedException(); }
+        public System.Data.DataTable ReadAlarmByKey(object arg0, string singleKey) { throw new NotImplementedException(); }
+        public System.Data.DataTable ReadAlarms(object arg0, string searchUntilDate) { throw new NotImplementedException(); }
+        public string ReadCorporateCurrencyKey() { throw new NotImplementedException(); }
+        public GroupList ReadGroupList(User current) { throw new NotImplementedException(); }
+        public UserList ReadListLight() { throw new NotImplementedException(); }
+        public UserList ReadListLight(object arg0) { throw new NotImplementedException(); }
+        public System.Data.DataTable ReadNotifications(object arg0) { throw new NotImplementedException(); }
+        public System.Data.DataTable ReadNotificationsByKey(object arg0, string singleKey) { throw new NotImplementedException(); }
+    }
+    public class UserList : List<User>
+    {
+    }
+}
