@@ -612,54 +612,54 @@ namespace MaxMobileDataService
                                     bCloseConn = true;
                             }
                         }
-                        else
+                    }
+                    else
+                    {
+                        for (int i = 0; i < numRequests; i++)
                         {
-                            for (int i = 0; i < numRequests; i++)
-                            {
-                                string reqType = JsonNode.getJsonString(requests[i], "Type");
+                            string reqType = JsonNode.getJsonString(requests[i], "Type");
 
-                                switch (reqType)
-                                {
-                                    case CLOSESESSION:
-                                    case AUTHENTICATE:
-                                    case LISTADDRESSBOOKS:
-                                        break;
-                                    default:
-                                        Dictionary<string, JsonNode> jsonResponse = new Dictionary<string, JsonNode>();
-                                        jsonResponse.Add("Type", new JsonNode(reqType));
-                                        if (sessionid != null)
-                                        {
-                                            sessionExpired = 1;
-                                            jsonResponse.Add("Error", new JsonNode(DataModelResources.GetDataResponse(userSession, "ERROR.SessionTimeout")));
-                                        }
-                                        else
-                                        {
-                                            jsonResponse.Add("Error", new JsonNode(DataModelResources.GetDataResponse(userSession, "ERROR.AuthError")));
-                                        }
-                                        responses.Add(new JsonNode(jsonResponse));
-                                        break;
-                                }
+                            switch (reqType)
+                            {
+                                case CLOSESESSION:
+                                case AUTHENTICATE:
+                                case LISTADDRESSBOOKS:
+                                    break;
+                                default:
+                                    Dictionary<string, JsonNode> jsonResponse = new Dictionary<string, JsonNode>();
+                                    jsonResponse.Add("Type", new JsonNode(reqType));
+                                    if (sessionid != null)
+                                    {
+                                        sessionExpired = 1;
+                                        jsonResponse.Add("Error", new JsonNode(DataModelResources.GetDataResponse(userSession, "ERROR.SessionTimeout")));
+                                    }
+                                    else
+                                    {
+                                        jsonResponse.Add("Error", new JsonNode(DataModelResources.GetDataResponse(userSession, "ERROR.AuthError")));
+                                    }
+                                    responses.Add(new JsonNode(jsonResponse));
+                                    break;
                             }
                         }
+                    }
 
-                        if (bDoConnectionClose)
-                        {
-                            SessionManager.instance.closeSession(userSession.SessionID);
-                        }
+                    if (bDoConnectionClose)
+                    {
+                        SessionManager.instance.closeSession(userSession.SessionID);
+                    }
 
-                        if (impersonated)
-                        {
-                            MaxAuthenticate.StopImpersonation();
-                        }
+                    if (impersonated)
+                    {
+                        MaxAuthenticate.StopImpersonation();
+                    }
 
-                        if (!bIsDuplicateRequest)
-                        {
-                            Dictionary<string, JsonNode> jsonOut = new Dictionary<string, JsonNode>();
-                            JsonNode jsonResponses = new JsonNode(responses);
-                            jsonOut.Add("Responses", jsonResponses);
-                            JsonNode responseNode = new JsonNode(jsonOut);
-                            response = responseNode.ToString();
-                        }
+                    if (!bIsDuplicateRequest)
+                    {
+                        Dictionary<string, JsonNode> jsonOut = new Dictionary<string, JsonNode>();
+                        JsonNode jsonResponses = new JsonNode(responses);
+                        jsonOut.Add("Responses", jsonResponses);
+                        JsonNode responseNode = new JsonNode(jsonOut);
+                        response = responseNode.ToString();
                     }
                 }
             }

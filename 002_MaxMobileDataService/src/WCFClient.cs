@@ -6,7 +6,7 @@ namespace MaxMobileDataService
   /// <summary>
   /// Thin wrapper that forwards registration calls to the relay over a duplex channel.
   /// </summary>
-  public class WCFClient : ClientBase<IRegistrationService>, IRegistrationService
+  public class WCFClient : DuplexClientBase<IRegistrationService>, IRegistrationService
   {
     public WCFClient(InstanceContext callBackInstance, string endpointConfigurationName, string remoteAddress)
       : base(callBackInstance, endpointConfigurationName, remoteAddress)

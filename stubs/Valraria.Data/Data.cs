@@ -1,3 +1,5 @@
+// Stand-in for the maker's CRM data layer (Valraria.Data), which can't be had here: the types and members the data service calls.
+// Those the sign-in and address book jobs use work for real (Store.cs); the others are declared only until their jobs are served.
 using System;
 using System.Collections.Generic;
 
@@ -87,47 +89,8 @@ namespace Valraria.Data
         public dynamic StateProvince { get; set; }
         public dynamic ZipCode { get; set; }
     }
-    public class AddressBook
-    {
-        public string DisplayName { get; set; }
-        public string Key { get; set; }
-        public dynamic Name { get; set; }
-        public bool RequiresWindowsAuthentication { get; set; }
-    }
     public class AddressBookList : List<AddressBook>
     {
-    }
-    public class AddressBookMaster
-    {
-        public AddressBookMaster() { }
-        public AddressBookMaster(object key) { }
-        public AbEntryAccess CreateAbEntryAccess(string sLoginString) { throw new NotImplementedException(); }
-        public ActionPlanAccess CreateActionPlanAccess(string sLoginString) { throw new NotImplementedException(); }
-        public AppointmentAccess CreateAppointmentAccess(string sLoginString) { throw new NotImplementedException(); }
-        public CampaignAccess CreateCampaignAccess(string sLoginString) { throw new NotImplementedException(); }
-        public ConfigSettingAccess CreateConfigSettingAccess(string loginString) { throw new NotImplementedException(); }
-        public CSCaseAccess CreateCSCaseAccess(string sLoginString) { throw new NotImplementedException(); }
-        public CurrencyAccess CreateCurrencyAccess(string loginString) { throw new NotImplementedException(); }
-        public CustomizationAccess CreateCustomizationAccess(string loginString) { throw new NotImplementedException(); }
-        public UdfAccess CreateDetailFieldAccess(string loginString) { throw new NotImplementedException(); }
-        public DocumentAccess CreateDocumentAccess(string loginString) { throw new NotImplementedException(); }
-        public EntityRightsAccess CreateEntityRightsAccess(string loginString) { throw new NotImplementedException(); }
-        public FavoriteListAccess CreateFavoriteListAccess(string b) { throw new NotImplementedException(); }
-        public GroupAccess CreateGroupAccess(string loginString) { throw new NotImplementedException(); }
-        public MandatoryFieldsAccess CreateMandatoryFieldsAccess(string loginString) { throw new NotImplementedException(); }
-        public NoteAccess CreateNoteAccess(string loginStr) { throw new NotImplementedException(); }
-        public OpportunityAccess CreateOpportunityAccess(string sLoginString) { throw new NotImplementedException(); }
-        public OptionAccess CreateOptionAccess(string loginString) { throw new NotImplementedException(); }
-        public ResourceAccess CreateResourceAccess(string userKey) { throw new NotImplementedException(); }
-        public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { throw new NotImplementedException(); }
-        public TaskAccess CreateTaskAccess(string sLoginString) { throw new NotImplementedException(); }
-        public UdfAccess CreateUdfAccess(string loginString) { throw new NotImplementedException(); }
-        public UserAccess CreateUserAccess(string userKey) { throw new NotImplementedException(); }
-        public dynamic GetConnectionSqlDatabaseName(string sessionId) { throw new NotImplementedException(); }
-        public bool GetCurrentRequiresAuthentication() { throw new NotImplementedException(); }
-        public bool IsSecurityDisabled() { throw new NotImplementedException(); }
-        public string LoginMaxMobile(string userId, string password) { throw new NotImplementedException(); }
-        public string LoginMaxMobileAuth() { throw new NotImplementedException(); }
     }
     public class AppMember
     {
@@ -214,22 +177,6 @@ namespace Valraria.Data
         public string Key { get; set; }
         public dynamic Territory { get; set; }
         public dynamic TerritoryStatus { get; set; }
-    }
-    public class ConfigSetting
-    {
-        public dynamic ApplicationCode { get; set; }
-        public dynamic IntegerValue { get; set; }
-        public dynamic KeyCode { get; set; }
-        public dynamic StringValue { get; set; }
-        public dynamic SubKeyCode { get; set; }
-        public dynamic TaskCode { get; set; }
-    }
-    public class ConfigSettingAccess
-    {
-        public ConfigSetting GetConfigSetting(string arg0, object id, string arg2, string modulename) { throw new NotImplementedException(); }
-        public void Insert(ConfigSetting setting) { throw new NotImplementedException(); }
-        public ConfigSettingList ReadList(string searchStr1) { throw new NotImplementedException(); }
-        public void Update(ConfigSetting setting) { throw new NotImplementedException(); }
     }
     public class ConfigSettingList : List<ConfigSetting>
     {
@@ -444,22 +391,6 @@ namespace Valraria.Data
     public class FavoriteListList : List<FavoriteList>
     {
     }
-    public class GlobalAccess
-    {
-        public static dynamic GlobalLicenseType { get; set; }
-        public string GetMaConfigString(string arg0, string workspace, string arg2) { throw new NotImplementedException(); }
-        public int GetReducedLicenseCount(object arg0, object gLT_MOBILE, int modLicenseCount) { throw new NotImplementedException(); }
-        public AddressBookList ReadAddressBookList() { throw new NotImplementedException(); }
-    }
-    public class Group
-    {
-        public string Key { get; set; }
-    }
-    public class GroupAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public GroupList GetGroupListForLoggedInUser(string loginString) { throw new NotImplementedException(); }
-    }
     public class GroupList : List<Group>
     {
     }
@@ -524,12 +455,6 @@ namespace Valraria.Data
         public bool Modifiable { get; set; }
         public int Value { get; set; }
     }
-    public class MxKey
-    {
-        public MxKey() { }
-        public MxKey(object sKey) { }
-        public bool IsForObject(string arg0) { throw new NotImplementedException(); }
-    }
     public class MxKeyTypeException : Exception
     {
     }
@@ -543,18 +468,6 @@ namespace Valraria.Data
     public class MxMandatoryFieldException : Exception
     {
         public string ErrorMessage { get; set; }
-    }
-    public class MxSearchString
-    {
-        public static string MakeAND(object searchString, object sSearchTypeFilter) { throw new NotImplementedException(); }
-        public static string MakeAND(string[] arg0) { throw new NotImplementedException(); }
-        public static string MakeEQ(string arg0, object s) { throw new NotImplementedException(); }
-        public static string MakeKEY(object key) { throw new NotImplementedException(); }
-        public static dynamic MakeLIKE(string arg0, string begin) { throw new NotImplementedException(); }
-        public static dynamic MakeNEQ(string arg0, object arg1) { throw new NotImplementedException(); }
-        public static string MakeOR(string[] orKeys) { throw new NotImplementedException(); }
-        public static string MakeOR(string target, object arg1) { throw new NotImplementedException(); }
-        public static string MakeRANGE(string m_ssName, string begin, string end) { throw new NotImplementedException(); }
     }
     public class MxString : MxField
     {
@@ -669,41 +582,10 @@ namespace Valraria.Data
     {
         public dynamic Description { get; set; }
     }
-    public class Option
-    {
-        public bool Default { get; set; }
-        public string DisplayValue { get; set; }
-        public string FieldValue { get; set; }
-    }
-    public class OptionAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public System.Collections.ArrayList GetSortedUserList() { throw new NotImplementedException(); }
-        public System.Collections.ArrayList GetSortedUsersFiltered() { throw new NotImplementedException(); }
-        public OptionList GetUsersLoggedInUserCanSeeOrModifyHotlistOf(bool isFullData) { throw new NotImplementedException(); }
-        public OptionList ReadList(int arg0, string arg1, string arg2, int arg3, bool arg4) { throw new NotImplementedException(); }
-        public OptionList ReadList(int arg0, object arg1, object arg2, int noteType) { throw new NotImplementedException(); }
-        public OptionList ReadList(MxField oField) { throw new NotImplementedException(); }
-        public void SetSortedUserList(object arg0) { throw new NotImplementedException(); }
-    }
     public class OptionList : List<Option>
     {
     }
     public enum OptionListID { StatusList, NextActionList, StageList, OPPORTUNITY_CLOSED_COMMENTS }
-    public class OptionListUser
-    {
-        public bool bAllowValrariaOrPortalLogin { get; set; }
-        public bool isCustomerServiceManager { get; set; }
-        public bool isCustomerServiceRepresentative { get; set; }
-        public string sDisplayName { get; set; }
-        public dynamic sEmailAddress { get; set; }
-        public string sUserId { get; set; }
-        public string sUserKey { get; set; }
-    }
-    public class ResourceAccess
-    {
-        public string GetUserDisplayNameById(string userId) { throw new NotImplementedException(); }
-    }
     public class SearchCatalog
     {
         public dynamic Creator { get; set; }
@@ -805,31 +687,6 @@ namespace Valraria.Data
     public class UdfSetupTableItem
     {
         public dynamic Name { get; set; }
-    }
-    public class User
-    {
-        public dynamic Details { get; set; }
-        public string DisplayName { get; set; }
-        public dynamic Id { get; set; }
-        public string Key { get; set; }
-        public dynamic Rights { get; set; }
-        public dynamic UserId { get; set; }
-        public static string GetUserKeyFromId(string arg0) { throw new NotImplementedException(); }
-    }
-    public class UserAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public User GetLoggedInUser(string loginString) { throw new NotImplementedException(); }
-        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
-        public User GetLoggedInUserLight(string sessionId) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadAlarmByKey(object arg0, string singleKey) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadAlarms(object arg0, string searchUntilDate) { throw new NotImplementedException(); }
-        public string ReadCorporateCurrencyKey() { throw new NotImplementedException(); }
-        public GroupList ReadGroupList(User current) { throw new NotImplementedException(); }
-        public UserList ReadListLight() { throw new NotImplementedException(); }
-        public UserList ReadListLight(object arg0) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadNotifications(object arg0) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadNotificationsByKey(object arg0, string singleKey) { throw new NotImplementedException(); }
     }
     public class UserList : List<User>
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SetupHelper.Tests
 {
-    // The jobs, run through Program.Main as the README's commands do (one class: they share the running INI)
+    // The jobs, run through Program.Main as the README's commands do (one class: they share the running INI and the process environment)
     public class SetupHelperJobs : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "setuphelper-test-" + Guid.NewGuid().ToString("N"));
@@ -32,14 +32,15 @@ namespace SetupHelper.Tests
             return path;
         }
 
-        static int RunExe(string servicesFile, params string[] args)
+        static void RunExe(string servicesFile, params string[] args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" " + string.Join(" ", args)) { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardError = true };
             start.EnvironmentVariables["SETUPHELPER_SERVICES"] = servicesFile;
             using (Process p = Process.Start(start))
             {
+                string errors = p.StandardError.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
-                return p.ExitCode;
+                Assert.True(p.ExitCode == 0, errors);
             }
         }
 
@@ -49,13 +50,13 @@ namespace SetupHelper.Tests
             string services = Write("services.txt", "Db|Database|Running|Web\nWeb|Web site|Running|\nMail|Mail|Stopped|\nIdx|Indexer|Running|\n");
             string setupIni = Write("setup.ini", "[Setup]\nServices=Db, Mail ,Idx\n");
 
-            Assert.Equal(0, RunExe(services, "StopServices", setupIni, "Setup", "Services", "/progress"));
+            RunExe(services, "StopServices", setupIni, "Setup", "Services", "/progress");
             string[] stopped = INIHelper.GetProfileString("StoppedServices", "Services", Program.RunningINIFile).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(new[] { "Db", "Idx", "Web" }, stopped.OrderBy(s => s));
             Assert.True(Array.IndexOf(stopped, "Web") < Array.IndexOf(stopped, "Db"));
             Assert.All(File.ReadAllLines(services), l => Assert.Contains("|Stopped|", l));
 
-            Assert.Equal(0, RunExe(services, "ResumeServices", "Services", "/progress"));
+            RunExe(services, "ResumeServices", "Services", "/progress");
             Assert.Equal(new[] { "Db|Database|Running|Web", "Web|Web site|Running|", "Mail|Mail|Stopped|", "Idx|Indexer|Running|" }, File.ReadAllLines(services));
         }
 
@@ -141,10 +142,7 @@ namespace SetupHelper.Tests
             }
             Assert.Equal("/INSTANCENAME=\"X\" /SAPWD=\"p\" /FEATURES=\"SQLEngine,Tools\" /Q /SAPWD=\"<SA_PASSWORD>\"", output.ToString().Trim());
         }
-    }
 
-    public class SetupHelperRules
-    {
         [Fact]
         public void ServiceLevelCountsTheDeepestDependentChain()
         {
@@ -164,7 +162,10 @@ namespace SetupHelper.Tests
             Assert.True(ServiceLevel.Compare(null, level) < 0);
             File.Delete(services);
         }
+    }
 
+    public class SetupHelperRules
+    {
         [Fact]
         public void ParaValueAndNameParsing()
         {
