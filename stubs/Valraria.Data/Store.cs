@@ -184,7 +184,7 @@ namespace Valraria.Data
 
         public UserAccess CreateUserAccess(string loginString) { return new UserAccess(Store.GetLogin(loginString)); }
         public OptionAccess CreateOptionAccess(string loginString) { return new OptionAccess(Store.GetLogin(loginString)); }
-        public GroupAccess CreateGroupAccess(string loginString) { return new GroupAccess(Store.GetLogin(loginString)); }
+        public GroupAccess CreateGroupAccess(string loginString) { Store.GetLogin(loginString); return new GroupAccess(); }
         public ConfigSettingAccess CreateConfigSettingAccess(string loginString) { Store.GetLogin(loginString); return new ConfigSettingAccess(); }
         public ResourceAccess CreateResourceAccess(string loginString) { Store.GetLogin(loginString); return new ResourceAccess(); }
         public AbEntryAccess CreateAbEntryAccess(string sLoginString) { return new AbEntryAccess(); }
@@ -353,13 +353,6 @@ namespace Valraria.Data
 
     public class GroupAccess
     {
-        private readonly Login login;
-
-        internal GroupAccess(Login login)
-        {
-            this.login = login;
-        }
-
         public bool PopulateFieldLabels { get; set; }
 
         public GroupList GetGroupListForLoggedInUser(string loginString)
