@@ -178,13 +178,6 @@ namespace MaxMobileDataService
         }
 
         /// <summary>
-        /// Return a JSON string representation of the internal structure, including
-        /// inverting escapes where necessary.
-        /// </summary>
-        /// <returns>
-        /// A JSON string representation
-        /// </returns>
-        /// <summary>
         /// The node as JSON text.
         /// </summary>
         public string JsonStringify()
@@ -192,6 +185,13 @@ namespace MaxMobileDataService
             return ToString();
         }
 
+        /// <summary>
+        /// Return a JSON string representation of the internal structure, including
+        /// inverting escapes where necessary.
+        /// </summary>
+        /// <returns>
+        /// A JSON string representation
+        /// </returns>
         public override string ToString()
         {
             switch (type)

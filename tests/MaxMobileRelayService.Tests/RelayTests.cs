@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
+using MaxMobileDataService;
 using MaxMobileRelayService;
 using Xunit;
 
@@ -48,23 +49,6 @@ namespace MaxMobileRelayService.Tests
         }
     }
 
-    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public class EchoDataServer : IRelayCallback
-    {
-        public Stream OnRequest(string request, byte[] appendData)
-        {
-            string append = appendData == null ? "none" : Encoding.UTF8.GetString(appendData);
-            return new MemoryStream(Encoding.UTF8.GetBytes("echo " + request + " / " + append));
-        }
-
-        public static IRegistrationService Connect()
-        {
-            var factory = new DuplexChannelFactory<IRegistrationService>(new InstanceContext(new EchoDataServer()),
-                new NetTcpBinding(SecurityMode.None), new EndpointAddress(RelayProcess.RegistrationUrl));
-            return factory.CreateChannel();
-        }
-    }
-
     public class RelayTests : IClassFixture<RelayProcess>
     {
         [Fact]
@@ -76,28 +60,45 @@ namespace MaxMobileRelayService.Tests
             Assert.Equal("NOT FOUND", RelayProcess.Post("CID=nobody&r=GetInfo"));
         }
 
+        // The data service's relay mode, as its Main starts it with a company id and the relay's address
         [Fact]
-        public void RegisteredDataServerAnswersRelayedRequests()
+        public void DataServiceAnswersRelayedRequests()
         {
-            IRegistrationService server = EchoDataServer.Connect();
-            Assert.Equal("SUCCESS", server.Register("acme"));
-            Assert.Equal("IN USE", EchoDataServer.Connect().Register("acme"));
-            Assert.Equal(1, server.KA("acme"));
-            Assert.Equal(0, server.KA("other"));
+            var dataService = new MaxMobileDataAsClient();
+            dataService.Open("acme", RelayProcess.RegistrationUrl);
+            Assert.Equal("\0{\"Responses\":[{\"Type\":\"ListAddressBooks\",\"Fields\":[\"DisplayName\",\"ABKey\",\"Workspace\",\"AuthType\",\"Security\"],"
+                + "\"Data\":[[\"Sales Team\",\"AB:Sales\",\"Sales\",\"SQL\",\"1\"],[\"Service Desk\",\"AB:Service\",\"Service\",\"SQL\",\"0\"]]}]}",
+                RelayProcess.Post("CID=acme&r={\"Requests\":[{\"Type\":\"ListAddressBooks\"}]}"));
 
-            Assert.Equal("echo GetInfo / none", RelayProcess.Post("CID=acme&r=GetInfo"));
-            Assert.Equal("echo Upload / file body", RelayProcess.Post("CID=acme&r=Upload", Encoding.UTF8.GetBytes("file body")));
+            var second = new MaxMobileDataAsClient();
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                second.Open("acme", RelayProcess.RegistrationUrl);
+                RelayProcess.Post("CID=acme&r={\"Requests\":[]}", Encoding.UTF8.GetBytes("file body"));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Registration failed with error: IN USE", log.ToString());
+            Assert.Contains("9 bytes of binary data uploaded", log.ToString());
 
-            Assert.Equal("SUCCESS", server.Unregister("acme"));
-            Assert.Equal("NOT REGISTERD", server.Unregister("acme"));
-            Assert.Equal("NOT FOUND", RelayProcess.Post("CID=acme&r=GetInfo"));
+            dataService.Dispose();
+            Assert.Equal("NOT FOUND", RelayProcess.Post("CID=acme&r={\"Requests\":[]}"));
         }
 
         [Fact]
         public void GoneDataServerIsNotResponding()
         {
-            IRegistrationService server = EchoDataServer.Connect();
+            var server = new DuplexChannelFactory<IRegistrationService>(new InstanceContext(new MaxMobileDataAsClient()),
+                new NetTcpBinding(SecurityMode.None), new EndpointAddress(RelayProcess.RegistrationUrl)).CreateChannel();
             Assert.Equal("SUCCESS", server.Register("gone"));
+            Assert.Equal(1, server.KA("gone"));
+            Assert.Equal(0, server.KA("other"));
+            Assert.Equal("NOT REGISTERD", server.Unregister("other"));
             ((ICommunicationObject)server).Abort();
             Assert.Equal("NOT RESPONDING", RelayProcess.Post("CID=gone&r=GetInfo"));
         }
