@@ -798,7 +798,7 @@ namespace MaxMobileDataService
                 // Keeps only the last digitsToSearch digits of that first number. With 5,
                 // "5551234" becomes "%51234", which matches any stored number ending in those
                 // digits whatever its country or area prefix.
-                phone = phone.Substring(len - ns);
+                phone = phone.Substring(len - ns, ns);
             }
             // The leading % is always added, so the result is a suffix LIKE pattern even when the
             // number is shorter than digitsToSearch.

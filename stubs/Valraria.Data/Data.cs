@@ -1,68 +1,13 @@
 // Stand-in for the maker's CRM data layer (Valraria.Data), which can't be had here: the types and members the data service calls.
-// Those the sign-in and address book jobs use work for real (Store.cs); the others are declared only until their jobs are served.
+// Those the sign-in, address book and client jobs use work for real (here, Store.cs and Entries.cs); the others are declared only
+// until their jobs are served.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
 
 namespace Valraria.Data
 {
-    public class AbEntry : MxAbObject
-    {
-        public dynamic ClientId { get; set; }
-        public dynamic ContactNumber { get; set; }
-        public Address CurrentAddress { get; set; }
-        public dynamic Department { get; set; }
-        public dynamic Division { get; set; }
-        public dynamic EmailAddress1Description { get; set; }
-        public dynamic EmailAddress2Description { get; set; }
-        public dynamic EmailAddress3Description { get; set; }
-        public List<MxField> FieldList { get; set; }
-        public dynamic FullName { get; set; }
-        public bool IsPartnerFieldMandatory { get; set; }
-        public string Key { get; set; }
-        public dynamic LeadStatus { get; set; }
-        public dynamic Owner { get; set; }
-        public dynamic Phone1 { get; set; }
-        public dynamic Phone1Description { get; set; }
-        public dynamic Phone1Extension { get; set; }
-        public dynamic Phone2 { get; set; }
-        public dynamic Phone2Description { get; set; }
-        public dynamic Phone2Extension { get; set; }
-        public dynamic Phone3 { get; set; }
-        public dynamic Phone3Description { get; set; }
-        public dynamic Phone3Extension { get; set; }
-        public dynamic Phone4 { get; set; }
-        public dynamic Phone4Description { get; set; }
-        public dynamic Phone4Extension { get; set; }
-        public dynamic ReadAccess { get; set; }
-        public void CheckMandatoryFields() { throw new NotImplementedException(); }
-        public static string GeneralizeKeyIfDefaultEntry(string defaultEntryKey) { throw new NotImplementedException(); }
-        public static string GetAccountManagerValue(System.Collections.Generic.List<string> accountManagerList) { throw new NotImplementedException(); }
-        public void SetFieldLabels(string abGroup) { throw new NotImplementedException(); }
-        public static string ToAbEntryKey(object key) { throw new NotImplementedException(); }
-    }
-    public class AbEntryAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public void AddPartnerLink(object key, string partnerKey, bool arg2, string arg3) { throw new NotImplementedException(); }
-        public void Delete(AbEntry arg0) { throw new NotImplementedException(); }
-        public void DeletePartnerLink(object key, string oldPartnerKey) { throw new NotImplementedException(); }
-        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
-        public void Insert(AbEntry abEntry, EntityRights entityRights2) { throw new NotImplementedException(); }
-        public void Insert(AbEntry abEntry) { throw new NotImplementedException(); }
-        public System.Collections.Generic.List<string> ReadAccountManagers(object abEntry) { throw new NotImplementedException(); }
-        public AbEntryList ReadContactList(string masterKey) { throw new NotImplementedException(); }
-        public DefaultEntry ReadDefaultEntry(object arg0) { throw new NotImplementedException(); }
-        public AbEntryList ReadList(object target, object fullMxObject) { throw new NotImplementedException(); }
-        public AbEntryList ReadList(object arg0) { throw new NotImplementedException(); }
-        public AbEntryList ReadListFull(object csWhere, System.Collections.ArrayList requestedFields, int arg2) { throw new NotImplementedException(); }
-        public AbEntryList ReadPartnerList(AbEntry a, ref System.Collections.Hashtable ht) { throw new NotImplementedException(); }
-        public void SetDefaultEntry(DefaultEntry arg0, object arg1) { throw new NotImplementedException(); }
-        public static bool UdfDefinitionAppliesToCompany(UdfDefinition definition) { throw new NotImplementedException(); }
-        public static bool UdfDefinitionAppliesToContact(UdfDefinition definition) { throw new NotImplementedException(); }
-        public static bool UdfDefinitionAppliesToIndividual(UdfDefinition definition) { throw new NotImplementedException(); }
-        public void Update(AbEntry abEntry) { throw new NotImplementedException(); }
-        public void UpdateAccountManagers(AbEntry abEntry, System.Collections.Generic.List<string> accountManagerList) { throw new NotImplementedException(); }
-    }
     public class AbEntryList : List<AbEntry>
     {
     }
@@ -79,15 +24,6 @@ namespace Valraria.Data
     }
     public class ActionPlanList : List<ActionPlan>
     {
-    }
-    public class Address
-    {
-        public dynamic AddressLine1 { get; set; }
-        public dynamic AddressLine2 { get; set; }
-        public dynamic City { get; set; }
-        public dynamic Country { get; set; }
-        public dynamic StateProvince { get; set; }
-        public dynamic ZipCode { get; set; }
     }
     public class AddressBookList : List<AddressBook>
     {
@@ -169,35 +105,8 @@ namespace Valraria.Data
     public class CampaignList : List<Campaign>
     {
     }
-    public class Company : AbEntry
-    {
-        public dynamic AccountManager { get; set; }
-        public dynamic CompanyName { get; set; }
-        public dynamic FullName { get; set; }
-        public string Key { get; set; }
-        public dynamic Territory { get; set; }
-        public dynamic TerritoryStatus { get; set; }
-    }
     public class ConfigSettingList : List<ConfigSetting>
     {
-    }
-    public class Contact : AbEntry
-    {
-        public Contact() { }
-        public Contact(string parentKey) { }
-        public dynamic CompanyName { get; set; }
-        public dynamic CurrentAddress { get; set; }
-        public dynamic FirstName { get; set; }
-        public dynamic FullName { get; set; }
-        public dynamic Key { get; set; }
-        public dynamic LastName { get; set; }
-        public dynamic MiddleName { get; set; }
-        public dynamic MrMs { get; set; }
-        public dynamic Parent { get; set; }
-        public dynamic ParentKey { get; set; }
-        public dynamic Position { get; set; }
-        public dynamic ReportsTo { get; set; }
-        public dynamic Salutation { get; set; }
     }
     public class CSCase : MxAbObject
     {
@@ -290,8 +199,23 @@ namespace Valraria.Data
     }
     public class CustomizationAccess
     {
-        public CustomizationList ReadCustomizationList() { throw new NotImplementedException(); }
-        public CustomizationStringList ReadCustomizationStrList(object customizationId, string arg1) { throw new NotImplementedException(); }
+        // The customizations (Customization elements of the data file)
+        public CustomizationList ReadCustomizationList()
+        {
+            CustomizationList list = new CustomizationList();
+            list.AddRange(Store.Elements("Customization").Select(e => new Customization { CustomizationId = int.Parse(e.GetAttribute("Id")), LastModifyDate = e.GetAttribute("LastModifyDate") }));
+            return list;
+        }
+
+        // A customization's strings (its String elements)
+        public CustomizationStringList ReadCustomizationStrList(object customizationId, string application)
+        {
+            CustomizationStringList list = new CustomizationStringList();
+            list.AddRange(Store.Elements("Customization").Where(e => e.GetAttribute("Id") == customizationId.ToString()).SelectMany(e => e.SelectNodes("String").Cast<XmlElement>())
+                .Select(e => new CustomizationString { ResourceId = e.GetAttribute("ResourceId"), DefaultValue = e.GetAttribute("Default"), Value = e.GetAttribute("Value"),
+                    ResourceType = (CustomizationResType)Enum.Parse(typeof(CustomizationResType), e.GetAttribute("ResourceType")) }));
+            return list;
+        }
     }
     public class CustomizationList : List<Customization>
     {
@@ -301,7 +225,7 @@ namespace Valraria.Data
     {
         public string DefaultValue { get; set; }
         public string ResourceId { get; set; }
-        public dynamic ResourceType { get; set; }
+        public CustomizationResType ResourceType { get; set; }
         public string Value { get; set; }
     }
     public class CustomizationStringList : List<CustomizationString>
@@ -311,13 +235,6 @@ namespace Valraria.Data
     {
         public dynamic FieldList { get; set; }
         public string Key { get; set; }
-    }
-    public class DefaultEntry : AbEntry
-    {
-        public List<MxField> FieldList { get; set; }
-        public string Key { get; set; }
-        public dynamic Territory { get; set; }
-        public dynamic TerritoryStatus { get; set; }
     }
     public class DefaultNote : Note
     {
@@ -359,23 +276,6 @@ namespace Valraria.Data
     public class DocumentList : List<Document>
     {
     }
-    public class EntityRights
-    {
-        public EntityRights() { }
-        public EntityRights(string fullAccessUserKeys, string readAccessUserKeys) { }
-        public dynamic FullAccessMembers { get; set; }
-        public dynamic ReadAccessMembers { get; set; }
-        public dynamic GetFullAccessFieldKey() { throw new NotImplementedException(); }
-        public string GetFullAccessMemberListStr() { throw new NotImplementedException(); }
-        public dynamic GetReadAccessFieldKey() { throw new NotImplementedException(); }
-        public string GetReadAccessMemberListStr() { throw new NotImplementedException(); }
-    }
-    public class EntityRightsAccess
-    {
-        public void CheckUserAccessRights(object key, object arg1, ref bool readAccess, ref bool writeAccess) { throw new NotImplementedException(); }
-        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
-        public EntityRights Read(object parentKey) { throw new NotImplementedException(); }
-    }
     public class FavoriteList
     {
         public dynamic Creator { get; set; }
@@ -394,25 +294,11 @@ namespace Valraria.Data
     public class GroupList : List<Group>
     {
     }
-    public class Individual : AbEntry
-    {
-        public dynamic AccountManager { get; set; }
-        public dynamic CompanyName { get; set; }
-        public dynamic FirstName { get; set; }
-        public dynamic FullName { get; set; }
-        public dynamic LastName { get; set; }
-        public dynamic MiddleName { get; set; }
-        public dynamic MrMs { get; set; }
-        public dynamic Position { get; set; }
-        public dynamic Salutation { get; set; }
-        public dynamic Territory { get; set; }
-        public dynamic TerritoryStatus { get; set; }
-    }
     public enum MandatoryDefinition { Required, Optional }
     public class MandatoryFieldDef
     {
         public int Index { get; set; }
-        public dynamic Value { get; set; }
+        public MandatoryDefinition Value { get; set; }
     }
     public class MandatoryFields
     {
@@ -421,39 +307,15 @@ namespace Valraria.Data
     }
     public class MandatoryFieldsAccess
     {
-        public System.Collections.Generic.List<MandatoryFields> ReadList() { throw new NotImplementedException(); }
-    }
-    public class MxAbObject
-    {
-        public List<MxField> FieldList { get; set; }
-    }
-    public class MxDateTime : MxField
-    {
-        public string DateValue { get; set; }
-        public bool Modifiable { get; set; }
-        public string Value { get; set; }
-    }
-    public class MxDouble : MxField
-    {
-        public int DecimalPlaces { get; set; }
-        public bool Modifiable { get; set; }
-        public double Value { get; set; }
-    }
-    public class MxField
-    {
-        public string FieldLabel { get; set; }
-        public string FieldName { get; set; }
-        public bool Mandatory { get; set; }
-        public int OptionListId { get; set; }
-        public string ToFriendlyString() { throw new NotImplementedException(); }
+        // The mandatory field settings of each kind of record (Mandatory elements: the indexes of its mandatory detail fields)
+        public List<MandatoryFields> ReadList()
+        {
+            return Store.Elements("Mandatory").Select(e => new MandatoryFields { OwnerName = e.GetAttribute("Kind"),
+                Fields = e.GetAttribute("Indexes").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(i => new MandatoryFieldDef { Index = int.Parse(i), Value = MandatoryDefinition.Required }).ToList() }).ToList();
+        }
     }
     public class MxFieldList : List<MxField>
     {
-    }
-    public class MxInteger : MxField
-    {
-        public bool Modifiable { get; set; }
-        public int Value { get; set; }
     }
     public class MxKeyTypeException : Exception
     {
@@ -465,56 +327,10 @@ namespace Valraria.Data
     public class MxLoginDisabledException : Exception
     {
     }
-    public class MxMandatoryFieldException : Exception
-    {
-        public string ErrorMessage { get; set; }
-    }
-    public class MxString : MxField
-    {
-        public bool Modifiable { get; set; }
-        public string Value { get; set; }
-    }
     public class MxSupportedDocumentTypeException : Exception
     {
     }
-    public class MxTable : MxField
-    {
-        public List<Option> Items { get; set; }
-        public string ToFriendlyString() { throw new NotImplementedException(); }
-    }
     public enum MxTableId { Sale }
-    public class Note
-    {
-        public Note() { }
-        public Note(string jsonParentKey) { }
-        public dynamic Category { get; set; }
-        public dynamic Creator { get; set; }
-        public dynamic DateTime { get; set; }
-        public dynamic Important { get; set; }
-        public string Key { get; set; }
-        public dynamic Owner { get; set; }
-        public dynamic ReadAccess { get; set; }
-        public dynamic RichText { get; set; }
-        public dynamic Text { get; set; }
-        public dynamic Type { get; set; }
-    }
-    public class NoteAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public void Delete(Note arg0) { throw new NotImplementedException(); }
-        public string GetLoggedInUserKey() { throw new NotImplementedException(); }
-        public void Insert(Note newNote) { throw new NotImplementedException(); }
-        public Note ReadDefaultAbEntryNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
-        public Note ReadDefaultCampaignNoteText(object key) { throw new NotImplementedException(); }
-        public Note ReadDefaultCSCaseNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
-        public Note ReadDefaultOpportunityNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
-        public NoteList ReadList(string whereClause, int maximumEntries) { throw new NotImplementedException(); }
-        public NoteList ReadList(object arg0) { throw new NotImplementedException(); }
-        public void SetDefaultAbEntryNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
-        public void SetDefaultCSCaseNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
-        public void SetDefaultOpportunityNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
-        public void Update(Note preModifiedNote) { throw new NotImplementedException(); }
-    }
     public class NoteList : List<Note>
     {
     }
@@ -640,53 +456,9 @@ namespace Valraria.Data
     public class TaskList : List<Task>
     {
     }
-    public class UdfAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public void Delete(MxField field, string key) { throw new NotImplementedException(); }
-        public string GetBestEmailAddress(object value, bool arg1, bool arg2) { throw new NotImplementedException(); }
-        public System.Collections.Hashtable GetDependencies(string productsKey, object key) { throw new NotImplementedException(); }
-        public void Insert(MxField field, string key, bool arg2) { throw new NotImplementedException(); }
-        public void PropagateInactiveFolders(UdfDefinitionList udfDefinitionList) { throw new NotImplementedException(); }
-        public dynamic ReadAbEntryCategoryUdfSetup() { throw new NotImplementedException(); }
-        public void ReadAbEntryMaxExchangeDistributionUdfSetup() { throw new NotImplementedException(); }
-        public UdfDefinitionList ReadUdfDefinitionAndUdfList(object sKey, bool arg1) { throw new NotImplementedException(); }
-        public UdfDefinitionList ReadUdfDefinitionList(object sampleKey) { throw new NotImplementedException(); }
-        public MxFieldList ReadUdfList(string key) { throw new NotImplementedException(); }
-        public void Update(MxField field, string key) { throw new NotImplementedException(); }
-    }
     public enum UdfDataType { TextCheck, Number, Date, String }
-    public class UdfDefinition
-    {
-        public bool AnnuallyRecurringNoYear { get; set; }
-        public bool AnnuallyRecurringWithYear { get; set; }
-        public int DataType { get; set; }
-        public bool Encrypted { get; set; }
-        public MxField Field { get; set; }
-        public string FieldName { get; set; }
-        public bool FormulaStyle { get; set; }
-        public bool Inactive { get; set; }
-        public bool InInactiveFolder { get; set; }
-        public List<Option> Items { get; set; }
-        public string Key { get; set; }
-        public bool Mandatory { get; set; }
-        public int MaximumCharacters { get; set; }
-        public bool Modifiable { get; set; }
-        public bool SingleSelect { get; set; }
-        public int TypeId { get; set; }
-        public bool YesNoStyle { get; set; }
-        public MxField NewEmptyField(bool arg0) { throw new NotImplementedException(); }
-    }
     public class UdfDefinitionList : List<UdfDefinition>
     {
-    }
-    public class UdfSetupTable
-    {
-        public List<UdfSetupTableItem> Items { get; set; }
-    }
-    public class UdfSetupTableItem
-    {
-        public dynamic Name { get; set; }
     }
     public class UserList : List<User>
     {

@@ -19,7 +19,10 @@ namespace Valraria.Data
         private static XmlElement root;
         private static List<User> users;
         private static List<ConfigSetting> settings;
+        private static List<EntryRow> entries;
         internal static readonly Dictionary<string, Login> Logins = new Dictionary<string, Login>();
+        internal static readonly List<Note> Notes = new List<Note>();
+        internal static int LastId = 1000;
 
         internal static XmlElement Root
         {
@@ -58,6 +61,32 @@ namespace Valraria.Data
             {
                 lock (Logins)
                     return settings ?? (settings = Elements("ConfigSetting").Select(e => new ConfigSetting(e)).ToList());
+            }
+        }
+
+        // The address book entries (AbEntry elements: their attributes are the fields, their Udf elements the values
+        // of user-defined fields)
+        internal static List<EntryRow> Entries
+        {
+            get
+            {
+                lock (Logins)
+                {
+                    if (entries == null)
+                    {
+                        entries = new List<EntryRow>();
+                        foreach (XmlElement e in Elements("AbEntry"))
+                        {
+                            EntryRow row = new EntryRow { Kind = e.GetAttribute("Kind"), Key = e.GetAttribute("Key"), AddressBook = e.GetAttribute("AddressBook") };
+                            foreach (XmlAttribute a in e.Attributes)
+                                row.Values[a.Name] = a.Value;
+                            foreach (XmlElement udf in e.SelectNodes("Udf"))
+                                Udf.Set(row.Key, new MxString { OptionListId = int.Parse(udf.GetAttribute("TypeId")), Value = udf.GetAttribute("Value") });
+                            entries.Add(row);
+                        }
+                    }
+                    return entries;
+                }
             }
         }
 
@@ -187,23 +216,23 @@ namespace Valraria.Data
         public GroupAccess CreateGroupAccess(string loginString) { Store.GetLogin(loginString); return new GroupAccess(); }
         public ConfigSettingAccess CreateConfigSettingAccess(string loginString) { Store.GetLogin(loginString); return new ConfigSettingAccess(); }
         public ResourceAccess CreateResourceAccess(string loginString) { Store.GetLogin(loginString); return new ResourceAccess(); }
-        public AbEntryAccess CreateAbEntryAccess(string sLoginString) { return new AbEntryAccess(); }
+        public AbEntryAccess CreateAbEntryAccess(string sLoginString) { return new AbEntryAccess(Store.GetLogin(sLoginString)); }
         public ActionPlanAccess CreateActionPlanAccess(string sLoginString) { return new ActionPlanAccess(); }
         public AppointmentAccess CreateAppointmentAccess(string sLoginString) { return new AppointmentAccess(); }
         public CampaignAccess CreateCampaignAccess(string sLoginString) { return new CampaignAccess(); }
         public CSCaseAccess CreateCSCaseAccess(string sLoginString) { return new CSCaseAccess(); }
         public CurrencyAccess CreateCurrencyAccess(string loginString) { return new CurrencyAccess(); }
         public CustomizationAccess CreateCustomizationAccess(string loginString) { return new CustomizationAccess(); }
-        public UdfAccess CreateDetailFieldAccess(string loginString) { return new UdfAccess(); }
+        public UdfAccess CreateDetailFieldAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Detail"); }
         public DocumentAccess CreateDocumentAccess(string loginString) { return new DocumentAccess(); }
-        public EntityRightsAccess CreateEntityRightsAccess(string loginString) { return new EntityRightsAccess(); }
+        public EntityRightsAccess CreateEntityRightsAccess(string loginString) { return new EntityRightsAccess(Store.GetLogin(loginString)); }
         public FavoriteListAccess CreateFavoriteListAccess(string loginString) { return new FavoriteListAccess(); }
         public MandatoryFieldsAccess CreateMandatoryFieldsAccess(string loginString) { return new MandatoryFieldsAccess(); }
-        public NoteAccess CreateNoteAccess(string loginStr) { return new NoteAccess(); }
+        public NoteAccess CreateNoteAccess(string loginStr) { return new NoteAccess(Store.GetLogin(loginStr)); }
         public OpportunityAccess CreateOpportunityAccess(string sLoginString) { return new OpportunityAccess(); }
         public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { return new SearchCatalogAccess(); }
         public TaskAccess CreateTaskAccess(string sLoginString) { return new TaskAccess(); }
-        public UdfAccess CreateUdfAccess(string loginString) { return new UdfAccess(); }
+        public UdfAccess CreateUdfAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Plain"); }
     }
 
     public class UserDetails
@@ -672,22 +701,24 @@ namespace Valraria.Data
                         throw new FormatException("A ')' is missing in the search string.");
                     return result;
                 }
-                string actual = field(Next());
+                // A field of several values (one a line) matches when one of them does
+                string[] actuals = (field(Next()) ?? "").Split('\n');
+                bool known = actuals.Length > 1 || actuals[0].Length > 0;
                 string op = Next().ToUpperInvariant();
                 string value = Value();
                 switch (op)
                 {
                     case "=":
-                        return actual != null && String.Compare(actual.Trim(), value.Trim(), true) == 0;
+                        return actuals.Any(actual => String.Compare(actual.Trim(), value.Trim(), true) == 0);
                     case "<>":
-                        return actual == null || String.Compare(actual.Trim(), value.Trim(), true) != 0;
+                        return !actuals.Any(actual => String.Compare(actual.Trim(), value.Trim(), true) == 0);
                     case "LIKE":
-                        return actual != null && Regex.IsMatch(actual, "^" + Regex.Escape(value).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        return actuals.Any(actual => Regex.IsMatch(actual, "^" + Regex.Escape(value).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline));
                     case "BETWEEN":
                         if (!Accept("AND"))
                             throw new FormatException("BETWEEN needs AND.");
                         string end = Value();
-                        return actual != null && Compare(actual, value) >= 0 && Compare(actual, end) <= 0;
+                        return known && actuals.Any(actual => Compare(actual, value) >= 0 && Compare(actual, end) <= 0);
                     default:
                         throw new FormatException("Unknown operator " + op);
                 }

@@ -12,7 +12,7 @@ namespace MaxMobileDataService.Tests
     public class DataServiceTests
     {
         // The reply's first byte, and its text
-        static Tuple<byte, string> Send(string json, string prefix = "r=")
+        internal static Tuple<byte, string> Send(string json, string prefix = "r=")
         {
             Stream reply = new MaxMobileDataAsServer().Req(new MemoryStream(Encoding.UTF8.GetBytes(prefix + json)));
             byte[] data;
@@ -24,13 +24,13 @@ namespace MaxMobileDataService.Tests
             return Tuple.Create(data[0], Encoding.UTF8.GetString(data, 1, data.Length - 1));
         }
 
-        static string Answer(string json)
+        internal static string Answer(string json)
         {
             return Send(json).Item2;
         }
 
         // A session made as MaxAuthenticate makes it after its licence check
-        static string SignedIn(string abKey, string user, string password)
+        internal static string SignedIn(string abKey, string user, string password)
         {
             Session session = SessionManager.instance.getNewSession();
             var master = new AddressBookMaster(abKey);
