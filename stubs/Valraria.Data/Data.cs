@@ -236,38 +236,10 @@ namespace Valraria.Data
         public dynamic FieldList { get; set; }
         public string Key { get; set; }
     }
-    public class DefaultNote : Note
-    {
-    }
     public class DefaultOpportunityEntry : Opportunity
     {
         public dynamic FieldList { get; set; }
         public string Key { get; set; }
-    }
-    public class Document
-    {
-        public Document() { }
-        public Document(string sParentKey) { }
-        public dynamic Category { get; set; }
-        public dynamic Creator { get; set; }
-        public dynamic DateTime { get; set; }
-        public dynamic Description { get; set; }
-        public dynamic DocumentBytes { get; set; }
-        public string Key { get; set; }
-        public dynamic Owner { get; set; }
-        public dynamic Type { get; set; }
-        public dynamic TypeName { get; set; }
-    }
-    public class DocumentAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public void Delete(Document arg0) { throw new NotImplementedException(); }
-        public int DownloadBytes(Document d, ref byte[] m_fileData) { throw new NotImplementedException(); }
-        public void Insert(Document record, string arg1, byte[] uploadData) { throw new NotImplementedException(); }
-        public DocumentList ReadList(string searchString, int maxRecs) { throw new NotImplementedException(); }
-        public DocumentList ReadList(object arg0) { throw new NotImplementedException(); }
-        public void SetData(string sKey, string arg1, byte[] uploadData) { throw new NotImplementedException(); }
-        public void Update(Document d) { throw new NotImplementedException(); }
     }
     public class DocumentControlOption
     {
@@ -320,14 +292,8 @@ namespace Valraria.Data
     public class MxKeyTypeException : Exception
     {
     }
-    public class MxLinkedDocumentException : Exception
-    {
-    }
     public enum MxListReadType { FullMxObject }
     public class MxLoginDisabledException : Exception
-    {
-    }
-    public class MxSupportedDocumentTypeException : Exception
     {
     }
     public enum MxTableId { Sale }

@@ -1,5 +1,5 @@
 // Stand-in for the maker's CRM data layer (Valraria.Data), which can't be had here: field types, address book entries
-// (companies, contacts, individuals, default entries), their access rights, user-defined field values and notes, kept in
+// (companies, contacts, individuals, default entries), their access rights and user-defined field values, kept in
 // memory and seeded from the AbEntry, UdfDefinition and Mandatory elements of Valraria.Data.xml.
 using System;
 using System.Collections.Generic;
@@ -715,68 +715,5 @@ namespace Valraria.Data
         public string GetBestEmailAddress(object value, bool arg1, bool arg2) { throw new NotImplementedException(); }
         public System.Collections.Hashtable GetDependencies(string productsKey, object key) { throw new NotImplementedException(); }
         public void PropagateInactiveFolders(UdfDefinitionList udfDefinitionList) { throw new NotImplementedException(); }
-    }
-
-    public class Note
-    {
-        public Note()
-        {
-            Text = new MxString();
-            Type = new MxInteger();
-            DateTime = new MxDateTime();
-        }
-
-        public Note(string jsonParentKey) : this()
-        {
-            ParentKey = jsonParentKey;
-        }
-
-        internal string ParentKey;
-        public dynamic Category { get; set; }
-        public dynamic Creator { get; set; }
-        public MxDateTime DateTime { get; set; }
-        public dynamic Important { get; set; }
-        public string Key { get; set; }
-        public dynamic Owner { get; set; }
-        public dynamic ReadAccess { get; set; }
-        public dynamic RichText { get; set; }
-        public MxString Text { get; set; }
-        public MxInteger Type { get; set; }
-    }
-
-    public class NoteAccess
-    {
-        private readonly Login login;
-
-        internal NoteAccess(Login login)
-        {
-            this.login = login;
-        }
-
-        public bool PopulateFieldLabels { get; set; }
-
-        public string GetLoggedInUserKey() { return login.User.Key; }
-
-        // Stores the note under a new key, for its entry
-        public void Insert(Note newNote)
-        {
-            lock (Store.Notes)
-            {
-                newNote.Key = "Note:" + (++Store.LastId);
-                Store.Notes.Add(newNote);
-            }
-        }
-
-        public void Delete(Note arg0) { throw new NotImplementedException(); }
-        public Note ReadDefaultAbEntryNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
-        public Note ReadDefaultCampaignNoteText(object key) { throw new NotImplementedException(); }
-        public Note ReadDefaultCSCaseNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
-        public Note ReadDefaultOpportunityNoteText(object loggedInUserKey) { throw new NotImplementedException(); }
-        public NoteList ReadList(string whereClause, int maximumEntries) { throw new NotImplementedException(); }
-        public NoteList ReadList(object arg0) { throw new NotImplementedException(); }
-        public void SetDefaultAbEntryNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
-        public void SetDefaultCSCaseNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
-        public void SetDefaultOpportunityNote(DefaultNote arg0, object arg1) { throw new NotImplementedException(); }
-        public void Update(Note preModifiedNote) { throw new NotImplementedException(); }
     }
 }

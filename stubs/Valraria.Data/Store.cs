@@ -21,7 +21,8 @@ namespace Valraria.Data
         private static List<ConfigSetting> settings;
         private static List<EntryRow> entries;
         internal static readonly Dictionary<string, Login> Logins = new Dictionary<string, Login>();
-        internal static readonly List<Note> Notes = new List<Note>();
+        internal static readonly List<Record> Notes = new List<Record>();
+        internal static readonly List<Record> Documents = new List<Record>();
         internal static int LastId = 1000;
 
         internal static XmlElement Root
@@ -117,7 +118,10 @@ namespace Valraria.Data
 
     public class MxBoolean : MxField
     {
+        public MxBoolean() { Modifiable = true; }
+        public bool Modifiable { get; set; }
         public bool Value { get; set; }
+        internal override string Text { get { return Value ? "1" : "0"; } set { Value = value == "1"; } }
     }
 
     public class AddressBook
@@ -224,7 +228,7 @@ namespace Valraria.Data
         public CurrencyAccess CreateCurrencyAccess(string loginString) { return new CurrencyAccess(); }
         public CustomizationAccess CreateCustomizationAccess(string loginString) { return new CustomizationAccess(); }
         public UdfAccess CreateDetailFieldAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Detail"); }
-        public DocumentAccess CreateDocumentAccess(string loginString) { return new DocumentAccess(); }
+        public DocumentAccess CreateDocumentAccess(string loginString) { return new DocumentAccess(Store.GetLogin(loginString)); }
         public EntityRightsAccess CreateEntityRightsAccess(string loginString) { return new EntityRightsAccess(Store.GetLogin(loginString)); }
         public FavoriteListAccess CreateFavoriteListAccess(string loginString) { return new FavoriteListAccess(); }
         public MandatoryFieldsAccess CreateMandatoryFieldsAccess(string loginString) { return new MandatoryFieldsAccess(); }

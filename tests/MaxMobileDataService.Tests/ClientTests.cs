@@ -98,6 +98,8 @@ namespace MaxMobileDataService.Tests
                 Batch(Master(), "{\"Type\":\"SearchMatchingClients\",\"Fields\":[\"Key\",\"Name\"],\"Phones\":[\"555-123-4567,9\"]}"));
             Assert.Equal("{\"Responses\":[{\"Type\":\"InsertNoteToMatchingClients\",\"DuplicatesFound\":\"0\",\"MatchFound\":\"1\"}]}",
                 Batch(Master(), "{\"Type\":\"InsertNoteToMatchingClients\",\"Phones\":[\"5552223333\"],\"TextCol\":\"Called back\"}"));
+            Assert.Contains("\"Data\":[[\"Phone Call: Jane Doe Called back\"]]",
+                Batch(Master(), "{\"Type\":\"NoteSearch\",\"Fields\":[\"TextCol\"],\"Criteria\":{\"SearchType\":\"Basic\",\"ParentKey\":\"Individual:4\"}}"));
         }
 
         [Fact]

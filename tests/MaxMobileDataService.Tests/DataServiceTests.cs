@@ -14,14 +14,21 @@ namespace MaxMobileDataService.Tests
         // The reply's first byte, and its text
         internal static Tuple<byte, string> Send(string json, string prefix = "r=")
         {
-            Stream reply = new MaxMobileDataAsServer().Req(new MemoryStream(Encoding.UTF8.GetBytes(prefix + json)));
-            byte[] data;
+            byte[] data = SendBytes(Encoding.UTF8.GetBytes(prefix + json));
+            return Tuple.Create(data[0], Encoding.UTF8.GetString(data, 1, data.Length - 1));
+        }
+
+        // The whole reply to a body of the request and its append data (the bytes, their 4-byte length, then 0)
+        internal static byte[] SendBytes(byte[] body, byte[] append = null)
+        {
+            if (append != null)
+                body = body.Concat(append).Concat(BitConverter.GetBytes(append.Length)).Concat(new byte[] { 0 }).ToArray();
+            Stream reply = new MaxMobileDataAsServer().Req(new MemoryStream(body));
             using (var buffer = new MemoryStream())
             {
                 reply.CopyTo(buffer);
-                data = buffer.ToArray();
+                return buffer.ToArray();
             }
-            return Tuple.Create(data[0], Encoding.UTF8.GetString(data, 1, data.Length - 1));
         }
 
         internal static string Answer(string json)
