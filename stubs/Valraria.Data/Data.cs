@@ -248,18 +248,6 @@ namespace Valraria.Data
     public class DocumentList : List<Document>
     {
     }
-    public class FavoriteList
-    {
-        public dynamic Creator { get; set; }
-        public string DisplayName { get; set; }
-        public string Key { get; set; }
-        public dynamic Owner { get; set; }
-        public dynamic ReadAccess { get; set; }
-    }
-    public class FavoriteListAccess
-    {
-        public FavoriteListList ReadList(string table) { throw new NotImplementedException(); }
-    }
     public class FavoriteListList : List<FavoriteList>
     {
     }
@@ -368,22 +356,6 @@ namespace Valraria.Data
     {
     }
     public enum OptionListID { StatusList, NextActionList, StageList, OPPORTUNITY_CLOSED_COMMENTS }
-    public class SearchCatalog
-    {
-        public dynamic Creator { get; set; }
-        public dynamic DisplayName { get; set; }
-        public string Key { get; set; }
-        public dynamic MaximumNumberOfRecords { get; set; }
-        public dynamic Name { get; set; }
-        public dynamic PropertyAbEntryPromptValues { get; set; }
-        public dynamic PropertyCSCasePromptValues { get; set; }
-        public dynamic PropertyOpportunityPromptValues { get; set; }
-    }
-    public class SearchCatalogAccess
-    {
-        public string ReadFullSearchString(string searchCatalogKey) { throw new NotImplementedException(); }
-        public SearchCatalogList ReadList(object arg0) { throw new NotImplementedException(); }
-    }
     public class SearchCatalogList : List<SearchCatalog>
     {
     }

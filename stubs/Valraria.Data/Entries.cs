@@ -557,7 +557,7 @@ namespace Valraria.Data
             switch ((UdfDataType)DataType)
             {
                 case UdfDataType.TextCheck: field = new MxTable { Choices = Items }; break;
-                case UdfDataType.Number: field = new MxDouble(); break;
+                case UdfDataType.Number: field = new MxDouble { DecimalPlaces = Element.HasAttribute("DecimalPlaces") ? int.Parse(Element.GetAttribute("DecimalPlaces")) : 0 }; break;
                 case UdfDataType.Date: field = new MxDateTime(); break;
                 default: field = new MxString(); break;
             }
@@ -596,12 +596,18 @@ namespace Valraria.Data
                     DataType = (int)Enum.Parse(typeof(UdfDataType), e.GetAttribute("DataType")),
                     Mandatory = e.GetAttribute("Mandatory") == "true",
                     Modifiable = e.GetAttribute("Modifiable") != "false",
+                    Inactive = e.GetAttribute("Inactive") == "true",
+                    YesNoStyle = e.GetAttribute("YesNo") == "true",
+                    SingleSelect = e.GetAttribute("SingleSelect") == "true",
+                    AnnuallyRecurringNoYear = e.GetAttribute("Recurring") == "true",
+                    MaximumCharacters = e.HasAttribute("MaximumCharacters") ? int.Parse(e.GetAttribute("MaximumCharacters")) : 0,
                     Items = e.SelectNodes("Option").Cast<XmlElement>().Select(o => new Option { FieldValue = o.GetAttribute("Value"), DisplayValue = o.GetAttribute("Display"), Default = o.GetAttribute("Default") == "true" }).ToList()
                 });
         }
 
         internal static string Value(string key, int typeId)
         {
+            Store.Entries.Count(); // the seeded values come with the entries
             lock (Values)
             {
                 Dictionary<int, string> values;
@@ -714,6 +720,12 @@ namespace Valraria.Data
 
         public string GetBestEmailAddress(object value, bool arg1, bool arg2) { throw new NotImplementedException(); }
         public System.Collections.Hashtable GetDependencies(string productsKey, object key) { throw new NotImplementedException(); }
-        public void PropagateInactiveFolders(UdfDefinitionList udfDefinitionList) { throw new NotImplementedException(); }
+        // Marks the definitions that lie in an inactive folder (their Folder is one of the InactiveFolder elements)
+        public void PropagateInactiveFolders(UdfDefinitionList udfDefinitionList)
+        {
+            HashSet<string> inactive = new HashSet<string>(Store.Elements("InactiveFolder").Select(e => e.GetAttribute("Name")));
+            foreach (UdfDefinition definition in udfDefinitionList)
+                definition.InInactiveFolder = inactive.Contains(definition.Element.GetAttribute("Folder"));
+        }
     }
 }

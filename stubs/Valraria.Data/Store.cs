@@ -230,11 +230,11 @@ namespace Valraria.Data
         public UdfAccess CreateDetailFieldAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Detail"); }
         public DocumentAccess CreateDocumentAccess(string loginString) { return new DocumentAccess(Store.GetLogin(loginString)); }
         public EntityRightsAccess CreateEntityRightsAccess(string loginString) { return new EntityRightsAccess(Store.GetLogin(loginString)); }
-        public FavoriteListAccess CreateFavoriteListAccess(string loginString) { return new FavoriteListAccess(); }
+        public FavoriteListAccess CreateFavoriteListAccess(string loginString) { Store.GetLogin(loginString); return new FavoriteListAccess(); }
         public MandatoryFieldsAccess CreateMandatoryFieldsAccess(string loginString) { return new MandatoryFieldsAccess(); }
         public NoteAccess CreateNoteAccess(string loginStr) { return new NoteAccess(Store.GetLogin(loginStr)); }
         public OpportunityAccess CreateOpportunityAccess(string sLoginString) { return new OpportunityAccess(); }
-        public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { return new SearchCatalogAccess(); }
+        public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { Store.GetLogin(loginString); return new SearchCatalogAccess(); }
         public TaskAccess CreateTaskAccess(string sLoginString) { return new TaskAccess(); }
         public UdfAccess CreateUdfAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Plain"); }
     }

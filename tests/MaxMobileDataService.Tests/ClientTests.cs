@@ -55,7 +55,7 @@ namespace MaxMobileDataService.Tests
         {
             string s = Master();
             Assert.Contains("\"Data\":[[\"Company\",\"\",\"\"]]", Batch(s, "{\"Type\":\"NewCompany\",\"Fields\":[\"ClientType\",\"Key\",\"Name\"]}"));
-            string company = Key(Batch(s, "{\"Type\":\"InsertClient\",\"ClientType\":\"Company\",\"Name\":\"Initech\",\"City\":\"Austin\",\"Phone_1\":\"555 444 1111\",\"Email_1\":\"hello@initech.example\"}"));
+            string company = Key(Batch(s, "{\"Type\":\"InsertClient\",\"ClientType\":\"Company\",\"Name\":\"Initech\",\"Web_Site\":\"www.initech.example\",\"City\":\"Austin\",\"Phone_1\":\"555 444 1111\",\"Email_1\":\"hello@initech.example\"}"));
             Assert.StartsWith("Company:", company);
 
             // a new contact takes its company's address and phones
