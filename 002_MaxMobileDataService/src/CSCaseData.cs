@@ -745,12 +745,12 @@ namespace MaxMobileDataService {
                             sAddr = field.ToFriendlyString();
                             sDesc = ab.EmailAddress1Description.Value;
                         }
-                        else if (field.OptionListId == 58851)
+                        else if (field.OptionListId == 58852)
                         {
                             sAddr = field.ToFriendlyString();
                             sDesc = ab.EmailAddress2Description.Value;
                         }
-                        else if (field.OptionListId == 58852)
+                        else if (field.OptionListId == 58853)
                         {
                             sAddr = field.ToFriendlyString();
                             sDesc = ab.EmailAddress3Description.Value;

@@ -108,86 +108,8 @@ namespace Valraria.Data
     public class ConfigSettingList : List<ConfigSetting>
     {
     }
-    public class CSCase : MxAbObject
-    {
-        public CSCase() { }
-        public CSCase(string sParentKey) { }
-        public MxString AssignedTo { get; set; }
-        public MxDouble BillableTime { get; set; }
-        public MxDouble BillingRate { get; set; }
-        public dynamic CaseNumber { get; set; }
-        public MxString CaseOwner { get; set; }
-        public dynamic ContactKey { get; set; }
-        public dynamic ContactName { get; set; }
-        public MxDateTime CreationDate { get; set; }
-        public MxDateTime DeadlineDate { get; set; }
-        public MxString Description { get; set; }
-        public MxDouble Fee { get; set; }
-        public MxInteger FeeType { get; set; }
-        public dynamic FeeTypeName { get; set; }
-        public List<MxField> FieldList { get; set; }
-        public string Key { get; set; }
-        public MxDateTime LastModifyDate { get; set; }
-        public MxInteger Origin { get; set; }
-        public dynamic OriginName { get; set; }
-        public string ParentKey { get; set; }
-        public dynamic ParentName { get; set; }
-        public MxInteger Priority { get; set; }
-        public MxInteger Queue { get; set; }
-        public dynamic QueueName { get; set; }
-        public MxInteger Reason { get; set; }
-        public dynamic ReasonName { get; set; }
-        public MxString ResolvedBy { get; set; }
-        public MxDateTime ResolvedDate { get; set; }
-        public MxInteger Severity { get; set; }
-        public MxInteger Status { get; set; }
-        public dynamic StatusName { get; set; }
-        public MxString Subject { get; set; }
-        public MxInteger Type { get; set; }
-        public dynamic TypeName { get; set; }
-        public void CheckMandatoryFields() { throw new NotImplementedException(); }
-        public void SetFieldLabels(string languageKey) { throw new NotImplementedException(); }
-    }
-    public class CSCaseAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public void Assign(CSCase c, bool bEscalateAction, int nStatus, string arg3, string sSolutionNote, bool bEmailAssignedUser, bool bEmailCaseOwnerH, bool bEmailAbEntry, bool bCreateHotlistTask) { throw new NotImplementedException(); }
-        public void Delete(CSCase arg0) { throw new NotImplementedException(); }
-        public string GenerateDeadlineDateByResponseTimePreference() { throw new NotImplementedException(); }
-        public int GetCSCaseDefaultStatus() { throw new NotImplementedException(); }
-        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
-        public string GetSolutionNote(CSCase c) { throw new NotImplementedException(); }
-        public void Insert(CSCase c) { throw new NotImplementedException(); }
-        public bool IsCustomerNotificationTemplateDefinedForCSCaseAssign() { throw new NotImplementedException(); }
-        public bool IsCustomerNotificationTemplateDefinedForCSCaseEscalate() { throw new NotImplementedException(); }
-        public bool IsCustomerNotificationTemplateDefinedForCSCaseResolve() { throw new NotImplementedException(); }
-        public DefaultCSCaseEntry ReadDefaultCSCaseEntry(object arg0) { throw new NotImplementedException(); }
-        public CSCaseList ReadList(object csWhere) { throw new NotImplementedException(); }
-        public CSCaseList ReadListFull(object search, System.Collections.ArrayList ids, int maximumEntries) { throw new NotImplementedException(); }
-        public OptionList ReadStatusOptionListForAssign() { throw new NotImplementedException(); }
-        public OptionList ReadStatusOptionListForEscalate() { throw new NotImplementedException(); }
-        public OptionList ReadStatusOptionListForResolve() { throw new NotImplementedException(); }
-        public void Resolve(CSCase c, int nStatus, string arg2, int nFeeType, double nFee, double nRate, double nTime, string arg7, string sSolutionNote, bool arg9, bool bEmailAssignedUser, bool bEmailCaseOwnerH, bool bEmailAbEntry) { throw new NotImplementedException(); }
-        public void SetDefaultCSCaseEntry(DefaultCSCaseEntry arg0, object arg1) { throw new NotImplementedException(); }
-        public void SetSolutionNote(CSCase c, string sSolutionNote) { throw new NotImplementedException(); }
-        public void Update(CSCase c) { throw new NotImplementedException(); }
-    }
     public class CSCaseList : List<CSCase>
     {
-    }
-    public class Currency
-    {
-        public bool IsCorporateCurrency { get; set; }
-        public dynamic Key { get; set; }
-        public dynamic Name { get; set; }
-        public dynamic Prefix { get; set; }
-        public dynamic ShortName { get; set; }
-    }
-    public class CurrencyAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public CurrencyList ReadList(object arg0, int arg1) { throw new NotImplementedException(); }
-        public CurrencyList ReadList() { throw new NotImplementedException(); }
     }
     public class CurrencyList : List<Currency>
     {
@@ -230,16 +152,6 @@ namespace Valraria.Data
     }
     public class CustomizationStringList : List<CustomizationString>
     {
-    }
-    public class DefaultCSCaseEntry : CSCase
-    {
-        public dynamic FieldList { get; set; }
-        public string Key { get; set; }
-    }
-    public class DefaultOpportunityEntry : Opportunity
-    {
-        public dynamic FieldList { get; set; }
-        public string Key { get; set; }
     }
     public class DocumentControlOption
     {
@@ -288,74 +200,13 @@ namespace Valraria.Data
     public class NoteList : List<Note>
     {
     }
-    public class Opportunity : MxAbObject
-    {
-        public Opportunity() { }
-        public Opportunity(string parentKey) { }
-        public dynamic ActualRevenue { get; set; }
-        public dynamic CloseDate { get; set; }
-        public dynamic Comment { get; set; }
-        public dynamic CompletionComment { get; set; }
-        public dynamic ContactKey { get; set; }
-        public dynamic ContactName { get; set; }
-        public dynamic Cost { get; set; }
-        public MxDateTime CreationDate { get; set; }
-        public MxDateTime DisplayCloseDate { get; set; }
-        public dynamic EstimatedNextAction { get; set; }
-        public List<MxField> FieldList { get; set; }
-        public dynamic ForecastRevenue { get; set; }
-        public string Key { get; set; }
-        public dynamic LostTo { get; set; }
-        public dynamic NextAction { get; set; }
-        public dynamic Objective { get; set; }
-        public string ParentKey { get; set; }
-        public dynamic ParentName { get; set; }
-        public dynamic ProbabilityClosing { get; set; }
-        public dynamic Rating { get; set; }
-        public dynamic Reason { get; set; }
-        public dynamic RevenueCurrencyKey { get; set; }
-        public MxDateTime StartDate { get; set; }
-        public dynamic Status { get; set; }
-        public dynamic StatusName { get; set; }
-        public dynamic Strategy { get; set; }
-        public dynamic StrategyName { get; set; }
-        public dynamic Team { get; set; }
-        public dynamic TeamLeader { get; set; }
-        public dynamic TeamName { get; set; }
-        public void CheckMandatoryFields() { throw new NotImplementedException(); }
-        public void SetFieldLabels(string sAbKey) { throw new NotImplementedException(); }
-    }
-    public class OpportunityAccess
-    {
-        public bool PopulateFieldLabels { get; set; }
-        public void AddCompetitorLink(Opportunity o, AbEntry ab, bool arg2, string competition) { throw new NotImplementedException(); }
-        public void AddPartnerLink(Opportunity o, AbEntry ab, bool arg2, string competition) { throw new NotImplementedException(); }
-        public void Delete(Opportunity arg0) { throw new NotImplementedException(); }
-        public void EvaluateCurrentUserInSalesTeam(object value, object value1, ref string sRight) { throw new NotImplementedException(); }
-        public dynamic GetLoggedInUserKey() { throw new NotImplementedException(); }
-        public void Insert(Opportunity o) { throw new NotImplementedException(); }
-        public DefaultOpportunityEntry ReadDefaultOpportunityEntry(object arg0, bool arg1) { throw new NotImplementedException(); }
-        public AbEntryList ReadFullCompetitorList(object key, ref System.Collections.Hashtable foundList) { throw new NotImplementedException(); }
-        public AbEntryList ReadFullPartnerList(object key, ref System.Collections.Hashtable foundList) { throw new NotImplementedException(); }
-        public bool ReadIsOpportunityScheduled(object key) { throw new NotImplementedException(); }
-        public OpportunityList ReadList(object csWhere) { throw new NotImplementedException(); }
-        public OpportunityList ReadListFull(object sSearchString, System.Collections.ArrayList systemFieldsTypeIds, int maximumEntries) { throw new NotImplementedException(); }
-        public OpportunityStrategy ReadOpportunityStrategy(object key) { throw new NotImplementedException(); }
-        public void RefreshMandatoryFieldProperty(Opportunity o) { throw new NotImplementedException(); }
-        public void SetDefaultOpportunityEntry(DefaultOpportunityEntry arg0, object arg1) { throw new NotImplementedException(); }
-        public void Update(Opportunity o) { throw new NotImplementedException(); }
-    }
     public class OpportunityList : List<Opportunity>
     {
-    }
-    public class OpportunityStrategy
-    {
-        public dynamic Description { get; set; }
     }
     public class OptionList : List<Option>
     {
     }
-    public enum OptionListID { StatusList, NextActionList, StageList, OPPORTUNITY_CLOSED_COMMENTS }
+    public enum OptionListID { StatusList = 82030, NextActionList = 82031, StageList = 82032, OPPORTUNITY_CLOSED_COMMENTS = 82033 }
     public class SearchCatalogList : List<SearchCatalog>
     {
     }

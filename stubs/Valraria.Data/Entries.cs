@@ -113,6 +113,23 @@ namespace Valraria.Data
 
         // The stored fields: FieldList's own fields, those of no user-defined field
         internal IEnumerable<MxField> OwnFields { get { return FieldList.Where(f => f.OptionListId == 0); } }
+
+        // Marks the fields that the address book's Mandatory elements name for this kind of record
+        public void CheckMandatoryFields()
+        {
+            string kind = this is AbEntry ? GetType().Name : GetType().Name.Replace("Default", "").Replace("Entry", "");
+            HashSet<string> names = new HashSet<string>(Store.Elements("Mandatory").Where(e => e.GetAttribute("Kind") == kind)
+                .SelectMany(e => e.GetAttribute("Fields").Split(' ')));
+            foreach (MxField field in OwnFields)
+                field.Mandatory = names.Contains(field.FieldName);
+        }
+
+        // Labels the fields by their names: "CompanyName" is "Company Name"
+        public void SetFieldLabels(string languageKey)
+        {
+            foreach (MxField field in OwnFields)
+                field.FieldLabel = Regex.Replace(field.FieldName, "(?<=[a-z])(?=[A-Z0-9])", " ");
+        }
     }
 
     public class Address
@@ -171,22 +188,6 @@ namespace Valraria.Data
         public MxString Phone4Description { get; set; }
         public MxString Phone4Extension { get; set; }
         public MxString ReadAccess { get; set; }
-
-        // Marks the fields that the address book's Mandatory elements name for this kind of entry
-        public void CheckMandatoryFields()
-        {
-            HashSet<string> names = new HashSet<string>(Store.Elements("Mandatory").Where(e => e.GetAttribute("Kind") == GetType().Name)
-                .SelectMany(e => e.GetAttribute("Fields").Split(' ')));
-            foreach (MxField field in OwnFields)
-                field.Mandatory = names.Contains(field.FieldName);
-        }
-
-        // Labels the fields by their names: "CompanyName" is "Company Name"
-        public void SetFieldLabels(string abGroup)
-        {
-            foreach (MxField field in OwnFields)
-                field.FieldLabel = Regex.Replace(field.FieldName, "(?<=[a-z])(?=[A-Z0-9])", " ");
-        }
 
         public static string GeneralizeKeyIfDefaultEntry(string defaultEntryKey) { return defaultEntryKey; }
 
@@ -349,7 +350,7 @@ namespace Valraria.Data
         {
             AbEntryList list = ReadList(searchString, maximumEntries);
             foreach (AbEntry entry in list)
-                entry.FieldList.AddRange(Udf.Fields(entry.Key).Where(f => typeIds.Contains(f.OptionListId)));
+                entry.FieldList.AddRange(Udf.Fields(entry.Key, typeIds));
             return list;
         }
 
@@ -633,10 +634,11 @@ namespace Valraria.Data
             return field;
         }
 
-        // The values stored for the record, of every definition
-        internal static IEnumerable<MxField> Fields(string key)
+        // The values stored for the record, of the type ids asked for (ints or enum values)
+        internal static IEnumerable<MxField> Fields(string key, System.Collections.ArrayList typeIds)
         {
-            return Definitions(null, null).Select(d => Field(d, key)).Where(f => f != null).ToList();
+            HashSet<int> ids = new HashSet<int>(typeIds.Cast<object>().Select(Convert.ToInt32));
+            return Definitions(null, null).Where(d => ids.Contains(d.TypeId)).Select(d => Field(d, key)).Where(f => f != null).ToList();
         }
 
         internal static void Set(string key, MxField field)
@@ -668,7 +670,8 @@ namespace Valraria.Data
         private static string ObjectName(object key)
         {
             string type = Convert.ToString(key).Split(':')[0];
-            return new[] { "AbEntry", "Company", "Contact", "Individual", "DefaultEntry" }.Contains(type) ? "AbEntry" : type;
+            return new[] { "AbEntry", "Company", "Contact", "Individual", "DefaultEntry" }.Contains(type) ? "AbEntry"
+                : type == "DefaultCSCaseEntry" ? "CSCase" : type == "DefaultOpportunityEntry" ? "Opportunity" : type;
         }
 
         public UdfDefinitionList ReadUdfDefinitionList(object sampleKey)

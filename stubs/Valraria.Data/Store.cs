@@ -224,8 +224,8 @@ namespace Valraria.Data
         public ActionPlanAccess CreateActionPlanAccess(string sLoginString) { return new ActionPlanAccess(); }
         public AppointmentAccess CreateAppointmentAccess(string sLoginString) { return new AppointmentAccess(); }
         public CampaignAccess CreateCampaignAccess(string sLoginString) { return new CampaignAccess(); }
-        public CSCaseAccess CreateCSCaseAccess(string sLoginString) { return new CSCaseAccess(); }
-        public CurrencyAccess CreateCurrencyAccess(string loginString) { return new CurrencyAccess(); }
+        public CSCaseAccess CreateCSCaseAccess(string sLoginString) { return new CSCaseAccess(Store.GetLogin(sLoginString)); }
+        public CurrencyAccess CreateCurrencyAccess(string loginString) { return new CurrencyAccess(Store.GetLogin(loginString)); }
         public CustomizationAccess CreateCustomizationAccess(string loginString) { return new CustomizationAccess(); }
         public UdfAccess CreateDetailFieldAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Detail"); }
         public DocumentAccess CreateDocumentAccess(string loginString) { return new DocumentAccess(Store.GetLogin(loginString)); }
@@ -233,7 +233,7 @@ namespace Valraria.Data
         public FavoriteListAccess CreateFavoriteListAccess(string loginString) { Store.GetLogin(loginString); return new FavoriteListAccess(); }
         public MandatoryFieldsAccess CreateMandatoryFieldsAccess(string loginString) { return new MandatoryFieldsAccess(); }
         public NoteAccess CreateNoteAccess(string loginStr) { return new NoteAccess(Store.GetLogin(loginStr)); }
-        public OpportunityAccess CreateOpportunityAccess(string sLoginString) { return new OpportunityAccess(); }
+        public OpportunityAccess CreateOpportunityAccess(string sLoginString) { return new OpportunityAccess(Store.GetLogin(sLoginString)); }
         public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { Store.GetLogin(loginString); return new SearchCatalogAccess(); }
         public TaskAccess CreateTaskAccess(string sLoginString) { return new TaskAccess(); }
         public UdfAccess CreateUdfAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Plain"); }
@@ -432,13 +432,14 @@ namespace Valraria.Data
 
         public bool PopulateFieldLabels { get; set; }
 
-        // The options of the list with that id (OptionList elements of the data file)
+        // The options of the list with that id (OptionList elements of the data file); an option with a ListType is
+        // one of that type's list only
         public OptionList ReadList(int optionListId, string arg1, string arg2, int listType)
         {
             OptionList list = new OptionList();
             XmlElement e = Store.Elements("OptionList").FirstOrDefault(x => x.GetAttribute("Id") == optionListId.ToString());
             if (e != null)
-                list.AddRange(e.SelectNodes("Option").Cast<XmlElement>().Select(o => new Option
+                list.AddRange(e.SelectNodes("Option").Cast<XmlElement>().Where(o => !o.HasAttribute("ListType") || o.GetAttribute("ListType") == listType.ToString()).Select(o => new Option
                 {
                     FieldValue = o.GetAttribute("Value"),
                     DisplayValue = o.HasAttribute("Display") ? o.GetAttribute("Display") : o.GetAttribute("Value"),
