@@ -276,12 +276,12 @@ namespace MaxMobileDataService
                 String csWhere = MxSearchString.MakeOR(orKeys);
                 AbEntryAccess abAccess = abm.CreateAbEntryAccess(sLoginString);
                 abAccess.PopulateFieldLabels = false;
-                // Requests the three fields with option list ids 58850 to 58852. The e-mail loop
-                // below finds the addresses by these same ids.
+                // Requests the three e-mail fields (option list ids 58850, 58852 and 58853). The e-mail
+                // loop below finds the addresses by these same ids.
                 ArrayList requestedFields = new ArrayList();
                 requestedFields.Add(58850);
-                requestedFields.Add(58851);
                 requestedFields.Add(58852);
+                requestedFields.Add(58853);
                 AbEntryList abList = abAccess.ReadListFull(csWhere, requestedFields, 0);
                 foreach (AbEntry e in abList)
                 {
@@ -461,12 +461,12 @@ namespace MaxMobileDataService
                                 emailValue = mf.ToFriendlyString();
                                 descValue = entry.EmailAddress1Description.Value;
                             }
-                            else if (mf.OptionListId == 58851)
+                            else if (mf.OptionListId == 58852)
                             {
                                 emailValue = mf.ToFriendlyString();
                                 descValue = entry.EmailAddress2Description.Value;
                             }
-                            else if (mf.OptionListId == 58852)
+                            else if (mf.OptionListId == 58853)
                             {
                                 emailValue = mf.ToFriendlyString();
                                 descValue = entry.EmailAddress3Description.Value;

@@ -91,9 +91,9 @@ namespace Valraria.Data
         public MxAbObject()
         {
             FieldList = new List<MxField>();
-            foreach (PropertyInfo property in GetType().GetProperties().Where(p => p.CanWrite && p.GetValue(this) == null))
+            foreach (PropertyInfo property in GetType().GetProperties().Where(p => p.CanWrite && (typeof(MxField).IsAssignableFrom(p.PropertyType) || p.PropertyType == typeof(Address)) && p.GetValue(this) == null))
             {
-                if (typeof(MxField).IsAssignableFrom(property.PropertyType) && !property.PropertyType.IsAbstract)
+                if (typeof(MxField).IsAssignableFrom(property.PropertyType))
                 {
                     MxField field = (MxField)Activator.CreateInstance(property.PropertyType);
                     field.FieldName = property.Name;
@@ -721,8 +721,25 @@ namespace Valraria.Data
             Udf.Definitions(null, "AbEntry").First(d => d.TypeId == 59900);
         }
 
-        public string GetBestEmailAddress(object value, bool arg1, bool arg2) { throw new NotImplementedException(); }
-        public System.Collections.Hashtable GetDependencies(string productsKey, object key) { throw new NotImplementedException(); }
+        // The entry's first e-mail address (e-mail 1, 2 or 3)
+        public string GetBestEmailAddress(object key, bool arg1, bool arg2)
+        {
+            return new[] { 58850, 58852, 58853 }.Select(id => Udf.Value(Convert.ToString(key), id)).FirstOrDefault(v => v.Length > 0) ?? "";
+        }
+
+        // For each item of a master field, the items of the dependent field it allows (UdfDependency elements)
+        public System.Collections.Hashtable GetDependencies(string masterKey, object dependentKey)
+        {
+            System.Collections.Hashtable dependencies = new System.Collections.Hashtable();
+            UdfDefinition dependent = Udf.Definitions(null, null).FirstOrDefault(d => d.Key == Convert.ToString(dependentKey));
+            foreach (XmlElement e in Store.Elements("UdfDependency").Where(e => e.GetAttribute("Master") == masterKey && dependent != null && e.GetAttribute("Dependent") == dependent.Key))
+            {
+                OptionList items = new OptionList();
+                items.AddRange(dependent.Items.Where(o => e.GetAttribute("Items").Split(' ').Contains(o.FieldValue)));
+                dependencies[int.Parse(e.GetAttribute("MasterItem"))] = items;
+            }
+            return dependencies;
+        }
         // Marks the definitions that lie in an inactive folder (their Folder is one of the InactiveFolder elements)
         public void PropagateInactiveFolders(UdfDefinitionList udfDefinitionList)
         {

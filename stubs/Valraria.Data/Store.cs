@@ -222,7 +222,7 @@ namespace Valraria.Data
         public ResourceAccess CreateResourceAccess(string loginString) { Store.GetLogin(loginString); return new ResourceAccess(); }
         public AbEntryAccess CreateAbEntryAccess(string sLoginString) { return new AbEntryAccess(Store.GetLogin(sLoginString)); }
         public ActionPlanAccess CreateActionPlanAccess(string sLoginString) { return new ActionPlanAccess(); }
-        public AppointmentAccess CreateAppointmentAccess(string sLoginString) { return new AppointmentAccess(); }
+        public AppointmentAccess CreateAppointmentAccess(string sLoginString) { return new AppointmentAccess(Store.GetLogin(sLoginString)); }
         public CampaignAccess CreateCampaignAccess(string sLoginString) { return new CampaignAccess(); }
         public CSCaseAccess CreateCSCaseAccess(string sLoginString) { return new CSCaseAccess(Store.GetLogin(sLoginString)); }
         public CurrencyAccess CreateCurrencyAccess(string loginString) { return new CurrencyAccess(Store.GetLogin(loginString)); }
@@ -235,7 +235,7 @@ namespace Valraria.Data
         public NoteAccess CreateNoteAccess(string loginStr) { return new NoteAccess(Store.GetLogin(loginStr)); }
         public OpportunityAccess CreateOpportunityAccess(string sLoginString) { return new OpportunityAccess(Store.GetLogin(sLoginString)); }
         public SearchCatalogAccess CreateSearchCatalogAccess(string loginString) { Store.GetLogin(loginString); return new SearchCatalogAccess(); }
-        public TaskAccess CreateTaskAccess(string sLoginString) { return new TaskAccess(); }
+        public TaskAccess CreateTaskAccess(string sLoginString) { return new TaskAccess(Store.GetLogin(sLoginString)); }
         public UdfAccess CreateUdfAccess(string loginString) { return new UdfAccess(Store.GetLogin(loginString), "Plain"); }
     }
 
@@ -373,10 +373,11 @@ namespace Valraria.Data
             return login.AddressBook.Element.GetAttribute("CorporateCurrencyKey");
         }
 
-        public System.Data.DataTable ReadAlarmByKey(object arg0, string singleKey) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadAlarms(object arg0, string searchUntilDate) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadNotifications(object arg0) { throw new NotImplementedException(); }
-        public System.Data.DataTable ReadNotificationsByKey(object arg0, string singleKey) { throw new NotImplementedException(); }
+        // The alarms of the user's tasks and appointments, and the appointments other users invited the user to
+        public System.Data.DataTable ReadAlarmByKey(object userKey, string singleKey) { return Activities.Alarms((string)userKey, DateTime.MaxValue, singleKey); }
+        public System.Data.DataTable ReadAlarms(object userKey, string searchUntilDate) { return Activities.Alarms((string)userKey, Activities.Date(searchUntilDate), null); }
+        public System.Data.DataTable ReadNotifications(object userKey) { return Activities.Notifications((string)userKey, null); }
+        public System.Data.DataTable ReadNotificationsByKey(object userKey, string singleKey) { return Activities.Notifications((string)userKey, singleKey); }
     }
 
     public class Group

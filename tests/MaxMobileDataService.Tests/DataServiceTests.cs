@@ -37,13 +37,13 @@ namespace MaxMobileDataService.Tests
         }
 
         // A session made as MaxAuthenticate makes it after its licence check
-        internal static string SignedIn(string abKey, string user, string password)
+        internal static string SignedIn(string abKey, string user, string password, double timeOffset = 0.0)
         {
             Session session = SessionManager.instance.getNewSession();
             var master = new AddressBookMaster(abKey);
             session["SYS_AddressBookMaster"] = master;
             session["SYS_LoginString"] = master.LoginMaxMobile(user, password);
-            session["SYS_TimeOffset"] = 0.0;
+            session["SYS_TimeOffset"] = timeOffset;
             return session.SessionID;
         }
 
