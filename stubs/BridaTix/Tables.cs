@@ -154,11 +154,14 @@ namespace BridaTix
     // Config values are Config rows: Section, Key, Value
     public class Config : Table
     {
+        public string Key { get { return Get<string>(); } set { Set(value); } }
+        public string Value { get { return Get<string>(); } set { Set(value); } }
+
         public void GetConfigValueInt(string sSection, string sSubSection, string sKey, string sDefault, out int nValue)
         {
             Clear();
-            Set(sKey, "Key");
-            if (!Select(1) || !int.TryParse(Get<string>("Value"), out nValue))
+            Key = sKey;
+            if (!Select(1) || !int.TryParse(Value, out nValue))
                 nValue = int.TryParse(sDefault, out nValue) ? nValue : 0;
         }
     }

@@ -1,4 +1,5 @@
-// Stand-in for the maker's sync engine (the MeciSyncLib COM component), which can't be had here: a plain engine that copies the table's rows from the source file to the target file and keeps a lock per device.
+// Stand-in for the maker's sync engine (the MeciSyncLib COM component), which can't be had here: a plain engine that copies the table's rows from the source file to the target file,
+// stores the documents' bodies (FileData, in hex) in the Letters table, and keeps a lock per device.
 using System;
 using System.Collections.Generic;
 using System.Xml;
@@ -33,9 +34,16 @@ namespace Interop.MeciSyncLib
             int rows = 0;
             foreach (XmlNode table in source.DocumentElement.ChildNodes)
             {
-                if (String.Compare(table.Name, sTable, true) != 0)
+                if (String.Compare(table.Name, sTable.Replace(' ', '_'), true) != 0)
                     continue;
-                root.AppendChild(target.ImportNode(table, true));
+                XmlNode copy = root.AppendChild(target.ImportNode(table, false));
+                // The second pass of a table with parent records (Parent=2) is for the optional records, which this engine has none of
+                if (sCriteria.Contains("Parent=2;"))
+                    continue;
+                foreach (XmlNode row in table.ChildNodes)
+                    copy.AppendChild(target.ImportNode(row, true));
+                foreach (XmlElement body in ((XmlElement)copy).GetElementsByTagName("FileData"))
+                    body.SetAttribute("BodyRefId", StoreDocument(body));
                 rows += table.ChildNodes.Count;
             }
             target.Save(files[1]);
@@ -44,6 +52,27 @@ namespace Interop.MeciSyncLib
             nMaxUpdated = nMaxDeleted = nMaxFailed = nMaxFailedBySecurity = 0;
             nWebInserted = nWebUpdated = nWebDeleted = nWebFailed = nWebFailedBySecurity = 0;
             sReason = "";
+        }
+
+        // Stores a document's body in a new Letters row and answers the row's id, [machine/sequence]; the body leaves the answer
+        private static string StoreDocument(XmlElement body)
+        {
+            string hex = body.InnerText.Trim();
+            byte[] bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+                bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            BridaTix.Letters letters = new BridaTix.Letters();
+            int last = 0;
+            for (bool found = letters.Select(); found; found = letters.GetNext())
+                last = Math.Max(last, letters.Record_Id);
+            letters.Clear();
+            letters.Data_Machine_Id = 1;
+            letters.Sequence_Number = last + 1;
+            letters.Record_Id = last + 1;
+            letters.TextCol = bytes;
+            letters.Insert();
+            body.InnerText = "";
+            return "[1/" + (last + 1) + "]";
         }
 
         public void ResetExternalDb(string sMaxDatabase, string sMaxUserId, string sMaxPassword, string sSourceConnector, string sTargetConnector,

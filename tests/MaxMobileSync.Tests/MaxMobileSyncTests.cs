@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Xunit;
@@ -122,6 +123,26 @@ namespace BridaTixSite.Tests
             Assert.Equal("", Value(Soap("GetProperty", device + "<sName>security</sName>"), "GetPropertyResult"));
             Assert.Equal("", Value(Soap("LastRequestedTable", device), "LastRequestedTableResult"));
             Assert.Equal("eNotAuthenticated", Value(Soap("LastError", device), "LastErrorResult"));
+
+            // each job refuses it, and says why
+            var calls = new[]
+            {
+                new[] { "Synchronize", "<DataXml></DataXml><bNeedRefresh>false</bNeedRefresh><bFinal>true</bFinal><nMaxRowCount>0</nMaxRowCount>", "false" },
+                new[] { "SynchronizeAsync", "<DataXml></DataXml><bNeedRefresh>false</bNeedRefresh>", "false" },
+                new[] { "GetNextDataChunk", "<sNextDataChunkId>x</sNextDataChunkId>", "false" },
+                new[] { "TableStatus", "<sTable>Notes</sTable><nMaxRowCount>0</nMaxRowCount>", "eMeciUnknown" },
+                new[] { "Commit", "<DataXML></DataXML><bFinal>true</bFinal>", "false" },
+                new[] { "DocumentUpload", "<nDocumentId>1</nDocumentId><DocumentBody>AQI=</DocumentBody>", "false" },
+                new[] { "DocumentDownload", "<nDocumentId>1</nDocumentId><nPosition>0</nPosition><nSize>10</nSize>", "false" },
+            };
+            foreach (string[] call in calls)
+            {
+                Assert.Equal(call[2], Value(Soap(call[0], device + call[1]), call[0] + "Result"));
+                Assert.Equal("eNotAuthenticated", Value(Soap("LastError", device), "LastErrorResult"));
+            }
+            string id = Regex.Match(device, ">(.*)<").Groups[1].Value;
+            Assert.Equal("eNotAuthenticated", SiteServer.Send(WebRequest.Create(SiteServer.Site + "FeatureConfig.ashx?DeviceId=" + id)));
+            Assert.Equal("eNotAuthenticated", SiteServer.Send(WebRequest.Create(SiteServer.Site + "InterfaceCustomization.ashx?DeviceId=" + id + "&Type=MaxMobile-BlackBerry")));
         }
     }
 
