@@ -49,19 +49,6 @@ namespace Valraria.Data
     {
         internal static readonly List<Record> Tasks = new List<Record>();
         internal static readonly List<Record> Appointments = new List<Record>();
-        private static bool seeded;
-
-        internal static List<Record> Seeded(List<Record> records)
-        {
-            lock (Tasks)
-                if (!seeded)
-                {
-                    seeded = true;
-                    Tasks.AddRange(Store.Elements("Task").Select(Record.FromElement));
-                    Appointments.AddRange(Store.Elements("Appointment").Select(Record.FromElement));
-                }
-            return records;
-        }
 
         internal static DateTime Date(string value)
         {
@@ -98,7 +85,8 @@ namespace Valraria.Data
             DataTable table = new DataTable();
             foreach (string column in new[] { "Type", "Key", "Text", "AlertFlag", "LeadTime", "SnoozeEndTime", "ScheduledTime", "FinishTime", "ConcerningKeys" })
                 table.Columns.Add(column);
-            lock (Seeded(Tasks))
+            lock (Record.Seeded(Tasks, "Task"))
+            lock (Record.Seeded(Appointments, "Appointment"))
             {
                 foreach (Record r in Tasks.Where(t => t["Owner"] == userKey && t["Alarm"] == "1" && t["Completed"] != "1"))
                     AddAlarm(table, 0, r, Date(r["DateTime"]), Date(r["DateTime"]), until, key);
@@ -122,7 +110,7 @@ namespace Valraria.Data
             DataTable table = new DataTable();
             foreach (string column in new[] { "Key", "Text", "ScheduledTime", "FinishTime", "Response", "Creator", "WithAbEntryKeys" })
                 table.Columns.Add(column);
-            lock (Seeded(Appointments))
+            lock (Record.Seeded(Appointments, "Appointment"))
                 foreach (Record r in Appointments.Where(a => List(a, "Users").Contains(userKey) && a["Creator"] != userKey && (key == null || a.Key == key)))
                     table.Rows.Add(r.Key, r["Text"], r["DateTime"], Text(Date(r["DateTime"]).AddMinutes(int.Parse("0" + r["DurationMinutes"]))), r["Rsvp"].Length == 0 ? "0" : r["Rsvp"],
                         r["Creator"], String.Join("|", List(r, "AbEntryKeys")));
@@ -182,7 +170,7 @@ namespace Valraria.Data
         public TaskList ReadList(string searchString, int maxRecords)
         {
             TaskList list = new TaskList();
-            lock (Activities.Seeded(Activities.Tasks))
+            lock (Record.Seeded(Activities.Tasks, "Task"))
                 list.AddRange(Activities.Tasks.Where(r => MxSearchString.Matches(searchString, Activities.Fields(r))).Take(maxRecords > 0 ? maxRecords : int.MaxValue).Select(r =>
                 {
                     Task t = new Task { Key = r.Key };
@@ -198,7 +186,7 @@ namespace Valraria.Data
             if (aTask.Owner.Value.Length == 0)
                 aTask.Owner.Value = login.User.Key;
             Record record = new Record { ParentKey = aTask.ParentKey.Value };
-            lock (Activities.Seeded(Activities.Tasks))
+            lock (Record.Seeded(Activities.Tasks, "Task"))
             {
                 aTask.Key = record.Key = "Task:" + (++Store.LastId);
                 record.Write(aTask);
@@ -208,13 +196,13 @@ namespace Valraria.Data
 
         public void Update(Task aTask)
         {
-            lock (Activities.Seeded(Activities.Tasks))
+            lock (Record.Seeded(Activities.Tasks, "Task"))
                 Activities.Find(Activities.Tasks, aTask.Key).Write(aTask);
         }
 
         public void Delete(string sKey)
         {
-            lock (Activities.Seeded(Activities.Tasks))
+            lock (Record.Seeded(Activities.Tasks, "Task"))
                 Activities.Tasks.RemoveAll(r => r.Key == sKey);
         }
     }
@@ -336,7 +324,7 @@ namespace Valraria.Data
             if (endDate.Length > 0 && to.TimeOfDay == TimeSpan.Zero)
                 to = to.AddDays(1);
             AppointmentList list = new AppointmentList();
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 list.AddRange(Activities.Appointments.Select(ToAppointment).Where(a => (appKey.Length == 0 || a.Key == appKey)
                     && (ownerKey.Length == 0 || a.Users.Any(u => u.Key == ownerKey))
                     && (parentKey.Length == 0 || a.ParentKey.Value == parentKey || a.AbEntryKeys.Contains(parentKey))
@@ -350,7 +338,7 @@ namespace Valraria.Data
             appointment.OwnerId.Value = login.User.UserId.Value;
             Record record = new Record();
             record.Values["Creator"] = login.User.Key;
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
             {
                 appointment.Key = record.Key = "Appointment:" + (++Store.LastId);
                 Write(record, appointment);
@@ -360,31 +348,31 @@ namespace Valraria.Data
 
         public void Update(Appointment appointment, bool bNotify, bool arg2)
         {
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 Write(Activities.Find(Activities.Appointments, appointment.Key), appointment);
         }
 
         public void Delete(string sKey, bool bUseNotification, bool arg2)
         {
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 Activities.Appointments.RemoveAll(r => r.Key == sKey);
         }
 
         public string GetDescription(object key)
         {
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 return Activities.Appointments.Where(r => r.Key == (string)key).Select(r => r["Description"]).FirstOrDefault() ?? "";
         }
 
         public void SetDescription(object key, string sDescription, bool arg2)
         {
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 Activities.Find(Activities.Appointments, (string)key).Values["Description"] = sDescription;
         }
 
         public void TurnOffAlarm(ArrayList alarmList)
         {
-            lock (Activities.Seeded(Activities.Appointments))
+            lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 foreach (Record r in Activities.Appointments.Where(a => alarmList.Contains(a.Key)))
                     r.Values["Alarm"] = "0";
         }

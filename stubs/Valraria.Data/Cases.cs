@@ -15,18 +15,28 @@ namespace Valraria.Data
     {
         internal static readonly List<Record> Cases = new List<Record>();
         internal static readonly List<Record> Opportunities = new List<Record>();
-        private static bool seeded;
 
-        internal static List<Record> Seeded(List<Record> records)
+        // The records (not the default entries) that match the search string, at most maximumEntries (0: all), each
+        // made into its object with the values of the user-defined fields of those type ids
+        internal static IEnumerable<T> Read<T>(List<Record> records, string element, string search, ArrayList ids, int maximumEntries, Func<Record, T> make) where T : MxAbObject
         {
-            lock (Cases)
-                if (!seeded)
-                {
-                    seeded = true;
-                    Cases.AddRange(Store.Elements("CSCase").Select(Record.FromElement));
-                    Opportunities.AddRange(Store.Elements("Opportunity").Select(Record.FromElement));
-                }
-            return records;
+            List<Record> found;
+            lock (Record.Seeded(records, element))
+                found = records.Where(r => !r.Key.StartsWith("Default") && MxSearchString.Matches(search, Fields(r))).Take(maximumEntries > 0 ? maximumEntries : int.MaxValue).ToList();
+            List<T> list = found.Select(make).ToList();
+            for (int i = 0; i < list.Count; i++)
+                list[i].FieldList.AddRange(Udf.Fields(found[i].Key, ids));
+            return list;
+        }
+
+        // The object of a record, with its names, labels and mandatory fields
+        internal static T Make<T>(T o, Record r, Action<string> setKey) where T : MxAbObject
+        {
+            setKey(r.Key);
+            r.Read(o);
+            o.SetFieldLabels("");
+            o.CheckMandatoryFields();
+            return o;
         }
 
         internal static string Now()
@@ -204,11 +214,7 @@ namespace Valraria.Data
         private static CSCase ToCase(Record r)
         {
             CSCase c = r.Key.StartsWith("DefaultCSCaseEntry:") ? new DefaultCSCaseEntry() : new CSCase(r.ParentKey);
-            c.Key = r.Key;
-            r.Read(c);
-            c.SetNames();
-            c.SetFieldLabels("");
-            c.CheckMandatoryFields();
+            Records.Make(c, r, key => c.Key = key).SetNames();
             return c;
         }
 
@@ -217,12 +223,7 @@ namespace Valraria.Data
         public CSCaseList ReadListFull(string search, ArrayList ids, int maximumEntries)
         {
             CSCaseList list = new CSCaseList();
-            List<Record> cases = Records.Seeded(Records.Cases);
-            lock (cases)
-                list.AddRange(cases.Where(r => !r.Key.StartsWith("Default") && MxSearchString.Matches(search, Records.Fields(r)))
-                    .Take(maximumEntries > 0 ? maximumEntries : int.MaxValue).Select(ToCase).ToList());
-            foreach (CSCase c in list)
-                c.FieldList.AddRange(Udf.Fields(c.Key, ids));
+            list.AddRange(Records.Read(Records.Cases, "CSCase", search, ids, maximumEntries, ToCase));
             return list;
         }
 
@@ -234,7 +235,7 @@ namespace Valraria.Data
                 c.CaseOwner.Value = login.User.Key;
             if (c.Status.Value == 0)
                 c.Status.Value = GetCSCaseDefaultStatus();
-            Records.Add(Records.Seeded(Records.Cases), c, "CSCase", c.ParentKey, key =>
+            Records.Add(Record.Seeded(Records.Cases, "CSCase"), c, "CSCase", c.ParentKey, key =>
             {
                 c.Key = key;
                 c.CaseNumber.Value = "CS" + key.Substring(key.IndexOf(':') + 1);
@@ -323,7 +324,7 @@ namespace Valraria.Data
         public DefaultCSCaseEntry ReadDefaultCSCaseEntry(object userKey)
         {
             string key = "DefaultCSCaseEntry:" + userKey;
-            lock (Records.Seeded(Records.Cases))
+            lock (Record.Seeded(Records.Cases, "CSCase"))
             {
                 Record r = Records.Cases.FirstOrDefault(x => x.Key == key);
                 if (r != null)
@@ -338,7 +339,7 @@ namespace Valraria.Data
         public void SetDefaultCSCaseEntry(DefaultCSCaseEntry entry, object userKey)
         {
             entry.Key = "DefaultCSCaseEntry:" + userKey;
-            lock (Records.Seeded(Records.Cases))
+            lock (Record.Seeded(Records.Cases, "CSCase"))
             {
                 Records.Cases.RemoveAll(r => r.Key == entry.Key);
                 Record record = new Record { Key = entry.Key };
@@ -430,11 +431,7 @@ namespace Valraria.Data
         private static Opportunity ToOpportunity(Record r)
         {
             Opportunity o = r.Key.StartsWith("DefaultOpportunityEntry:") ? new DefaultOpportunityEntry() : new Opportunity(r.ParentKey);
-            o.Key = r.Key;
-            r.Read(o);
-            o.SetNames();
-            o.SetFieldLabels("");
-            o.CheckMandatoryFields();
+            Records.Make(o, r, key => o.Key = key).SetNames();
             return o;
         }
 
@@ -443,12 +440,7 @@ namespace Valraria.Data
         public OpportunityList ReadListFull(string sSearchString, ArrayList systemFieldsTypeIds, int maximumEntries)
         {
             OpportunityList list = new OpportunityList();
-            List<Record> opportunities = Records.Seeded(Records.Opportunities);
-            lock (opportunities)
-                list.AddRange(opportunities.Where(r => !r.Key.StartsWith("Default") && MxSearchString.Matches(sSearchString, Records.Fields(r)))
-                    .Take(maximumEntries > 0 ? maximumEntries : int.MaxValue).Select(ToOpportunity).ToList());
-            foreach (Opportunity o in list)
-                o.FieldList.AddRange(Udf.Fields(o.Key, systemFieldsTypeIds));
+            list.AddRange(Records.Read(Records.Opportunities, "Opportunity", sSearchString, systemFieldsTypeIds, maximumEntries, ToOpportunity));
             return list;
         }
 
@@ -458,7 +450,7 @@ namespace Valraria.Data
             o.CreationDate.Value = Records.Now();
             if (o.TeamLeader.Value.Length == 0)
                 o.TeamLeader.Value = login.User.Key;
-            Records.Add(Records.Seeded(Records.Opportunities), o, "Opportunity", o.ParentKey, key => o.Key = key);
+            Records.Add(Record.Seeded(Records.Opportunities, "Opportunity"), o, "Opportunity", o.ParentKey, key => o.Key = key);
         }
 
         public void Update(Opportunity o)
@@ -478,8 +470,8 @@ namespace Valraria.Data
 
         public void RefreshMandatoryFieldProperty(Opportunity o) { o.CheckMandatoryFields(); }
 
-        public AbEntryList ReadFullCompetitorList(object key, ref Hashtable foundList) { return Records.Entries(Records.Seeded(Records.Opportunities), key, "Competitors"); }
-        public AbEntryList ReadFullPartnerList(object key, ref Hashtable foundList) { return Records.Entries(Records.Seeded(Records.Opportunities), key, "Partners"); }
+        public AbEntryList ReadFullCompetitorList(object key, ref Hashtable foundList) { return Records.Entries(Record.Seeded(Records.Opportunities, "Opportunity"), key, "Competitors"); }
+        public AbEntryList ReadFullPartnerList(object key, ref Hashtable foundList) { return Records.Entries(Record.Seeded(Records.Opportunities, "Opportunity"), key, "Partners"); }
         public void AddCompetitorLink(Opportunity o, AbEntry ab, bool arg2, string competition) { Records.Link(Records.Opportunities, o.Key, "Competitors", ab.Key); }
         public void AddPartnerLink(Opportunity o, AbEntry ab, bool arg2, string competition) { Records.Link(Records.Opportunities, o.Key, "Partners", ab.Key); }
 
@@ -492,7 +484,7 @@ namespace Valraria.Data
         // Whether the opportunity's strategy has been scheduled (its Scheduled value)
         public bool ReadIsOpportunityScheduled(object key)
         {
-            lock (Records.Seeded(Records.Opportunities))
+            lock (Record.Seeded(Records.Opportunities, "Opportunity"))
                 return Records.Opportunities.Any(r => r.Key == (string)key && r["Scheduled"] == "true");
         }
 
@@ -507,7 +499,7 @@ namespace Valraria.Data
         {
             string key = "DefaultOpportunityEntry:" + userKey;
             Record r;
-            lock (Records.Seeded(Records.Opportunities))
+            lock (Record.Seeded(Records.Opportunities, "Opportunity"))
             {
                 r = Records.Opportunities.FirstOrDefault(x => x.Key == key);
                 if (r == null)
@@ -524,7 +516,7 @@ namespace Valraria.Data
         public void SetDefaultOpportunityEntry(DefaultOpportunityEntry entry, object userKey)
         {
             entry.Key = "DefaultOpportunityEntry:" + userKey;
-            lock (Records.Seeded(Records.Opportunities))
+            lock (Record.Seeded(Records.Opportunities, "Opportunity"))
                 Records.Find(Records.Opportunities, entry.Key).Write(entry);
         }
     }

@@ -50,6 +50,18 @@ namespace Valraria.Data
             return name == "KEY" ? Key : name == "Key" ? ParentKey : Values.ContainsKey(name) ? this[name] : null;
         }
 
+        private static readonly HashSet<List<Record>> seeded = new HashSet<List<Record>>();
+
+        // The records of a list, seeded on first use from the data file's elements of that name
+        internal static List<Record> Seeded(List<Record> records, string element)
+        {
+            lock (seeded)
+                if (seeded.Add(records))
+                    lock (records)
+                        records.AddRange(Store.Elements(element).Select(FromElement));
+            return records;
+        }
+
         // The records of a list that match the search string, at most maximumEntries (0: all)
         internal static List<Record> Find(List<Record> records, string searchString, int maximumEntries)
         {
@@ -87,20 +99,12 @@ namespace Valraria.Data
 
     public class NoteAccess
     {
-        private static readonly object seedLock = new object();
-        private static bool seeded;
         private readonly Login login;
 
         internal NoteAccess(Login login)
         {
             this.login = login;
-            lock (seedLock)
-                if (!seeded)
-                {
-                    seeded = true;
-                    lock (Store.Notes)
-                        Store.Notes.AddRange(Store.Elements("Note").Select(Record.FromElement));
-                }
+            Record.Seeded(Store.Notes, "Note");
         }
 
         public bool PopulateFieldLabels { get; set; }
@@ -225,20 +229,12 @@ namespace Valraria.Data
 
     public class DocumentAccess
     {
-        private static readonly object seedLock = new object();
-        private static bool seeded;
         private readonly Login login;
 
         internal DocumentAccess(Login login)
         {
             this.login = login;
-            lock (seedLock)
-                if (!seeded)
-                {
-                    seeded = true;
-                    lock (Store.Documents)
-                        Store.Documents.AddRange(Store.Elements("Document").Select(Record.FromElement));
-                }
+            Record.Seeded(Store.Documents, "Document");
         }
 
         public bool PopulateFieldLabels { get; set; }

@@ -1,6 +1,6 @@
 using System;
-using System.Text.RegularExpressions;
 using Xunit;
+using static MaxMobileDataService.Tests.DataServiceTests;
 
 namespace MaxMobileDataService.Tests
 {
@@ -8,21 +8,6 @@ namespace MaxMobileDataService.Tests
     // on 2026-12-21 10:00-11:00 (MASTER, Cafeteria); tests create theirs on other days and change only those
     public class ActivityTests
     {
-        static string Batch(string session, string requests)
-        {
-            return DataServiceTests.Answer("{\"SessionID\":\"" + session + "\",\"Requests\":[" + requests + "]}");
-        }
-
-        static string Master()
-        {
-            return DataServiceTests.SignedIn("AB:Sales", "MASTER", "master");
-        }
-
-        static string Key(string answer)
-        {
-            return Regex.Match(answer, "\"Data\":\\[\"([^\"]+)\"").Groups[1].Value;
-        }
-
         // Milliseconds since 1970 (UTC), as the mobile client sends and gets dates
         static string Ms(int year, int month, int day, int hour, int minute = 0)
         {
@@ -109,7 +94,7 @@ namespace MaxMobileDataService.Tests
         public void MonthlyDaysFollowTheUsersTimeOffset()
         {
             // the 10:00 appointment on the 21st is on the 22nd for a user 16 hours ahead: noon there, in UTC
-            string ahead = DataServiceTests.SignedIn("AB:Sales", "MASTER", "master", 16.0);
+            string ahead = SignedIn("AB:Sales", "MASTER", "master", 16.0);
             string answer = Batch(ahead, "{\"Type\":\"MonthlyAppointments\",\"StartDate\":\"2026-12-21\",\"EndDate\":\"2026-12-21\"}");
             Assert.Contains(Ms(2026, 12, 21, 20), answer);
             Assert.DoesNotContain(Ms(2026, 12, 21, 12), answer);

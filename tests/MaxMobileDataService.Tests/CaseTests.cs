@@ -1,5 +1,5 @@
-using System.Text.RegularExpressions;
 using Xunit;
+using static MaxMobileDataService.Tests.DataServiceTests;
 
 namespace MaxMobileDataService.Tests
 {
@@ -7,21 +7,6 @@ namespace MaxMobileDataService.Tests
     // opportunities take the default opportunity's competitor Globex; tests change only what they create
     public class CaseTests
     {
-        static string Batch(string session, string requests)
-        {
-            return DataServiceTests.Answer("{\"SessionID\":\"" + session + "\",\"Requests\":[" + requests + "]}");
-        }
-
-        static string Master()
-        {
-            return DataServiceTests.SignedIn("AB:Sales", "MASTER", "master");
-        }
-
-        static string Key(string answer)
-        {
-            return Regex.Match(answer, "\"Data\":\\[\"([^\"]+)\"").Groups[1].Value;
-        }
-
         const string CaseFields = "\"Fields\":[\"Key\",\"Subject\",\"Contact_Name\",\"Status_Name\",\"Assigned_To_Name\",\"Case_Resolved_By\",\"SolutionNote\"]";
 
         [Fact]

@@ -1,5 +1,5 @@
-using System.Text.RegularExpressions;
 using Xunit;
+using static MaxMobileDataService.Tests.DataServiceTests;
 
 namespace MaxMobileDataService.Tests
 {
@@ -7,25 +7,11 @@ namespace MaxMobileDataService.Tests
     // Globex, Jane Doe); tests change only the entries they create
     public class ClientTests
     {
-        static string Batch(string session, string requests)
-        {
-            return DataServiceTests.Answer("{\"SessionID\":\"" + session + "\",\"Requests\":[" + requests + "]}");
-        }
-
-        static string Master()
-        {
-            return DataServiceTests.SignedIn("AB:Sales", "MASTER", "master");
-        }
-
         static string Search(string criteria)
         {
             return Batch(Master(), "{\"Type\":\"ClientSearch\",\"Fields\":[\"Key\",\"Name\"],\"Criteria\":{\"SearchType\":\"Basic\"," + criteria + "}}");
         }
 
-        static string Key(string answer)
-        {
-            return Regex.Match(answer, "\"Data\":\\[\"([^\"]+)\"").Groups[1].Value;
-        }
 
         [Fact]
         public void ClientSearchFindsByNamePhoneAndEmail()
@@ -84,7 +70,7 @@ namespace MaxMobileDataService.Tests
                 Batch(Master(), "{\"Type\":\"InsertClient\",\"ClientType\":\"Individual\",\"First_Name\":\"No\"}"));
             Assert.Contains("\"Error\":\"ParentKey is required when inserting a contact\"",
                 Batch(Master(), "{\"Type\":\"InsertClient\",\"ClientType\":\"Contact\",\"Last_Name\":\"Orphan\"}"));
-            string j = DataServiceTests.SignedIn("AB:Sales", "JSMITH", "smith");
+            string j = SignedIn("AB:Sales", "JSMITH", "smith");
             Assert.Contains("\"Error\":\"You do not have sufficient rights to modify this record.\"", Batch(j, "{\"Type\":\"ModifyClient\",\"Key\":\"Company:1\",\"City\":\"X\"}"));
             Assert.Contains("\"Error\":\"You do not have sufficient rights to delete this record.\"", Batch(j, "{\"Type\":\"DeleteClient\",\"Key\":\"Company:1\"}"));
             Assert.Contains("\"Data\":[[\"Company:1\",\"Acme Ltd\"]]", Search("\"City\":\"Springfield\",\"ClientType\":\"Company\""));

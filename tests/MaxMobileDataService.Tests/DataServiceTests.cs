@@ -36,6 +36,23 @@ namespace MaxMobileDataService.Tests
             return Send(json).Item2;
         }
 
+        // The answer to requests of a session's batch
+        internal static string Batch(string session, string requests)
+        {
+            return Answer("{\"SessionID\":\"" + session + "\",\"Requests\":[" + requests + "]}");
+        }
+
+        internal static string Master()
+        {
+            return SignedIn("AB:Sales", "MASTER", "master");
+        }
+
+        // The first value of an answer's Data: the key of what a request inserted
+        internal static string Key(string answer)
+        {
+            return System.Text.RegularExpressions.Regex.Match(answer, "\"Data\":\\[\"([^\"]+)\"").Groups[1].Value;
+        }
+
         // A session made as MaxAuthenticate makes it after its licence check
         internal static string SignedIn(string abKey, string user, string password, double timeOffset = 0.0)
         {

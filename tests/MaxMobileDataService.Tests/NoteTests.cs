@@ -1,33 +1,19 @@
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
+using static MaxMobileDataService.Tests.DataServiceTests;
 
 namespace MaxMobileDataService.Tests
 {
     // Notes and documents of the seeded company Acme Ltd (Company:1), which has a note and a linked document
     public class NoteTests
     {
-        static string Batch(string session, string requests)
-        {
-            return DataServiceTests.Answer("{\"SessionID\":\"" + session + "\",\"Requests\":[" + requests + "]}");
-        }
-
-        static string Master()
-        {
-            return DataServiceTests.SignedIn("AB:Sales", "MASTER", "master");
-        }
-
         // The reply's flags byte and the rest of it
         static byte[] Send(string session, string request, byte[] append = null)
         {
             return DataServiceTests.SendBytes(Encoding.UTF8.GetBytes("r={\"SessionID\":\"" + session + "\",\"Requests\":[" + request + "]}"), append);
         }
 
-        static string Key(string answer)
-        {
-            return Regex.Match(answer, "\"Data\":\\[\"([^\"]+)\"").Groups[1].Value;
-        }
 
         [Fact]
         public void AddFindModifyAndDeleteANote()

@@ -1,4 +1,5 @@
 using Xunit;
+using static MaxMobileDataService.Tests.DataServiceTests;
 
 namespace MaxMobileDataService.Tests
 {
@@ -6,16 +7,6 @@ namespace MaxMobileDataService.Tests
     // saved searches and favourite lists; values are changed on Globex (Company:3) only, the filter is set for JSMITH only
     public class UdfTests
     {
-        static string Batch(string session, string requests)
-        {
-            return DataServiceTests.Answer("{\"SessionID\":\"" + session + "\",\"Requests\":[" + requests + "]}");
-        }
-
-        static string Master()
-        {
-            return DataServiceTests.SignedIn("AB:Sales", "MASTER", "master");
-        }
-
         const string ValueFields = "\"Fields\":[\"Type_Id\",\"Description\",\"Type\",\"Style\",\"ReadOnly\",\"Value\"]";
 
         [Fact]
@@ -35,13 +26,13 @@ namespace MaxMobileDataService.Tests
             Assert.Equal("{\"Responses\":[{\"Type\":\"UdfItems\",\"Items\":[[\"1\",\"North\"],[\"2\",\"South\"]],\"Values\":[\"1\"],\"Type_Id\":\"104\",\"Style\":\"1\"}]}",
                 Batch(Master(), "{\"Type\":\"UdfItems\",\"Key\":\"Company:1\",\"Type_Id\":\"104\"}"));
 
-            string j = DataServiceTests.SignedIn("AB:Sales", "JSMITH", "smith");
+            string j = SignedIn("AB:Sales", "JSMITH", "smith");
             Assert.Equal("{\"Responses\":[{\"Type\":\"ClientSetUdfFilter\"},{\"Type\":\"ClientUdfDefinitions\",\"Fields\":[\"Type_Id\",\"Description\"],"
                 + "\"Data\":[[\"104\",\"Region\"],[\"101\",\"Revenue\"]]}]}",
                 Batch(j, "{\"Type\":\"ClientSetUdfFilter\",\"Keys\":[\"101\",\"104\",\"999\"]},{\"Type\":\"ClientUdfDefinitions\",\"Fields\":[\"Type_Id\",\"Description\"]}"));
             // the filter is the user's setting, kept for the next session
             Assert.Contains("\"Data\":[[\"101\",\"Revenue\"],[\"104\",\"Region\"]]",
-                Batch(DataServiceTests.SignedIn("AB:Sales", "JSMITH", "smith"), "{\"Type\":\"ClientUdfList\",\"Key\":\"Company:1\",\"Fields\":[\"Type_Id\",\"Description\"]}"));
+                Batch(SignedIn("AB:Sales", "JSMITH", "smith"), "{\"Type\":\"ClientUdfList\",\"Key\":\"Company:1\",\"Fields\":[\"Type_Id\",\"Description\"]}"));
         }
 
         [Fact]
@@ -64,7 +55,7 @@ namespace MaxMobileDataService.Tests
         [Fact]
         public void UnmodifiableAndMandatoryFieldsAnswerErrors()
         {
-            string j = DataServiceTests.SignedIn("AB:Sales", "JSMITH", "smith");
+            string j = SignedIn("AB:Sales", "JSMITH", "smith");
             Assert.Equal("{\"Responses\":[{\"Type\":\"UdfItems\",\"Error\":\"You do not have enough rights to modify this field.\"}]}",
                 Batch(j, "{\"Type\":\"UdfItems\",\"Key\":\"Company:1\",\"Type_Id\":\"59900\"}"));
             // the website is mandatory for companies (the address book's mandatory field settings)

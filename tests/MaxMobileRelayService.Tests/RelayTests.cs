@@ -34,13 +34,19 @@ namespace MaxMobileRelayService.Tests
 
         public static string Post(string body, byte[] append = null)
         {
+            return Encoding.UTF8.GetString(PostBytes(body, append));
+        }
+
+        // The answer to a body and its append data (the bytes, their 4-byte length, then 0)
+        public static byte[] PostBytes(string body, byte[] append = null)
+        {
             byte[] data = Encoding.UTF8.GetBytes(body);
             if (append != null)
                 data = data.Concat(append).Concat(BitConverter.GetBytes(append.Length)).Concat(new byte[] { 0 }).ToArray();
             var content = new ByteArrayContent(data);
             content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
             using (var http = new HttpClient())
-                return http.PostAsync(RelayUrl, content).Result.Content.ReadAsStringAsync().Result;
+                return http.PostAsync(RelayUrl, content).Result.Content.ReadAsByteArrayAsync().Result;
         }
 
         public void Dispose()
@@ -70,6 +76,19 @@ namespace MaxMobileRelayService.Tests
                 + "\"Data\":[[\"Sales Team\",\"AB:Sales\",\"Sales\",\"SQL\",\"1\"],[\"Service Desk\",\"AB:Service\",\"Service\",\"SQL\",\"0\"]]}]}",
                 RelayProcess.Post("CID=acme&r={\"Requests\":[{\"Type\":\"ListAddressBooks\"}]}"));
 
+            // a document uploaded as append data comes back whole: every byte value, as the binary answer
+            Session session = SessionManager.instance.getNewSession();
+            var master = new Valraria.Data.AddressBookMaster("AB:Sales");
+            session["SYS_AddressBookMaster"] = master;
+            session["SYS_LoginString"] = master.LoginMaxMobile("MASTER", "master");
+            session["SYS_TimeOffset"] = 0.0;
+            byte[] body = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+            string inserted = RelayProcess.Post("CID=acme&r={\"SessionID\":\"" + session.SessionID + "\",\"Requests\":[{\"Type\":\"InsertDocument\",\"ParentKey\":\"Company:1\","
+                + "\"Description\":\"Relayed\",\"Base_Type\":\"bin\",\"Fields\":[\"Key\"]}]}", body);
+            string key = System.Text.RegularExpressions.Regex.Match(inserted, "Document:\\d+").Value;
+            Assert.Equal(new byte[] { 0 }.Concat(body), RelayProcess.PostBytes("CID=acme&r={\"SessionID\":\"" + session.SessionID + "\",\"Requests\":[{\"Type\":\"DocumentSearch\","
+                + "\"Download\":\"1\",\"Criteria\":{\"SearchType\":\"Basic\",\"Key\":\"" + key + "\"}}]}"));
+
             var second = new MaxMobileDataAsClient();
             var log = new StringWriter();
             TextWriter console = Console.Out;
@@ -77,14 +96,12 @@ namespace MaxMobileRelayService.Tests
             try
             {
                 second.Open("acme", RelayProcess.RegistrationUrl);
-                RelayProcess.Post("CID=acme&r={\"Requests\":[]}", Encoding.UTF8.GetBytes("file body"));
             }
             finally
             {
                 Console.SetOut(console);
             }
             Assert.Contains("Registration failed with error: IN USE", log.ToString());
-            Assert.Contains("9 bytes of binary data uploaded", log.ToString());
 
             dataService.Dispose();
             Assert.Equal("NOT FOUND", RelayProcess.Post("CID=acme&r={\"Requests\":[]}"));
