@@ -65,20 +65,6 @@ namespace Valraria.Data
             return r[name].Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        // A field for the search strings: KEY is the record's key or the key of the record it belongs to
-        internal static Func<string, string> Fields(Record r)
-        {
-            return name => name.ToUpperInvariant() == "KEY" ? r.Key + "\n" + r.ParentKey : r.Values.ContainsKey(name) ? r[name] : null;
-        }
-
-        internal static Record Find(List<Record> records, string key)
-        {
-            Record record = records.FirstOrDefault(r => r.Key == key);
-            if (record == null)
-                throw new InvalidOperationException("This record may have been deleted by another user.");
-            return record;
-        }
-
         // The table of the alarms due until a date (or of one key) of the user's tasks and appointments
         internal static DataTable Alarms(string userKey, DateTime until, string key)
         {
@@ -171,7 +157,7 @@ namespace Valraria.Data
         {
             TaskList list = new TaskList();
             lock (Record.Seeded(Activities.Tasks, "Task"))
-                list.AddRange(Activities.Tasks.Where(r => MxSearchString.Matches(searchString, Activities.Fields(r))).Take(maxRecords > 0 ? maxRecords : int.MaxValue).Select(r =>
+                list.AddRange(Activities.Tasks.Where(r => MxSearchString.Matches(searchString, r.LinkedField)).Take(maxRecords > 0 ? maxRecords : int.MaxValue).Select(r =>
                 {
                     Task t = new Task { Key = r.Key };
                     r.Read(t);
@@ -197,7 +183,7 @@ namespace Valraria.Data
         public void Update(Task aTask)
         {
             lock (Record.Seeded(Activities.Tasks, "Task"))
-                Activities.Find(Activities.Tasks, aTask.Key).Write(aTask);
+                Record.Get(Activities.Tasks, aTask.Key).Write(aTask);
         }
 
         public void Delete(string sKey)
@@ -349,7 +335,7 @@ namespace Valraria.Data
         public void Update(Appointment appointment, bool bNotify, bool arg2)
         {
             lock (Record.Seeded(Activities.Appointments, "Appointment"))
-                Write(Activities.Find(Activities.Appointments, appointment.Key), appointment);
+                Write(Record.Get(Activities.Appointments, appointment.Key), appointment);
         }
 
         public void Delete(string sKey, bool bUseNotification, bool arg2)
@@ -367,7 +353,7 @@ namespace Valraria.Data
         public void SetDescription(object key, string sDescription, bool arg2)
         {
             lock (Record.Seeded(Activities.Appointments, "Appointment"))
-                Activities.Find(Activities.Appointments, (string)key).Values["Description"] = sDescription;
+                Record.Get(Activities.Appointments, (string)key).Values["Description"] = sDescription;
         }
 
         public void TurnOffAlarm(ArrayList alarmList)

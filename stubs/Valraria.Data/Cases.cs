@@ -70,34 +70,22 @@ namespace Valraria.Data
             return Store.Users.Where(u => u.Key == userKey).Select(u => u.UserId.Value).FirstOrDefault() ?? "";
         }
 
-        // A field for the search strings: KEY is the record's key or the key of its address book entry
+        // A field for the search strings: the names of its keys and users, and its linked fields
         internal static Func<string, string> Fields(Record r)
         {
             return name =>
             {
                 switch (name.ToUpperInvariant())
                 {
-                    case "KEY": return r.Key + "\n" + r.ParentKey;
                     case "PARENTKEY": return r.ParentKey;
                     case "PARENTNAME": return EntryName(r.ParentKey);
                     case "CONTACTNAME": return EntryName(r["ContactKey"]);
                     case "ASSIGNEDTOUSERID": return UserId(r["AssignedTo"]);
                     case "CASEOWNERUSERID": return UserId(r["CaseOwner"]);
                     case "CREATEDATE": return r["CreationDate"];
-                    default: return r.Values.ContainsKey(name) ? r[name] : null;
+                    default: return r.LinkedField(name);
                 }
             };
-        }
-
-        internal static Record Find(List<Record> records, string key)
-        {
-            lock (records)
-            {
-                Record record = records.FirstOrDefault(r => r.Key == key);
-                if (record == null)
-                    throw new InvalidOperationException("This record may have been deleted by another user.");
-                return record;
-            }
         }
 
         internal static void Add(List<Record> records, MxAbObject o, string kind, string parentKey, Action<string> setKey)
@@ -128,7 +116,7 @@ namespace Valraria.Data
         {
             lock (records)
             {
-                Record record = Find(records, key);
+                Record record = Record.Get(records, key);
                 record.Values[list] = String.Join(",", record[list].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Concat(new[] { entryKey }).Distinct());
             }
         }
@@ -246,7 +234,7 @@ namespace Valraria.Data
         {
             c.LastModifyDate.Value = Records.Now();
             lock (Records.Cases)
-                Records.Find(Records.Cases, c.Key).Write(c);
+                Record.Get(Records.Cases, c.Key).Write(c);
         }
 
         public void Delete(CSCase c)
@@ -286,7 +274,7 @@ namespace Valraria.Data
         public void SetSolutionNote(CSCase c, string sSolutionNote)
         {
             lock (Records.Cases)
-                Records.Find(Records.Cases, c.Key).Values["SolutionNote"] = sSolutionNote;
+                Record.Get(Records.Cases, c.Key).Values["SolutionNote"] = sSolutionNote;
         }
 
         // The status marked as default in the case status list
@@ -457,7 +445,7 @@ namespace Valraria.Data
         {
             lock (Records.Opportunities)
             {
-                Record record = Records.Find(Records.Opportunities, o.Key);
+                Record record = Record.Get(Records.Opportunities, o.Key);
                 record.Write(o);
             }
         }
@@ -517,7 +505,7 @@ namespace Valraria.Data
         {
             entry.Key = "DefaultOpportunityEntry:" + userKey;
             lock (Record.Seeded(Records.Opportunities, "Opportunity"))
-                Records.Find(Records.Opportunities, entry.Key).Write(entry);
+                Record.Get(Records.Opportunities, entry.Key).Write(entry);
         }
     }
 

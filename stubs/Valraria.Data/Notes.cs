@@ -50,6 +50,22 @@ namespace Valraria.Data
             return name == "KEY" ? Key : name == "Key" ? ParentKey : Values.ContainsKey(name) ? this[name] : null;
         }
 
+        // A field for the search strings of tasks, appointments, cases and opportunities: KEY is the record's key or the
+        // key of the record it belongs to
+        public string LinkedField(string name)
+        {
+            return name.ToUpperInvariant() == "KEY" ? Key + "\n" + ParentKey : Values.ContainsKey(name) ? this[name] : null;
+        }
+
+        // The record of that key in a list
+        internal static Record Get(List<Record> records, string key)
+        {
+            Record record = records.FirstOrDefault(r => r.Key == key);
+            if (record == null)
+                throw new InvalidOperationException("This record may have been deleted by another user.");
+            return record;
+        }
+
         private static readonly HashSet<List<Record>> seeded = new HashSet<List<Record>>();
 
         // The records of a list, seeded on first use from the data file's elements of that name
@@ -146,10 +162,7 @@ namespace Valraria.Data
         {
             lock (Store.Notes)
             {
-                Record record = Store.Notes.FirstOrDefault(r => r.Key == preModifiedNote.Key);
-                if (record == null)
-                    throw new InvalidOperationException("This record may have been deleted by another user.");
-                record.Write(preModifiedNote);
+                Record.Get(Store.Notes, preModifiedNote.Key).Write(preModifiedNote);
             }
         }
 
@@ -253,14 +266,6 @@ namespace Valraria.Data
             return list;
         }
 
-        private static Record Find(string key)
-        {
-            Record record = Store.Documents.FirstOrDefault(r => r.Key == key);
-            if (record == null)
-                throw new InvalidOperationException("This record may have been deleted by another user.");
-            return record;
-        }
-
         // The file's name gives the document's type name (its extension); the bytes its size
         private static void SetData(Document record, string fileName, byte[] data)
         {
@@ -285,14 +290,14 @@ namespace Valraria.Data
         public void Update(Document d)
         {
             lock (Store.Documents)
-                Find(d.Key).Write(d);
+                Record.Get(Store.Documents, d.Key).Write(d);
         }
 
         public void SetData(string sKey, string fileName, byte[] uploadData)
         {
             lock (Store.Documents)
             {
-                Record stored = Find(sKey);
+                Record stored = Record.Get(Store.Documents, sKey);
                 Document d = ReadList(MxSearchString.MakeKEY(sKey))[0];
                 SetData(d, fileName, uploadData);
                 stored.Write(d);
@@ -311,7 +316,7 @@ namespace Valraria.Data
         {
             Record stored;
             lock (Store.Documents)
-                stored = Find(d.Key);
+                stored = Record.Get(Store.Documents, d.Key);
             if (stored["Linked"] == "true")
                 throw new MxLinkedDocumentException();
             if (stored["Unsupported"] == "true")

@@ -30,8 +30,7 @@ namespace Valraria.Data
                 if (MxSearchString.Matches(searchString, name => name == "KEY" ? e.GetAttribute("Key") + "\n" + e.GetAttribute("Table") : e.GetAttribute(name)))
                 {
                     SearchCatalog catalog = new SearchCatalog { Element = e, Key = e.GetAttribute("Key"), DisplayName = e.GetAttribute("Name") };
-                    foreach (MxField field in catalog.OwnFields)
-                        field.Text = e.GetAttribute(field.FieldName);
+                    Record.FromElement(e).Read(catalog);
                     list.Add(catalog);
                 }
             return list;
@@ -63,8 +62,7 @@ namespace Valraria.Data
             foreach (XmlElement e in Store.Elements("FavoriteList").Where(f => f.GetAttribute("Table") == sampleKey))
             {
                 FavoriteList favorite = new FavoriteList { Key = e.GetAttribute("Key"), DisplayName = e.GetAttribute("DisplayName") };
-                foreach (MxField field in favorite.OwnFields)
-                    field.Text = e.GetAttribute(field.FieldName);
+                Record.FromElement(e).Read(favorite);
                 list.Add(favorite);
             }
             return list;
