@@ -268,8 +268,14 @@ namespace Valraria.Data
             get { string v; return Values.TryGetValue(name, out v) ? v : ""; }
         }
 
-        // The entry built from the row
+        // The entry built from the row (under the entries' lock: other requests write the rows and add entries)
         public AbEntry ToEntry()
+        {
+            lock (Store.Entries)
+                return BuildEntry();
+        }
+
+        private AbEntry BuildEntry()
         {
             AbEntry entry = (AbEntry)Activator.CreateInstance(typeof(AbEntry).Assembly.GetType("Valraria.Data." + Kind));
             entry.Key = Key;

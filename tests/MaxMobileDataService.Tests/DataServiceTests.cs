@@ -6,6 +6,10 @@ using MaxMobileDataService;
 using Valraria.Data;
 using Xunit;
 
+// SessionManager.instance makes its one manager on first use without a lock: test classes run one at a time, so that
+// the first requests of two classes don't each make a manager and lose the other's sessions
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MaxMobileDataService.Tests
 {
     // Requests sent as the web host sends them: through MaxMobileDataAsServer.Req, body r=<json>
