@@ -39,8 +39,8 @@ namespace MaxMobileDataService
 			string retVal = "";
 			switch (typeId)
 			{
-				case (int)SYSTEM_TYPEID_GENERAL.SYSTEM_TYPEID_CATEGORY: 	retVal = "Categories"; break;
-				case (int)SYSTEM_TYPEID_GENERAL.SYSTEM_TYPEID_PRODUCT: 	retVal = "Products/Services"; break;
+				case (int)SYSTEM_TYPEID_GENERAL.CATEGORIES: 	retVal = "Categories"; break;
+				case (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES: 	retVal = "Products/Services"; break;
 				default: break;
 			}
 

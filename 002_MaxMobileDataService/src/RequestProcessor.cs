@@ -558,6 +558,9 @@ namespace MaxMobileDataService
                                         case "CaseNotificationOptions":
                                             responses.Add(MaxCSCase.CaseNotifcationOptions(userSession, ref optionAccess, requests[i]));
                                             break;
+                                        case "CaseEmailNotification":
+                                            responses.Add(MaxCSCase.CaseEmailNotification(userSession, requests[i], ref udfAccess));
+                                            break;
                                         case "OpportunitySearch":
                                             responses.Add(MaxOpportunity.OpportunitySearch(userSession, requests[i], ref udfAccess, ref sysUdfAccess, ref resourceAccess, ref optionAccess, ref userAccess));
                                             break;

@@ -127,6 +127,7 @@ namespace Valraria.Data
         public CSCase()
         {
             Key = "CSCase:";
+            ParentKey = "";
         }
 
         public CSCase(string sParentKey) : this()

@@ -69,6 +69,25 @@ namespace MaxMobileDataService.Tests
         }
 
         [Fact]
+        public void TheDefaultCaseIsChangedAndTakenByNewCases()
+        {
+            string s = Master();
+            const string fields = ",\"Fields\":[\"Key\",\"Type_Name\",\"Status_Name\"]}";
+            Assert.Contains("\"Data\":[[\"DefaultCSCaseEntry:User:MASTER\",", Batch(s, "{\"Type\":\"CaseDefaultEntry\"" + fields));
+            Batch(s, "{\"Type\":\"ModifyCase\",\"Key\":\"DefaultCSCaseEntry:User:MASTER\",\"Type_Code\":\"1\"}");
+            Assert.Contains("\"Data\":[[\"DefaultCSCaseEntry:User:MASTER\",\"Question\",\"Open\"]]", Batch(s, "{\"Type\":\"CaseDefaultEntry\"" + fields));
+            Assert.Contains("\"Data\":[[\"Company:1\",\"Question\"]]", Batch(s, "{\"Type\":\"NewCase\",\"ParentKey\":\"Company:1\",\"Fields\":[\"Parent_Key\",\"Type_Name\"]}"));
+        }
+
+        [Fact]
+        public void CaseEmailNotificationGivesTheContactsAddress()
+        {
+            Assert.Equal("{\"Responses\":[{\"Type\":\"CaseEmailNotification\",\"AbEmail\":\"wile@acme.example\",\"CaseOwnerEmail\":\"\",\"EmailBody\":\"\"},"
+                + "{\"Type\":\"CaseEmailNotification\",\"Error\":\"Key is missing\"}]}",
+                Batch(Master(), "{\"Type\":\"CaseEmailNotification\",\"Key\":\"CSCase:950\"},{\"Type\":\"CaseEmailNotification\"}"));
+        }
+
+        [Fact]
         public void NewCaseListsTheClientsEmailsWithTheirDescriptions()
         {
             Assert.Contains("\"Data\":[[[{\"Desc\":\"Work\",\"Addr\":\"jane.doe@example.com\"},{\"Desc\":\"Home\",\"Addr\":\"jane@home.example\"},{\"Desc\":\"Other\",\"Addr\":\"jd3@example.net\"}]]]",

@@ -36,6 +36,15 @@ namespace MaxMobileDataService.Tests
         }
 
         [Fact]
+        public void NewRecordsListEachSystemUdfOnceWithItsName()
+        {
+            Assert.Contains("[{\"Type_Id\":\"60025\",\"Description\":\"Categories\",\"Value\":\"\"},{\"Type_Id\":\"60028\",\"Description\":\"Products/Services\",\"Value\":\"\"}],",
+                Batch(Master(), "{\"Type\":\"NewAppointment\",\"ParentKey\":\"Company:3\",\"AppointmentFields\":[\"UdfValues\"]}"));
+            Assert.Contains("{\"Type_Id\":\"60025\",\"Description\":\"Categories\",\"Value\":\"\"},{\"Type_Id\":\"60028\",\"Description\":\"Products/Services\",\"Value\":\"\"}]]]",
+                Batch(Master(), "{\"Type\":\"NewOpportunity\",\"ParentKey\":\"Company:3\",\"Fields\":[\"UdfValues\"]}"));
+        }
+
+        [Fact]
         public void UpdatedValuesAreReadBackFormatted()
         {
             string s = Master();
