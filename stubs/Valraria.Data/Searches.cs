@@ -1,5 +1,5 @@
 // Stand-in for the maker's CRM data layer (Valraria.Data), which can't be had here: the saved searches and favourite lists,
-// read from the SearchCatalog and FavoriteList elements of Valraria.Data.xml.
+// read from the SearchCatalog and FavoriteList elements of Valraria.Data.xml (a favourite list's Members are its records' keys).
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -66,6 +66,13 @@ namespace Valraria.Data
                 list.Add(favorite);
             }
             return list;
+        }
+
+        // The keys of the records that the favourite list holds (its Members), none for a key of no list
+        internal static string[] Members(string key)
+        {
+            return (Store.Elements("FavoriteList").Where(e => e.GetAttribute("Key") == key).Select(e => e.GetAttribute("Members")).FirstOrDefault() ?? "")
+                .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }

@@ -606,7 +606,7 @@ namespace Valraria.Data
         }
     }
 
-    // Builds search strings (Field = 'value', Field LIKE 'a%_', Field BETWEEN 'a' AND 'b', KEY = 'key',
+    // Builds search strings (Field = 'value', Field LIKE 'a%_', Field BETWEEN 'a' AND 'b', KEY = 'key', FLIST(key),
     // joined by AND and OR in parentheses) and parses them back to test a row's fields
     public class MxSearchString
     {
@@ -706,6 +706,16 @@ namespace Valraria.Data
                     if (!Accept(")"))
                         throw new FormatException("A ')' is missing in the search string.");
                     return result;
+                }
+                // FLIST(key): the record (the first line of its KEY) is one of the favourite list's members
+                if (Accept("FLIST"))
+                {
+                    if (!Accept("("))
+                        throw new FormatException("FLIST needs its list's key in parentheses.");
+                    string list = Next();
+                    if (!Accept(")"))
+                        throw new FormatException("A ')' is missing in the search string.");
+                    return FavoriteListAccess.Members(list).Contains((field("KEY") ?? "").Split('\n')[0]);
                 }
                 // A field of several values (one a line) matches when one of them does
                 string[] actuals = (field(Next()) ?? "").Split('\n');

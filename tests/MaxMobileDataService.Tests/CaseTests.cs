@@ -56,6 +56,18 @@ namespace MaxMobileDataService.Tests
         }
 
         [Fact]
+        public void CasesAndOpportunitiesByFavoriteList()
+        {
+            string s = Master();
+            Assert.Contains("\"Data\":[[\"Urgent cases\",\"FavoriteList:2\"]]},{\"Type\":\"SearchFavoritesList\",\"Fields\":[\"Name\",\"Key\"],\"Data\":[[\"Big deals\",\"FavoriteList:3\"]]",
+                Batch(s, "{\"Type\":\"SearchFavoriteList\",\"Module\":\"C\"},{\"Type\":\"SearchFavoriteList\",\"Module\":\"O\"}"));
+            Assert.Contains("\"Data\":[[\"CSCase:950\",\"Anvil arrived broken\"]],\"Total\":\"1\"",
+                Batch(s, "{\"Type\":\"CaseSearch\",\"Fields\":[\"Key\",\"Subject\"],\"SearchFavoriteKey\":\"FavoriteList:2\"}"));
+            Assert.Contains("\"Data\":[[\"Opportunity:960\",\"Rocket skates\"]],\"Total\":\"1\"",
+                Batch(s, "{\"Type\":\"OpportunitySearch\",\"Fields\":[\"Key\",\"Objective\"],\"SearchFavoriteKey\":\"FavoriteList:3\"}"));
+        }
+
+        [Fact]
         public void OptionListsOwnersNotificationsAndCurrencies()
         {
             Assert.Equal("{\"Responses\":[{\"Type\":\"CaseTypeList\",\"Fields\":[\"Code\",\"Name\"],\"Data\":[[\"1\",\"Question\"],[\"2\",\"Problem\"]]},"

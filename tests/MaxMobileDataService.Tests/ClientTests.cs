@@ -26,6 +26,16 @@ namespace MaxMobileDataService.Tests
         }
 
         [Fact]
+        public void FavoriteListSearchAnswersTheListsEntries()
+        {
+            string s = Master();
+            Assert.Contains("\"Data\":[[\"Key accounts\",\"FavoriteList:1\"]]", Batch(s, "{\"Type\":\"SearchFavoriteList\",\"Module\":\"A\"}"));
+            Assert.Contains("\"Data\":[[\"Company:1\",\"Acme Ltd\"],[\"Individual:4\",\"Jane Doe\"]],\"Total\":\"2\"",
+                Batch(s, "{\"Type\":\"ClientSearch\",\"Fields\":[\"Key\",\"Name\"],\"SearchFavoriteKey\":\"FavoriteList:1\"}"));
+            Assert.Contains("\"Data\":\"\",\"Total\":\"0\"", Batch(s, "{\"Type\":\"ClientSearch\",\"Fields\":[\"Key\",\"Name\"],\"SearchFavoriteKey\":\"FavoriteList:99\"}"));
+        }
+
+        [Fact]
         public void WildcardsAndLastNameOrCompany()
         {
             // a pattern with * is taken as given, a plain value is a prefix
