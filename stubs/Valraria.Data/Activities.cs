@@ -1,6 +1,6 @@
 // Stand-in for the maker's CRM data layer (Valraria.Data), which can't be had here: tasks, appointments with their
 // users, locations and resources, alarms, campaigns and action plans, kept in memory and seeded from the Task,
-// Appointment, Location, Resource, Campaign and ActionPlan elements of Valraria.Data.xml.
+// Appointment, Location, Resource, Campaign and ActionPlan elements of Valraria.Data.xml; appointment changes are logged as notes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -318,7 +318,33 @@ namespace Valraria.Data
             return list;
         }
 
-        // Stores the appointment under a new key, with the logged-in user as its creator
+        // Logs a change as the data layer does: a note on the appointment's address book entries with the change, the
+        // subject, the start and end in the logging time zone, the attendees and the names it is handed; the text is kept
+        // in MostRecentLoggedNote with its angle brackets as HTML entities
+        private void Log(Appointment a, string change, string products, string categories)
+        {
+            DateTime start = a.Start.AddHours(LoggingTimeZoneOffset);
+            string text = change + "\r\n\r\nSubject: " + a.Text.Value
+                + "\r\nStart: " + Activities.Text(start) + LoggingTimeZoneDisplay
+                + "\r\nEnd: " + Activities.Text(start.AddMinutes(a.DurationMinutes.Value)) + LoggingTimeZoneDisplay
+                + "\r\n\r\nAttendee(s):\r\n" + String.Join("\r\n", a.Users.Select(u => Store.Users.Where(x => x.Key == u.Key && x.Details.EmailAddress.Value.Length > 0)
+                    .Select(x => u.DisplayName + " <" + x.Details.EmailAddress.Value + ">").FirstOrDefault() ?? u.DisplayName));
+            if (products.Length > 0)
+                text += "\r\n\r\nProducts/Services: " + products;
+            if (categories.Length > 0)
+                text += "\r\n\r\nCategories: " + categories;
+            NoteAccess notes = new NoteAccess(login);
+            foreach (string key in new[] { a.ParentKey.Value }.Concat(a.AbEntryKeys).Where(k => k.Length > 0 && new MxKey(k).IsForObject("AbEntry")).Distinct())
+            {
+                Note note = new Note(key);
+                note.Text.Value = text;
+                note.DateTime.Value = Records.Now();
+                notes.Insert(note);
+            }
+            MostRecentLoggedNote = text.Replace("<", "&lt;").Replace(">", "&gt;");
+        }
+
+        // Stores the appointment under a new key, with the logged-in user as its creator, and logs it
         public void Insert(Appointment appointment, string prodKeys, string catKeys, bool bNotify)
         {
             appointment.OwnerId.Value = login.User.UserId.Value;
@@ -330,18 +356,26 @@ namespace Valraria.Data
                 Write(record, appointment);
                 Activities.Appointments.Add(record);
             }
+            Log(appointment, "Appointment Created", prodKeys, catKeys);
         }
 
         public void Update(Appointment appointment, bool bNotify, bool arg2)
         {
             lock (Record.Seeded(Activities.Appointments, "Appointment"))
                 Write(Record.Get(Activities.Appointments, appointment.Key), appointment);
+            Log(appointment, "Appointment Modified", "", "");
         }
 
         public void Delete(string sKey, bool bUseNotification, bool arg2)
         {
+            Record record;
             lock (Record.Seeded(Activities.Appointments, "Appointment"))
-                Activities.Appointments.RemoveAll(r => r.Key == sKey);
+            {
+                record = Activities.Appointments.FirstOrDefault(r => r.Key == sKey);
+                Activities.Appointments.Remove(record);
+            }
+            if (record != null)
+                Log(ToAppointment(record), "Appointment Deleted", "", "");
         }
 
         public string GetDescription(object key)

@@ -65,6 +65,21 @@ namespace MaxMobileDataService.Tests
         }
 
         [Fact]
+        public void AppointmentNoticeIsMadeFromTheLogAndLoggedOnTheLinkedEntries()
+        {
+            string s = Master();
+            string request = "{\"Type\":\"InsertAppointment\",\"Links\":[\"Contact:2\"],\"TextCol\":\"Anvil test\",\"Description\":\"Bring the catalogue\",\"App_Date\":\""
+                + Ms(2026, 12, 17, 14) + "\",\"End_Date\":\"" + Ms(2026, 12, 17, 15) + "\",\"Users\":[\"MASTER\",\"JSMITH\"],\"Fields\":[\"Key\"]";
+            Assert.Contains("{\"Type\":\"InsertAppointment\",\"NotificationInfo\":{\"Subject\":\"Appointment Requested: Anvil test\",\"Body\":\"Appointment Requested\\n\\nSubject: Anvil test\\n"
+                + "Start: 2026-12-17 14:00 [GMT+0]\\nEnd: 2026-12-17 15:00 [GMT+0]\\n\\nAttendee(s):\\nMaster User <master@example.com>\\nJohn Smith <jsmith@example.com>\\n\\n"
+                + "(Please RSVP by replying to this email or by setting your appointment response status in the appointment dialog box.)\\n\\nNote:\\nBring the catalogue\","
+                + "\"Emails\":[\"jsmith@example.com\",\"wile@acme.example\"]}", Batch(s, request + ",\"EmailNotify\":\"1\"}"));
+            Assert.Equal("{\"Responses\":[{\"Type\":\"InsertAppointmentLogNote\"}]}", Batch(s, "{\"Type\":\"InsertAppointmentLogNote\",\"TextCol\":\"Anvil test notice sent\"}"));
+            Assert.Contains("\"Anvil test notice sent\"]", Batch(s, "{\"Type\":\"NoteSearch\",\"Fields\":[\"Key\",\"TextCol\"],\"Criteria\":{\"SearchType\":\"Basic\",\"ParentKey\":\"Contact:2\"}}"));
+            Assert.DoesNotContain("NotificationInfo", Batch(s, request + "}"));
+        }
+
+        [Fact]
         public void ActivitiesListTheClientsEmailsWithTheirDescriptions()
         {
             string inserted = Batch(Master(), "{\"Type\":\"InsertTask\",\"ParentKey\":\"Individual:4\",\"TextCol\":\"Mail Jane\",\"Fields\":[\"Key\",\"Email\"]}");
