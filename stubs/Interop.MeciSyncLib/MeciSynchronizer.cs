@@ -1,15 +1,47 @@
 // Stand-in for the maker's sync engine (the MeciSyncLib COM component), which can't be had here: a plain engine that copies the table's rows from the source file to the target file,
-// stores the documents' bodies (FileData, in hex) in the Letters table, and keeps a lock per device.
+// stores the documents' bodies (FileData, in hex) in the Letters table, and keeps each device's session, with the key that holds its lock, in the
+// MECISyncSessionTbl table.
 using System;
-using System.Collections.Generic;
 using System.Xml;
 
 namespace Interop.MeciSyncLib
 {
     public class MeciSynchronizer
     {
-        // Lock key held by each device (external db name)
-        private static readonly Dictionary<string, string> locks = new Dictionary<string, string>();
+        private static readonly object locks = new object();
+
+        // The device's session row (user, connector, external db name), made with a new SessionId for a device it hasn't seen
+        // when create is set; null when it has none
+        private static BridaTix.MECISyncSessionTbl Session(string sUserId, string sConnector, string sExtDbName, bool create)
+        {
+            BridaTix.MECISyncSessionTbl session = new BridaTix.MECISyncSessionTbl { MaxUserId = sUserId, ExtType = sConnector, ExtDbName = sExtDbName };
+            if (session.Select(1) || !create)
+                return session.SessionId == 0 ? null : session;
+            BridaTix.MECISyncSessionTbl all = new BridaTix.MECISyncSessionTbl();
+            int last = 0;
+            for (bool found = all.Select(); found; found = all.GetNext())
+                last = Math.Max(last, all.SessionId);
+            session.SessionId = last + 1;
+            session.LockId = "";
+            session.Insert();
+            session.Select(1);
+            return session;
+        }
+
+        // Frees the session's lock, unless another key holds it (any key may when sLockKey is null)
+        private static void Unlock(string sUserId, string sConnector, string sExtDbName, string sLockKey)
+        {
+            lock (locks)
+            {
+                BridaTix.MECISyncSessionTbl session = Session(sUserId, sConnector, sExtDbName, false);
+                if (session == null)
+                    return;
+                if (sLockKey != null && session.LockId.Length > 0 && session.LockId != sLockKey)
+                    throw new UnauthorizedAccessException("The session of " + sExtDbName + " is locked by another key.");
+                session.LockId = "";
+                session.Update();
+            }
+        }
 
         public void Synchronize(bool bPreview, string sProfile, string sMaxDatabase, string sMaxExtraInfo, string sMaxUserId, string sMaxPassword,
             string sSourceConnector, string sTargetConnector, string sExtDbName, string sFiles, string sExtUserId, string sExtPassword,
@@ -19,10 +51,11 @@ namespace Interop.MeciSyncLib
         {
             lock (locks)
             {
-                string holder;
-                if (locks.TryGetValue(sExtDbName, out holder) && holder != sLockKey)
+                BridaTix.MECISyncSessionTbl session = Session(sMaxUserId, sTargetConnector, sExtDbName, true);
+                if (session.LockId.Length > 0 && session.LockId != sLockKey)
                     throw new UnauthorizedAccessException("The session of " + sExtDbName + " is locked by another key.");
-                locks[sExtDbName] = sLockKey;
+                session.LockId = sLockKey;
+                session.Update();
             }
 
             // sFiles is "<source file>;<target file>"
@@ -83,20 +116,13 @@ namespace Interop.MeciSyncLib
         public void ChangeIdsAndUnlock(string sMaxDatabase, string sMaxUserId, string sMaxPassword, string sConnector, string sExtDbName,
             string sExtUserId, string sExtPassword, string sLockKey, string[] IdChanges)
         {
-            lock (locks)
-            {
-                string holder;
-                if (locks.TryGetValue(sExtDbName, out holder) && holder != sLockKey)
-                    throw new UnauthorizedAccessException("The session of " + sExtDbName + " is locked by another key.");
-                locks.Remove(sExtDbName);
-            }
+            Unlock(sMaxUserId, sConnector, sExtDbName, sLockKey);
         }
 
         public void UnlockSession(string sMaxDatabase, string sMaxUserId, string sMaxPassword, string sConnector, string sExtDbName,
             string sExtUserId, string sExtPassword, string sReserved)
         {
-            lock (locks)
-                locks.Remove(sExtDbName);
+            Unlock(sMaxUserId, sConnector, sExtDbName, null);
         }
     }
 }

@@ -62,13 +62,14 @@ namespace BridaTixSite.Tests
             return "<" + name + ">" + String.Concat(Enumerable.Range(1, count).Select(i => "<Row Id=\"" + i + "\" Text=\"" + new string('x', textLength) + "\" />")) + "</" + name + ">";
         }
 
+        // A device with no session yet: the sync engine makes it, the table statuses are kept under it
         [Fact]
         public void SynchronizeContactsAndNotes()
         {
-            SignIn("device-1");
+            SignIn("device-7");
             byte[] answer;
             string chunk;
-            Assert.True(Service().Synchronize("device-1", Xml(Rows("Contacts_2", 2) + Rows("Notes", 1)), false, true, 0, out answer, out chunk));
+            Assert.True(Service().Synchronize("device-7", Xml(Rows("Contacts_2", 2) + Rows("Notes", 1)), false, true, 0, out answer, out chunk));
             XmlDocument tables = Answer(answer);
             XmlElement contacts = (XmlElement)tables.DocumentElement.ChildNodes[0], notes = (XmlElement)tables.SelectSingleNode("/MaxMobile/Notes");
             Assert.Equal(new[] { "Contacts_2", "2", "2" }, new[] { contacts.Name, contacts.GetAttribute("Inserted"), contacts.ChildNodes.Count.ToString() });
@@ -76,11 +77,32 @@ namespace BridaTixSite.Tests
             Assert.Equal("", chunk);
 
             byte[] status;
-            Assert.Equal(enTableSyncStatus.eMeciSucceed, Service().TableStatus("device-1", "Contacts_2", 0, out status, out chunk));
-            Assert.Equal(enTableSyncStatus.eMeciSucceed, Service().TableStatus("device-1", "Notes", 0, out status, out chunk));
+            Assert.Equal(enTableSyncStatus.eMeciSucceed, Service().TableStatus("device-7", "Contacts_2", 0, out status, out chunk));
+            Assert.Equal(2, Answer(status).GetElementsByTagName("Row").Count);
+            Assert.Equal(enTableSyncStatus.eMeciSucceed, Service().TableStatus("device-7", "Notes", 0, out status, out chunk));
             Assert.Equal(1, Answer(status).GetElementsByTagName("Row").Count);
-            Assert.Equal("Notes", Service().LastRequestedTable("device-1"));
-            Assert.True(Service().Commit("device-1", Xml(""), true));
+            Assert.Equal("Notes", Service().LastRequestedTable("device-7"));
+            Assert.True(Service().Commit("device-7", Xml(""), true));
+            SignIn("device-7");
+            Assert.Equal(enTableSyncStatus.eCommitted, Service().TableStatus("device-7", "Notes", 0, out status, out chunk));
+        }
+
+        // The sign-in's continuation of an interrupted sync (after its licence check): the key that holds the lock continues it
+        [Fact]
+        public void InterruptedSessionContinuesWithItsLockKey()
+        {
+            SyncSessionInfo session = SignIn("device-resume");
+            byte[] answer;
+            string chunk, error;
+            Assert.True(Service().Synchronize("device-resume", Xml(Rows("Notes", 1)), false, true, 0, out answer, out chunk));
+            MaxMobileSync service = Service();
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            typeof(MaxMobileSync).GetMethod("ServiceInit", flags).Invoke(service, new object[] { "device-resume", "127.0.0.1" });
+            var canContinue = typeof(MaxMobileSync).GetMethod("CanContinueInterruptedSession", flags);
+            Assert.True((bool)canContinue.Invoke(service, new object[] { session.SessionKey }));
+            Assert.False((bool)canContinue.Invoke(service, new object[] { "another key" }));
+            Assert.Equal(enSyncError.eSessionLocked, Service().LastError("device-resume", out error));
+            Assert.True(Service().Commit("device-resume", Xml(""), true));
         }
 
         [Fact]
