@@ -28,15 +28,20 @@ namespace MaxMobileRelayService
         public DataServer GetDataServer(String CompanyId)
         {
             Instance.LockServerMap();
-            if (serverMap.ContainsKey(CompanyId))
+            try
             {
-                DataServer r = serverMap[CompanyId];
-                Instance.UnlockServerMap();
-                return r;
-            }
+                if (serverMap.ContainsKey(CompanyId))
+                {
+                    DataServer r = serverMap[CompanyId];
+                    return r;
+                }
 
-            Instance.UnlockServerMap();
-            return null;
+                return null;
+            }
+            finally
+            {
+                Instance.UnlockServerMap();
+            }
         }
         
         public void LockServerMap() 

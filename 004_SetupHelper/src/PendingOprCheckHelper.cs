@@ -46,9 +46,9 @@ namespace SetupHelper
                 return 2;
 
 
-            // Reached only when every pair has a blank target. An empty array also lands here and
-            // returns 1, not 0.
-            return 1;
+            // Reached when no pair has a rename. An empty or single-entry array has no pair and
+            // returns 0.
+            return existBlankName ? 1 : 0;
         }
 
         /// <summary>

@@ -27,8 +27,8 @@ namespace SetupHelper
 
                     // Get our root node
                     XmlElement root = xmlDoc.DocumentElement;
-                    // Loop though all the Child Nodes
-                    foreach ( XmlElement node  in root.ChildNodes)
+                    // Loop though all the child elements
+                    foreach ( XmlElement node  in root.SelectNodes("*"))
                     {
                         // Each child element must have Context and Location children. A missing
                         // one throws, and the whole conversion returns -1. Matching ignores case
@@ -112,19 +112,19 @@ namespace SetupHelper
 
                 // Overwrites any existing INI file. Sections with no location are still written,
                 // with an empty PortalLocs value.
-                StreamWriter writer = new StreamWriter(iniLocFile);
-
-                writer.WriteLine("[Employee]");
-                writer.WriteLine("PortalLocs=" + employeeLocations);
-                writer.WriteLine("[Wireless]");
-                writer.WriteLine("PortalLocs=" + wirelessLocations);
-                writer.WriteLine("[Partner]");
-                writer.WriteLine("PortalLocs=" + partnerLocations);
-                writer.WriteLine("[Customer]");
-                writer.WriteLine("PortalLocs=" + customerLocations);
-                writer.WriteLine("[ValrariaAdmin]");
-                writer.WriteLine("PortalLocs=" + valrariaAdminLocations);
-                writer.Close();
+                using (StreamWriter writer = new StreamWriter(iniLocFile))
+                {
+                    writer.WriteLine("[Employee]");
+                    writer.WriteLine("PortalLocs=" + employeeLocations);
+                    writer.WriteLine("[Wireless]");
+                    writer.WriteLine("PortalLocs=" + wirelessLocations);
+                    writer.WriteLine("[Partner]");
+                    writer.WriteLine("PortalLocs=" + partnerLocations);
+                    writer.WriteLine("[Customer]");
+                    writer.WriteLine("PortalLocs=" + customerLocations);
+                    writer.WriteLine("[ValrariaAdmin]");
+                    writer.WriteLine("PortalLocs=" + valrariaAdminLocations);
+                }
 
                 return 0;
             }

@@ -61,14 +61,14 @@ namespace SetupHelper
                     if (sc.Status == ServiceControllerStatus.Running)
                     {
                         sc.Stop();
-                        // Waits up to 30 seconds. On a timeout, the exception skips the Append
-                        // below, so a service that is slow to stop is not recorded for restart.
-                        sc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 30));
+                        // Waits up to 30 seconds. A service that is slow to stop is still
+                        // recorded for restart.
                         svs.Append(sc.ServiceName + ",");
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 30));
                     }
                 }
                 catch (System.ServiceProcess.TimeoutException) { }
-                catch (Exception) { }
+                catch (Exception e) { Log.LogEntry(String.Format("Stopping {0} failed: {1}", sc.ServiceName, e.Message), EventLogEntryType.Error); }
             }
 
             // Written after the loop, so each name ends with a comma, for example "SvcA,SvcB,".
@@ -198,6 +198,7 @@ namespace SetupHelper
                 // messages for the marshalled progress updates.
                 ThreadPool.QueueUserWorkItem(new WaitCallback(StopServices), info);
                 info.progressForm.ShowDialog();
+                info.progressForm.Dispose();
             }
             else
             {
@@ -236,6 +237,7 @@ namespace SetupHelper
             {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(StartServices), info);
                 info.progressForm.ShowDialog();
+                info.progressForm.Dispose();
             }
             else
             {

@@ -110,8 +110,11 @@ namespace MaxMobileRelayService.Tests
         [Fact]
         public void GoneDataServerIsNotResponding()
         {
-            var server = new DuplexChannelFactory<IRegistrationService>(new InstanceContext(new MaxMobileDataAsClient()),
-                new NetTcpBinding(SecurityMode.None), new EndpointAddress(RelayProcess.RegistrationUrl)).CreateChannel();
+            var factory = new DuplexChannelFactory<IRegistrationService>(new InstanceContext(new MaxMobileDataAsClient()),
+                new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(20) }, new EndpointAddress(RelayProcess.RegistrationUrl));
+            // a registration without a company id fails, and the map stays open to the next one
+            Assert.ThrowsAny<Exception>(() => factory.CreateChannel().Register(null));
+            var server = factory.CreateChannel();
             Assert.Equal("SUCCESS", server.Register("gone"));
             Assert.Equal(1, server.KA("gone"));
             Assert.Equal(0, server.KA("other"));

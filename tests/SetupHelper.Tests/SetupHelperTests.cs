@@ -85,7 +85,7 @@ namespace SetupHelper.Tests
         public void ConvertsPortalLocations()
         {
             string ini = Path.Combine(dir, "locations.ini");
-            string xml = Write("Portals/locations.xml", "<Portals>" +
+            string xml = Write("Portals/locations.xml", "<Portals><!-- each portal's context and folder -->" +
                 "<Portal><Context>MA_CUSTOMER</Context><Location>C:\\A</Location></Portal>" +
                 "<Portal><Context>ma_customer</Context><Location>C:\\B</Location></Portal>" +
                 "<Portal><Context>MA_PARTNER</Context><Location>C:\\P</Location></Portal>" +
