@@ -12,7 +12,7 @@ public partial class MaxMobileDownload_Download : System.Web.UI.Page
     {
         System.Web.HttpBrowserCapabilities browserCaps = this.Request.Browser;
         String sBrowser = browserCaps.Browser;
-        String sUserAgent = System.Web.HttpContext.Current.Request.UserAgent.ToUpper();
+        String sUserAgent = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToUpper();
         // WebKit BlackBerry browsers may not be reported as "blackberry" by browserCaps, so the
         // raw user agent is checked as well.
         bool blnIsBlackberry =

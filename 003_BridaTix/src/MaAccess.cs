@@ -71,6 +71,7 @@ public class MaAccess : IDisposable
         }
         catch (Exception ex)
         {
+            m_bConnected = false;
             Utils.LogEvent("N/A", m_sUID, Utils.enSEVERITY.eErrorCritical, string.Format("Call to MaAccess.DBLoginCheck failed with error \r\n'{0}'", ex.Message));
         }
         return m_bConnected;
@@ -103,6 +104,7 @@ public class MaAccess : IDisposable
         }
         catch (Exception ex)
         {
+            m_bConnected = false;
             Utils.LogEvent("N/A", m_sUID, Utils.enSEVERITY.eErrorCritical, string.Format("Call to MaAccess.DBLoginCheck failed with error \r\n'{0}'", ex.Message));
         }
         return m_bConnected;

@@ -93,6 +93,7 @@ public class MaxMobileSync : System.Web.Services.WebService
 	    Utils.LogEvent(sDeviceId, sUserId, Utils.enSEVERITY.eTrace, "Authentication requested.");
 
         SetLastError(enSyncError.eNone);
+        SessionInfo.Authenticated = false;
         if (ValidateLicense() &&
             ValidateVersion(nVersion))
         {
@@ -125,6 +126,7 @@ public class MaxMobileSync : System.Web.Services.WebService
                     }
 
                     SessionInfo.Authenticated = true;
+                    SessionInfo.IP = m_sIP;
 
                     SessionInfo.Id2DocumentBodyMap.Clear();
                     SessionInfo.DataChunks.Clear();
@@ -378,7 +380,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         {
             return false;
         }
-        return ssi.Authenticated;
+        return ssi.Authenticated && ssi.IP == m_sIP;
     }
 
     private void SetLastError(enSyncError eError)
@@ -543,10 +545,7 @@ public class MaxMobileSync : System.Web.Services.WebService
                 SetLastError(enSyncError.eWrongWorkspace);
                 return false;
             }
-            if ("YES" == cfg.GetConfigString(sWorkspace, "USE_NT_AUTHENTICATION").Trim().ToUpper())
-            {
-                SessionInfo.UseTrustedConnection = true;
-            }
+            SessionInfo.UseTrustedConnection = "YES" == cfg.GetConfigString(sWorkspace, "USE_NT_AUTHENTICATION").Trim().ToUpper();
         }
         return true;
     }

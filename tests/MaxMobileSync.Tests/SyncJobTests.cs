@@ -38,8 +38,8 @@ namespace BridaTixSite.Tests
 
         internal static SyncSessionInfo SignIn(string device)
         {
-            var session = new SyncSessionInfo(device, "127.0.0.1") { Authenticated = true, MaxUserId = "MASTER", MaxUserPassword = "master", ValrariaDbDSN = "DSN=Sales" };
             Context("MaxMobileSync.asmx", "", TextWriter.Null);
+            var session = new SyncSessionInfo(device, HttpContext.Current.Request.UserHostAddress) { Authenticated = true, MaxUserId = "MASTER", MaxUserPassword = "master", ValrariaDbDSN = "DSN=Sales" };
             HttpRuntime.Cache.Remove(device);
             HttpRuntime.Cache.Insert(device, session);
             return session;
@@ -103,6 +103,23 @@ namespace BridaTixSite.Tests
             Assert.False((bool)canContinue.Invoke(service, new object[] { "another key" }));
             Assert.Equal(enSyncError.eSessionLocked, Service().LastError("device-resume", out error));
             Assert.True(Service().Commit("device-resume", Xml(""), true));
+        }
+
+        // A sign-in holds for the address that made it, and a failed sign-in ends it
+        [Fact]
+        public void SignInHoldsForItsAddressUntilASignInFails()
+        {
+            byte[] answer;
+            string chunk, error, lockKey = "";
+            int databaseId = 0;
+            SignIn("device-moved").IP = "127.0.0.2";
+            Assert.False(Service().Synchronize("device-moved", Xml(Rows("Notes", 1)), false, true, 0, out answer, out chunk));
+            Assert.Equal(enSyncError.eNotAuthenticated, Service().LastError("device-moved", out error));
+
+            SignIn("device-refused");
+            Assert.False(Service().Authenticate(3, "device-refused", ref databaseId, "Sales", "MASTER", "master", false, ref lockKey));
+            Assert.False(Service().Synchronize("device-refused", Xml(Rows("Notes", 1)), false, true, 0, out answer, out chunk));
+            Assert.Equal(enSyncError.eNotAuthenticated, Service().LastError("device-refused", out error));
         }
 
         [Fact]
@@ -222,6 +239,7 @@ namespace BridaTixSite.Tests
             Assert.Equal("Contacts 2", server.MeciTableName(" contacts_2 "));
             Assert.Equal("UDF Defs 2", server.MeciTableName("udf_defs_2"));
             Assert.Null(server.MeciTableName("Contacts"));
+            Assert.Equal("IC_Labels", server.MeciTableName("ic_labels"));
         }
 
         // Split cuts a table at the first tenth row past 100000 characters, the table's counts go with its first part;

@@ -83,13 +83,14 @@ namespace MobileSync
         public string MeciTableName(string sXmlTableName)
         {
             // Names are compared after trimming, turning underscores into spaces and upper-casing.
-            // For example, "contacts_2" becomes "CONTACTS 2" and matches "Contacts 2". The
+            // For example, "contacts_2" becomes "CONTACTS 2" and matches "Contacts 2", and
+            // "IC_Labels" matches "IC_Labels". The
             // canonical spelling from the list is returned, or null when nothing matches.
             string sTableName = sXmlTableName.Trim().Replace('_', ' ').ToUpper();
 
             for(int i = 0; i < MECI_TABLE_LIST.Length; ++i)
             {
-                if (sTableName == MECI_TABLE_LIST[i].ToUpper())
+                if (sTableName == MECI_TABLE_LIST[i].Replace('_', ' ').ToUpper())
                 {
                     return MECI_TABLE_LIST[i];
                 }
@@ -125,6 +126,8 @@ namespace MobileSync
                     m_SessionInfo.MaxUserId,
                     Utils.enSEVERITY.eError,
                     "Data came in invalid XML format. Operation aborted.");
+                File.Delete(sResultFileName);
+                File.Delete(sSourceFileName);
                 return false;
             }
             syncTables = syncTables[0].ChildNodes;

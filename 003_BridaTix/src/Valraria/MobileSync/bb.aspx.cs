@@ -16,7 +16,7 @@ namespace Valraria.MobileSync
             System.Web.HttpBrowserCapabilities browser = Request.Browser;
 
             String browserName = browser.Browser;
-            String userAgent = System.Web.HttpContext.Current.Request.UserAgent.ToUpper();
+            String userAgent = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToUpper();
 
             // The agent is already upper case here, so it is lowered again to match these
             // lower-case tokens; both words must appear for the WebKit-based BlackBerry path.
