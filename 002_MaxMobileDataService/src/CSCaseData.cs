@@ -630,9 +630,10 @@ namespace MaxMobileDataService {
                 sfList.Add(new SearchField("Case_Resolved_Date", "ResolvedDate", SFTYPE.DATE));
                 // The extra true argument is set only for Parent_Name.
                 sfList.Add(new SearchField("Parent_Name", "ParentName", SFTYPE.STRING, true));
-                m_SearchFields = new Dictionary<string, SearchField>();
+                Dictionary<string, SearchField> fields = new Dictionary<string, SearchField>();
                 foreach (SearchField sf in sfList)
-                    m_SearchFields.Add(sf.m_name, sf);
+                    fields.Add(sf.m_name, sf);
+                m_SearchFields = fields;
             }
             return m_SearchFields;
         }

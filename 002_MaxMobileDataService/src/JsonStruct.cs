@@ -48,7 +48,7 @@ namespace MaxMobileDataService
             if (node == null)
                 return;
             JsonNode testnode = node[key];
-            if (testnode == null)
+            if (testnode == null || testnode.stringValue == null)
                 return;
             testnode.setValue(nvalue);
         }
@@ -117,8 +117,9 @@ namespace MaxMobileDataService
                             if (t2.id == TokenType.COLON && pos < tokens.Count)
                             {
                                 JsonNode member = new JsonNode(tokens, ref pos);
-                                // An unterminated object or array simply ends at the last token.
-                                dict.Add(token.value, member);
+                                // An unterminated object or array simply ends at the last token. A
+                                // repeated key keeps its last value.
+                                dict[token.value] = member;
                                 if (pos < tokens.Count)
                                 {
                                     t2 = tokens[pos];

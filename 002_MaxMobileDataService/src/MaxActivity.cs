@@ -22,11 +22,12 @@ namespace MaxMobileDataService
                 sfList.Add(new SearchField("Completed", "Completed", SFTYPE.NUMBER));
                 sfList.Add(new SearchField("TextCol", "Text", SFTYPE.STRING, true));
 
-                m_SearchTaskFields = new Dictionary<string, SearchField>();
+                Dictionary<string, SearchField> fields = new Dictionary<string, SearchField>();
                 foreach (SearchField sf in sfList)
                 {
-                    m_SearchTaskFields.Add(sf.m_name, sf);
+                    fields.Add(sf.m_name, sf);
                 }
+                m_SearchTaskFields = fields;
             }
             return m_SearchTaskFields;
         }
@@ -257,7 +258,7 @@ namespace MaxMobileDataService
                 // Without one, #ERROR00 is returned so the client knows the search was cut off.
                 if (activityList.Count >= maxRecords)
                 {
-                    if (bMaxRecordsChanged && activityList.Count > maxRecords)
+                    if (bMaxRecordsChanged)
                     {
                         activityList.RemoveRange(maxRecords, activityList.Count - maxRecords);
                     }

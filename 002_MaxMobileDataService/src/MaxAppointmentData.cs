@@ -282,7 +282,7 @@ namespace MaxMobileDataService
 					string parentKeyType = GetKeyType(parentKey);
 					int linkType = 0;
 					string parentEntry = "n/a";
-					string leadstatus = "";
+					string activeId = "";
 					string followupdate = "";
 					// The first letter of the key decides the record type: C for a case, O for an
 					// opportunity, M for a campaign. Any other type leaves linkType at 0, so no
@@ -305,9 +305,9 @@ namespace MaxMobileDataService
 									if (list.Count == 1)
 									{
 										CSCase c = (CSCase)list[0];
-										// FormatCaseString also fills m_contactinfo, leadstatus
+										// FormatCaseString also fills activeId, m_contactinfo
 										// and followupdate through ref arguments.
-										parentEntry = FormatUtility.FormatCaseString(c, userSession, abAccess, ref followupdate, ref m_contactinfo, ref leadstatus);
+										parentEntry = FormatUtility.FormatCaseString(c, userSession, abAccess, ref activeId, ref m_contactinfo, ref followupdate);
 										if (app.IsScheduledActionPlanAppointment)//removing followup date for scheduled action plan appointments
 										{
 											followupdate = "";
@@ -334,7 +334,7 @@ namespace MaxMobileDataService
 									if (list.Count == 1)
 									{
 										Opportunity opp = (Opportunity)list[0];
-										parentEntry = FormatUtility.FormatOpportunityString(opp, userSession, abAccess, ref followupdate, ref m_contactinfo);
+										parentEntry = FormatUtility.FormatOpportunityString(opp, userSession, abAccess, ref activeId, ref m_contactinfo);
 										if (app.IsScheduledActionPlanAppointment)//removing followup date for scheduled action plan appointments
 										{
 											followupdate = "";
@@ -361,7 +361,7 @@ namespace MaxMobileDataService
 								if (list.Count == 1)
 								{
 									Campaign campaign = (Campaign)list[0];
-									parentEntry = FormatUtility.FormatCampaignString(campaign, userSession, ref leadstatus);
+									parentEntry = FormatUtility.FormatCampaignString(campaign, userSession, ref followupdate);
 								}
 								
 								linkType = 2;
@@ -374,12 +374,12 @@ namespace MaxMobileDataService
 					{
 						List<string> linkrow = new List<string>();
 						linkrow.Add(parentKey);
-						linkrow.Add(followupdate);
+						linkrow.Add(activeId);
 						linkrow.Add(parentKeyType);
 						linkrow.Add("");
 						linkrow.Add(linkType.ToString());
 						linkrow.Add(parentEntry);
-						linkrow.Add(leadstatus);
+						linkrow.Add(followupdate);
 						linkrow.Add("0");
 						linkrow.Add("");
 						linkrow.Add("");
@@ -421,8 +421,11 @@ namespace MaxMobileDataService
 						if (entryKeyType == "A")
 						{
 							entrykey = AbEntry.ToAbEntryKey(entrykey);
-							// abAccess has been created here only if an address book or parent
-							// lookup above ran. Otherwise it is still null at this point.
+							if (abAccess == null)
+							{
+								abAccess = masterAb.CreateAbEntryAccess(sLoginString);
+							}
+							abAccess.PopulateFieldLabels = false;
 							AbEntryList abEntries = abAccess.ReadList(MxSearchString.MakeKEY(entrykey), 1);
 							if (abEntries.Count > 0)
 							{

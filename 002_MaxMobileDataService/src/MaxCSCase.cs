@@ -791,17 +791,20 @@ namespace MaxMobileDataService
 
                             bool dummybool;
                             CSCaseList ol = ReadDefaultEntryAsList(userSession, ref udfAccess, ref sysUdfAccess, ca, out dummybool);
-                            CSCase defaultEntry = ol[0];
-
-                            foreach (MxField field in defaultEntry.FieldList)
+                            if (ol.Count > 0)
                             {
-                                int OptionListId = field.OptionListId;
-                                if (!foundUdfModAboutToBeInserted.ContainsKey(OptionListId))
+                                CSCase defaultEntry = ol[0];
+
+                                foreach (MxField field in defaultEntry.FieldList)
                                 {
-                                    if (OptionListId == 60025 ||
-                                        OptionListId == 60028)
+                                    int OptionListId = field.OptionListId;
+                                    if (!foundUdfModAboutToBeInserted.ContainsKey(OptionListId))
                                     {
-                                        MaxUdf.AddUdfValue(foundUdfModAboutToBeInserted, field, userSession);
+                                        if (OptionListId == 60025 ||
+                                            OptionListId == 60028)
+                                        {
+                                            MaxUdf.AddUdfValue(foundUdfModAboutToBeInserted, field, userSession);
+                                        }
                                     }
                                 }
                             }

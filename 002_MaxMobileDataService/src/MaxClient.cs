@@ -43,12 +43,12 @@ namespace MaxMobileDataService
             AbEntryList results = new AbEntryList();
             DefaultEntry oDefaultEntry = abAccess.ReadDefaultEntry(abAccess.GetLoggedInUserKey());
 
-            String abEntryKey = AbEntry.ToAbEntryKey(oDefaultEntry.Key);
             // bMandatoryUdfs reports a mandatory, modifiable UDF that has no value on the default
             // entry. The client must then collect it before saving.
             bMandatoryUdfs = false;
             if (oDefaultEntry != null)
             {
+                String abEntryKey = AbEntry.ToAbEntryKey(oDefaultEntry.Key);
                 // The UDF access objects are passed by ref and created on first use, so later
                 // calls in the same request reuse them.
                 if (udfAccess == null)

@@ -635,11 +635,11 @@ namespace MaxMobileDataService
             // For this record, what ids are defined as existing?
             Dictionary<int, int> definedIds = new Dictionary<int, int>();
 
-            // Default UDFs
-            m_email1 = "";
-            m_email2 = "";
-            m_email3 = "";
-            m_website = "";
+            // Default UDFs, or what a new contact took from its parent
+            m_email1 = m_email1 ?? "";
+            m_email2 = m_email2 ?? "";
+            m_email3 = m_email3 ?? "";
+            m_website = m_website ?? "";
 
             // This can be slow - although most of the information are all blank in system UDF's...
             foreach (Valraria.Data.MxField field in a.FieldList)
@@ -1161,12 +1161,13 @@ namespace MaxMobileDataService
                 SearchFieldList.Add(new SearchField("LastNameOrCompany", SFTYPE.STRING, true));
                 
                 // convert list to dictionary to allow accessing field by its name...
-                m_SearchFields = new Dictionary<string, SearchField>();
+                Dictionary<string, SearchField> fields = new Dictionary<string, SearchField>();
 
                 foreach (SearchField s in SearchFieldList)
                 {
-                    m_SearchFields.Add(s.m_name, s);
+                    fields.Add(s.m_name, s);
                 }
+                m_SearchFields = fields;
             }
             return m_SearchFields;
         }

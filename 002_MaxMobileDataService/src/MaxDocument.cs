@@ -26,11 +26,12 @@ namespace MaxMobileDataService
         searchFields.Add(new SearchField("Description", "Name", SFTYPE.STRING, true));
         searchFields.Add(new SearchField("Base_Type", "Type", SFTYPE.STRING, true));
         searchFields.Add(new SearchField("Category", SFTYPE.STRING));
-        m_SearchFields = new Dictionary<String, SearchField>();
+        Dictionary<String, SearchField> fields = new Dictionary<String, SearchField>();
         foreach(SearchField sf in searchFields)
         {
-          m_SearchFields.Add(sf.m_name, sf);
+          fields.Add(sf.m_name, sf);
         }
+        m_SearchFields = fields;
       }
       return m_SearchFields;
     }

@@ -20,11 +20,12 @@ namespace MaxMobileDataService
                 searchFields.Add(new SearchField("Base_Type", "Type", SFTYPE.NUMBER));
                 searchFields.Add(new SearchField("Date", "DateTime", SFTYPE.DATE_FUTURE));
 
-                m_SearchFields = new Dictionary<string, SearchField>();
+                Dictionary<string, SearchField> fields = new Dictionary<string, SearchField>();
                 foreach (SearchField searchField in searchFields)
                 {
-                    m_SearchFields.Add(searchField.m_name, searchField);
+                    fields.Add(searchField.m_name, searchField);
                 }
+                m_SearchFields = fields;
             }
             return m_SearchFields;
         }

@@ -922,11 +922,12 @@ namespace MaxMobileDataService
                 SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_STAGE, "Rating", SFTYPE.STRING, true));
                 SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_REASON, "Reason", SFTYPE.NUMBER));
 
-                m_SearchFields = new Dictionary<string,SearchField>();
+                Dictionary<string,SearchField> fields = new Dictionary<string,SearchField>();
                 foreach(SearchField sf in SearchFields)
                 {
-                    m_SearchFields.Add(sf.m_name, sf);
+                    fields.Add(sf.m_name, sf);
                 }
+                m_SearchFields = fields;
             }
 
             return m_SearchFields;

@@ -50,8 +50,8 @@ namespace MaxMobileDataService
             {
                 entries = cs.m_searchList;
 
-                // Reads entries[0] without a count check, so an empty cached list throws here.
-                if (entries[0].getSearchType() != searchType)
+                // An empty cached list has no type to check and gives an empty page.
+                if (entries.Count > 0 && entries[0].getSearchType() != searchType)
                 {
                     errorMessage = "RequestID is for a different type of search.";
                 }

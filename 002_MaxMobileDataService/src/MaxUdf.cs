@@ -48,14 +48,14 @@ namespace MaxMobileDataService
         }
 
         /// <summary>
-        /// The result is cached in the session under one key that does not include modulename.
-        /// Whichever module is read first in a session decides the value that later calls return.
+        /// The result is cached in the session under a key for each module, so that each module
+        /// keeps its own filter.
         /// </summary>
         public static string GetUdfFilterString(Session userSession, string modulename, ref UserAccess userAccess)
         {
-            if (userSession["CACHE_UdfFilter"] != null)
+            if (userSession["CACHE_UdfFilter" + modulename] != null)
             {
-                return (string)userSession["CACHE_UdfFilter"];
+                return (string)userSession["CACHE_UdfFilter" + modulename];
             }
             else
             {
@@ -79,7 +79,7 @@ namespace MaxMobileDataService
                     filterString = "";
                 }
 
-                userSession["CACHE_UdfFilter"] = filterString;
+                userSession["CACHE_UdfFilter" + modulename] = filterString;
 
                 return filterString;
             }
@@ -1424,7 +1424,7 @@ namespace MaxMobileDataService
                     // The session cache is updated before the config write, so if the write
                     // throws, the session still uses the new filter for the rest of the session
                     // while the stored setting keeps the old one.
-                    userSession["CACHE_UdfFilter"] = sValue;
+                    userSession["CACHE_UdfFilter" + moduleName] = sValue;
 
                     AddressBookMaster addressBookMaster = (AddressBookMaster)userSession["SYS_AddressBookMaster"];
                     string loginString = (string)userSession["SYS_LoginString"];
@@ -1628,7 +1628,7 @@ namespace MaxMobileDataService
             {
                 if (sSortOrder == "D")
                 {
-                    reverseOrder = false;
+                    reverseOrder = true;
                 }
                 else if (sSortOrder != "A")
                 {
@@ -1786,7 +1786,7 @@ namespace MaxMobileDataService
                             int n = dataList.Count;
                             if (n > 1 && sortList != null)
                             {
-                                MaxSorter sorter = new MaxSorter(sortList, reverseOrder, dataList[0]);
+                                MaxSorter sorter = new MaxSorter(sortList, !reverseOrder, dataList[0]);
                                 dataList.Sort(sorter);
                             }
 

@@ -28,8 +28,8 @@ namespace MaxMobileDataService
         /// Fills the two static maps shared by every session from one user's read of the user list.
         /// Callers must hold userKeyMutex. Entries are only ever added, never removed, so a refresh
         /// adds new users but leaves behind stale pairs and any dummy empty-string entries. If the
-        /// read throws, the exception is swallowed and the maps keep whatever they held before,
-        /// which can be empty.
+        /// read throws, the maps keep whatever they held before, which can be empty, and the
+        /// exception goes to the caller, so that a failed read caches no dummy entry.
         /// </summary>
         static void PopulateUserKeys(Session userSession, bool forceRefresh, ref UserAccess userAccess)
         {
@@ -77,6 +77,7 @@ namespace MaxMobileDataService
                 }
                 catch
                 {
+                    throw;
                 }
             }
         }

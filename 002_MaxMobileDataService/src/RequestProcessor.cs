@@ -74,6 +74,7 @@ namespace MaxMobileDataService
             Mutex requestMutex = null;
             string response = "REQUEST IS NOT VALID";
             string curSequence = "";
+            bool impersonated = false;
 
             try
             {
@@ -83,7 +84,6 @@ namespace MaxMobileDataService
                 if (curSequence == null)
                     curSequence = "";
                 bool bIsDuplicateRequest = false;
-                bool impersonated = false;
                 JsonNode requests = request_root["Requests"];
 
                 if (requests != null)
@@ -278,7 +278,10 @@ namespace MaxMobileDataService
                                     {
                                         response = prevResponse;
                                     }
-                                    bIsDuplicateRequest = false;
+                                    else
+                                    {
+                                        bIsDuplicateRequest = false;
+                                    }
                                 }
                                 else
                                 {
@@ -668,6 +671,10 @@ namespace MaxMobileDataService
             }
             catch (Exception e)
             {
+                if (impersonated)
+                {
+                    MaxAuthenticate.StopImpersonation();
+                }
                 response = "INTERNAL SERVER ERROR";
                 if (e.Message != null && e.Message.Length > 1)
                 {

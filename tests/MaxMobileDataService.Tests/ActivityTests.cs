@@ -14,9 +14,9 @@ namespace MaxMobileDataService.Tests
             return ((long)(new DateTime(year, month, day, hour, minute, 0) - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
         }
 
-        static string Tasks(string session, string criteria)
+        static string Tasks(string session, string criteria, string maxEntries = "0")
         {
-            return Batch(session, "{\"Type\":\"ActivitySearch\",\"TypeFilter\":\"Tasks\",\"TaskFields\":[\"Key\",\"TextCol\",\"Completed\"],\"Criteria\":{\"SearchType\":\"Basic\",\"ParentKey\":\"Company:1\"," + criteria + "}}");
+            return Batch(session, "{\"Type\":\"ActivitySearch\",\"MaxEntries\":\"" + maxEntries + "\",\"TypeFilter\":\"Tasks\",\"TaskFields\":[\"Key\",\"TextCol\",\"Completed\"],\"Criteria\":{\"SearchType\":\"Basic\",\"ParentKey\":\"Company:1\"," + criteria + "}}");
         }
 
         [Fact]
@@ -28,6 +28,8 @@ namespace MaxMobileDataService.Tests
 
             Assert.Equal("{\"Responses\":[{\"Type\":\"ActivitySearch\",\"TaskFields\":[\"Key\",\"TextCol\",\"Completed\"],\"Data\":[[\"" + task + "\",\"Call about skates\",\"0\"]],\"Total\":\"1\"}]}",
                 Tasks(s, "\"Schedule_Date\":[\"2026-12-15\",\"2026-12-16\"]"));
+            // as many as MaxEntries asks for are all answered
+            Assert.Contains("\"Data\":[[\"" + task + "\",\"Call about skates\",\"0\"]]", Tasks(s, "\"Schedule_Date\":[\"2026-12-15\",\"2026-12-16\"]", "1"));
             Assert.Contains("[\"" + task + "\",\"Call about skates\",\"0\"]", Tasks(s, "\"Completed\":\"0\""));
 
             Assert.Contains("\"Data\":[\"" + task + "\",\"1\"]", Batch(s, "{\"Type\":\"ModifyTask\",\"Key\":\"" + task + "\",\"Completed\":\"1\",\"Fields\":[\"Key\",\"Completed\"]}"));

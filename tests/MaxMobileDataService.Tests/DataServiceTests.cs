@@ -74,6 +74,8 @@ namespace MaxMobileDataService.Tests
             Assert.Equal("{\"Responses\":[{\"Type\":\"ListAddressBooks\",\"Fields\":[\"DisplayName\",\"ABKey\",\"Workspace\",\"AuthType\",\"Security\"],"
                 + "\"Data\":[[\"Sales Team\",\"AB:Sales\",\"Sales\",\"SQL\",\"1\"],[\"Service Desk\",\"AB:Service\",\"Service\",\"SQL\",\"0\"]]}]}",
                 Answer("{\"Requests\":[{\"Type\":\"ListAddressBooks\"}]}"));
+            // a repeated key keeps its last value
+            Assert.Contains("\"Data\":[[\"Sales Team\"", Answer("{\"Requests\":[{\"Type\":\"Teleport\",\"Type\":\"ListAddressBooks\"}]}"));
         }
 
         [Fact]
@@ -146,6 +148,33 @@ namespace MaxMobileDataService.Tests
             // the repeat is answered from the first request, so its CloseSession isn't carried out
             Assert.Equal(first, Answer("{\"SessionID\":\"" + session + "\",\"Sequence\":\"7\",\"Requests\":[{\"Type\":\"CloseSession\"}]}"));
             Assert.Contains("Master User", Answer("{\"SessionID\":\"" + session + "\",\"Sequence\":\"8\",\"Requests\":[{\"Type\":\"CurrentUserInfo\"}]}"));
+
+            // a repeat that waits for the first request still running gets the first's answer once it is done
+            Session userSession = SessionManager.instance[session];
+            var held = new System.Threading.ManualResetEvent(false);
+            var done = new System.Threading.ManualResetEvent(false);
+            var first9 = new System.Threading.Thread(() =>
+            {
+                var requestLock = new System.Threading.Mutex(true);
+                userSession["SYS_LastResponseLock"] = requestLock;
+                userSession["SYS_LastSequence"] = "9";
+                userSession["SYS_LastResponse"] = null;
+                held.Set();
+                done.WaitOne();
+                userSession["SYS_LastResponse"] = "first answer";
+                requestLock.ReleaseMutex();
+            });
+            first9.Start();
+            held.WaitOne();
+            string repeat = null;
+            var repeat9 = new System.Threading.Thread(() => repeat = Answer("{\"SessionID\":\"" + session + "\",\"Sequence\":\"9\",\"Requests\":[{\"Type\":\"CloseSession\"}]}"));
+            repeat9.Start();
+            System.Threading.Thread.Sleep(300);
+            done.Set();
+            repeat9.Join();
+            first9.Join();
+            Assert.Equal("first answer", repeat);
+            Assert.Contains("Master User", Answer("{\"SessionID\":\"" + session + "\",\"Sequence\":\"10\",\"Requests\":[{\"Type\":\"CurrentUserInfo\"}]}"));
         }
 
         [Fact]

@@ -18,11 +18,11 @@ namespace MaxMobileDataService.Tests
                 + "[\"101\",\"Revenue\",\"2\",\"2\",\"0\",\"0\"]]}]}",
                 Batch(Master(), "{\"Type\":\"ClientUdfDefinitions\"}"));
 
-            // the field in an inactive folder isn't listed with the values, blank ones are
+            // the field in an inactive folder isn't listed with the values, blank ones are; here in descending order
             Assert.Equal("{\"Responses\":[{\"Type\":\"ClientUdfList\"," + ValueFields + ",\"Data\":[[\"101\",\"Revenue\",\"2\",\"2\",\"0\",\"1250000.50\"],"
                 + "[\"103\",\"Remarks\",\"4\",\"80\",\"0\",\"\"],[\"104\",\"Region\",\"1\",\"1\",\"0\",\"North\"],[\"105\",\"Preferred\",\"1\",\"3\",\"0\",\"\"],"
                 + "[\"102\",\"First order\",\"3\",\"0\",\"0\",\"\"],[\"106\",\"Account code\",\"4\",\"0\",\"1\",\"\"]]}]}",
-                Batch(Master(), "{\"Type\":\"ClientUdfList\",\"Key\":\"Company:1\"," + ValueFields + "}"));
+                Batch(Master(), "{\"Type\":\"ClientUdfList\",\"Key\":\"Company:1\",\"SortOrder\":\"D\"," + ValueFields + "}"));
             Assert.Equal("{\"Responses\":[{\"Type\":\"UdfItems\",\"Items\":[[\"1\",\"North\"],[\"2\",\"South\"]],\"Values\":[\"1\"],\"Type_Id\":\"104\",\"Style\":\"1\"}]}",
                 Batch(Master(), "{\"Type\":\"UdfItems\",\"Key\":\"Company:1\",\"Type_Id\":\"104\"}"));
 
@@ -30,8 +30,10 @@ namespace MaxMobileDataService.Tests
             Assert.Equal("{\"Responses\":[{\"Type\":\"ClientSetUdfFilter\"},{\"Type\":\"ClientUdfDefinitions\",\"Fields\":[\"Type_Id\",\"Description\"],"
                 + "\"Data\":[[\"104\",\"Region\"],[\"101\",\"Revenue\"]]}]}",
                 Batch(j, "{\"Type\":\"ClientSetUdfFilter\",\"Keys\":[\"101\",\"104\",\"999\"]},{\"Type\":\"ClientUdfDefinitions\",\"Fields\":[\"Type_Id\",\"Description\"]}"));
+            // the client's filter is not the cases' one
+            Assert.Contains("\"Data\":[[\"201\",\"Severity\"]]", Batch(j, "{\"Type\":\"CSUdfDefinitions\",\"Fields\":[\"Type_Id\",\"Description\"]}"));
             // the filter is the user's setting, kept for the next session
-            Assert.Contains("\"Data\":[[\"101\",\"Revenue\"],[\"104\",\"Region\"]]",
+            Assert.Contains("\"Data\":[[\"104\",\"Region\"],[\"101\",\"Revenue\"]]",
                 Batch(SignedIn("AB:Sales", "JSMITH", "smith"), "{\"Type\":\"ClientUdfList\",\"Key\":\"Company:1\",\"Fields\":[\"Type_Id\",\"Description\"]}"));
         }
 
@@ -52,8 +54,8 @@ namespace MaxMobileDataService.Tests
                 + "{\"Type_Id\":\"103\",\"Value\":\"Pays on time\"},{\"Type_Id\":\"101\",\"Value\":\"99.5\"},{\"Type_Id\":\"102\",\"Value\":\"1796119200000\"},"
                 + "{\"Type_Id\":\"104\",\"Value\":[\"2\",\"7\"]},{\"Type_Id\":\"105\",\"Value\":[\"1\"]}]}"));
             // numbers with the field's places, dates at noon, list fields by their items' names
-            Assert.Equal("{\"Responses\":[{\"Type\":\"ClientUdfList\",\"Fields\":[\"Type_Id\",\"Value\"],\"Data\":[[\"101\",\"99.50\"],[\"103\",\"Pays on time\"],"
-                + "[\"104\",\"South\"],[\"105\",\"Yes\"],[\"102\",\"1796126400000\"],[\"106\",\"\"]]}]}",
+            Assert.Equal("{\"Responses\":[{\"Type\":\"ClientUdfList\",\"Fields\":[\"Type_Id\",\"Value\"],\"Data\":[[\"106\",\"\"],[\"102\",\"1796126400000\"],"
+                + "[\"105\",\"Yes\"],[\"104\",\"South\"],[\"103\",\"Pays on time\"],[\"101\",\"99.50\"]]}]}",
                 Batch(s, "{\"Type\":\"ClientUdfList\",\"Key\":\"Company:3\",\"Fields\":[\"Type_Id\",\"Value\"]}"));
 
             // an empty value deletes
