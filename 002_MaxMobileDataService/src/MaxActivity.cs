@@ -617,11 +617,10 @@ namespace MaxMobileDataService
                     taskAccess.LoggingTimeZoneDisplay = (timeOffset < 0 ? " [GMT" : " [GMT+") + timeOffset + "]";
                     delete_result.Add("Key", new JsonNode(sKey));
 
-                    // The reply always carries the key. A failed delete is not reported as an
-                    // error.
+                    // The reply always carries the key. A failed delete is reported as an error.
                     taskAccess.Delete(sKey);
                 }
-                catch (Exception) { }
+                catch (Exception e) { delete_result.Add("Error", new JsonNode(e.Message)); }
             }
             else
             {
@@ -2769,7 +2768,7 @@ namespace MaxMobileDataService
                         delete_result.Add("NotificationInfo", new JsonNode(notification));
                     }
                 }
-                catch (Exception) { }
+                catch (Exception e) { error = e.Message; }
             }
 
             if (error != null)

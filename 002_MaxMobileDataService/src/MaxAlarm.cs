@@ -65,13 +65,17 @@ namespace MaxMobileDataService
                     }
                 }
 
-                // "0" or a value that is not an integer keeps the application maximum; a negative
-                // number reaches RemoveRange below and throws.
+                // "0", a negative number or a value that is not an integer keeps the application
+                // maximum.
                 if (maxEntriesString != null && maxEntriesString != "0")
                 {
                     try
                     {
-                        maxNum = Int32.Parse(maxEntriesString);
+                        int n = Int32.Parse(maxEntriesString);
+                        if (n > 0)
+                        {
+                            maxNum = n;
+                        }
                     }
                     catch
                     {

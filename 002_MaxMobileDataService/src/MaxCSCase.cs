@@ -337,9 +337,9 @@ namespace MaxMobileDataService
                     try
                     {
                         n = int.Parse(value);
+                        f.Value = n;
                     }
                     catch { }
-                    f.Value = n;
                 }
                 else
                 {
@@ -356,9 +356,9 @@ namespace MaxMobileDataService
                 try
                 {
                     n = double.Parse(value, CultureInfo.InvariantCulture);
+                    f.Value = n;
                 }
                 catch { }
-                f.Value = n;
             }
         }
 

@@ -2059,11 +2059,20 @@ ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, bool bSortAscending, int pa
                                 }
                                 MaxUdf.PopulateEmailWebsiteUdfs(ref newUdfValues, Email_1, Email_2, Email_3, Web_Site);
 
+                                // required now, checked before anything is saved.
+                                if (error == null && abEntry.IsPartnerFieldMandatory)
+                                {
+                                    if (partnerKey == null || partnerKey.Length == 0)
+                                    {
+                                        String partnerLabel = "Partner";
+                                        error = String.Format(Message.GetMessage(userSession, "The following mandatory fields must be set in order to save: {0}."), partnerLabel);
+                                    }
+                                }
                                 // Setup here to save special udfs if this is the default entry
-                                if(nodeKeyIsDefault && abEntry is DefaultEntry) {
+                                if(error == null && nodeKeyIsDefault && abEntry is DefaultEntry) {
                                     abAccess.SetDefaultEntry((DefaultEntry)abEntry, abAccess.GetLoggedInUserKey());
                                 }
-                                else {
+                                else if (error == null) {
                                     HashSet<int> udfsToValidate = new HashSet<int>();
 
                                     // and the special ones...
@@ -2105,15 +2114,6 @@ ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, bool bSortAscending, int pa
                                     if (error == null)
                                     {
                                         abAccess.Update(abEntry);
-                                    }
-                                }
-                                // required now.
-                                if (error == null && abEntry.IsPartnerFieldMandatory)
-                                {
-                                    if (partnerKey == null || partnerKey.Length == 0)
-                                    {
-                                        String partnerLabel = "Partner";
-                                        error = String.Format(Message.GetMessage(userSession, "The following mandatory fields must be set in order to save: {0}."), partnerLabel);
                                     }
                                 }
                                 if (error == null)

@@ -491,9 +491,8 @@ namespace MaxMobileDataService
 
             }
 
-            // Only readAccess is used here: "ReadOnly" is "1" when read access is false.
-            // writeAccess is computed but plays no part in the output.
-            m_readonly = readAccess ? "0" : "1";
+            // "ReadOnly" is "1" when write access is false.
+            m_readonly = writeAccess ? "0" : "1";
             m_partnername = "";
             m_partnerKey = "";
             // The partner and reports-to fields are reset to blank here. They are filled only in
@@ -1219,7 +1218,7 @@ namespace MaxMobileDataService
             m_initFieldsClient.Add("Territory");
             m_initFieldsClient.Add("TerritoryStatus" );
             m_initFieldsClient.Add("Assigned_To");
-            // "ReadOnly" is "1" when the current user lacks read access to this entry.
+            // "ReadOnly" is "1" when the current user lacks write access to this entry.
             m_initFieldsClient.Add("ReadOnly");
             m_initFieldsClient.Add("Partner");
             m_initFieldsClient.Add("PartnerKey");

@@ -533,6 +533,7 @@ namespace MaxMobileDataService
                         }
                         catch (Exception)
                         {
+                            error = "Unable to log email note for appointment changes";
                         }
                     }
                 }

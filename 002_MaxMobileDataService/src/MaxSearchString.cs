@@ -474,8 +474,13 @@ namespace MaxMobileDataService
                 else
                     return partialSearchString; //No date - we should not return anything in the carry forward filter
                 
-                // DateTime.Parse throws if Schedule_Date is not a parseable date.
-                DateTime schedDateTime = DateTime.Parse(schedDate);
+                // A Schedule_Date that is not a parseable date is reported as an error.
+                DateTime schedDateTime;
+                if (!DateTime.TryParse(schedDate, out schedDateTime))
+                {
+                    error = "Schedule_Date is not a valid date";
+                    return partialSearchString;
+                }
 
                 string strEndTemp = FormatUtility.DateAndTimeToString(schedDateTime);
 

@@ -142,16 +142,19 @@ namespace MaxMobileDataService
         public bool bSingleAddressBook;
 
         /// <summary>
-        /// Lazy creation is not locked, so two threads arriving at the same time could each run the
-        /// constructor.
+        /// Lazy creation is locked, so two threads arriving at the same time run the constructor
+        /// once.
         /// </summary>
         public static ApplicationSettings instance
         {
             get
             {
-                if (m_singleInstance == null)
+                lock (typeof(ApplicationSettings))
                 {
-                    m_singleInstance = new ApplicationSettings();
+                    if (m_singleInstance == null)
+                    {
+                        m_singleInstance = new ApplicationSettings();
+                    }
                 }
                 return m_singleInstance;
             }

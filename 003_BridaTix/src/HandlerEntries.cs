@@ -2,7 +2,8 @@ using System.Web;
 
 /// <summary>
 /// The site's entries (FeatureConfig.ashx, InterfaceCustomization.ashx) to the features and label customization
-/// handlers: they serve a signed-in device, found by its DeviceId in the cache as the web service keeps it.
+/// handlers: they serve a signed-in device, found by its DeviceId in the cache as the web service keeps it, from the
+/// address that signed it in.
 /// </summary>
 public abstract class SignedInDeviceEntry : IHttpHandler
 {
@@ -12,7 +13,7 @@ public abstract class SignedInDeviceEntry : IHttpHandler
     {
         string deviceId = context.Request["DeviceId"];
         SyncSessionInfo si = deviceId == null ? null : context.Cache.Get(deviceId) as SyncSessionInfo;
-        if (si == null || !si.Authenticated)
+        if (si == null || !si.Authenticated || si.IP != context.Request.UserHostAddress)
         {
             context.Response.StatusCode = 403;
             context.Response.Write(enSyncError.eNotAuthenticated.ToString());

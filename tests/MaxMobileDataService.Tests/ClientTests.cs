@@ -23,6 +23,9 @@ namespace MaxMobileDataService.Tests
             Assert.Contains("\"Data\":[[\"Company:1\",\"Acme Ltd\"]]", Search("\"Phone\":\"1234567\""));
             Assert.Contains("\"Data\":[[\"Company:1\",\"Acme Ltd\"],[\"Contact:2\",\"Wile Coyote\"]]", Search("\"Email\":\"*@acme.example\""));
             Assert.Contains("\"Data\":\"\",\"Total\":\"0\"", Search("\"LastNameOrCompany\":\"Nobody\""));
+            // another user's private entry that may be read but not changed is read-only
+            Assert.Contains("\"Data\":[[\"Individual:5\",\"1\"]]", Batch(SignedIn("AB:Sales", "JSMITH", "smith"),
+                "{\"Type\":\"ClientSearch\",\"Fields\":[\"Key\",\"ReadOnly\"],\"Criteria\":{\"SearchType\":\"Basic\",\"LastNameOrCompany\":\"Private\"}}"));
         }
 
         [Fact]

@@ -115,6 +115,7 @@ namespace BridaTixSite.Tests
             SignIn("device-moved").IP = "127.0.0.2";
             Assert.False(Service().Synchronize("device-moved", Xml(Rows("Notes", 1)), false, true, 0, out answer, out chunk));
             Assert.Equal(enSyncError.eNotAuthenticated, Service().LastError("device-moved", out error));
+            Assert.Equal(403, Entry(new FeatureConfigEntry(), "FeatureConfig.ashx", "DeviceId=device-moved").Item1);
 
             SignIn("device-refused");
             Assert.False(Service().Authenticate(3, "device-refused", ref databaseId, "Sales", "MASTER", "master", false, ref lockKey));
