@@ -13,7 +13,7 @@ public abstract class SignedInDeviceEntry : IHttpHandler
     {
         string deviceId = context.Request["DeviceId"];
         SyncSessionInfo si = deviceId == null ? null : context.Cache.Get(deviceId) as SyncSessionInfo;
-        if (si == null || !si.Authenticated || si.IP != context.Request.UserHostAddress)
+        if (si == null || !si.AuthenticatedFrom(context.Request.UserHostAddress))
         {
             context.Response.StatusCode = 403;
             context.Response.Write(enSyncError.eNotAuthenticated.ToString());

@@ -380,7 +380,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         {
             return false;
         }
-        return ssi.Authenticated && ssi.IP == m_sIP;
+        return ssi.AuthenticatedFrom(m_sIP);
     }
 
     private void SetLastError(enSyncError eError)

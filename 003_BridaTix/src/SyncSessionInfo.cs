@@ -42,6 +42,14 @@ public class SyncSessionInfo
     }
 
     /// <summary>
+    /// A sign-in holds only for the address that made it.
+    /// </summary>
+    public bool AuthenticatedFrom(string sIP)
+    {
+        return Authenticated && IP == sIP;
+    }
+
+    /// <summary>
     /// Created lazily once and then reused, so every call in the session locks and commits with the
     /// same key.
     /// </summary>
