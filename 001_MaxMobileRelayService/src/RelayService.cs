@@ -21,7 +21,7 @@ namespace MaxMobileRelayService
     public interface IRelayService
     {
         [OperationContract, WebInvoke(BodyStyle= WebMessageBodyStyle.Bare,UriTemplate = "Req/*")]
-        Stream Req(System.IO.Stream r);
+        Stream Req(Stream r);
     }
 
 
@@ -34,7 +34,7 @@ namespace MaxMobileRelayService
         }
 
         //relay request from client to DataServer
-        public Stream Req(System.IO.Stream r)
+        public Stream Req(Stream r)
         {
             byte[] appendData = null;
 

@@ -32,8 +32,7 @@ namespace MaxMobileRelayService
             {
                 if (serverMap.ContainsKey(CompanyId))
                 {
-                    DataServer r = serverMap[CompanyId];
-                    return r;
+                    return serverMap[CompanyId];
                 }
 
                 return null;

@@ -7,7 +7,7 @@ namespace MaxMobileRelayService
 {
     public class Util
     {
-        public static byte[] ReadToEnd(System.IO.Stream stream)
+        public static byte[] ReadToEnd(Stream stream)
         {
             byte[] readBuffer = new byte[2048];
 
@@ -43,10 +43,10 @@ namespace MaxMobileRelayService
             {
                 isAppendData = true;
                 //Get append data length from the 4 bytes before the terminator
-                appendLength = (Int32)fullData[length - 5];
-                appendLength +=  (Int32)fullData[length - 4] << 8;
-                appendLength +=  (Int32)fullData[length - 3] << 16;
-                appendLength +=  (Int32)fullData[length - 2] << 24;
+                appendLength = fullData[length - 5];
+                appendLength += fullData[length - 4] << 8;
+                appendLength += fullData[length - 3] << 16;
+                appendLength += fullData[length - 2] << 24;
 
                 //Append data must fit inside the data before its length field
                 if (appendLength < 0 || appendLength > length - 5)
@@ -63,8 +63,7 @@ namespace MaxMobileRelayService
             }
 
             //Decode input request & return it
-            string request = Encoding.UTF8.GetString(fullData, 0, length - (isAppendData ? (appendLength + 5) : 0));
-            return request;
+            return Encoding.UTF8.GetString(fullData, 0, length - (isAppendData ? (appendLength + 5) : 0));
         }
 
     }
