@@ -16,7 +16,6 @@ namespace SetupHelper
                 string customerLocations = "";
                 string partnerLocations = "";
                 string employeeLocations = "";
-                string reporterLocations = "";
                 string wirelessLocations = "";
                 string valrariaAdminLocations = "";
 
@@ -101,8 +100,6 @@ namespace SetupHelper
                     if (Directory.Exists(subfolderPath))
                         wirelessLocations = subfolderPath;
 
-                    // The folder checked here is named differently from the "[ValrariaAdmin]"
-                    // section it fills.
                     subfolderPath = portalsDir + @"\ValrariaAdmin";
                     if (Directory.Exists(subfolderPath))
                         valrariaAdminLocations = subfolderPath;

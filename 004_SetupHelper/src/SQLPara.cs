@@ -25,7 +25,7 @@ namespace SetupHelper
             NeedValue = needValue;
         }
 
-        public SQLPara(SQLParaDef parameter, string value, SQLParaCategory category) : this(parameter,  value, category,true)
+        public SQLPara(SQLParaDef parameter, string value, SQLParaCategory category) : this(parameter, value, category, true)
         {
         }
 
@@ -62,9 +62,7 @@ namespace SetupHelper
             {
                 // Skips the "/" and the "=", so "/SAPWD=\"x\"" becomes "\"x\"", and then quotes
                 // are trimmed to give "x".
-                string val = arg.Substring(paraName.Length + 2);
-                val = val.Trim('\"');
-                return val;
+                return arg.Substring(paraName.Length + 2).Trim('\"');
             }
 
             return null;
@@ -90,7 +88,7 @@ namespace SetupHelper
         public static SQLPara GetParameter(string arg)
         {
             // remove the "/" at the position 0
-            string paraName =  GetParaName(arg);
+            string paraName = GetParaName(arg);
 
             if (string.IsNullOrEmpty(paraName))
                 return null;
@@ -367,7 +365,7 @@ namespace SetupHelper
         {
             // A null or empty value falls back to the built-in default password.
             if (string.IsNullOrEmpty(value))
-                this.Value = DefaultSaPwd;
+                Value = DefaultSaPwd;
             else
                 Value = value;
         }
@@ -429,12 +427,12 @@ namespace SetupHelper
     public class SQLPara_SQLSvcAccount : SQLPara
     {
         public string Account { get; set; }
-        public SQLPara_SQLSvcAccount() : this(SetupHelper.Helper.GetSystemAccountName()) { }
+        public SQLPara_SQLSvcAccount() : this(Helper.GetSystemAccountName()) { }
         public SQLPara_SQLSvcAccount(string account) : base(SQLParaDef.SQLSVCACCOUNT, account, SQLParaCategory.DbEngine)
         {
             // An empty account falls back to the name from Helper.GetSystemAccountName.
             if (string.IsNullOrEmpty(account))
-                Account = SetupHelper.Helper.GetSystemAccountName();
+                Account = Helper.GetSystemAccountName();
             else
                 Account = account;
         }
@@ -448,12 +446,12 @@ namespace SetupHelper
     public class SQLPara_IsSvcAccount : SQLPara
     {
         public string Account { get; set; }
-        public SQLPara_IsSvcAccount() : this(SetupHelper.Helper.GetNetworkServiceAccountName()) { }
+        public SQLPara_IsSvcAccount() : this(Helper.GetNetworkServiceAccountName()) { }
         public SQLPara_IsSvcAccount(string account) : base(SQLParaDef.ISSVCACCOUNT, account, SQLParaCategory.Integration)
         {
             // An empty account falls back to the name from Helper.GetNetworkServiceAccountName.
             if (string.IsNullOrEmpty(account))
-                Account = SetupHelper.Helper.GetNetworkServiceAccountName();
+                Account = Helper.GetNetworkServiceAccountName();
             else
                 Account = account;
         }
@@ -507,12 +505,12 @@ namespace SetupHelper
     public class SQLPara_RsSvcAccount : SQLPara
     {
         public string Account { get; set; }
-        public SQLPara_RsSvcAccount() : this(SetupHelper.Helper.GetNetworkServiceAccountName()) { }
+        public SQLPara_RsSvcAccount() : this(Helper.GetNetworkServiceAccountName()) { }
         public SQLPara_RsSvcAccount(string account) : base(SQLParaDef.RSSVCACCOUNT, account, SQLParaCategory.ReportingServices)
         {
             // An empty account falls back to the name from Helper.GetNetworkServiceAccountName.
             if (string.IsNullOrEmpty(account))
-                Account = SetupHelper.Helper.GetNetworkServiceAccountName();
+                Account = Helper.GetNetworkServiceAccountName();
             else
                 Account = account;
         }

@@ -7,6 +7,7 @@ using System.Text;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using SetupHelper.Forms;
 
 namespace SetupHelper
 {
@@ -249,11 +250,11 @@ namespace SetupHelper
 
     class ProgressInfo
     {
-        public SetupHelper.Forms.FrmProgressBar Form;
+        public FrmProgressBar Form;
         public int Value;
         public string Message;
 
-        public ProgressInfo(int value, string message, SetupHelper.Forms.FrmProgressBar form)
+        public ProgressInfo(int value, string message, FrmProgressBar form)
         {
             Value = value;
             Message = message;
@@ -263,7 +264,7 @@ namespace SetupHelper
 
     class ServicesUpdatingInfo
     {
-        public SetupHelper.Forms.FrmProgressBar progressForm = null;
+        public FrmProgressBar progressForm = null;
         public List<ServiceController> scList = null;
         public string svsKeyName = null;
         public SynchronizationContext synContext = null;
@@ -275,7 +276,7 @@ namespace SetupHelper
         public ServicesUpdatingInfo(List<ServiceController> svsCtrlList, string formText, string title, string subTitle)
         {
             scList = svsCtrlList;
-            progressForm = new SetupHelper.Forms.FrmProgressBar(formText, title, subTitle, 0, scList.Count);
+            progressForm = new FrmProgressBar(formText, title, subTitle, 0, scList.Count);
             synContext = SynchronizationContext.Current;
         }
     }
