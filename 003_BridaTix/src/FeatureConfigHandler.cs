@@ -1,4 +1,6 @@
+using System.IO;
 using System.Web;
+using System.Xml;
 using CallingClasses;
 
 /// <summary>
@@ -20,7 +22,7 @@ public class FeatureConfigHandler
     /// </summary>
     public bool DownloadXml(HttpContext context)
     {
-        byte[] data = null;
+        byte[] data;
         if (GetConfigXml(out data) && data != null)
         {
             context.Response.ContentType = "application/octet-stream";
@@ -35,15 +37,15 @@ public class FeatureConfigHandler
     bool GetConfigXml(out byte[] data)
     {
         data = null;
-        System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-        System.Xml.XmlElement root = (System.Xml.XmlElement)doc.AppendChild(doc.CreateElement("Features"));
-        root = (System.Xml.XmlElement)root.AppendChild(doc.CreateElement("Server"));
+        XmlDocument doc = new XmlDocument();
+        XmlElement root = (XmlElement)doc.AppendChild(doc.CreateElement("Features"));
+        root = (XmlElement)root.AppendChild(doc.CreateElement("Server"));
         if (IsEmailServiceRunningOnAddressBook())
             root.AppendChild(doc.CreateElement("EmailService"));
 
-        System.IO.StringWriter writer = new System.IO.StringWriter();
+        StringWriter writer = new StringWriter();
         doc.Save(writer);
-        Utils.DumpXML(string.Format(@"Features.xml", ""), writer.ToString());
+        Utils.DumpXML("Features.xml", writer.ToString());
 
         // The compressed body is doc.InnerXml, not the saved text from the writer, so the dump and
         // the payload can differ in declaration and formatting.

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Web;
+using System.Xml;
 using CallingClasses;
 
 /// <summary>
@@ -16,7 +18,7 @@ public class InterfaceCustomizationHandler
 
     public bool DownloadXml(string deviceId, string type, HttpContext context)
     {
-        byte[] data = null;
+        byte[] data;
         if (GetXmlChunk(deviceId, type, out data) && data != null)
         {
             context.Response.ContentType = "application/octet-stream";
@@ -36,14 +38,13 @@ public class InterfaceCustomizationHandler
     {
         data = null;
         Utils.LogEvent(deviceId, si.MaxUserId, Utils.enSEVERITY.eTrace, "Interface customization for " + type + " requested");
-        System.Xml.XmlDocument doc = null;
+        XmlDocument doc = null;
         bool bGetFromDb = false;
         bool bLast = true;
 
         if (si.InterfaceCustomizationXml != null && si.InterfaceCustomizationXml.ContainsKey(deviceId))
         {
             doc = si.InterfaceCustomizationXml[deviceId];
-            si.InterfaceCustomizationXml[deviceId] = doc;
             bGetFromDb = false;
         }
         else
@@ -56,13 +57,13 @@ public class InterfaceCustomizationHandler
         {
             // A shallow clone gives an empty document, and the root and its attributes such as
             // Version and FP are copied by hand so that each chunk carries them.
-            System.Xml.XmlDocument newDoc = (System.Xml.XmlDocument)doc.CloneNode(false);
+            XmlDocument newDoc = (XmlDocument)doc.CloneNode(false);
 
-            System.Xml.XmlElement labelCustomizationRoot = (System.Xml.XmlElement)doc.ChildNodes[0];
+            XmlElement labelCustomizationRoot = (XmlElement)doc.ChildNodes[0];
             newDoc.AppendChild(newDoc.CreateElement(labelCustomizationRoot.Name));
 
-            System.Xml.XmlElement newLabelCustomizationRoot = (System.Xml.XmlElement)newDoc.ChildNodes[0];
-            foreach (System.Xml.XmlAttribute att in labelCustomizationRoot.Attributes)
+            XmlElement newLabelCustomizationRoot = (XmlElement)newDoc.ChildNodes[0];
+            foreach (XmlAttribute att in labelCustomizationRoot.Attributes)
             {
                 newLabelCustomizationRoot.SetAttribute(att.Name, att.Value);
             }
@@ -85,9 +86,9 @@ public class InterfaceCustomizationHandler
             // passes 100, which gives 101 per chunk.
             for (i = labelCustomizationRoot.ChildNodes.Count - 1; i >= 0; --i)
             {
-                System.Xml.XmlElement sourceChild = (System.Xml.XmlElement)(labelCustomizationRoot.RemoveChild(labelCustomizationRoot.ChildNodes[i]));
-                System.Xml.XmlElement newChild = newDoc.CreateElement(sourceChild.Name);
-                foreach (System.Xml.XmlAttribute att in sourceChild.Attributes)
+                XmlElement sourceChild = (XmlElement)(labelCustomizationRoot.RemoveChild(labelCustomizationRoot.ChildNodes[i]));
+                XmlElement newChild = newDoc.CreateElement(sourceChild.Name);
+                foreach (XmlAttribute att in sourceChild.Attributes)
                 {
                     newChild.SetAttribute(att.Name, att.Value);
                 }
@@ -101,14 +102,14 @@ public class InterfaceCustomizationHandler
                 }
             }
 
-            System.IO.StringWriter writer = new System.IO.StringWriter();
+            StringWriter writer = new StringWriter();
             newDoc.Save(writer);
 
-            string headersString = writer.ToString();
+            string chunkXml = writer.ToString();
 
-            Utils.DumpXML(string.Format(@"{0}_IC_{1}" + (bLast ? "_last" : "" ) + ".xml", si.MaxUserId, si.Counter), headersString);
+            Utils.DumpXML(string.Format(@"{0}_IC_{1}" + (bLast ? "_last" : "" ) + ".xml", si.MaxUserId, si.Counter), chunkXml);
 
-            data = Valraria.Mobile.Compression.DeflateCompression.CompressString(headersString);
+            data = Valraria.Mobile.Compression.DeflateCompression.CompressString(chunkXml);
 
             // The pruned document is stored back so the next request continues with what is left.
             si.InterfaceCustomizationXml[deviceId] = doc;
@@ -139,24 +140,24 @@ public class InterfaceCustomizationHandler
                     return true; // Default settings when not connected to DB, Template is enabled
                 }
 
-                BridaTix.MECISyncScheduleTbl MADBScheaduler = MA.SyncScheduleTable();
-                if (MADBScheaduler == null)
+                BridaTix.MECISyncScheduleTbl MADBScheduler = MA.SyncScheduleTable();
+                if (MADBScheduler == null)
                 {
                     SetLastError(enSyncError.eWrongUserIdOrPassword);
                     return true; // Default settings when failed to open the Table, Template is enabled
                 }
 
-                MADBScheaduler.MaxUserId = si.MaxUserId;
-                MADBScheaduler.ExtType = MeciSync.MECI_ACTIVESYNC_CONNECTOR_GUID;
-                MADBScheaduler.ExtDbName = MeciSync.MOBILE_DBTYPE_NAME;
-                MADBScheaduler.SyncTable = "IC_Labels";
-                if (MADBScheaduler.Select(0))
+                MADBScheduler.MaxUserId = si.MaxUserId;
+                MADBScheduler.ExtType = MeciSync.MECI_ACTIVESYNC_CONNECTOR_GUID;
+                MADBScheduler.ExtDbName = MeciSync.MOBILE_DBTYPE_NAME;
+                MADBScheduler.SyncTable = "IC_Labels";
+                if (MADBScheduler.Select(0))
                 {
-                    return !(MADBScheaduler.Enabled == 0);
+                    return MADBScheduler.Enabled != 0;
                 }
                 else
                 {
-                    MADBScheaduler.EndSelect();
+                    MADBScheduler.EndSelect();
                 }
             }
 
@@ -195,7 +196,7 @@ public class InterfaceCustomizationHandler
             while (bFound)
             {
                 string lastModify = MADBCust.Last_Modify_Date; // Let's just assume no millisec resolution.
-                fingerprint = __hash_sdbm(fingerprint, __hash_djb_t(lastModify));
+                fingerprint = HashSdbm(fingerprint, HashDjb2(lastModify));
                 bFound = MADBCust.GetNext();
             }
 
@@ -208,7 +209,7 @@ public class InterfaceCustomizationHandler
     /// This is the djb2 hash with uint wraparound, starting at 5381 with h = h*33 + c. For "a" it
     /// gives 5381*33+97 = 177670.
     /// </summary>
-    static uint __hash_djb_t(string str)
+    static uint HashDjb2(string str)
     {
         uint hash = 5381;
 
@@ -225,19 +226,19 @@ public class InterfaceCustomizationHandler
     /// Uses the sdbm step h*65599 + c, because (h&lt;&lt;6)+(h&lt;&lt;16)-h equals 65599*h, to fold
     /// each per-row hash into the running value.
     /// </summary>
-    static uint __hash_sdbm(uint hash_n1, uint c)
+    static uint HashSdbm(uint hash_n1, uint c)
     {
         return ((hash_n1) << 6) + ((hash_n1) << 16) - (hash_n1) + c;
     }
 
 
-    System.Xml.XmlDocument GetInterfaceCustomizationXmlFromDb(string deviceId, string type)
+    XmlDocument GetInterfaceCustomizationXmlFromDb(string deviceId, string type)
     {
         using (MaAccess MA = new MaAccess(si.ValrariaDbDSN, si.MaxUserId, si.MaxUserPassword, si.UseTrustedConnection))
         {
             Utils.LogEvent(deviceId, si.MaxUserId, Utils.enSEVERITY.eTrace, "Reading customization from DB");
-            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-            System.Xml.XmlElement root = doc.CreateElement("LabelCustomization");
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = doc.CreateElement("LabelCustomization");
             root.SetAttribute("Version", "1");
             // GetFingerprint and Enabled each open their own connection, separate from MA, which
             // is connected only after they run.
@@ -269,8 +270,8 @@ public class InterfaceCustomizationHandler
             bool bFound = MADBCust.Select(0);
             while (bFound)
             {
-                System.Xml.XmlNode child = doc.ChildNodes[0];
-                System.Xml.XmlElement element = doc.CreateElement("String");
+                XmlNode child = doc.ChildNodes[0];
+                XmlElement element = doc.CreateElement("String");
                 element.SetAttribute("ID", MADBCust.Resource_Id);
                 element.SetAttribute("Text", MADBCust.Value);
                 child.AppendChild(element);

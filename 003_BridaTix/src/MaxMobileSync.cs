@@ -58,7 +58,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         ServiceInit(sDeviceId, HttpContext.Current.Request.UserHostAddress);
 
         enSyncError eLastError = GetLastError();
-        sErrorDescription = MaxMobileSync.GetLastErrorMessage(eLastError);
+        sErrorDescription = GetLastErrorMessage(eLastError);
 
         return eLastError;
     }
@@ -71,7 +71,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Last table request rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Last table request rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return "";
         }
 
@@ -116,7 +116,7 @@ public class MaxMobileSync : System.Web.Services.WebService
                         }
                         else
                         {
-                            Utils.LogEvent(sDeviceId, sUserId, Utils.enSEVERITY.eWarning, string.Format("Authentication failed with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+                            Utils.LogEvent(sDeviceId, sUserId, Utils.enSEVERITY.eWarning, string.Format("Authentication failed with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
                             return false;
                         }
                     }
@@ -150,7 +150,7 @@ public class MaxMobileSync : System.Web.Services.WebService
             }
         }
 
-        Utils.LogEvent(sDeviceId, sUserId, Utils.enSEVERITY.eWarning, string.Format("Authentication failed with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+        Utils.LogEvent(sDeviceId, sUserId, Utils.enSEVERITY.eWarning, string.Format("Authentication failed with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
         return false;
     }
 
@@ -183,7 +183,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Commit request rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Commit request rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return false;
         }
         ResetLastTableSyncRequestTime();
@@ -245,7 +245,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("DocumentDownload request rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("DocumentDownload request rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return false;
         }
         ResetLastTableSyncRequestTime();
@@ -290,7 +290,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("DocumentUpload request rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("DocumentUpload request rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return false;
         }
         ResetLastTableSyncRequestTime();
@@ -319,7 +319,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Get property \"{0}\" request rejected with error:\r\n{1}", sName, MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Get property \"{0}\" request rejected with error:\r\n{1}", sName, GetLastErrorMessage(GetLastError())));
             return "";
         }
 
@@ -339,7 +339,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Main Data Synchronization (Async) rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Main Data Synchronization (Async) rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return false;
         }
         m_DataXML = DataXml;
@@ -452,7 +452,7 @@ public class MaxMobileSync : System.Web.Services.WebService
                 return false;
             }
 
-            // Open the Valraria[dot]MAD database
+            // Open the Valraria.MAD database
             if (!maxAccess.Connect())
             {
                 SetLastError(enSyncError.eDSNError);
@@ -470,7 +470,7 @@ public class MaxMobileSync : System.Web.Services.WebService
             }
 
             maxUsers.User_Id = sUserId;
-            if (!maxUsers.Select(1) || (0 < ((int)maxUsers.Disabled & DISABLED_WEB_SYNC)))
+            if (!maxUsers.Select(1) || (0 < (maxUsers.Disabled & DISABLED_WEB_SYNC)))
             {
                 SetLastError(enSyncError.eUserDisabled);
                 return false;
@@ -531,21 +531,21 @@ public class MaxMobileSync : System.Web.Services.WebService
         sDatabase = "";
         using (MaConfig cfg = new MaConfig())
         {
-            SessionInfo.ValrariaDbDSN = cfg.GetConfigString(sWorkspace, "SERVICE_WORKSPACE_PATH");
+            SessionInfo.ValrariaDbDSN = cfg.GetConfigString(sWorkspace, MaConfig.MACONFIGKEY_SERVICE_WORKSPACE_PATH);
             if (0 == SessionInfo.ValrariaDbDSN.Trim().Length)
             {
                 SetLastError(enSyncError.eWrongWorkspace);
                 return false;
             }
-            sServer = cfg.GetConfigString(sWorkspace, "DB_SERVER");
-            sDatabase = cfg.GetConfigString(sWorkspace, "DB_NAME");
+            sServer = cfg.GetConfigString(sWorkspace, MaConfig.MACONFIGKEY_DB_SERVER);
+            sDatabase = cfg.GetConfigString(sWorkspace, MaConfig.MACONFIGKEY_DB_NAME);
             if ((0 == sServer.Trim().Length)
                 || (0 == sDatabase.Trim().Length))
             {
                 SetLastError(enSyncError.eWrongWorkspace);
                 return false;
             }
-            SessionInfo.UseTrustedConnection = "YES" == cfg.GetConfigString(sWorkspace, "USE_NT_AUTHENTICATION").Trim().ToUpper();
+            SessionInfo.UseTrustedConnection = MaConfig.MACONFIGVAL_Yes == cfg.GetConfigString(sWorkspace, MaConfig.MACONFIGKEY_USE_NT_AUTHENTICATION).Trim().ToUpper();
         }
         return true;
     }
@@ -559,16 +559,16 @@ public class MaxMobileSync : System.Web.Services.WebService
             new System.Collections.Specialized.StringCollection();
         using (MaConfig cfg = new MaConfig())
         {
-            string sCommon = cfg.GetConfigString("Global Settings", "COMMON_WORKSPACES");
+            string sCommon = cfg.GetConfigString(MaConfig.MACONFIGSEC_GLOBAL_SETTINGS, MaConfig.MACONFIGKEY_COMMON_WORKSPACES);
             string[] arr = sCommon.Split(',');
             for (int i = 0;(i < arr.Length) ; i++)
             {
-                string sSysType = cfg.GetConfigString(arr[i].Trim(), "DB_SYS_TYPE").Trim();
-                if (sSysType.ToUpper() != "SqlServer".ToUpper())
+                string sSysType = cfg.GetConfigString(arr[i].Trim(), MaConfig.MACONFIGKEY_DB_SYS_TYPE).Trim();
+                if (sSysType.ToUpper() != MaConfig.MACONFIGVAL_SqlServer.ToUpper())
                 {
                     continue;
                 }
-                string sFriendlyName = cfg.GetConfigString(arr[i].Trim(), "DB_USERFRIENDLY_NAME").Trim();
+                string sFriendlyName = cfg.GetConfigString(arr[i].Trim(), MaConfig.MACONFIGKEY_DB_USERFRIENDLY_NAME).Trim();
                 wksp.Add(arr[i].Trim());
                 names.Add((sFriendlyName.Length > 0) ? sFriendlyName : arr[i]);
             }
@@ -600,7 +600,7 @@ public class MaxMobileSync : System.Web.Services.WebService
             }
             string sLockId = "";
             mst.MaxUserId = SessionInfo.MaxUserId;
-            mst.ExtType = "581B4E3B-8D73-4338-98E8-AFF5AAB75FFB";
+            mst.ExtType = MeciSync.MECI_ACTIVESYNC_CONNECTOR_GUID;
             mst.ExtDbName = m_sDeviceId;
             if (mst.Select(1))
             {
@@ -683,7 +683,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Main Data Synchronization rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Main Data Synchronization rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return false;
         }
 
@@ -795,7 +795,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Next Data Chunk request rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Next Data Chunk request rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return false;
         }
 
@@ -825,7 +825,7 @@ public class MaxMobileSync : System.Web.Services.WebService
                 return true;
             }
             SetLastError(enSyncError.eNoMoreData);
-            Utils.LogEvent(sDeviceId, SessionInfo.MaxUserId, Utils.enSEVERITY.eErrorCritical, string.Format("Next Data Chunk did not found expected data!"));
+            Utils.LogEvent(sDeviceId, SessionInfo.MaxUserId, Utils.enSEVERITY.eErrorCritical, "Next Data Chunk did not found expected data!");
         }
         catch (Exception e)
         {
@@ -859,7 +859,7 @@ public class MaxMobileSync : System.Web.Services.WebService
         if (!IsAuthenticated())
         {
             SetLastError(enSyncError.eNotAuthenticated);
-            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Table Status Request rejected with error:\r\n{0}", MaxMobileSync.GetLastErrorMessage(GetLastError())));
+            Utils.LogEvent(sDeviceId, "N/A", Utils.enSEVERITY.eWarning, string.Format("Table Status Request rejected with error:\r\n{0}", GetLastErrorMessage(GetLastError())));
             return enTableSyncStatus.eMeciUnknown;
         }
         
@@ -907,7 +907,7 @@ public class MaxMobileSync : System.Web.Services.WebService
             else
             {
                 SetLastError(ss.LastError);
-                Utils.LogEvent(sDeviceId, SessionInfo.MaxUserId, Utils.enSEVERITY.eWarning, string.Format("{0} Table Status Request failed with error:\r\n{1}", sTable, MaxMobileSync.GetLastErrorMessage(GetLastError())));
+                Utils.LogEvent(sDeviceId, SessionInfo.MaxUserId, Utils.enSEVERITY.eWarning, string.Format("{0} Table Status Request failed with error:\r\n{1}", sTable, GetLastErrorMessage(GetLastError())));
             }
         }
         catch (Exception e)

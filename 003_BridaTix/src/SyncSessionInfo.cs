@@ -60,7 +60,7 @@ public class SyncSessionInfo
             if (SessionLockKey != null)
                 return SessionLockKey; // MainSyncSession and Commit must use the same
 
-            SessionLockKey = System.Guid.NewGuid().ToString();
+            SessionLockKey = Guid.NewGuid().ToString();
             return SessionLockKey;
         }
         set { SessionLockKey = value; }

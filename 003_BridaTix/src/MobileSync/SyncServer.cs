@@ -84,8 +84,8 @@ namespace MobileSync
         {
             // Names are compared after trimming, turning underscores into spaces and upper-casing.
             // For example, "contacts_2" becomes "CONTACTS 2" and matches "Contacts 2", and
-            // "IC_Labels" matches "IC_Labels". The
-            // canonical spelling from the list is returned, or null when nothing matches.
+            // "IC_Labels" matches "IC_Labels". The canonical spelling from the list is returned,
+            // or null when nothing matches.
             string sTableName = sXmlTableName.Trim().Replace('_', ' ').ToUpper();
 
             for(int i = 0; i < MECI_TABLE_LIST.Length; ++i)
@@ -110,14 +110,14 @@ namespace MobileSync
 
             // GetTempFileName creates an empty file on disk. The request is saved here because the
             // MECI sync reads from a file path.
-            string sSourceFileName = System.IO.Path.GetTempFileName();
+            string sSourceFileName = Path.GetTempFileName();
             sourceXML.Save(sSourceFileName);
 
-            string sResultFileName = System.IO.Path.GetTempFileName();
+            string sResultFileName = Path.GetTempFileName();
 
             // The request must contain exactly one MaxMobile element. Its children are the tables
             // to sync, handled in document order.
-            XmlNodeList syncTables = sourceXML.GetElementsByTagName("MaxMobile");
+            XmlNodeList syncTables = sourceXML.GetElementsByTagName(XmlSync.XMLTAG_DOCUMENT);
             if (syncTables == null || syncTables.Count != 1)
             {
                 m_eLastError = enSyncError.eInvalidXmlFormat;
@@ -132,7 +132,7 @@ namespace MobileSync
             }
             syncTables = syncTables[0].ChildNodes;
 
-            using (MeciSync MeciSync = new MeciSync(m_SessionInfo.MobileDeviceId))
+            using (MeciSync meci = new MeciSync(m_SessionInfo.MobileDeviceId))
             {
                 using(MaAccess MA = new MaAccess(
                                             m_SessionInfo.ValrariaDbDSN,
@@ -163,7 +163,7 @@ namespace MobileSync
                         {
                             // Client is asking for the sync refreshment. So empty all entries from the WebMeciStatus table
                             // and delete all mobile support info from the main tables.
-                            MeciSync.ResetTable(
+                            meci.ResetTable(
                                 m_SessionInfo.ValrariaDbDSN,
                                 m_SessionInfo.MaxUserId,
                                 m_SessionInfo.MaxUserPassword,
@@ -176,7 +176,7 @@ namespace MobileSync
                             // Every table uses the same source and result temp files. The result
                             // file is rewritten by each Synchronize call, so anything that reads
                             // it must do so before the next table or criterion runs.
-                            Result = MeciSyncTable(MA, MeciSync, sTable, sSourceFileName, sResultFileName, xmlResponse, xmlTableResponse);
+                            Result = MeciSyncTable(MA, meci, sTable, sSourceFileName, sResultFileName, xmlResponse, xmlTableResponse);
 
                             if (Result)
                             {
@@ -396,9 +396,9 @@ namespace MobileSync
 
                 string[] Param = new string[IdUpdateCollection.Count];
                 IdUpdateCollection.CopyTo(Param, 0);
-                using (MeciSync MeciSync = new MeciSync(m_SessionInfo.MobileDeviceId))
+                using (MeciSync meci = new MeciSync(m_SessionInfo.MobileDeviceId))
                 {
-                    Result = MeciSync.Commit(
+                    Result = meci.Commit(
                         m_SessionInfo.ValrariaDbDSN, 
                         m_SessionInfo.MaxUserId,
                         m_SessionInfo.MaxUserPassword,
@@ -549,8 +549,8 @@ namespace MobileSync
                     // "Reference=(Name=...,NewValue=...);" for each child element.
                     string sInfo = string.Format(
                         "OldId={0};NewId={1};Table={2};",
-                        xmlRecord.GetAttribute("Id"),
-                        xmlRecord.GetAttribute("NewId"),
+                        xmlRecord.GetAttribute(XmlSync.XMLATTR_IDENTITY),
+                        xmlRecord.GetAttribute(XmlSync.XMLATTR_NEWIDENTITY),
                         sTable);
 
                     XmlNodeList referenceList = xmlRecord.ChildNodes;
@@ -561,7 +561,7 @@ namespace MobileSync
                         sInfo += string.Format(
                             "Reference=(Name={0},NewValue={1});",
                             MeciFieldName(sTable, xmlRecord.Name),
-                            xmlRecord.GetAttribute("NewId"));
+                            xmlRecord.GetAttribute(XmlSync.XMLATTR_NEWIDENTITY));
                     }
                     IdUpdates.Add(sInfo);
                 }
@@ -581,8 +581,8 @@ namespace MobileSync
             }
 
             ScheduleTbl.MaxUserId = m_SessionInfo.MaxUserId;
-            ScheduleTbl.ExtType = "581B4E3B-8D73-4338-98E8-AFF5AAB75FFB";
-            ScheduleTbl.ExtDbName = "MaxMobile";
+            ScheduleTbl.ExtType = MeciSync.MECI_ACTIVESYNC_CONNECTOR_GUID;
+            ScheduleTbl.ExtDbName = MeciSync.MOBILE_DBTYPE_NAME;
             ScheduleTbl.SyncTable = sTable;
             ScheduleTbl.Enabled = 1;
 
@@ -654,9 +654,7 @@ namespace MobileSync
                 return Result;
             }
 
-            string[] Result1 = new string[1];
-            Result1[0] = sTableCriteria;
-            return Result1;
+            return new string[] { sTableCriteria };
         }
 
         private string UdfTableCriteria(MaAccess MA, string sCriteria, bool bKeepOtherParameters)
@@ -684,9 +682,9 @@ namespace MobileSync
                 {
                     if (bKeepOtherParameters)
                     {
-                        // This is some other custom parameter, keeep it for later
+                        // This is some other custom parameter, keep it for later
                         NewCriteria += Parts[i];
-                        NewCriteria += ((char)';').ToString();
+                        NewCriteria += ";";
                     }
                     continue;
                 }
@@ -763,14 +761,14 @@ namespace MobileSync
             return Result;
         }
 
-        private Dictionary<string, MaxId> GetOppIdList(MaAccess MA, int nOppFavoriteLis)
+        private Dictionary<string, MaxId> GetOppIdList(MaAccess MA, int nOppFavoriteList)
         {
             Dictionary<string, MaxId> Result = new Dictionary<string, MaxId>();
 
             OpportunityTbl OppTable = MA.OpportunityTable();
-            if (OppTable != null && nOppFavoriteLis != 0)
+            if (OppTable != null && nOppFavoriteList != 0)
             {
-                bool bOK = OppTable.SelectFromFavoriteList(nOppFavoriteLis);
+                bool bOK = OppTable.SelectFromFavoriteList(nOppFavoriteList);
                 while (bOK)
                 {
                     MaxId ABEntryId = new MaxId(OppTable.Opp_Id, OppTable.Opp_Number);
@@ -784,25 +782,25 @@ namespace MobileSync
         private void CheckContacts(MaAccess MA, string sContactCriteria)
         {
             int nABFavoriteList = Utils.GetIntCriteriaValue(sContactCriteria, SC_PARAMNAME_MAXFAVLIST);
-            int nOppFavoriteLis = GetFavListId(MA, MECI_TABLE_OPPS);
+            int nOppFavoriteList = GetFavListId(MA, MECI_TABLE_OPPS);
             int nCSFavoriteList = GetFavListId(MA, MECI_TABLE_CSCASES);
 
             Dictionary<string, MaxId> ContactList = GetContactIdList(MA, nABFavoriteList);
             Dictionary<string, MaxId> CSCaseList = GetCSIdList(MA, nCSFavoriteList);
-            Dictionary<string, MaxId> OppList = GetOppIdList(MA, nOppFavoriteLis);
+            Dictionary<string, MaxId> OppList = GetOppIdList(MA, nOppFavoriteList);
 
             // Order matters here. Appointments and tasks go first, and they can add opportunities
             // and cases to their favourite lists. The opportunity and case passes below then walk
             // those lists, including the new entries. Contact companies come last, so they also
             // cover contacts added by every earlier step.
-            CheckAppReferences(MA, ContactList, nABFavoriteList, CSCaseList, nCSFavoriteList, OppList, nOppFavoriteLis);
-            CheckHLReferences(MA, ContactList, nABFavoriteList, CSCaseList, nCSFavoriteList, OppList, nOppFavoriteLis);
+            CheckAppReferences(MA, ContactList, nABFavoriteList, CSCaseList, nCSFavoriteList, OppList, nOppFavoriteList);
+            CheckHLReferences(MA, ContactList, nABFavoriteList, CSCaseList, nCSFavoriteList, OppList, nOppFavoriteList);
 
             // The opportunity, case and contact passes below only ever add address-book entries,
             // so they are skipped entirely without an address-book favourite list.
             if (nABFavoriteList != 0)
             {
-                CheckOppABReferences(MA, nOppFavoriteLis, ContactList, nABFavoriteList);
+                CheckOppABReferences(MA, nOppFavoriteList, ContactList, nABFavoriteList);
                 CheckCSABReferences(MA, nCSFavoriteList, ContactList, nABFavoriteList);
                 CheckContactsABReferences(MA, ContactList, nABFavoriteList);
             }
@@ -821,8 +819,8 @@ namespace MobileSync
             }
 
             ScheduleTbl.MaxUserId = m_SessionInfo.MaxUserId;
-            ScheduleTbl.ExtType = "581B4E3B-8D73-4338-98E8-AFF5AAB75FFB";
-            ScheduleTbl.ExtDbName = "MaxMobile";
+            ScheduleTbl.ExtType = MeciSync.MECI_ACTIVESYNC_CONNECTOR_GUID;
+            ScheduleTbl.ExtDbName = MeciSync.MOBILE_DBTYPE_NAME;
             ScheduleTbl.SyncTable = sTableName;
             ScheduleTbl.Enabled = 1;
 
@@ -987,18 +985,18 @@ namespace MobileSync
             // Only contact rows (ContactNo != 0) are copied. For each one, its company entry (the
             // same ClientId with ContactNo 0) is then added to the list, so contacts never sync
             // without their company.
-            Dictionary<string, MaxId> ClosurejCopy = new Dictionary<string, MaxId>();
+            Dictionary<string, MaxId> ContactsCopy = new Dictionary<string, MaxId>();
 
             foreach (MaxId maxId in ABFavoriteList.Values)
             {
                 if (maxId.ContactNo != 0)
                 {
-                    ClosurejCopy.Add(maxId.CombinedId, maxId);
+                    ContactsCopy.Add(maxId.CombinedId, maxId);
                 }
             }
 
-            // Use a closurejCopy because otherwise this could cause trouble updating the collection while iterating thru it.
-            foreach (MaxId ABEntryId in ClosurejCopy.Values)
+            // Use a copy because otherwise this could cause trouble updating the collection while iterating thru it.
+            foreach (MaxId ABEntryId in ContactsCopy.Values)
             {
                 CheckABEntry(MA, ABFavoriteList, new MaxId(ABEntryId.ClientId, 0), nABFavoriteListId);
             }
@@ -1025,9 +1023,9 @@ namespace MobileSync
                 // appended last.
                 if (Parts2.Length != 2 || Parts2[0].Trim().ToUpper() != "Categories".ToUpper())
                 {
-                    // This is some other custom parameter, keeep it for later
+                    // This is some other custom parameter, keep it for later
                     NewCriteria += Parts[i];
-                    NewCriteria += ((char)';').ToString();
+                    NewCriteria += ";";
                     continue;
                 }
 
@@ -1082,9 +1080,9 @@ namespace MobileSync
                     Parts2[0].Trim().ToUpper() != "OPPCategories".ToUpper() &&
                     Parts2[0].Trim().ToUpper() != "CSCategories".ToUpper()))
                 {
-                    // This is some other custom parameter, keeep it for later
+                    // This is some other custom parameter, keep it for later
                     NewCriteria += Parts[i];
-                    NewCriteria += ((char)';').ToString();
+                    NewCriteria += ";";
                     continue;
                 }
                 ParamName = Parts2[0].Trim();
@@ -1132,7 +1130,7 @@ namespace MobileSync
             // changes are not recorded at all.
             if(m_SessionInfo.GetMeciSessionId(MA) == 0)
             {
-                // MECI Singe Session Id was not initialized yet
+                // MECI Single Session Id was not initialized yet
                 return;
             }
 
@@ -1221,7 +1219,7 @@ namespace MobileSync
                 for (int j = 0; j < recordsList.Count; ++j)
                 {
                     XmlElement xmlRecord = (XmlElement)recordsList[j];
-                    string sBodyId = xmlRecord.GetAttribute("Id").Trim();
+                    string sBodyId = xmlRecord.GetAttribute(XmlSync.XMLATTR_IDENTITY).Trim();
                     if (sBodyId.Length == 0)
                     {
                         continue;
@@ -1234,13 +1232,13 @@ namespace MobileSync
                         // Now we have to uncompress document content, pack into HEX string and put into  the XML as xmlRecord's child <FileData>
                         DocContent = Valraria.Mobile.Compression.DeflateCompression.DecompressBuffer(DocContent);
 
-                        System.Text.StringBuilder sbValue = new System.Text.StringBuilder(2 * DocContent.Length);
+                        StringBuilder sbValue = new StringBuilder(2 * DocContent.Length);
                         for (int nItem = 0; nItem < DocContent.Length; ++nItem)
                         {
                             sbValue.AppendFormat("{0:X2}", DocContent[nItem]);
                         }
 
-                        XmlElement xmlChild = xml.CreateElement("FileData");
+                        XmlElement xmlChild = xml.CreateElement(XmlSync.DOCUMENT_DATA_TAG_NAME);
                         xmlChild.AppendChild(xml.CreateTextNode(sbValue.ToString()));
                         xmlRecord.AppendChild(xmlChild);
                     }
@@ -1251,7 +1249,7 @@ namespace MobileSync
 
         private string GetMaxExtraLoginInfo(MaAccess MA, string sTable)
         {
-            string Result1 = "";
+            string FavListInfo = "";
             if (sTable == MECI_TABLE_APPOINTMENTS ||
                 sTable == MECI_TABLE_HOTLIST ||
                 sTable == MECI_TABLE_APPLINKS ||
@@ -1259,7 +1257,7 @@ namespace MobileSync
             {
                 // Activity, link and UDF-value tables receive the three favourite-list ids. A list
                 // with no schedule row is sent as 0.
-                Result1 = string.Format(
+                FavListInfo = string.Format(
                     "{0}={1};{2}={3};{4}={5};",
                     "FavListForDelete",
                     GetFavListId(MA, MECI_TABLE_CONTACTS),
@@ -1269,13 +1267,13 @@ namespace MobileSync
                     GetFavListId(MA, MECI_TABLE_CSCASES));
             }
 
-            string Result2 = "";
+            string PreloadInfo = "";
             if (sTable == MECI_TABLE_RESOURCES ||
                 sTable == MECI_TABLE_UDFDEFS ||
                 sTable == MECI_TABLE_CONTACTS)
             {
                 // Translate this table and all needed lookup tables optimistically
-                Result2 = string.Format(
+                PreloadInfo = string.Format(
                     "{0}={1};",
                     "PreloadSyncRec",
                     sTable);
@@ -1283,7 +1281,7 @@ namespace MobileSync
             else if (sTable == MECI_TABLE_DEPENDENCIES)
             {
                 // Translate this only table and UDF Defs 2 optimistically - if there is something to merge
-                Result2 = string.Format(
+                PreloadInfo = string.Format(
                     "{0}={1},{2}(0x0002);",
                     "PreloadSyncRec",
                     sTable,
@@ -1293,14 +1291,14 @@ namespace MobileSync
                 sTable == MECI_TABLE_UDFVALUES)
             {
                 // Translate this only table and, optimistically, Contacts 2 - if there is something to merge
-                Result2 = string.Format(
+                PreloadInfo = string.Format(
                     "{0}={1},{2}(0x0002);",
                     "PreloadSyncRec",
                     sTable,
                     MECI_TABLE_CONTACTS);
             }
             // Either part may be empty, so the result can be an empty string.
-            return Result1 + Result2;
+            return FavListInfo + PreloadInfo;
         }
 
         private bool GetActivitySyncDates(MaAccess MA, string sTableName, out DateTime dtStartDate, out DateTime dtEndDate, out bool bCarryForward)
@@ -1319,8 +1317,8 @@ namespace MobileSync
             }
 
             ScheduleTbl.MaxUserId = m_SessionInfo.MaxUserId;
-            ScheduleTbl.ExtType = "581B4E3B-8D73-4338-98E8-AFF5AAB75FFB";
-            ScheduleTbl.ExtDbName = "MaxMobile";
+            ScheduleTbl.ExtType = MeciSync.MECI_ACTIVESYNC_CONNECTOR_GUID;
+            ScheduleTbl.ExtDbName = MeciSync.MOBILE_DBTYPE_NAME;
             ScheduleTbl.SyncTable = sTableName;
             ScheduleTbl.Enabled = 1;
 
@@ -1340,8 +1338,8 @@ namespace MobileSync
             {
                 return false;
             }
-            dtStartDate = dtStartDate.AddMonths(-1*nMonths);
-            dtStartDate = dtStartDate.AddDays(-1*nDays);
+            dtStartDate = dtStartDate.AddMonths(-nMonths);
+            dtStartDate = dtStartDate.AddDays(-nDays);
             
             if (false ==
                 Utils.GetStrCriteriaValue(
@@ -1517,14 +1515,14 @@ namespace MobileSync
 
             xml.Load(sDocFileName);
 
-            XmlNodeList fileDataNodesList = xml.GetElementsByTagName("FileData");
+            XmlNodeList fileDataNodesList = xml.GetElementsByTagName(XmlSync.DOCUMENT_DATA_TAG_NAME);
             for (int i = 0; i < fileDataNodesList.Count; ++i)
             {
                 XmlElement xmlRecord = (XmlElement)fileDataNodesList[i];
                 // Only FileData nodes that carry a BodyRefId are linked. The matching document's
                 // Record_Id is added as BodyRecordId, and the file is saved back for the next
                 // reader.
-                string sTxtRefId = xmlRecord.GetAttribute("BodyRefId").Trim();
+                string sTxtRefId = xmlRecord.GetAttribute(XmlSync.XMLATTR_BODYREF_ID).Trim();
                 if (sTxtRefId.Length == 0)
                 {
                     continue;
@@ -1538,7 +1536,7 @@ namespace MobileSync
 
                     if (DocumentsTable.Select((int)Letters.enSelectFilter.sfIndex) == true)
                     {
-                        XmlAttribute xmlAttr = xml.CreateAttribute("BodyRecordId");
+                        XmlAttribute xmlAttr = xml.CreateAttribute(XmlSync.XMLATTR_BODYRECORD_ID);
                         xmlAttr.Value = DocumentsTable.Record_Id.ToString();
 
                         xmlRecord.Attributes.Append(xmlAttr);
