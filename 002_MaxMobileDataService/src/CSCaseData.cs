@@ -241,8 +241,8 @@ namespace MaxMobileDataService {
                 int iFieldType = field.OptionListId;
 
                 switch (iFieldType) {
-                case 60025:
-                case 60028:
+                case (int)SYSTEM_TYPEID_GENERAL.CATEGORIES:
+                case (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES:
                     // Each system type may appear only once in FieldList. A second field with the
                     // same OptionListId makes Dictionary.Add throw ArgumentException.
                     dictTypes.Add( iFieldType, 0 );
@@ -736,22 +736,22 @@ namespace MaxMobileDataService {
                 // Addr}, and empty addresses are skipped.
                 foreach (MxField field in ab.FieldList) {
                     switch (field.OptionListId) {
-                    case 58850:
-                    case 58852:
-                    case 58853:
+                    case (int)SYSTEM_TYPEID_AB.EMAIL1:
+                    case (int)SYSTEM_TYPEID_AB.EMAIL2:
+                    case (int)SYSTEM_TYPEID_AB.EMAIL3:
                         string sAddr = null;
                         string sDesc = null;
-                        if (field.OptionListId == 58850)
+                        if (field.OptionListId == (int)SYSTEM_TYPEID_AB.EMAIL1)
                         {
                             sAddr = field.ToFriendlyString();
                             sDesc = ab.EmailAddress1Description.Value;
                         }
-                        else if (field.OptionListId == 58852)
+                        else if (field.OptionListId == (int)SYSTEM_TYPEID_AB.EMAIL2)
                         {
                             sAddr = field.ToFriendlyString();
                             sDesc = ab.EmailAddress2Description.Value;
                         }
-                        else if (field.OptionListId == 58853)
+                        else if (field.OptionListId == (int)SYSTEM_TYPEID_AB.EMAIL3)
                         {
                             sAddr = field.ToFriendlyString();
                             sDesc = ab.EmailAddress3Description.Value;

@@ -162,7 +162,7 @@ namespace MaxMobileDataService
             {
                 if (udf.m_bMandatoryCase)
                 {
-                    if (udf.m_typeId == 800001 || udf.m_typeId == 800002)
+                    if (udf.m_typeId == (int)MANDATORY_FIELD_ID.CS_BILLING_TYPE || udf.m_typeId == (int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE)
                     {
                         if (!systemUdfsSet.Contains(udf.m_typeId) && !fieldsInViolation.Contains(udf.m_name))
                         {

@@ -435,7 +435,7 @@ namespace MaxMobileDataService
                     // holds a value wins. foundLevel starts above all three ids, so the first
                     // non-empty field is always taken. A later field replaces it only if its id is
                     // not higher than the current one.
-                    int foundLevel = 58853;
+                    int foundLevel = (int)SYSTEM_TYPEID_AB.EMAIL3;
                     int fieldCount = abe.FieldList.Count;
                     for (int i = 0; i < fieldCount; i++)
                     {

@@ -279,9 +279,9 @@ namespace MaxMobileDataService
                 // Requests the three e-mail fields (option list ids 58850, 58852 and 58853). The e-mail
                 // loop below finds the addresses by these same ids.
                 ArrayList requestedFields = new ArrayList();
-                requestedFields.Add(58850);
-                requestedFields.Add(58852);
-                requestedFields.Add(58853);
+                requestedFields.Add((int)SYSTEM_TYPEID_AB.EMAIL1);
+                requestedFields.Add((int)SYSTEM_TYPEID_AB.EMAIL2);
+                requestedFields.Add((int)SYSTEM_TYPEID_AB.EMAIL3);
                 AbEntryList abList = abAccess.ReadListFull(csWhere, requestedFields, 0);
                 foreach (AbEntry e in abList)
                 {
@@ -456,17 +456,17 @@ namespace MaxMobileDataService
                         {
                             String emailValue = null;
                             String descValue = null;
-                            if (mf.OptionListId == 58850)
+                            if (mf.OptionListId == (int)SYSTEM_TYPEID_AB.EMAIL1)
                             {
                                 emailValue = mf.ToFriendlyString();
                                 descValue = entry.EmailAddress1Description.Value;
                             }
-                            else if (mf.OptionListId == 58852)
+                            else if (mf.OptionListId == (int)SYSTEM_TYPEID_AB.EMAIL2)
                             {
                                 emailValue = mf.ToFriendlyString();
                                 descValue = entry.EmailAddress2Description.Value;
                             }
-                            else if (mf.OptionListId == 58853)
+                            else if (mf.OptionListId == (int)SYSTEM_TYPEID_AB.EMAIL3)
                             {
                                 emailValue = mf.ToFriendlyString();
                                 descValue = entry.EmailAddress3Description.Value;

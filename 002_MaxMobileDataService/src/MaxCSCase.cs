@@ -17,8 +17,8 @@ namespace MaxMobileDataService
 
             if (needValues)
             {
-                ids.Add(60025);
-                ids.Add(60028);
+                ids.Add((int)SYSTEM_TYPEID_GENERAL.CATEGORIES);
+                ids.Add((int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES);
             }
             return ids;
         }
@@ -573,11 +573,11 @@ namespace MaxMobileDataService
                             HashSet<int> listOfTableIDs = new HashSet<int>();
                             if (nFeeType != 0)
                             {
-                                listOfTableIDs.Add(800001);
+                                listOfTableIDs.Add((int)MANDATORY_FIELD_ID.CS_BILLING_TYPE);
                             }
                             if (sSolutionNote.Length > 0)
                             {
-                                listOfTableIDs.Add(800002);
+                                listOfTableIDs.Add((int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE);
                             }
                             error = MandatoryFieldChecker.CheckMandatoryFieldsForCaseResolve(userSession, ref udfAccess, ref sysUdfAccess, listOfTableIDs);
                             if (error == null)
@@ -800,8 +800,8 @@ namespace MaxMobileDataService
                                     int OptionListId = field.OptionListId;
                                     if (!foundUdfModAboutToBeInserted.ContainsKey(OptionListId))
                                     {
-                                        if (OptionListId == 60025 ||
-                                            OptionListId == 60028)
+                                        if (OptionListId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES ||
+                                            OptionListId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES)
                                         {
                                             MaxUdf.AddUdfValue(foundUdfModAboutToBeInserted, field, userSession);
                                         }
@@ -811,15 +811,15 @@ namespace MaxMobileDataService
 
                             //fills in listOfTableIDs with all table IDs that need updating
                             HashSet<Int32> listOfTableIDs = new HashSet<Int32>();
-                            MaxUdf.AddIfTableSet(60028, foundUdfModAboutToBeInserted, listOfTableIDs);
-                            MaxUdf.AddIfTableSet(60025, foundUdfModAboutToBeInserted, listOfTableIDs);
+                            MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES, foundUdfModAboutToBeInserted, listOfTableIDs);
+                            MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.CATEGORIES, foundUdfModAboutToBeInserted, listOfTableIDs);
                             if (c.FeeType.Value != 0)
                             {
-                                listOfTableIDs.Add(800001);
+                                listOfTableIDs.Add((int)MANDATORY_FIELD_ID.CS_BILLING_TYPE);
                             }
                             if (sSolutionNote != null && sSolutionNote.Length > 0)
                             {
-                                listOfTableIDs.Add(800002);
+                                listOfTableIDs.Add((int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE);
                             }
 
                             c.SetFieldLabels(languageKey);
@@ -1011,28 +1011,28 @@ namespace MaxMobileDataService
                                     foreach (MxField field in c.FieldList)
                                     {
                                         int OptionListId = field.OptionListId;
-                                        if (OptionListId == 60028)
+                                        if (OptionListId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES)
                                         {
                                             bFoundSolutionUdf = true;
                                         }
-                                        if (OptionListId == 60025)
+                                        if (OptionListId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES)
                                         {
                                             bFoundCaseUdf = true;
                                         }
 
                                     }
-                                    MaxUdf.AddIfTableSet(60028, foundUdfMod, listOfTableIDs, bFoundSolutionUdf);
-                                    MaxUdf.AddIfTableSet(60025, foundUdfMod, listOfTableIDs, bFoundCaseUdf);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES, foundUdfMod, listOfTableIDs, bFoundSolutionUdf);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.CATEGORIES, foundUdfMod, listOfTableIDs, bFoundCaseUdf);
 
                                     if (!isDefaultEntry)
                                     {
                                         if (c.FeeType.Value != 0)
                                         {
-                                            listOfTableIDs.Add(800001);
+                                            listOfTableIDs.Add((int)MANDATORY_FIELD_ID.CS_BILLING_TYPE);
                                         }
                                         if (sSolutionNote != null && sSolutionNote.Length > 0)
                                         {
-                                            listOfTableIDs.Add(800002);
+                                            listOfTableIDs.Add((int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE);
                                         }
 
                                         //gets any newly added mandatory fields that this user isn't allowed to fill out
@@ -1559,7 +1559,7 @@ namespace MaxMobileDataService
                                 foreach (MxField f in e.FieldList)
                                 {
                                     int id = f.OptionListId;
-                                    if (id == 58850 || id == 58852 || id == 58853)
+                                    if (id == (int)SYSTEM_TYPEID_AB.EMAIL1 || id == (int)SYSTEM_TYPEID_AB.EMAIL2 || id == (int)SYSTEM_TYPEID_AB.EMAIL3)
                                     {
                                         String email = f.ToString();
                                         if (email.Length > 0)

@@ -1664,21 +1664,21 @@ ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, bool bSortAscending, int pa
                                     int optionId = udf.OptionListId;            // the udf id is the option list id
                                     if (optionId != 0 && !newUdfValues.ContainsKey(optionId))
                                     {
-                                        if(optionId >= 58000 || optionId == 57998) {
+                                        if(optionId >= (int)SYSTEM_TYPEID_BOUNDARIES.USER || optionId == (int)SYSTEM_TYPEID_AB.LEADSTATUS) {
                                             MaxUdf.AddUdfValue(newUdfValues, udf, userSession);
                                         }
                                     }
                                 }
                                 // These UDFs join validation only when a value is present in
                                 // newUdfValues.
-                                MaxUdf.AddIfStringSet(58850, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfStringSet(58852, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfStringSet(58853, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfStringSet(58851, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfTableSet(60030, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfTableSet(60031, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfTableSet(57998, newUdfValues, udfsToValidate);
-                                MaxUdf.AddIfTableSet(59900, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.EMAIL1, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.EMAIL2, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.EMAIL3, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.WEBSITE, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.CATEGORY, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.DONOTSOLICIT, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.LEADSTATUS, newUdfValues, udfsToValidate);
+                                MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.MAXEXCHANGE, newUdfValues, udfsToValidate);
 
                                 // and now, at last - the Access Rights stuff
                                 {
@@ -2076,14 +2076,14 @@ ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, bool bSortAscending, int pa
                                     HashSet<int> udfsToValidate = new HashSet<int>();
 
                                     // and the special ones...
-                                    bool hasWebsite = false;
                                     bool hasEmail1 = false;
                                     bool hasEmail2 = false;
                                     bool hasEmail3 = false;
-                                    bool hasRevenueCategory = false;
-                                    bool hasPotentialRevenueCategory = false;
-                                    bool hasWebSite = false;
-                                    bool hasWebUserName = false;
+                                    bool hasWebsite = false;
+                                    bool hasCategory = false;
+                                    bool hasDoNotSolicit = false;
+                                    bool hasLeadStatus = false;
+                                    bool hasMaxExchange = false;
                                     // Each special UDF is validated only if the entry already
                                     // carries that field, so an absent field is not demanded.
                                     foreach (MxField field in abEntry.FieldList)
@@ -2091,24 +2091,24 @@ ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, bool bSortAscending, int pa
                                         int optionId = field.OptionListId;
                                         switch (optionId)
                                         {
-                                            case 58850: hasWebsite = true; break;
-                                            case 58852: hasEmail1 = true; break;
-                                            case 58853: hasEmail2 = true; break;
-                                            case 58851: hasEmail3 = true; break;
-                                            case 60030: hasRevenueCategory = true; break;
-                                            case 60031: hasPotentialRevenueCategory = true; break;
-                                            case 57998: hasWebSite = true; break;
-                                            case 59900: hasWebUserName = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.EMAIL1: hasEmail1 = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.EMAIL2: hasEmail2 = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.EMAIL3: hasEmail3 = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.WEBSITE: hasWebsite = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.CATEGORY: hasCategory = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.DONOTSOLICIT: hasDoNotSolicit = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.LEADSTATUS: hasLeadStatus = true; break;
+                                            case (int)SYSTEM_TYPEID_AB.MAXEXCHANGE: hasMaxExchange = true; break;
                                         }
                                     }
-                                    MaxUdf.AddIfStringSet(58850, newUdfValues, udfsToValidate, hasWebsite);
-                                    MaxUdf.AddIfStringSet(58852, newUdfValues, udfsToValidate, hasEmail1);
-                                    MaxUdf.AddIfStringSet(58853, newUdfValues, udfsToValidate, hasEmail2);
-                                    MaxUdf.AddIfStringSet(58851, newUdfValues, udfsToValidate, hasEmail3);
-                                    MaxUdf.AddIfTableSet(60030, newUdfValues, udfsToValidate, hasRevenueCategory);
-                                    MaxUdf.AddIfTableSet(60031, newUdfValues, udfsToValidate, hasPotentialRevenueCategory);
-                                    MaxUdf.AddIfTableSet(57998, newUdfValues, udfsToValidate, hasWebSite);
-                                    MaxUdf.AddIfTableSet(59900, newUdfValues, udfsToValidate, hasWebUserName);
+                                    MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.EMAIL1, newUdfValues, udfsToValidate, hasEmail1);
+                                    MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.EMAIL2, newUdfValues, udfsToValidate, hasEmail2);
+                                    MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.EMAIL3, newUdfValues, udfsToValidate, hasEmail3);
+                                    MaxUdf.AddIfStringSet((int)SYSTEM_TYPEID_AB.WEBSITE, newUdfValues, udfsToValidate, hasWebsite);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.CATEGORY, newUdfValues, udfsToValidate, hasCategory);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.DONOTSOLICIT, newUdfValues, udfsToValidate, hasDoNotSolicit);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.LEADSTATUS, newUdfValues, udfsToValidate, hasLeadStatus);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_AB.MAXEXCHANGE, newUdfValues, udfsToValidate, hasMaxExchange);
 
                                     error = MandatoryFieldChecker.CheckMandatoryFields(userSession, abEntry, udfsToValidate, ref udfAccess, ref sysUdfAccess, false);
                                     if (error == null)

@@ -208,8 +208,8 @@ namespace MaxMobileDataService
             {
                 int iOptionListId = f.OptionListId;
 
-                if ((iOptionListId != (int)SYSTEM_TYPEID_OPP.EXPCTED_SAL_PCT) &&
-                    (iOptionListId != (int)SYSTEM_TYPEID_OPP.EXPCTED_SAL_DAYS) &&
+                if ((iOptionListId != (int)SYSTEM_TYPEID_OPP.EXPECTED_SAL_PCT) &&
+                    (iOptionListId != (int)SYSTEM_TYPEID_OPP.EXPECTED_SAL_DAYS) &&
                     (iOptionListId != (int)SYSTEM_TYPEID_OPP.DAYS_IN_SALE))
                     continue;
 

@@ -372,7 +372,7 @@ namespace MaxMobileDataService
                                 iTypeId = int.Parse(strUdfTypeId);
                                 // Type IDs above 58000 are looked up in the system UDF
                                 // definitions, and lower IDs in the user UDF definitions.
-                                if (iTypeId > 58000)
+                                if (iTypeId > (int)SYSTEM_TYPEID_BOUNDARIES.USER)
                                 {
                                     if (sysUdfAccess == null)
                                     {

@@ -147,7 +147,7 @@ namespace MaxMobileDataService
                     {
                         // Type ids of 58000 and above belong to the system field set and are left
                         // out of user field lists.
-                        if (definition.TypeId < 58000)
+                        if (definition.TypeId < (int)SYSTEM_TYPEID_BOUNDARIES.USER)
                         {
                             result.Add(definition.TypeId);
                         }
@@ -157,7 +157,7 @@ namespace MaxMobileDataService
                 {
                     foreach (UdfDefinition definition in udfDefinitionList)
                     {
-                        if (definition.TypeId < 58000 && filter.ContainsKey(definition.TypeId))
+                        if (definition.TypeId < (int)SYSTEM_TYPEID_BOUNDARIES.USER && filter.ContainsKey(definition.TypeId))
                         {
                             result.Add(definition.TypeId);
                         }
@@ -206,11 +206,11 @@ namespace MaxMobileDataService
                 {
                     switch (definition.TypeId)
                     {
-                        case 57998:// Home Phone
-                        case 58850: // Email 1
-                        case 58851: // Website
-                        case 58852: // Email 2
-                        case 58853: // Email 3
+                        case (int)SYSTEM_TYPEID_AB.LEADSTATUS:
+                        case (int)SYSTEM_TYPEID_AB.EMAIL1:
+                        case (int)SYSTEM_TYPEID_AB.WEBSITE:
+                        case (int)SYSTEM_TYPEID_AB.EMAIL2:
+                        case (int)SYSTEM_TYPEID_AB.EMAIL3:
                             // The same type id can be returned more than once, and Dictionary.Add
                             // would throw on a repeat, so only the first definition is kept.
                             if (!systemUdfs.ContainsKey(definition.TypeId))
@@ -224,16 +224,17 @@ namespace MaxMobileDataService
                     }
                 }
 
-                // The distribution and partner fields come from the detail field access, not the
-                // plain user field access, even though they use the same address book key.
+                // The distribution, category and do-not-solicit fields come from the detail field
+                // access, not the plain user field access, even though they use the same address
+                // book key.
                 udfDefinitionList = sysUdfAccess.ReadUdfDefinitionList(abEntry.Key);
                 foreach (UdfDefinition definition in udfDefinitionList)
                 {
                     switch (definition.TypeId)
                     {
-                        case 59900: // Distribution
-                        case 60030: // Partner Category
-                        case 60031: // Partner Status
+                        case (int)SYSTEM_TYPEID_AB.MAXEXCHANGE:
+                        case (int)SYSTEM_TYPEID_AB.CATEGORY:
+                        case (int)SYSTEM_TYPEID_AB.DONOTSOLICIT:
                             if (!systemUdfs.ContainsKey(definition.TypeId))
                             {
                                 systemUdfs.Add(definition.TypeId, new SystemUdf(definition.TypeId, definition.FieldName));
@@ -251,9 +252,9 @@ namespace MaxMobileDataService
                 {
                     switch (definition.TypeId)
                     {
-                        case 60028: // Products
-                        case 60025: // Categories
-                        case 60045: // Stage
+                        case (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES:
+                        case (int)SYSTEM_TYPEID_GENERAL.CATEGORIES:
+                        case (int)SYSTEM_TYPEID_OPP.CONFIDENCE_RATING:
                             if (!systemUdfs.ContainsKey(definition.TypeId))
                             {
                                 systemUdfs.Add(definition.TypeId, new SystemUdf(definition.TypeId, definition.FieldName));
@@ -267,9 +268,9 @@ namespace MaxMobileDataService
                 // These three ids never come from a definition list. They are added with fixed
                 // English names so the mandatory pass below has an entry to flag. No switch above
                 // adds them, so Add cannot hit a duplicate here.
-                systemUdfs.Add(800000, new SystemUdf(800000, "Completion Reason"));
-                systemUdfs.Add(800001, new SystemUdf(800001, "Billing Type"));
-                systemUdfs.Add(800002, new SystemUdf(800002, "Solution Note"));
+                systemUdfs.Add((int)MANDATORY_FIELD_ID.COMPLETION_REASON, new SystemUdf((int)MANDATORY_FIELD_ID.COMPLETION_REASON, "Completion Reason"));
+                systemUdfs.Add((int)MANDATORY_FIELD_ID.CS_BILLING_TYPE, new SystemUdf((int)MANDATORY_FIELD_ID.CS_BILLING_TYPE, "Billing Type"));
+                systemUdfs.Add((int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE, new SystemUdf((int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE, "Solution Note"));
 
                 //
                 // Add Mandatory information to the system udfs list.
@@ -292,75 +293,75 @@ namespace MaxMobileDataService
                             // index is checked only inside its owner's branch.
                             if (mandatoryFields.OwnerName == "Company" || mandatoryFields.OwnerName == "Contact" || mandatoryFields.OwnerName == "Individual")
                             {
-                                if (fieldDef.Index == 30)
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_Email1)
                                 {// Email 1
-                                    codeid = 58850;
+                                    codeid = (int)SYSTEM_TYPEID_AB.EMAIL1;
                                 }
-                                if (fieldDef.Index == 32)
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_Email2)
                                 {// Email 2
-                                    codeid = 58852;
+                                    codeid = (int)SYSTEM_TYPEID_AB.EMAIL2;
                                 }
-                                if (fieldDef.Index == 34)
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_Email3)
                                 {// Email 3
-                                    codeid = 58853;
+                                    codeid = (int)SYSTEM_TYPEID_AB.EMAIL3;
                                 }
-                                if (fieldDef.Index == 16)
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_Website)
                                 {// Website
-                                    codeid = 58851;
+                                    codeid = (int)SYSTEM_TYPEID_AB.WEBSITE;
                                 }
-                                if (fieldDef.Index == 35)
-                                {// Partner Status
-                                    codeid = 60031;
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_DoNotSolicitBy)
+                                {// Do Not Solicit
+                                    codeid = (int)SYSTEM_TYPEID_AB.DONOTSOLICIT;
                                 }
-                                if (fieldDef.Index == 42)
-                                {// Home Phone
-                                    codeid = 57998;
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_LeadStatus)
+                                {// Lead Status
+                                    codeid = (int)SYSTEM_TYPEID_AB.LEADSTATUS;
                                 }
-                                if (fieldDef.Index == 43)
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_MaxExchDist)
                                 {// Distribution
-                                    codeid = 59900;
+                                    codeid = (int)SYSTEM_TYPEID_AB.MAXEXCHANGE;
                                 }
-                                if (fieldDef.Index == 36)
-                                {// Partner Category
-                                    codeid = 60030;
+                                if (fieldDef.Index == (int)FIELD_ID_AB.eBF_TypeOfEntry)
+                                {// Category
+                                    codeid = (int)SYSTEM_TYPEID_AB.CATEGORY;
                                 }
                             }
                             else if (mandatoryFields.OwnerName == "Customer Service")
                             {
-                                if (fieldDef.Index == 327707)
+                                if (fieldDef.Index == (int)FIELD_ID_CS.eBF_CS_Product)
                                 {// Product
-                                    codeid = 60028;
+                                    codeid = (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES;
                                 }
-                                if (fieldDef.Index == 327687)
+                                if (fieldDef.Index == (int)FIELD_ID_CS.eBF_CS_Category)
                                 {// Category
-                                    codeid = 60025;
+                                    codeid = (int)SYSTEM_TYPEID_GENERAL.CATEGORIES;
                                 }
-                                if (fieldDef.Index == 327689)
+                                if (fieldDef.Index == (int)FIELD_ID_CS.eBF_CS_FeeType)
                                 {// Billing Type
-                                    codeid = 800001;
+                                    codeid = (int)MANDATORY_FIELD_ID.CS_BILLING_TYPE;
                                 }
-                                if (fieldDef.Index == 327708)
+                                if (fieldDef.Index == (int)FIELD_ID_CS.eBF_CS_Solution)
                                 {// Solution Note
-                                    codeid = 800002;
+                                    codeid = (int)MANDATORY_FIELD_ID.CS_SOLUTION_NOTE;
                                 }
                             }
                             else if (mandatoryFields.OwnerName == "Opportunity")
                             {
-                                if (fieldDef.Index == 7)
+                                if (fieldDef.Index == (int)FIELD_ID_OPP.eBF_OPP_Product)
                                 {// Product
-                                    codeid = 60028;
+                                    codeid = (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES;
                                 }
-                                if (fieldDef.Index == 8)
+                                if (fieldDef.Index == (int)FIELD_ID_OPP.eBF_OPP_Category)
                                 {// Category
-                                    codeid = 60025;
+                                    codeid = (int)SYSTEM_TYPEID_GENERAL.CATEGORIES;
                                 }
-                                if (fieldDef.Index == 4)
+                                if (fieldDef.Index == (int)FIELD_ID_OPP.eBF_OPP_Confidence_Rating)
                                 {// Stage
-                                    codeid = 60045;
+                                    codeid = (int)SYSTEM_TYPEID_OPP.CONFIDENCE_RATING;
                                 }
-                                if (fieldDef.Index == 11)
+                                if (fieldDef.Index == (int)FIELD_ID_OPP.eBF_OPP_Completion_Reason)
                                 {// Completion Reason
-                                    codeid = 800000;
+                                    codeid = (int)MANDATORY_FIELD_ID.COMPLETION_REASON;
                                 }
                             }
 
@@ -517,7 +518,7 @@ namespace MaxMobileDataService
                 {
                     foreach (UdfDefinition definition in udfDefinitionList)
                     {
-                        if (definition.TypeId < 58000)
+                        if (definition.TypeId < (int)SYSTEM_TYPEID_BOUNDARIES.USER)
                         {
                             if (filter == null || filter.ContainsKey(definition.TypeId))
                             {
@@ -735,22 +736,22 @@ namespace MaxMobileDataService
         {
             if (sEmail1 != null)
             {
-                udfValueDictionary.Add(58850, sEmail1); // Email 1
+                udfValueDictionary.Add((int)SYSTEM_TYPEID_AB.EMAIL1, sEmail1); // Email 1
             }
 
             if (sEmail2 != null)
             {
-                udfValueDictionary.Add(58852, sEmail2); // Email 2
+                udfValueDictionary.Add((int)SYSTEM_TYPEID_AB.EMAIL2, sEmail2); // Email 2
             }
 
             if (sEmail3 != null)
             {
-                udfValueDictionary.Add(58853, sEmail3); // Email 3
+                udfValueDictionary.Add((int)SYSTEM_TYPEID_AB.EMAIL3, sEmail3); // Email 3
             }
 
             if (sWebsite != null)
             {
-                udfValueDictionary.Add(58851, sWebsite); // Website
+                udfValueDictionary.Add((int)SYSTEM_TYPEID_AB.WEBSITE, sWebsite); // Website
             }
         }
 
@@ -838,8 +839,8 @@ namespace MaxMobileDataService
 
                         foreach (UdfDefinition definition in udfDefinitionList)
                         {
-                            if (definition.TypeId == 60025 || // Categories
-                                definition.TypeId == 60028) // Products/Services
+                            if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES || // Categories
+                                definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES) // Products/Services
                             {
                                 if (!udfValueDictionary.ContainsKey(definition.TypeId))
                                 {
@@ -898,8 +899,8 @@ namespace MaxMobileDataService
 
             foreach (UdfDefinition definition in udfDefinitionList)
             {
-                if (definition.TypeId == 60025 || // Categories
-                    definition.TypeId == 60028) // Products/Services
+                if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES || // Categories
+                    definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES) // Products/Services
                 {
                     if (udfValueDictionary.ContainsKey(definition.TypeId))
                     {
@@ -941,11 +942,11 @@ namespace MaxMobileDataService
                             s += x;
                         }
 
-                        if (definition.TypeId == 60025)
+                        if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES)
                         {
                             sCategories = s;
                         }
-                        else if (definition.TypeId == 60028)
+                        else if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES)
                         {
                             sProducts = s;
                         }
@@ -980,8 +981,8 @@ namespace MaxMobileDataService
 
                         foreach (UdfDefinition definition in udfDefinitionList)
                         {
-                            if (definition.TypeId == 60025 || // Categories
-                                definition.TypeId == 60028) // Products/Services
+                            if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES || // Categories
+                                definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES) // Products/Services
                             {
                                 if (definition.Field != null)
                                 {
@@ -1102,19 +1103,19 @@ namespace MaxMobileDataService
             {
                 switch (definition.TypeId)
                 { 
-                    case 57998: // Home Phone
-                    case 59900: // Distribution
+                    case (int)SYSTEM_TYPEID_AB.LEADSTATUS:
+                    case (int)SYSTEM_TYPEID_AB.MAXEXCHANGE:
                     case 60022: // Call Hour Ins Desc
                     case 60023: // Call Escalation Total
                     case 60024: // Case Level
-                    case 60025: // Case Categories
+                    case (int)SYSTEM_TYPEID_GENERAL.CATEGORIES:
                     case 60027: // Case Region
-                    case 60028: // Quote Product Srvs
+                    case (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES:
                     case 60029: // Call Hour Day
-                    case 60030: // Partner Category
-                    case 60031: // Partner Status
+                    case (int)SYSTEM_TYPEID_AB.CATEGORY:
+                    case (int)SYSTEM_TYPEID_AB.DONOTSOLICIT:
                     case 60041: // Case Billing Type
-                    case 60045: // Opportunity Stage
+                    case (int)SYSTEM_TYPEID_OPP.CONFIDENCE_RATING:
                         if (!udfDefinitionDictionary.ContainsKey(definition.TypeId))
                         {
                             udfDefinitionDictionary.Add(definition.TypeId, definition);
@@ -1527,7 +1528,7 @@ namespace MaxMobileDataService
                     {
                         // Only user fields are copied, and Home Phone is skipped even though its
                         // id is below 58000.
-                        if (definition.TypeId < 58000 && definition.TypeId != 57998 && udfs.ContainsKey(definition.TypeId) == false)
+                        if (definition.TypeId < (int)SYSTEM_TYPEID_BOUNDARIES.USER && definition.TypeId != (int)SYSTEM_TYPEID_AB.LEADSTATUS && udfs.ContainsKey(definition.TypeId) == false)
                         {
                             // Each address book check applies only when the new record is of that
                             // kind. A key of another type passes all three checks.
@@ -1752,7 +1753,7 @@ namespace MaxMobileDataService
 
                                 foreach (UdfDefinition definition in udfDefinitionList)
                                 {
-                                    if (definition.TypeId < 58000)
+                                    if (definition.TypeId < (int)SYSTEM_TYPEID_BOUNDARIES.USER)
                                     {
                                         // Mandatory fields are always listed, even when the user's
                                         // filter leaves them out.
@@ -1837,7 +1838,7 @@ namespace MaxMobileDataService
             UdfDefinitionList udfDefinitionList = sysUdfAccess.ReadUdfDefinitionList(companyKey);
             foreach (UdfDefinition definition in udfDefinitionList)
             {
-                if (definition.TypeId == 60030)// Partner Category
+                if (definition.TypeId == (int)SYSTEM_TYPEID_AB.CATEGORY)// Partner Category
                 {
                     foreach (Option o in definition.Items)
                     {
@@ -1974,7 +1975,7 @@ namespace MaxMobileDataService
 
             // The distribution right is checked only when values are requested. A definitions-only
             // request for this field is allowed without it.
-            if (typeId == 59900)// Distribution
+            if (typeId == (int)SYSTEM_TYPEID_AB.MAXEXCHANGE)// Distribution
             {
                 if (getValues)
                 {
@@ -2010,7 +2011,7 @@ namespace MaxMobileDataService
                 {
                     // Ids of 58000 and above are read through the detail (system) access. Lower
                     // ids use the plain user field access.
-                    bool isSystemUdf = (typeId >= 58000);
+                    bool isSystemUdf = (typeId >= (int)SYSTEM_TYPEID_BOUNDARIES.USER);
 
                     UdfDefinitionList udfDefinitionList = null;
 
@@ -2033,10 +2034,10 @@ namespace MaxMobileDataService
                             AddressBookMaster addressBookMaster = (AddressBookMaster)userSession["SYS_AddressBookMaster"];
                             string loginString = (string)userSession["SYS_LoginString"];
 
-                            if (typeId == 60030 || // Partner Category
-                                typeId == 60031 || // Partner Status
-                                typeId == 57998 || // Home Phone
-                                typeId == 59900 || // Distribution
+                            if (typeId == (int)SYSTEM_TYPEID_AB.CATEGORY || // Partner Category
+                                typeId == (int)SYSTEM_TYPEID_AB.DONOTSOLICIT || // Partner Status
+                                typeId == (int)SYSTEM_TYPEID_AB.LEADSTATUS || // Home Phone
+                                typeId == (int)SYSTEM_TYPEID_AB.MAXEXCHANGE || // Distribution
                                 entityType == "A")
                             {
                                 if (getValues)
@@ -2071,7 +2072,7 @@ namespace MaxMobileDataService
                                     key = csCase.Key;
                                 }
                             }
-                            else if (typeId == 60045 || // Stage
+                            else if (typeId == (int)SYSTEM_TYPEID_OPP.CONFIDENCE_RATING || // Stage
                                      entityType == "O")
                             {
                                 if (getValues)
@@ -2135,11 +2136,11 @@ namespace MaxMobileDataService
                         }
 
                         string productsKey = null;
-                        if (typeId == 60025)// Categories
+                        if (typeId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES)// Categories
                         {// Sort the items by the corresponding item at the parent level. Off line.
                             foreach (UdfDefinition definition in udfDefinitionList)
                             {
-                                if (definition.TypeId == 60028)
+                                if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES)
                                 {// Products (the parent level for categories)
                                     productsKey = definition.Key;
                                     // When the client sends no MasterIDs, the products already on
@@ -2217,7 +2218,7 @@ namespace MaxMobileDataService
 
                                 // Categories are narrowed only when a Products definition was
                                 // found for this key. Otherwise every option is returned.
-                                if (definition.TypeId == 60025 && productsKey != null)// Categories
+                                if (definition.TypeId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES && productsKey != null)// Categories
                                 {
                                     noDependency = false;
 
