@@ -292,7 +292,7 @@ namespace MaxMobileDataService {
             string pstr = AbNameFirstMiddleLast(parent);
             string cstr = AbNameFirstMiddleLast(contact);
             string subject = c.Subject.Value;
-            string ContactNumber = c.CaseNumber.Value;
+            string caseNumber = c.CaseNumber.Value;
             if (c.DeadlineDate.Value.Length > 0) {
                 sFollowUp = DateTimeStringToNumericDateTime(c.DeadlineDate.Value);
             }
@@ -304,13 +304,13 @@ namespace MaxMobileDataService {
                 sContactInfo = string.Format("{0}, {1}", pstr, cstr);
             }
 
-            string tposition = Message.GetMessage(userSession, "Case");
+            string tcase = Message.GetMessage(userSession, "Case");
             string tfor = Message.GetMessage(userSession, "for");
-            string tre = Message.GetMessage(userSession, "Regarding");
+            string tregarding = Message.GetMessage(userSession, "Regarding");
 
             string sfmt = "{0} {1} {2} {3}; {4}: {5}";
 
-            string ret = string.Format(sfmt, tposition, ContactNumber, tfor, sContactInfo, tre, subject);
+            string ret = string.Format(sfmt, tcase, caseNumber, tfor, sContactInfo, tregarding, subject);
             
             if (sFollowUp.Length > 0) {
                 ret = ret + "; " + Message.GetMessage(userSession, "Follow-up by") + ": ";

@@ -493,12 +493,12 @@ namespace MaxMobileDataService
 
                 String sbEmailAbEntry = JsonNode.getJsonString(request, "EmailAbEntry");
                 String sbEmailAssignedUser = JsonNode.getJsonString(request, "EmailAssignedUser");
-                String sbEmailCaseOwnerH = JsonNode.getJsonString(request, "EmailCaseOwner");
+                String sbEmailCaseOwner = JsonNode.getJsonString(request, "EmailCaseOwner");
                 String sbCreateHotlistTask = JsonNode.getJsonString(request, "CreateHotlistTask");
 
                 bool bEmailAbEntry = sbEmailAbEntry != null && sbEmailAbEntry == "1";
                 bool bEmailAssignedUser = sbEmailAssignedUser != null && sbEmailAssignedUser == "1";
-                bool bEmailCaseOwnerH = sbEmailCaseOwnerH != null && sbEmailCaseOwnerH == "1";
+                bool bEmailCaseOwner = sbEmailCaseOwner != null && sbEmailCaseOwner == "1";
                 bool bCreateHotlistTask = sbCreateHotlistTask != null && sbCreateHotlistTask == "1";
 
                 int nStatus = 0;
@@ -521,7 +521,7 @@ namespace MaxMobileDataService
                     {
                         try
                         {
-                            ca.Assign(c, bEscalateAction, nStatus, MaxUser.GetUserKey(sAssignedTo, userSession, ref userAccess), sSolutionNote, bEmailAssignedUser, bEmailCaseOwnerH, bEmailAbEntry, bCreateHotlistTask);
+                            ca.Assign(c, bEscalateAction, nStatus, MaxUser.GetUserKey(sAssignedTo, userSession, ref userAccess), sSolutionNote, bEmailAssignedUser, bEmailCaseOwner, bEmailAbEntry, bCreateHotlistTask);
                         }
                         catch
                         {
@@ -582,7 +582,7 @@ namespace MaxMobileDataService
                             error = MandatoryFieldChecker.CheckMandatoryFieldsForCaseResolve(userSession, ref udfAccess, ref sysUdfAccess, listOfTableIDs);
                             if (error == null)
                             {
-                                ca.Resolve(c, nStatus, MaxUser.GetUserKey(sAssignedTo, userSession, ref userAccess), nFeeType, nFee, nRate, nTime, "", sSolutionNote, false, bEmailAssignedUser, bEmailCaseOwnerH, bEmailAbEntry);
+                                ca.Resolve(c, nStatus, MaxUser.GetUserKey(sAssignedTo, userSession, ref userAccess), nFeeType, nFee, nRate, nTime, "", sSolutionNote, false, bEmailAssignedUser, bEmailCaseOwner, bEmailAbEntry);
                                 ca.SetSolutionNote(c, sSolutionNote);
                             }
                         }
@@ -1297,11 +1297,11 @@ namespace MaxMobileDataService
             //--------------------------------
             if (error == null)
             {
-                bool dummyBool = false;
-                error = ExecuteCaseSearch(userSession, searchRequest, ref result, ref udfAccess, ref sysUdfAccess, ref resAccess, ref optionAccess, ref userAccess, isAscending, pageSize, sortFields, false, false, maxRecords, userSetMaxRecords, out dummyBool);
+                bool bMandatoryUdfs = false;
+                error = ExecuteCaseSearch(userSession, searchRequest, ref result, ref udfAccess, ref sysUdfAccess, ref resAccess, ref optionAccess, ref userAccess, isAscending, pageSize, sortFields, false, false, maxRecords, userSetMaxRecords, out bMandatoryUdfs);
                 if (error == null)
                 {
-                    result.Add("MandatoryUdfs", new JsonNode(dummyBool ? "1" : "0"));
+                    result.Add("MandatoryUdfs", new JsonNode(bMandatoryUdfs ? "1" : "0"));
                 }
             }
             if (error != null)
@@ -1474,7 +1474,7 @@ namespace MaxMobileDataService
 
         //------------------------------------------------------------
 
-        public static JsonNode CaseNotifcationOptions(
+        public static JsonNode CaseNotificationOptions(
             Session userSession,
             ref OptionAccess optionAccess,
             JsonNode request)

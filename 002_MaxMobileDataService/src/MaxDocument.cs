@@ -146,7 +146,7 @@ namespace MaxMobileDataService
             {
               AddressBookMaster master = (AddressBookMaster)userSession["SYS_AddressBookMaster"];
               String loginString = (String)userSession["SYS_LoginString"];
-              List<MaxSearchableData> appointmentData = new List<MaxSearchableData>();
+              List<MaxSearchableData> documents = new List<MaxSearchableData>();
               String searchString = null;
               bool supportCaseInsensitiveSearch = true;
               bool indexCompliantOnly = false;
@@ -191,7 +191,7 @@ namespace MaxMobileDataService
                           // added.
                           error = doc.m_downloadError;
                         }
-                        appointmentData.Add(doc);
+                        documents.Add(doc);
                       }
                     }
                   }
@@ -202,21 +202,21 @@ namespace MaxMobileDataService
                 }
               }
               // Reaching the record cap counts as an error unless the request asked for no limit.
-              if (appointmentData.Count >= maxRecs && nolimit == false)
+              if (documents.Count >= maxRecs && nolimit == false)
               {
                 error = "#ERROR00";
               }
               if (error == null)
               {
                 // return the file contents
-                if (supportCaseInsensitiveSearch && getDocumentFile != false && appointmentData.Count == 1)
+                if (supportCaseInsensitiveSearch && getDocumentFile != false && documents.Count == 1)
                 {
-                  DocumentData retoDoc = (DocumentData)appointmentData[0];
-                  documentData = retoDoc.m_fileData;
+                  DocumentData foundDoc = (DocumentData)documents[0];
+                  documentData = foundDoc.m_fileData;
 
                   // The type name is compared without dots and case, so ".TXT" and "txt" both
                   // count as text.
-                  String ext = retoDoc.m_type.ToLowerInvariant().Replace(".","");
+                  String ext = foundDoc.m_type.ToLowerInvariant().Replace(".","");
                   if (ext == "txt")
                   {
                     Encoding encoding = Encoding.Default;
@@ -241,13 +241,13 @@ namespace MaxMobileDataService
                 else
                 {
                   // sort them if required.
-                  int dataCount = appointmentData.Count;
+                  int dataCount = documents.Count;
                   // Sorting is skipped for a single row; MaxSorter takes the first row to resolve
                   // field names.
                   if (dataCount > 1 && sortFields != null)
                   {
-                    MaxSorter sort = new MaxSorter(sortFields, ascending, appointmentData[0]);
-                    appointmentData.Sort(sort);
+                    MaxSorter sort = new MaxSorter(sortFields, ascending, documents[0]);
+                    documents.Sort(sort);
                   }
 
                   // Fields in reply must match order in request
@@ -267,7 +267,7 @@ namespace MaxMobileDataService
                   // Only the first page is sent; Total still reports every match.
                   for (int i = 0; i < pageSize && i < dataCount; i++)
                   {
-                    DocumentData pd = (DocumentData)(appointmentData[i]);
+                    DocumentData pd = (DocumentData)(documents[i]);
                     List<JsonNode> fieldData = new List<JsonNode>();
                     foreach (String fieldName in fields)
                     {
@@ -286,7 +286,7 @@ namespace MaxMobileDataService
                   {
                     // summary data is more records
                     reply.Add("Page", new JsonNode("0"));
-                    String requestID = CachedSearch.CacheSearch(userSession, new CachedSearch(appointmentData, pageSize, 0, fields), "DocumentSearch");
+                    String requestID = CachedSearch.CacheSearch(userSession, new CachedSearch(documents, pageSize, 0, fields), "DocumentSearch");
                     reply.Add("RequestID", new JsonNode(requestID));
                   }
                 }

@@ -14,28 +14,28 @@ namespace MaxMobileDataService
     public class MaxOpportunity
     {
         // Opportunity queries
-        public const String OPPRTUNITY_SEARCH = "OpportunitySearch";
-        public const String OPPRTUNITY_DEFAULT_ENTRY = "OpportunityDefaultEntry";
-        public const String OPPRTUNITY_STATUS_LIST = "OpportunityStatusList";
-        public const String OPPRTUNITY_REASON_LIST = "OpportunityReasonList";
-        public const String OPPRTUNITY_NEXTACTION_LIST = "OpportunityNextActionList";
-        public const String OPPRTUNITY_STAGE_LIST = "OpportunityStageList";
+        public const String OPPORTUNITY_SEARCH = "OpportunitySearch";
+        public const String OPPORTUNITY_DEFAULT_ENTRY = "OpportunityDefaultEntry";
+        public const String OPPORTUNITY_STATUS_LIST = "OpportunityStatusList";
+        public const String OPPORTUNITY_REASON_LIST = "OpportunityReasonList";
+        public const String OPPORTUNITY_NEXTACTION_LIST = "OpportunityNextActionList";
+        public const String OPPORTUNITY_STAGE_LIST = "OpportunityStageList";
 
-        public const String OPPRTUNITY_INSERT = "InsertOpportunity";
-        public const String OPPRTUNITY_MODIFY = "ModifyOpportunity";
-        public const String OPPRTUNITY_DELETE = "DeleteOpportunity";
+        public const String OPPORTUNITY_INSERT = "InsertOpportunity";
+        public const String OPPORTUNITY_MODIFY = "ModifyOpportunity";
+        public const String OPPORTUNITY_DELETE = "DeleteOpportunity";
 
-        public const String OPPRTUNITY_NEW = "NewOpportunity";
+        public const String OPPORTUNITY_NEW = "NewOpportunity";
 
-        public const String OPPRTUNITY_CURRENCY_LIST = "CurrencyList";
+        public const String OPPORTUNITY_CURRENCY_LIST = "CurrencyList";
 
-        public const String OPPRTUNITY_OPP_COMPETITORS = "OpportunityCompetitors";
+        public const String OPPORTUNITY_OPP_COMPETITORS = "OpportunityCompetitors";
 
-        private const String OPPRTUNITY_REASON_LIST_TYPE = "ReasonType";
-        private const String OPPRTUNITY_REASON_LIST_WIN = "Win";
-        private const String OPPRTUNITY_REASON_LIST_LOSE = "Lose";
-        private const String OPPRTUNITY_REASON_LIST_ABANDON = "Abandon";
-        private const String OPPRTUNITY_REASON_LIST_SUSPEND = "Suspend";
+        private const String OPPORTUNITY_REASON_LIST_TYPE = "ReasonType";
+        private const String OPPORTUNITY_REASON_LIST_WIN = "Win";
+        private const String OPPORTUNITY_REASON_LIST_LOSE = "Lose";
+        private const String OPPORTUNITY_REASON_LIST_ABANDON = "Abandon";
+        private const String OPPORTUNITY_REASON_LIST_SUSPEND = "Suspend";
 
         private static ArrayList GetSystemUdfTypeIds(Boolean needValues)
         {
@@ -62,7 +62,7 @@ namespace MaxMobileDataService
         public static JsonNode OpportunitySearch(Session userSession, JsonNode searchRequest, ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, ref ResourceAccess resAccess, ref OptionAccess optionAccess, ref UserAccess userAccess)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_SEARCH));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_SEARCH));
 
             String error = null;
             string sSearchCatalogKey = JsonNode.getJsonString(searchRequest, "SearchCatalogKey");
@@ -76,7 +76,7 @@ namespace MaxMobileDataService
             }
             else if (searchRequest["RequestID"] != null)
             {
-                error = MaxSearchableData.PagedResponse(OPPRTUNITY_SEARCH, userSession, searchRequest, ref dictionarySearchResult);
+                error = MaxSearchableData.PagedResponse(OPPORTUNITY_SEARCH, userSession, searchRequest, ref dictionarySearchResult);
             }
             else
             {
@@ -202,7 +202,7 @@ namespace MaxMobileDataService
         public static JsonNode OpportunityDefaultEntry(Session userSession, JsonNode searchRequest, ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, ref ResourceAccess resAccess, ref OptionAccess optionAccess, ref UserAccess userAccess)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_DEFAULT_ENTRY));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_DEFAULT_ENTRY));
 
             String error = null;
 
@@ -410,7 +410,7 @@ namespace MaxMobileDataService
                     if (count > pageSize)
                     {
                         searchResult.Add("Page", new JsonNode("0"));
-                        string requestID = CachedSearch.CacheSearch(userSession, new CachedSearch(searchableDataList, pageSize, 0, fields), MaxOpportunity.OPPRTUNITY_SEARCH);
+                        string requestID = CachedSearch.CacheSearch(userSession, new CachedSearch(searchableDataList, pageSize, 0, fields), MaxOpportunity.OPPORTUNITY_SEARCH);
                         searchResult.Add("RequestID", new JsonNode(requestID));
                     }
                 }
@@ -498,26 +498,26 @@ namespace MaxMobileDataService
 
         public static JsonNode OpportunityReasonList(Session userSession, JsonNode request, ref OptionAccess optionAccess)
         {
-            String reasonType = JsonNode.getJsonString(request, OPPRTUNITY_REASON_LIST_TYPE);
+            String reasonType = JsonNode.getJsonString(request, OPPORTUNITY_REASON_LIST_TYPE);
             int type = 0;
             switch (reasonType)
             {
-                case OPPRTUNITY_REASON_LIST_WIN: type = 10; break;
-                case OPPRTUNITY_REASON_LIST_LOSE: type = 11; break;
-                case OPPRTUNITY_REASON_LIST_ABANDON: type = 12; break;
-                case OPPRTUNITY_REASON_LIST_SUSPEND: type = 16; break;
+                case OPPORTUNITY_REASON_LIST_WIN: type = 10; break;
+                case OPPORTUNITY_REASON_LIST_LOSE: type = 11; break;
+                case OPPORTUNITY_REASON_LIST_ABANDON: type = 12; break;
+                case OPPORTUNITY_REASON_LIST_SUSPEND: type = 16; break;
             }
             if (type == 0)
             {
                 Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-                dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_REASON_LIST));
-                dictionarySearchResult.Add("Error", new JsonNode(String.Format("Parameter {0} is not provided or invalid: {1}", OPPRTUNITY_REASON_LIST_TYPE, reasonType)));
+                dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_REASON_LIST));
+                dictionarySearchResult.Add("Error", new JsonNode(String.Format("Parameter {0} is not provided or invalid: {1}", OPPORTUNITY_REASON_LIST_TYPE, reasonType)));
                 return new JsonNode(dictionarySearchResult);
             }
             else
             {
                 return OpportunityOptionList(userSession, ref optionAccess,
-                                     OptionListID.OPPORTUNITY_CLOSED_COMMENTS, MaxOpportunity.OPPRTUNITY_REASON_LIST,
+                                     OptionListID.OPPORTUNITY_CLOSED_COMMENTS, MaxOpportunity.OPPORTUNITY_REASON_LIST,
                                      type, false);
             }
         }
@@ -693,7 +693,7 @@ namespace MaxMobileDataService
         public static JsonNode NewOpportunity(Session userSession, JsonNode request, ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, ref ResourceAccess resAccess, ref OptionAccess optionAccess, ref UserAccess userAccess)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_NEW));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_NEW));
 
             String error = null;
             bool bMandatoryUdfs = false;
@@ -741,7 +741,7 @@ namespace MaxMobileDataService
         public static JsonNode InsertOpportunity(Session userSession, JsonNode request, ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, ref ResourceAccess resAccess, ref OptionAccess optionAccess, ref UserAccess userAccess, ref String insertionKey)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_INSERT));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_INSERT));
 
             String error = null;
 
@@ -950,7 +950,7 @@ namespace MaxMobileDataService
         public static JsonNode ModifyOpportunity(Session userSession, JsonNode request, ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, ref ResourceAccess resAccess, ref OptionAccess optionAccess, ref UserAccess userAccess)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_MODIFY));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_MODIFY));
 
             String error = null;
 
@@ -1145,7 +1145,7 @@ namespace MaxMobileDataService
         public static JsonNode DeleteOpportunity(Session userSession, JsonNode request, ref UdfAccess udfAccess, ref UserAccess userAccess)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_DELETE));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_DELETE));
 
             String error = null;
 
@@ -1217,7 +1217,7 @@ namespace MaxMobileDataService
         public static JsonNode OpportunityCompetitors(Session userSession, JsonNode request)
         {
             Dictionary<String, JsonNode> responseNode = new Dictionary<String, JsonNode>();
-            responseNode.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_OPP_COMPETITORS));
+            responseNode.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_OPP_COMPETITORS));
 
             String error = null;
 
@@ -1267,7 +1267,7 @@ namespace MaxMobileDataService
         public static JsonNode CurrencyList(Session userSession)
         {
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
-            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPRTUNITY_CURRENCY_LIST));
+            dictionarySearchResult.Add("Type", new JsonNode(MaxOpportunity.OPPORTUNITY_CURRENCY_LIST));
 
             String error = null;
             try

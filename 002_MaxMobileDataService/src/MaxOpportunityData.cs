@@ -10,44 +10,44 @@ namespace MaxMobileDataService
 {
     public class MaxOpportunityData : MaxSearchableData
     {
-        public const string OPPRTUNITY_FIELD_KEY = "Key";
-        public const string OPPRTUNITY_FIELD_EMAIL_LIST = "EmailList";
-        public const string OPPRTUNITY_FIELD_PHONE_LIST = "PhoneList";
-        public const string OPPRTUNITY_FIELD_ADDRESS = "Address";
-        public const string OPPRTUNITY_FIELD_PARENT_NAME = "Comp_Client_Name";
-        public const string OPPRTUNITY_FIELD_STRATEGY_NAME = "Strategy_Name";
-        public const string OPPRTUNITY_FIELD_STRATEGY_SCHEDULED = "Strategy_Scheduled";
-        public const string OPPRTUNITY_FIELD_STRATEGY_DESC = "Strategy_Description";
-        public const string OPPRTUNITY_FIELD_PARTNERS = "Partners";
-        public const string OPPRTUNITY_FIELD_COMPETITORS = "Competitors";
-        public const string OPPRTUNITY_FIELD_LOST_TO_NAME = "LostCompetitorName";
-        public const string OPPRTUNITY_FIELD_LOST_TO_KEY = "LostCompetitorKey";
-        public const string OPPRTUNITY_FIELD_CURRENCY = "Revenue_Currency";
-        public const string OPPRTUNITY_FIELD_TEAM_NAME = "Team_Name";
-        public const string OPPRTUNITY_FIELD_TEAM_LEADER = "Owner_Id";
-        public const string OPPRTUNITY_FIELD_PARENT_KEY = "ParentKey";
-        public const string OPPRTUNITY_FIELD_READONLY = "ReadOnly";
-        public const string OPPRTUNITY_FIELD_MODIFYBASIC = "ModifyBasic";
-        public const string OPPRTUNITY_FIELD_CONTACT_NAME = "Contact_Name";
-        public const string OPPRTUNITY_FIELD_STATUS_NAME = "StatusName";
-        public const string OPPRTUNITY_FIELD_STATUS = "Status";
-        public const string OPPRTUNITY_FIELD_OBJECTIVE = "Objective";
-        public const string OPPRTUNITY_FIELD_REASON = "Reason_Code";
-        public const string OPPRTUNITY_FIELD_REASON_DESC = "Reason_Desc";
-        public const string OPPRTUNITY_FIELD_CLOSE_PROB = "Probability_Closing";
-        public const string OPPRTUNITY_FIELD_STAGE = "Stage";
-        public const string OPPRTUNITY_FIELD_COST = "Cost";
-        public const string OPPRTUNITY_FIELD_FORECAST_REVENUE = "Forecast_Revenue";
-        public const string OPPRTUNITY_FIELD_START_DATE = "Start_Date";
-        public const string OPPRTUNITY_FIELD_CLOSE_DATE = "Close_Date";
-        public const string OPPRTUNITY_FIELD_ACTUAL_REVENUE = "Actual_Revenue";
-        public const string OPPRTUNITY_FIELD_CREATE_DATE = "Create_Date";
-        public const string OPPRTUNITY_FIELD_COMMENT = "Comment";
-        public const string OPPRTUNITY_FIELD_COMPLETION_COMMENT = "Completion_Comment";
-        public const string OPPRTUNITY_FIELD_NEXT_ACTION = "NextAction";
-        public const string OPPRTUNITY_FIELD_CONTACT_KEY = "ContactKey";
-        public const string OPPRTUNITY_FIELD_REVENUE = "Revenue";
-        public const string OPPRTUNITY_FIELD_UDFVALUES = "UdfValues";
+        public const string OPPORTUNITY_FIELD_KEY = "Key";
+        public const string OPPORTUNITY_FIELD_EMAIL_LIST = "EmailList";
+        public const string OPPORTUNITY_FIELD_PHONE_LIST = "PhoneList";
+        public const string OPPORTUNITY_FIELD_ADDRESS = "Address";
+        public const string OPPORTUNITY_FIELD_PARENT_NAME = "Comp_Client_Name";
+        public const string OPPORTUNITY_FIELD_STRATEGY_NAME = "Strategy_Name";
+        public const string OPPORTUNITY_FIELD_STRATEGY_SCHEDULED = "Strategy_Scheduled";
+        public const string OPPORTUNITY_FIELD_STRATEGY_DESC = "Strategy_Description";
+        public const string OPPORTUNITY_FIELD_PARTNERS = "Partners";
+        public const string OPPORTUNITY_FIELD_COMPETITORS = "Competitors";
+        public const string OPPORTUNITY_FIELD_LOST_TO_NAME = "LostCompetitorName";
+        public const string OPPORTUNITY_FIELD_LOST_TO_KEY = "LostCompetitorKey";
+        public const string OPPORTUNITY_FIELD_CURRENCY = "Revenue_Currency";
+        public const string OPPORTUNITY_FIELD_TEAM_NAME = "Team_Name";
+        public const string OPPORTUNITY_FIELD_TEAM_LEADER = "Owner_Id";
+        public const string OPPORTUNITY_FIELD_PARENT_KEY = "ParentKey";
+        public const string OPPORTUNITY_FIELD_READONLY = "ReadOnly";
+        public const string OPPORTUNITY_FIELD_MODIFYBASIC = "ModifyBasic";
+        public const string OPPORTUNITY_FIELD_CONTACT_NAME = "Contact_Name";
+        public const string OPPORTUNITY_FIELD_STATUS_NAME = "StatusName";
+        public const string OPPORTUNITY_FIELD_STATUS = "Status";
+        public const string OPPORTUNITY_FIELD_OBJECTIVE = "Objective";
+        public const string OPPORTUNITY_FIELD_REASON = "Reason_Code";
+        public const string OPPORTUNITY_FIELD_REASON_DESC = "Reason_Desc";
+        public const string OPPORTUNITY_FIELD_CLOSE_PROB = "Probability_Closing";
+        public const string OPPORTUNITY_FIELD_STAGE = "Stage";
+        public const string OPPORTUNITY_FIELD_COST = "Cost";
+        public const string OPPORTUNITY_FIELD_FORECAST_REVENUE = "Forecast_Revenue";
+        public const string OPPORTUNITY_FIELD_START_DATE = "Start_Date";
+        public const string OPPORTUNITY_FIELD_CLOSE_DATE = "Close_Date";
+        public const string OPPORTUNITY_FIELD_ACTUAL_REVENUE = "Actual_Revenue";
+        public const string OPPORTUNITY_FIELD_CREATE_DATE = "Create_Date";
+        public const string OPPORTUNITY_FIELD_COMMENT = "Comment";
+        public const string OPPORTUNITY_FIELD_COMPLETION_COMMENT = "Completion_Comment";
+        public const string OPPORTUNITY_FIELD_NEXT_ACTION = "NextAction";
+        public const string OPPORTUNITY_FIELD_CONTACT_KEY = "ContactKey";
+        public const string OPPORTUNITY_FIELD_REVENUE = "Revenue";
+        public const string OPPORTUNITY_FIELD_UDFVALUES = "UdfValues";
         
         enum SORTFIELD { PARENTNAME, OBJECTIVE, REVENUE, CLOSE_DATE };
 
@@ -134,10 +134,10 @@ namespace MaxMobileDataService
             m_CurrencyAccess = CurrencyAccess;
             m_UserSession = userSession;
 
-            // The order matters. InitBasicFileds sets m_ParentKey and m_ParentName, which later
+            // The order matters. InitBasicFields sets m_ParentKey and m_ParentName, which later
             // steps and sorting read. InitMandatoryUdfs must run before the access objects are
             // cleared because it reads m_Opportunity.Key.
-            InitBasicFileds(userSession, ref userAccess, ref resAccess, sParentKeyForNewEntry);
+            InitBasicFields(userSession, ref userAccess, ref resAccess, sParentKeyForNewEntry);
 
             InitPartnersCompetitors();
             InitContactFields();
@@ -197,7 +197,7 @@ namespace MaxMobileDataService
         /// </summary>
         private void InitSystemUdfValues(Session userSession, ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess)
         {
-            if (!IsFieldWanted(OPPRTUNITY_FIELD_UDFVALUES))
+            if (!IsFieldWanted(OPPORTUNITY_FIELD_UDFVALUES))
                 return;
             
             List<JsonNode> UdfValueList = new List<JsonNode>();
@@ -277,13 +277,13 @@ namespace MaxMobileDataService
         /// Fills the scalar fields. Strategy description, scheduling and reason text cost extra
         /// reads, so they are loaded only when searching by key and only when requested.
         /// </summary>
-        private void InitBasicFileds(Session userSession, ref UserAccess userAccess, ref ResourceAccess resAccess, string sParentKeyForNewEntry)
+        private void InitBasicFields(Session userSession, ref UserAccess userAccess, ref ResourceAccess resAccess, string sParentKeyForNewEntry)
         {
             m_StrategyDescription = "";
 
             m_nextAction = m_Opportunity.NextAction.Value;
 
-            if (m_bSearchByKey && (m_Opportunity.Strategy.Value != "") && IsFieldWanted(OPPRTUNITY_FIELD_STRATEGY_DESC))
+            if (m_bSearchByKey && (m_Opportunity.Strategy.Value != "") && IsFieldWanted(OPPORTUNITY_FIELD_STRATEGY_DESC))
             {
                 OpportunityStrategy oppStrategy = m_OppAccess.ReadOpportunityStrategy(m_Opportunity.Key);
                 m_StrategyDescription = oppStrategy.Description.Value;
@@ -301,8 +301,8 @@ namespace MaxMobileDataService
             m_StrategyScheduled = "0";
             if (m_bSearchByKey && m_Opportunity.Strategy.Value != "")
             {
-                if (IsFieldWanted(OPPRTUNITY_FIELD_STRATEGY_SCHEDULED) ||
-                    IsFieldWanted(OPPRTUNITY_FIELD_NEXT_ACTION))
+                if (IsFieldWanted(OPPORTUNITY_FIELD_STRATEGY_SCHEDULED) ||
+                    IsFieldWanted(OPPORTUNITY_FIELD_NEXT_ACTION))
                 {
                     // If scheduled we need to use estimated next action, not next action
                     bool bIsScheduled = m_OppAccess.ReadIsOpportunityScheduled(m_Opportunity.Key);
@@ -322,14 +322,14 @@ namespace MaxMobileDataService
             m_status = m_Opportunity.Status.Value;
 
             m_reasonName = "";
-            if (m_bSearchByKey && IsFieldWanted(OPPRTUNITY_FIELD_REASON_DESC))
+            if (m_bSearchByKey && IsFieldWanted(OPPORTUNITY_FIELD_REASON_DESC))
             {
                 m_reasonName = MaxOpportunity.ConvertReasonCode(userSession, m_reason, m_status);
             }
 
             m_RevenueCurrency = "";
             // A blank currency key or no matching currency leaves the short name empty.
-            if ((m_Opportunity.RevenueCurrencyKey.Value.Length > 0) && IsFieldWanted(OPPRTUNITY_FIELD_CURRENCY))
+            if ((m_Opportunity.RevenueCurrencyKey.Value.Length > 0) && IsFieldWanted(OPPORTUNITY_FIELD_CURRENCY))
             {
                 CurrencyList cList = m_CurrencyAccess.ReadList(MxSearchString.MakeKEY(m_Opportunity.RevenueCurrencyKey.Value), 1);
                 if (cList.Count > 0)
@@ -339,7 +339,7 @@ namespace MaxMobileDataService
             }
 
             m_TeamLeader = "";
-            if (IsFieldWanted(OPPRTUNITY_FIELD_TEAM_LEADER))
+            if (IsFieldWanted(OPPORTUNITY_FIELD_TEAM_LEADER))
             {
                 if (m_Opportunity.TeamLeader.Value.Length > 0)
                 {
@@ -454,7 +454,7 @@ namespace MaxMobileDataService
                 // The same table is passed by ref to both list reads.
                 Hashtable FoundList = new Hashtable();
 
-                if (IsFieldWanted(OPPRTUNITY_FIELD_PARTNERS))
+                if (IsFieldWanted(OPPORTUNITY_FIELD_PARTNERS))
                 {
                     aeList = m_OppAccess.ReadFullPartnerList(m_Opportunity.Key, ref FoundList);
 
@@ -464,9 +464,9 @@ namespace MaxMobileDataService
                     }
                 }
 
-                if (IsFieldWanted(OPPRTUNITY_FIELD_COMPETITORS) ||
-                    IsFieldWanted(OPPRTUNITY_FIELD_LOST_TO_NAME) ||
-                    IsFieldWanted(OPPRTUNITY_FIELD_LOST_TO_KEY))
+                if (IsFieldWanted(OPPORTUNITY_FIELD_COMPETITORS) ||
+                    IsFieldWanted(OPPORTUNITY_FIELD_LOST_TO_NAME) ||
+                    IsFieldWanted(OPPORTUNITY_FIELD_LOST_TO_KEY))
                 {
                     aeList = m_OppAccess.ReadFullCompetitorList(m_Opportunity.Key, ref FoundList);
                     string sLost = m_Opportunity.LostTo.Value;
@@ -503,9 +503,9 @@ namespace MaxMobileDataService
         private void InitContactFields()
         {
             // Early out, not needed
-            if (!IsFieldWanted(OPPRTUNITY_FIELD_EMAIL_LIST) &&
-                !IsFieldWanted(OPPRTUNITY_FIELD_PHONE_LIST) &&
-                !IsFieldWanted(OPPRTUNITY_FIELD_ADDRESS))
+            if (!IsFieldWanted(OPPORTUNITY_FIELD_EMAIL_LIST) &&
+                !IsFieldWanted(OPPORTUNITY_FIELD_PHONE_LIST) &&
+                !IsFieldWanted(OPPORTUNITY_FIELD_ADDRESS))
             {
                 return;
             }
@@ -613,7 +613,7 @@ namespace MaxMobileDataService
             m_ReadOnly = "1";
             m_ModifyBasic = "1";
 
-            if (!IsFieldWanted(OPPRTUNITY_FIELD_READONLY) && !IsFieldWanted(OPPRTUNITY_FIELD_MODIFYBASIC))
+            if (!IsFieldWanted(OPPORTUNITY_FIELD_READONLY) && !IsFieldWanted(OPPORTUNITY_FIELD_MODIFYBASIC))
                 return;
 
             User me = MaxUser.getCurrentUser(m_UserSession, ref userAccess);
@@ -664,16 +664,16 @@ namespace MaxMobileDataService
         public override int GetSortFieldIndex(string fieldName) {
             int iSortField = -1;
             switch (fieldName) {
-                case OPPRTUNITY_FIELD_PARENT_NAME:
+                case OPPORTUNITY_FIELD_PARENT_NAME:
                     iSortField = (int)SORTFIELD.PARENTNAME;
                     break;
-                case OPPRTUNITY_FIELD_OBJECTIVE:
+                case OPPORTUNITY_FIELD_OBJECTIVE:
                     iSortField = (int)SORTFIELD.OBJECTIVE;
                     break;
-                case OPPRTUNITY_FIELD_REVENUE:
+                case OPPORTUNITY_FIELD_REVENUE:
                     iSortField = (int)SORTFIELD.REVENUE;
                     break;
-                case OPPRTUNITY_FIELD_CLOSE_DATE:
+                case OPPORTUNITY_FIELD_CLOSE_DATE:
                     iSortField = (int)SORTFIELD.CLOSE_DATE;
                     break;
                 default:
@@ -783,114 +783,114 @@ namespace MaxMobileDataService
                 string sValue = null;
                 switch (fieldName)
                 {
-                    case OPPRTUNITY_FIELD_KEY:
+                    case OPPORTUNITY_FIELD_KEY:
                         sValue = m_key;
                         break;
-                    case OPPRTUNITY_FIELD_EMAIL_LIST:
+                    case OPPORTUNITY_FIELD_EMAIL_LIST:
                         return m_EmailList;
-                    case OPPRTUNITY_FIELD_PHONE_LIST:
+                    case OPPORTUNITY_FIELD_PHONE_LIST:
                         return m_PhoneList;
-                    case OPPRTUNITY_FIELD_ADDRESS:
+                    case OPPORTUNITY_FIELD_ADDRESS:
                         return m_Address;
-                    case OPPRTUNITY_FIELD_PARENT_NAME:
+                    case OPPORTUNITY_FIELD_PARENT_NAME:
                         sValue = m_ParentName;
                         break;
-                    case OPPRTUNITY_FIELD_STRATEGY_NAME:
+                    case OPPORTUNITY_FIELD_STRATEGY_NAME:
                         sValue = m_StrategyName;
                         break;
-                    case OPPRTUNITY_FIELD_STRATEGY_SCHEDULED:
+                    case OPPORTUNITY_FIELD_STRATEGY_SCHEDULED:
                         sValue = m_StrategyScheduled;
                         break;
-                    case OPPRTUNITY_FIELD_STRATEGY_DESC:
+                    case OPPORTUNITY_FIELD_STRATEGY_DESC:
                         sValue = m_StrategyDescription;
                         break;
-                    case OPPRTUNITY_FIELD_PARTNERS:
+                    case OPPORTUNITY_FIELD_PARTNERS:
                         return m_Partners;
-                    case OPPRTUNITY_FIELD_COMPETITORS:
+                    case OPPORTUNITY_FIELD_COMPETITORS:
                         return m_Competitors;
-                    case OPPRTUNITY_FIELD_LOST_TO_NAME:
+                    case OPPORTUNITY_FIELD_LOST_TO_NAME:
                         sValue = m_LostToName;
                         break;
-                    case OPPRTUNITY_FIELD_LOST_TO_KEY:
+                    case OPPORTUNITY_FIELD_LOST_TO_KEY:
                         sValue = m_LostToKey;
                         break;
-                    case OPPRTUNITY_FIELD_CURRENCY:
+                    case OPPORTUNITY_FIELD_CURRENCY:
                         sValue = m_RevenueCurrency;
                         break;
-                    case OPPRTUNITY_FIELD_TEAM_NAME:
+                    case OPPORTUNITY_FIELD_TEAM_NAME:
                         sValue = m_teamName;
                         break;
-                    case OPPRTUNITY_FIELD_TEAM_LEADER:
+                    case OPPORTUNITY_FIELD_TEAM_LEADER:
                         sValue = m_TeamLeader;
                         break;
-                    case OPPRTUNITY_FIELD_PARENT_KEY:
+                    case OPPORTUNITY_FIELD_PARENT_KEY:
                         sValue = m_ParentKey;
                         break;
-                    case OPPRTUNITY_FIELD_READONLY:
+                    case OPPORTUNITY_FIELD_READONLY:
                         sValue = m_ReadOnly;
                         break;
-                    case OPPRTUNITY_FIELD_MODIFYBASIC:
+                    case OPPORTUNITY_FIELD_MODIFYBASIC:
                         sValue = m_ModifyBasic;
                         break;
-                    case OPPRTUNITY_FIELD_CONTACT_NAME:
+                    case OPPORTUNITY_FIELD_CONTACT_NAME:
                         sValue = m_contactName;
                         break;
-                    case OPPRTUNITY_FIELD_STATUS_NAME:
+                    case OPPORTUNITY_FIELD_STATUS_NAME:
                         sValue = m_statusName;
                         break;
-                    case OPPRTUNITY_FIELD_STATUS:
+                    case OPPORTUNITY_FIELD_STATUS:
                         sValue = m_status.ToString();
                         break;
-                    case OPPRTUNITY_FIELD_OBJECTIVE:
+                    case OPPORTUNITY_FIELD_OBJECTIVE:
                         sValue = m_objective;
                         break;
-                    case OPPRTUNITY_FIELD_REASON:
+                    case OPPORTUNITY_FIELD_REASON:
                         sValue = m_reason;
                         break;
-                    case OPPRTUNITY_FIELD_REASON_DESC:
+                    case OPPORTUNITY_FIELD_REASON_DESC:
                         sValue = m_reasonName;
                         break;
-                    case OPPRTUNITY_FIELD_CLOSE_PROB:
+                    case OPPORTUNITY_FIELD_CLOSE_PROB:
                         sValue = m_probabilityClosing;
                         break;
-                    case OPPRTUNITY_FIELD_STAGE:
+                    case OPPORTUNITY_FIELD_STAGE:
                         sValue = m_rating;
                         break;
-                    case OPPRTUNITY_FIELD_COST:
+                    case OPPORTUNITY_FIELD_COST:
                         sValue = m_cost;
                         break;
-                    case OPPRTUNITY_FIELD_FORECAST_REVENUE:
+                    case OPPORTUNITY_FIELD_FORECAST_REVENUE:
                         sValue = m_forecastRevenue.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case OPPRTUNITY_FIELD_START_DATE:
+                    case OPPORTUNITY_FIELD_START_DATE:
                         sValue = m_startDate;
                         break;
-                    case OPPRTUNITY_FIELD_CLOSE_DATE:
+                    case OPPORTUNITY_FIELD_CLOSE_DATE:
                         sValue = m_closeDate;
                         break;
-                    case OPPRTUNITY_FIELD_ACTUAL_REVENUE:
+                    case OPPORTUNITY_FIELD_ACTUAL_REVENUE:
                         sValue = m_actualRevenue.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case OPPRTUNITY_FIELD_CREATE_DATE:
+                    case OPPORTUNITY_FIELD_CREATE_DATE:
                         sValue = m_createDate;
                         break;
-                    case OPPRTUNITY_FIELD_COMMENT:
+                    case OPPORTUNITY_FIELD_COMMENT:
                         sValue = m_comment;
                         break;
-                    case OPPRTUNITY_FIELD_COMPLETION_COMMENT:
+                    case OPPORTUNITY_FIELD_COMPLETION_COMMENT:
                         sValue = m_completionComment;
                         break;
-                    case OPPRTUNITY_FIELD_NEXT_ACTION:
+                    case OPPORTUNITY_FIELD_NEXT_ACTION:
                         sValue = m_nextAction;
                         break;
-                    case OPPRTUNITY_FIELD_CONTACT_KEY:
+                    case OPPORTUNITY_FIELD_CONTACT_KEY:
                         sValue = m_contactKey;
                         break;
-                    case OPPRTUNITY_FIELD_REVENUE:
+                    case OPPORTUNITY_FIELD_REVENUE:
                         // Must stay in step with the REVENUE case in CompareByField.
                         sValue = (m_status == 3) ? m_actualRevenue.ToString(CultureInfo.InvariantCulture) : m_forecastRevenue.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case OPPRTUNITY_FIELD_UDFVALUES:
+                    case OPPORTUNITY_FIELD_UDFVALUES:
                         return m_udfvalues;
                     default:
                         sValue = "";
@@ -910,17 +910,17 @@ namespace MaxMobileDataService
             if (m_SearchFields == null)
             {
                 List<SearchField> SearchFields = new List<SearchField>();
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_KEY, OPPRTUNITY_FIELD_KEY, SFTYPE.KEY));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_PARENT_NAME, "ParentName", SFTYPE.STRING, true));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_PARENT_KEY, OPPRTUNITY_FIELD_PARENT_KEY, SFTYPE.KEY));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_CONTACT_NAME, "ContactName", SFTYPE.STRING, true));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_STATUS, OPPRTUNITY_FIELD_STATUS, SFTYPE.NUMBER));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_OBJECTIVE, OPPRTUNITY_FIELD_OBJECTIVE, SFTYPE.STRING, true));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_FORECAST_REVENUE, "ForecastRevenue", SFTYPE.NUMBER));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_CLOSE_DATE, "CloseDate", SFTYPE.DATE));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_COMPLETION_COMMENT, "CompletionComment", SFTYPE.STRING, true));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_STAGE, "Rating", SFTYPE.STRING, true));
-                SearchFields.Add(new SearchField(OPPRTUNITY_FIELD_REASON, "Reason", SFTYPE.NUMBER));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_KEY, OPPORTUNITY_FIELD_KEY, SFTYPE.KEY));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_PARENT_NAME, "ParentName", SFTYPE.STRING, true));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_PARENT_KEY, OPPORTUNITY_FIELD_PARENT_KEY, SFTYPE.KEY));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_CONTACT_NAME, "ContactName", SFTYPE.STRING, true));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_STATUS, OPPORTUNITY_FIELD_STATUS, SFTYPE.NUMBER));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_OBJECTIVE, OPPORTUNITY_FIELD_OBJECTIVE, SFTYPE.STRING, true));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_FORECAST_REVENUE, "ForecastRevenue", SFTYPE.NUMBER));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_CLOSE_DATE, "CloseDate", SFTYPE.DATE));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_COMPLETION_COMMENT, "CompletionComment", SFTYPE.STRING, true));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_STAGE, "Rating", SFTYPE.STRING, true));
+                SearchFields.Add(new SearchField(OPPORTUNITY_FIELD_REASON, "Reason", SFTYPE.NUMBER));
 
                 Dictionary<string,SearchField> fields = new Dictionary<string,SearchField>();
                 foreach(SearchField sf in SearchFields)
@@ -941,44 +941,44 @@ namespace MaxMobileDataService
         {
             List<string> Fields = new List<string>();
 
-            Fields.Add(OPPRTUNITY_FIELD_KEY);
-            Fields.Add(OPPRTUNITY_FIELD_EMAIL_LIST);
-            Fields.Add(OPPRTUNITY_FIELD_PHONE_LIST);
-            Fields.Add(OPPRTUNITY_FIELD_ADDRESS);
-            Fields.Add(OPPRTUNITY_FIELD_PARENT_NAME);
-            Fields.Add(OPPRTUNITY_FIELD_STRATEGY_NAME);
-            Fields.Add(OPPRTUNITY_FIELD_STRATEGY_SCHEDULED);
-            Fields.Add(OPPRTUNITY_FIELD_STRATEGY_DESC);
-            Fields.Add(OPPRTUNITY_FIELD_PARTNERS);
-            Fields.Add(OPPRTUNITY_FIELD_COMPETITORS);
-            Fields.Add(OPPRTUNITY_FIELD_LOST_TO_NAME);
-            Fields.Add(OPPRTUNITY_FIELD_LOST_TO_KEY);
-            Fields.Add(OPPRTUNITY_FIELD_CURRENCY);
-            Fields.Add(OPPRTUNITY_FIELD_TEAM_NAME);
-            Fields.Add(OPPRTUNITY_FIELD_TEAM_LEADER);
-            Fields.Add(OPPRTUNITY_FIELD_PARENT_KEY);
-            Fields.Add(OPPRTUNITY_FIELD_READONLY);
-            Fields.Add(OPPRTUNITY_FIELD_MODIFYBASIC);
-            Fields.Add(OPPRTUNITY_FIELD_CONTACT_NAME);
-            Fields.Add(OPPRTUNITY_FIELD_STATUS_NAME);
-            Fields.Add(OPPRTUNITY_FIELD_STATUS);
-            Fields.Add(OPPRTUNITY_FIELD_OBJECTIVE);
-            Fields.Add(OPPRTUNITY_FIELD_REASON);
-            Fields.Add(OPPRTUNITY_FIELD_REASON_DESC);
-            Fields.Add(OPPRTUNITY_FIELD_CLOSE_PROB);
-            Fields.Add(OPPRTUNITY_FIELD_STAGE);
-            Fields.Add(OPPRTUNITY_FIELD_COST);
-            Fields.Add(OPPRTUNITY_FIELD_FORECAST_REVENUE);
-            Fields.Add(OPPRTUNITY_FIELD_START_DATE);
-            Fields.Add(OPPRTUNITY_FIELD_CLOSE_DATE);
-            Fields.Add(OPPRTUNITY_FIELD_ACTUAL_REVENUE);
-            Fields.Add(OPPRTUNITY_FIELD_CREATE_DATE);
-            Fields.Add(OPPRTUNITY_FIELD_COMMENT);
-            Fields.Add(OPPRTUNITY_FIELD_COMPLETION_COMMENT);
-            Fields.Add(OPPRTUNITY_FIELD_NEXT_ACTION);
-            Fields.Add(OPPRTUNITY_FIELD_CONTACT_KEY);
-            Fields.Add(OPPRTUNITY_FIELD_REVENUE);
-            Fields.Add(OPPRTUNITY_FIELD_UDFVALUES);
+            Fields.Add(OPPORTUNITY_FIELD_KEY);
+            Fields.Add(OPPORTUNITY_FIELD_EMAIL_LIST);
+            Fields.Add(OPPORTUNITY_FIELD_PHONE_LIST);
+            Fields.Add(OPPORTUNITY_FIELD_ADDRESS);
+            Fields.Add(OPPORTUNITY_FIELD_PARENT_NAME);
+            Fields.Add(OPPORTUNITY_FIELD_STRATEGY_NAME);
+            Fields.Add(OPPORTUNITY_FIELD_STRATEGY_SCHEDULED);
+            Fields.Add(OPPORTUNITY_FIELD_STRATEGY_DESC);
+            Fields.Add(OPPORTUNITY_FIELD_PARTNERS);
+            Fields.Add(OPPORTUNITY_FIELD_COMPETITORS);
+            Fields.Add(OPPORTUNITY_FIELD_LOST_TO_NAME);
+            Fields.Add(OPPORTUNITY_FIELD_LOST_TO_KEY);
+            Fields.Add(OPPORTUNITY_FIELD_CURRENCY);
+            Fields.Add(OPPORTUNITY_FIELD_TEAM_NAME);
+            Fields.Add(OPPORTUNITY_FIELD_TEAM_LEADER);
+            Fields.Add(OPPORTUNITY_FIELD_PARENT_KEY);
+            Fields.Add(OPPORTUNITY_FIELD_READONLY);
+            Fields.Add(OPPORTUNITY_FIELD_MODIFYBASIC);
+            Fields.Add(OPPORTUNITY_FIELD_CONTACT_NAME);
+            Fields.Add(OPPORTUNITY_FIELD_STATUS_NAME);
+            Fields.Add(OPPORTUNITY_FIELD_STATUS);
+            Fields.Add(OPPORTUNITY_FIELD_OBJECTIVE);
+            Fields.Add(OPPORTUNITY_FIELD_REASON);
+            Fields.Add(OPPORTUNITY_FIELD_REASON_DESC);
+            Fields.Add(OPPORTUNITY_FIELD_CLOSE_PROB);
+            Fields.Add(OPPORTUNITY_FIELD_STAGE);
+            Fields.Add(OPPORTUNITY_FIELD_COST);
+            Fields.Add(OPPORTUNITY_FIELD_FORECAST_REVENUE);
+            Fields.Add(OPPORTUNITY_FIELD_START_DATE);
+            Fields.Add(OPPORTUNITY_FIELD_CLOSE_DATE);
+            Fields.Add(OPPORTUNITY_FIELD_ACTUAL_REVENUE);
+            Fields.Add(OPPORTUNITY_FIELD_CREATE_DATE);
+            Fields.Add(OPPORTUNITY_FIELD_COMMENT);
+            Fields.Add(OPPORTUNITY_FIELD_COMPLETION_COMMENT);
+            Fields.Add(OPPORTUNITY_FIELD_NEXT_ACTION);
+            Fields.Add(OPPORTUNITY_FIELD_CONTACT_KEY);
+            Fields.Add(OPPORTUNITY_FIELD_REVENUE);
+            Fields.Add(OPPORTUNITY_FIELD_UDFVALUES);
 
             return Fields;
         }

@@ -559,7 +559,7 @@ namespace MaxMobileDataService
                                             responses.Add(MaxCSCase.CaseFeeTypeList(userSession, ref optionAccess));
                                             break;
                                         case "CaseNotificationOptions":
-                                            responses.Add(MaxCSCase.CaseNotifcationOptions(userSession, ref optionAccess, requests[i]));
+                                            responses.Add(MaxCSCase.CaseNotificationOptions(userSession, ref optionAccess, requests[i]));
                                             break;
                                         case "CaseEmailNotification":
                                             responses.Add(MaxCSCase.CaseEmailNotification(userSession, requests[i], ref udfAccess));

@@ -78,7 +78,7 @@ namespace MaxMobileDataService
     private Dictionary<string, Session> m_Sessions;
     private int m_timoutSeconds;
     private RNGCryptoServiceProvider randGen;
-    private Timer timoutCheck;
+    private Timer timeoutCheck;
 
     public delegate void SessionTimeout(Session s);
     public event SessionTimeout OnSessionTimeout;
@@ -92,7 +92,7 @@ namespace MaxMobileDataService
       m_timoutSeconds = 1200;
       // Expiry is checked every 15 seconds, so a session can outlive its timeout by up to that
       // long.
-      timoutCheck = new Timer(new TimerCallback(CheckTimeouts), null, 15000, 15000);
+      timeoutCheck = new Timer(new TimerCallback(CheckTimeouts), null, 15000, 15000);
     }
 
     ~SessionManager()
