@@ -19,7 +19,7 @@ namespace MaxMobileDataService
     /// The reply is one response-code byte followed by either the raw append data or the UTF-8
     /// response text, e.g. code then "PARAMETER 'r' EXPECTED".
     /// </summary>
-    public System.IO.Stream Req(System.IO.Stream r)
+    public Stream Req(Stream r)
     {
       ApplicationSettings appSettings = ApplicationSettings.instance;
       byte[] requestBody = Util.ReadToEnd(r);

@@ -458,8 +458,7 @@ namespace MaxMobileDataService
             Dictionary<String, JsonNode> dictionarySearchResult = new Dictionary<String, JsonNode>();
             dictionarySearchResult.Add("Type", new JsonNode(sListName));
             dictionarySearchResult.Add("List", bString ? new JsonNode(listValues) : new JsonNode(items));
-            JsonNode rootNode = new JsonNode(dictionarySearchResult);
-            return rootNode;
+            return new JsonNode(dictionarySearchResult);
         }
 
         /// <summary>

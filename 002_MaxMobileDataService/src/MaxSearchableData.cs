@@ -81,7 +81,7 @@ namespace MaxMobileDataService
                     }
                     else if (desiredPageStr == "End")
                     {
-                        page = (Int32)cPages - 1;
+                        page = cPages - 1;
                     }
                     else if (desiredPageStr == "Next")
                     {

@@ -26,9 +26,8 @@ namespace MaxMobileDataService
         {
             get
             { 
-                string publicKey = Convert.ToBase64String((byte[])m_publicParameters.Exponent) + "|" +
-                                   Convert.ToBase64String((byte[])m_publicParameters.Modulus);
-                return publicKey;
+                return Convert.ToBase64String(m_publicParameters.Exponent) + "|" +
+                       Convert.ToBase64String(m_publicParameters.Modulus);
             }
         }
     }

@@ -76,7 +76,7 @@ namespace MaxMobileDataService
     private static SessionManager m_instance;
     private Mutex SessionLock;
     private Dictionary<string, Session> m_Sessions;
-    private int m_timoutSeconds;
+    private int m_timeoutSeconds;
     private RNGCryptoServiceProvider randGen;
     private Timer timeoutCheck;
 
@@ -89,7 +89,7 @@ namespace MaxMobileDataService
       m_Sessions = new Dictionary<string, Session>();
       randGen = new RNGCryptoServiceProvider();
       // Sessions expire after 1200 seconds (20 minutes) without access.
-      m_timoutSeconds = 1200;
+      m_timeoutSeconds = 1200;
       // Expiry is checked every 15 seconds, so a session can outlive its timeout by up to that
       // long.
       timeoutCheck = new Timer(new TimerCallback(CheckTimeouts), null, 15000, 15000);
@@ -112,7 +112,7 @@ namespace MaxMobileDataService
     private void CheckTimeouts(object state)
     {
       DateTime oldest = System.DateTime.Now;
-      oldest = oldest.AddSeconds(-m_timoutSeconds);
+      oldest = oldest.AddSeconds(-m_timeoutSeconds);
       List<Session> old = new List<Session>();
 
       SessionLock.WaitOne();
@@ -150,12 +150,12 @@ namespace MaxMobileDataService
     {
       get
       {
-        return m_timoutSeconds;
+        return m_timeoutSeconds;
       }
 
       set
       {
-        m_timoutSeconds = value;
+        m_timeoutSeconds = value;
       }
     }
 

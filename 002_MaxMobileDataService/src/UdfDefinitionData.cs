@@ -63,7 +63,7 @@ namespace MaxMobileDataService
             // The data type is sent shifted by one, so data type 0 goes out as 1.
             m_type = d.DataType + 1;
             m_style = UdfDefinitionData.GetStyle(d);
-            m_readonly = d.Modifiable ? (int)0 : (int)1;
+            m_readonly = d.Modifiable ? 0 : 1;
             // A field that cannot be modified is never reported as mandatory.
             m_mandatory = d.Mandatory && m_readonly == 0 ? 1 : 0;
         }

@@ -29,7 +29,7 @@ namespace MaxMobileDataService
             m_style = UdfDefinitionData.GetStyle(d);
             // Formula fields are read-only here even when modifiable, unlike in the definition
             // rows.
-            m_readonly = d.Modifiable && (!d.FormulaStyle) ? (int)0 : (int)1;
+            m_readonly = d.Modifiable && (!d.FormulaStyle) ? 0 : 1;
             // Mandatory is decided before the rights check below, so a field made read-only later
             // for lack of rights can still be reported as mandatory.
             m_mandatory = d.Mandatory && m_readonly == 0 ? 1 : 0;
