@@ -111,8 +111,8 @@ namespace MaxMobileDataService
         static string CheckAllowedVersion(Version clientVersion, Version serverVersion, int interfaceVersion)
         {
             int ver = 120;
-            Version v1532 = new Version("11.0.2013.1550");
-            if (interfaceVersion == 0 && CompareVersion(clientVersion, v1532) >= 0)
+            Version v1550 = new Version("11.0.2013.1550");
+            if (interfaceVersion == 0 && CompareVersion(clientVersion, v1550) >= 0)
             {
                 interfaceVersion = 110; // clients from this build on that send no interface version are treated as V110
             }
