@@ -9,7 +9,7 @@ namespace MaxMobileDataService
 {
     /// <summary>
     /// One search result row, built either from a timer/alarm row or from a notification row; the
-    /// constructor's isNotofication flag decides which columns are read.
+    /// constructor's isNotification flag decides which columns are read.
     /// </summary>
     public class AlarmData : MaxSearchableData
     {
@@ -64,15 +64,15 @@ namespace MaxMobileDataService
         /// fills both dates and the alert flag starts at 1; alarm rows have no Response or Creator,
         /// so those get "0" and "".
         /// </summary>
-        public AlarmData(DataRow a, bool isNotofication, Session userSession)
+        public AlarmData(DataRow a, bool isNotification, Session userSession)
         {
-            if (isNotofication)
+            if (isNotification)
                 m_type = "N";
             else
                 m_type = (Convert.ToInt16(a["Type"]) == 0 ? "T" : "A"); // 0 : TIMER; 1 : alarm
             m_key = Convert.ToString(a["Key"]);
             m_text = Convert.ToString(a["Text"]);
-            if (isNotofication == false)
+            if (isNotification == false)
             {
                 //no alert files for notification.
                 m_alertFlag = Convert.ToInt16(a["AlertFlag"]);
@@ -82,7 +82,7 @@ namespace MaxMobileDataService
                 m_alertFlag = 1;
             }
 
-            if (isNotofication == false)
+            if (isNotification == false)
             {
                 m_leadDate = Convert.ToDateTime(a["LeadTime"]);
                 m_snoozeEndDate = Convert.ToDateTime(a["SnoozeEndTime"]);
@@ -141,7 +141,7 @@ namespace MaxMobileDataService
 
             char[] sep  = {'|'};
             String[] keys = null;
-            if (isNotofication == true)
+            if (isNotification == true)
             {
                 // Keys are '|' separated and empty pieces are dropped, so "a||b|" yields two keys
                 // and an empty column yields none.

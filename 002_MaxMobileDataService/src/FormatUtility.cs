@@ -424,10 +424,10 @@ namespace MaxMobileDataService {
             if (wrapEachPair) {
                 List<JsonNode> nodes = new List<JsonNode>();
                 foreach (UserPair rep in keypairs) {
-                    List<string> rembrs = new List<string>();
-                    rembrs.Add(rep.userID);
-                    rembrs.Add(rep.displayName);
-                    nodes.Add(new JsonNode(rembrs));
+                    List<string> pair = new List<string>();
+                    pair.Add(rep.userID);
+                    pair.Add(rep.displayName);
+                    nodes.Add(new JsonNode(pair));
                 }
                 return new JsonNode(nodes);
             }

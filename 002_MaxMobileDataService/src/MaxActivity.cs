@@ -38,7 +38,7 @@ namespace MaxMobileDataService
 
             List<String> aSort = null;
             int pageSize = 20;
-            int maxRecords = ApplicationSettings.instance.MaxmimumRecords;
+            int maxRecords = ApplicationSettings.instance.MaximumRecords;
             bool bMaxRecordsChanged = false;
             bool bSortOrderAscending = true;
             bool bWithShowMultiple = false;
@@ -1349,7 +1349,7 @@ namespace MaxMobileDataService
                         AppointmentList appointmentList = appointmentAccess.ReadListSpecial("", 
                             appointmentAccess.GetLoggedInUserKey(), "", 
                             FormatUtility.DateAndTimeToString(startDate), 
-                            FormatUtility.DateAndTimeToString(endDate), false, ApplicationSettings.instance.MaxmimumRecords);
+                            FormatUtility.DateAndTimeToString(endDate), false, ApplicationSettings.instance.MaximumRecords);
                         HashSet<string> dateEntries = new HashSet<string>();
 
                         double timeOffset = (double)userSession["SYS_TimeOffset"];

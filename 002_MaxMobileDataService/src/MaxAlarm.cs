@@ -37,7 +37,7 @@ namespace MaxMobileDataService
                 // default results per page is 20
                 int pageSize = 20;
 
-                int maxNum = ApplicationSettings.instance.MaxmimumRecords;
+                int maxNum = ApplicationSettings.instance.MaximumRecords;
 
                 string pageSkipNum = JsonNode.getJsonString(searchRequest, "PageSize");
                 string maxEntriesString = JsonNode.getJsonString(searchRequest, "MaxEntries");

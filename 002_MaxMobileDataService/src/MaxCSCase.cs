@@ -1006,23 +1006,23 @@ namespace MaxMobileDataService
 
                                     //fills in listOfTableIDs with all table IDs that need updating
                                     HashSet<Int32> listOfTableIDs = new HashSet<Int32>();
-                                    bool bFoundSolutionUdf = false;
-                                    bool bFoundCaseUdf = false;
+                                    bool bFoundProductsUdf = false;
+                                    bool bFoundCategoriesUdf = false;
                                     foreach (MxField field in c.FieldList)
                                     {
                                         int OptionListId = field.OptionListId;
                                         if (OptionListId == (int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES)
                                         {
-                                            bFoundSolutionUdf = true;
+                                            bFoundProductsUdf = true;
                                         }
                                         if (OptionListId == (int)SYSTEM_TYPEID_GENERAL.CATEGORIES)
                                         {
-                                            bFoundCaseUdf = true;
+                                            bFoundCategoriesUdf = true;
                                         }
 
                                     }
-                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES, foundUdfMod, listOfTableIDs, bFoundSolutionUdf);
-                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.CATEGORIES, foundUdfMod, listOfTableIDs, bFoundCaseUdf);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.PRODUCTS_SERVICES, foundUdfMod, listOfTableIDs, bFoundProductsUdf);
+                                    MaxUdf.AddIfTableSet((int)SYSTEM_TYPEID_GENERAL.CATEGORIES, foundUdfMod, listOfTableIDs, bFoundCategoriesUdf);
 
                                     if (!isDefaultEntry)
                                     {
@@ -1281,7 +1281,7 @@ namespace MaxMobileDataService
             bool isAscending = true;
             List<string> sortFields = null;
             int pageSize = 20;
-            int maxRecords = ApplicationSettings.instance.MaxmimumRecords;
+            int maxRecords = ApplicationSettings.instance.MaximumRecords;
             bool userSetMaxRecords = false;
 
             //check user rights

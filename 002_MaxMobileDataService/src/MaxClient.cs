@@ -1090,7 +1090,7 @@ ref UdfAccess udfAccess, ref UdfAccess sysUdfAccess, bool bSortAscending, int pa
                     int pageSize = 20;
                     // These defaults hold unless GetSearchHeaders reads overrides from the
                     // request. A saved search can still raise maxResults later.
-                    int maxResults = ApplicationSettings.instance.MaxmimumRecords;
+                    int maxResults = ApplicationSettings.instance.MaximumRecords;
                     bool bUserSetMaximumEntries = false;
 
                     // Relationship Key - for adding a new meeting or attendee to the client

@@ -123,7 +123,7 @@ namespace MaxMobileDataService
           bool ascending = true;
           List<String> sortFields = null;
           Int32 pageSize = 20;
-          Int32 maxRecs = ApplicationSettings.instance.MaxmimumRecords;
+          Int32 maxRecs = ApplicationSettings.instance.MaximumRecords;
           bool nolimit = false;
 
           String showAll     = JsonNode.getJsonString(searchRequest, "ShowAll");

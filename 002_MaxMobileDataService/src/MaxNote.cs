@@ -835,7 +835,7 @@ namespace MaxMobileDataService
             bool bSortAscending = true;
             List<string> sortFields = null;
             int pageSize = 20;
-            int maximumEntries = ApplicationSettings.instance.MaxmimumRecords;
+            int maximumEntries = ApplicationSettings.instance.MaximumRecords;
             bool userSetMaximumEntries = false;
 
             Valraria.Data.User user = MaxUser.getCurrentUser(userSession, ref userAccess);

@@ -84,7 +84,7 @@ namespace MaxMobileDataService
                 bool bSortAscending = true;
                 List<String> sortFields = null;
                 int pageSize = 20;
-                int maximumEntries = ApplicationSettings.instance.MaxmimumRecords;
+                int maximumEntries = ApplicationSettings.instance.MaximumRecords;
                 bool userSetMaximumEntries = false;
 
                 if (!Int32.TryParse(JsonNode.getJsonString(searchRequest, "PageSize"), out pageSize) || pageSize < 1)
@@ -99,7 +99,7 @@ namespace MaxMobileDataService
 
                 if (maximumEntries == 0)
                 {
-                    maximumEntries = ApplicationSettings.instance.MaxmimumRecords;
+                    maximumEntries = ApplicationSettings.instance.MaximumRecords;
                 }
 
                 string jsonValue = JsonNode.getJsonString(searchRequest, "SortOrder");
@@ -1029,35 +1029,35 @@ namespace MaxMobileDataService
                                     }
                                     else
                                     {
-                                        Boolean tableChecked;
-                                        Boolean tableTraced;
-                                        Boolean tableSaled;
+                                        Boolean hasContactActivity;
+                                        Boolean hasLostContact;
+                                        Boolean hasCompetitor;
                                         HashSet<Int32> udfTypesForMandatoryCheck = new HashSet<Int32>();
 
-                                        tableChecked = tableTraced = tableSaled = false;
+                                        hasContactActivity = hasLostContact = hasCompetitor = false;
 
                                         foreach (MxField field in o.FieldList)
                                         {
                                             int optionListId = field.OptionListId;
                                             if (optionListId == (int)SYSTEM_TYPEID_CONTACT.SYSTEM_TYPEID_CONTACT_ACTIVITY)
                                             {
-                                                tableChecked = true;
+                                                hasContactActivity = true;
                                             }
 
                                             if (optionListId == (int)SYSTEM_TYPEID_OPP.SYSTEM_TYPEID_OPP_LOST_CONTACT)
                                             {
-                                                tableTraced = true;
+                                                hasLostContact = true;
                                             }
 
                                             if (optionListId == (int)SYSTEM_TYPEID_OPP.SYSTEM_TYPEID_OPP_COMPETITOR)
                                             {
-                                                tableSaled = true;
+                                                hasCompetitor = true;
                                             }
                                         }
 
-                                        MaxUdf.AddIfTableSet(((int)SYSTEM_TYPEID_OPP.SYSTEM_TYPEID_OPP_COMPETITOR), udfValues, udfTypesForMandatoryCheck, tableSaled);
-                                        MaxUdf.AddIfTableSet(((int)SYSTEM_TYPEID_OPP.SYSTEM_TYPEID_OPP_LOST_CONTACT), udfValues, udfTypesForMandatoryCheck, tableTraced);
-                                        MaxUdf.AddIfTableSet(((int)SYSTEM_TYPEID_CONTACT.SYSTEM_TYPEID_CONTACT_ACTIVITY), udfValues, udfTypesForMandatoryCheck, tableChecked);
+                                        MaxUdf.AddIfTableSet(((int)SYSTEM_TYPEID_OPP.SYSTEM_TYPEID_OPP_COMPETITOR), udfValues, udfTypesForMandatoryCheck, hasCompetitor);
+                                        MaxUdf.AddIfTableSet(((int)SYSTEM_TYPEID_OPP.SYSTEM_TYPEID_OPP_LOST_CONTACT), udfValues, udfTypesForMandatoryCheck, hasLostContact);
+                                        MaxUdf.AddIfTableSet(((int)SYSTEM_TYPEID_CONTACT.SYSTEM_TYPEID_CONTACT_ACTIVITY), udfValues, udfTypesForMandatoryCheck, hasContactActivity);
 
                                         if( o.Reason.Value>0 )
                                         {

@@ -129,7 +129,7 @@ namespace MaxMobileDataService
     public class ApplicationSettings
     {
         private static ApplicationSettings m_singleInstance;
-        public int MaxmimumRecords;
+        public int MaximumRecords;
         public System.Globalization.CultureInfo Culture;
 
         public bool bForceWindowsAuthentication;
@@ -180,7 +180,7 @@ namespace MaxMobileDataService
             // the default of 20 gives 1200.
             SessionManager.instance.Timeout = sessionTimeoutMinutes * 60;
 
-            MaxmimumRecords = 2001;  // By default, the max number of records we want to allow is 2000, plus 1 to test if there are more than 2000
+            MaximumRecords = 2001;  // By default, the max number of records we want to allow is 2000, plus 1 to test if there are more than 2000
             try
             {
                 String strMaximumRecords = System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["MaximumRecords"]);
@@ -188,7 +188,7 @@ namespace MaxMobileDataService
                 {
                     // One extra record is fetched so the caller can tell the limit was exceeded.
                     // For example, a setting of 500 gives 501. A bad value keeps 2001.
-                    MaxmimumRecords = int.Parse(strMaximumRecords) + 1;
+                    MaximumRecords = int.Parse(strMaximumRecords) + 1;
                 }
             }
             catch { }
