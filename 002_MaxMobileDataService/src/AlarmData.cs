@@ -340,13 +340,13 @@ namespace MaxMobileDataService
                 // add an empty jsonNode to 2
                 List<JsonNode> data = new List<JsonNode>();
 
-                List<JsonNode> d1 = new List<JsonNode>();
-                d1.Add(new JsonNode(FormatUtility.AbNameFirstMiddleLast(null)));
-                d1.Add(new JsonNode(""));
+                List<JsonNode> emptyPair = new List<JsonNode>();
+                emptyPair.Add(new JsonNode(FormatUtility.AbNameFirstMiddleLast(null)));
+                emptyPair.Add(new JsonNode(""));
 
                 // Shared placeholder for keys with no matching contact: a name built from null and
                 // an empty string where the phone list would be.
-                JsonNode emptyData = new JsonNode(d1);
+                JsonNode emptyData = new JsonNode(emptyPair);
 
                 foreach (AlarmData msg in alarms)
                 {

@@ -110,11 +110,11 @@ namespace MaxMobileDataService {
                     foreach (CustomizationString str in strs) {
                         if (str.ResourceType == CustomizationResType.maxStringType 
                             || str.ResourceType == CustomizationResType.deleteMessageType) {
-                            List<string> strs2 = new List<string>();
-                            strs2.Add(str.ResourceId);
+                            List<string> pair = new List<string>();
+                            pair.Add(str.ResourceId);
                             string unescaped = FormatUtility.UnEscapeString(str.Value);
-                            strs2.Add(unescaped);
-                            nodes.Add(new JsonNode(strs2)); 
+                            pair.Add(unescaped);
+                            nodes.Add(new JsonNode(pair)); 
                         }
                     }
                 }

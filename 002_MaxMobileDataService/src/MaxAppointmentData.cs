@@ -778,8 +778,8 @@ namespace MaxMobileDataService
 								contactEntity = a;
 							}
 						}
-						string c1 = FormatUtility.AbNameFirstMiddleLast(parentEntity);
-						string c2 = FormatUtility.AbNameFirstMiddleLast(contactEntity);
+						string parentName = FormatUtility.AbNameFirstMiddleLast(parentEntity);
+						string contactName = FormatUtility.AbNameFirstMiddleLast(contactEntity);
 						string subject = c.Subject.Value;
 						string caseNumber = c.CaseNumber.Value;
 						if (c.DeadlineDate.Value.Length > 0)
@@ -790,12 +790,12 @@ namespace MaxMobileDataService
 						// Otherwise the text is "parent, contact" and only the contact is listed.
 						if (contactEntity == null)
 						{
-							sContactInfo = c1;
+							sContactInfo = parentName;
 							abEntries.Add(parentEntity);
 						}
 						else
 						{
-							sContactInfo = String.Format("{0}, {1}", c1, c2);
+							sContactInfo = String.Format("{0}, {1}", parentName, contactName);
 							abEntries.Add(contactEntity);
 						}
 						string caseStr = Message.GetMessage(userSession, "Case");
@@ -848,17 +848,17 @@ namespace MaxMobileDataService
 								contactEntity = a;
 							}
 						}
-						string c1 = FormatUtility.AbNameFirstMiddleLast(parentEntity);
-						string c2 = FormatUtility.AbNameFirstMiddleLast(contactEntity);
+						string parentName = FormatUtility.AbNameFirstMiddleLast(parentEntity);
+						string contactName = FormatUtility.AbNameFirstMiddleLast(contactEntity);
 						string objective = c.Objective.Value;
 						if (contactEntity == null)
 						{
-							sContactInfo = c1;
+							sContactInfo = parentName;
 							abEntries.Add(parentEntity);
 						}
 						else
 						{
-							sContactInfo = String.Format("{0}, {1}", c1, c2);
+							sContactInfo = String.Format("{0}, {1}", parentName, contactName);
 							abEntries.Add(contactEntity);
 						}
 						string oppStr = Message.GetMessage(userSession, "Opportunity");
