@@ -42,7 +42,8 @@ public partial class MaxMobileDownload_Download : System.Web.UI.Page
             else if(sNewVersion.Equals("4.2"))//For JDE 4.2 and 4.2.1 browserCaps.Version Gives "4.2"
             {
                 // Older agents carry the version as "BLACKBERRYmodel/x.y.z". Cutting at the next
-                // space assumes one follows that token, since IndexOf returning -1 would make Substring throw.
+                // space assumes one follows that token, since IndexOf returning -1 would make
+                // Substring throw.
                 int iBlackberryIndex = sUserAgent.IndexOf("BLACKBERRY");
                 if(iBlackberryIndex>=0)
                 {
